@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.LayerMask, with the project's layer names in a fixed table.
+// Stand-in for Unity's UnityEngine.LayerMask; layer names come from a fixed table of Unity's built-in layers (the only names the project uses).
 using System;
 
 namespace UnityEngine
