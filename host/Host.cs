@@ -99,6 +99,7 @@ namespace GameHost
                     case "call": Out.WriteLine("=> " + Format(Call(words[1], words[2], words.Skip(3).ToArray()))); break;
                     case "key": Key(words[1], words.Length > 2 ? words[2] : "tap"); break;
                     case "axis": Input.SetAxis(words[1], float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture)); break;
+                    case "action": Action(words[1], words[2]); break;
                     case "show": Out.Write(words.Length > 1 ? ShowTexts(words[1]) : ShowScenes()); break;
                     default: Out.WriteLine("Unknown command: " + words[0]); break;
                 }
@@ -136,6 +137,13 @@ namespace GameHost
             KeyCode key = (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
             if (how == "tap") Input.TapKey(key);
             else Input.SetKey(key, how == "down");
+        }
+
+        /// <summary>Feeds an Input System action: a number, or a Vector2 as x,y.</summary>
+        static void Action(string name, string value)
+        {
+            float[] v = value.Split(',').Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            UnityEngine.InputSystem.InputActionFeed.Set(name, v.Length == 2 ? new Vector2(v[0], v[1]) : (object)v[0]);
         }
 
         /// <summary>Calls a public method of a component, as a UI event would, with the typed arguments.</summary>

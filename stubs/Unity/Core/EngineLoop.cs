@@ -298,6 +298,7 @@ namespace UnityEngine
             deferDepth = 0;
             fixedAccumulator = 0f;
             PlayerPrefs.Reload();
+            InputSystem.InputActionFeed.Clear();
         }
 
         /// <summary>Every GameObject of the loaded scenes, inactive ones too.</summary>
