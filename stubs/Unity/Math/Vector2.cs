@@ -15,6 +15,7 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
 
         public float sqrMagnitude => x * x + y * y;
+        public float magnitude => (float)System.Math.Sqrt(sqrMagnitude);
 
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
 
