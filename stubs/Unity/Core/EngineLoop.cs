@@ -157,6 +157,7 @@ namespace UnityEngine
             Networking.UnityWebRequest.PollAll();
             BeforeUpdate?.Invoke();
             Phase("Update");
+            AudioSource.Advance(Time.deltaTime);
             RunInvokes();
             RunCoroutines(Coroutine.Slot.Update);
             Phase("LateUpdate");
