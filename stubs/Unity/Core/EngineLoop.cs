@@ -150,6 +150,7 @@ namespace UnityEngine
                 Time.BeginFixed();
                 Phase("FixedUpdate");
                 FixedStep?.Invoke();
+                Physics.Step();
                 RunCoroutines(Coroutine.Slot.Fixed);
                 Time.EndFixed();
                 RunStarts();
