@@ -63,6 +63,11 @@ namespace UnityEngine
     /// <summary>A mesh collider by its bounds: a unit box around the pivot, scaled and turned by the transform.</summary>
     public class MeshCollider : Collider
     {
-        internal override Shape World() => Shape.Box(transform.position, transform.rotation, AbsScale(transform) * 0.5f);
+        public Mesh sharedMesh { get; set; }
+        internal override Shape World()
+        {
+            Bounds b = sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+            return Shape.Box(transform.TransformPoint(b.center), transform.rotation, Vector3.Scale(AbsScale(transform), b.extents));
+        }
     }
 }
