@@ -100,6 +100,8 @@ namespace GameHost
                     case "key": Key(words[1], words.Length > 2 ? words[2] : "tap"); break;
                     case "axis": Input.SetAxis(words[1], float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture)); break;
                     case "action": Action(words[1], words[2]); break;
+                    case "connect": Out.WriteLine("Client " + Unity.Netcode.NetworkManager.Singleton.ConnectFakeClient() + " connected"); break;
+                    case "disconnect": Unity.Netcode.NetworkManager.Singleton.DisconnectFakeClient(ulong.Parse(words[1])); break;
                     case "show": Out.Write(words.Length > 1 ? ShowTexts(words[1]) : ShowScenes()); break;
                     default: Out.WriteLine("Unknown command: " + words[0]); break;
                 }

@@ -150,3 +150,12 @@ namespace Unity.Netcode.Components
         }
     }
 }
+
+namespace Unity.Netcode.Components
+{
+    /// <summary>Stand-in for Netcode's NetworkAnimator: the animator it keeps in step (one process, nothing to send).</summary>
+    public class NetworkAnimator : NetworkBehaviour
+    {
+        public UnityEngine.Animator Animator { get; set; }
+    }
+}
