@@ -1,5 +1,6 @@
 using Unity.Netcode;
 using UnityEngine;
+using NetworkObjectPool = IxroTro.TrafficManager;
 
 namespace FenmeVio.UltraGameCore
 {

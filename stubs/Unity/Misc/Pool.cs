@@ -11,6 +11,10 @@ namespace UnityEngine.Pool
         readonly Action<T> m_ActionOnGet, m_ActionOnRelease, m_ActionOnDestroy;
         readonly bool m_CollectionCheck;
         readonly int m_MaxSize;
+        int m_CountAll;
+
+        /// <summary>Objects made and not dropped that are out of the pool.</summary>
+        public int CountActive => m_CountAll - m_Stack.Count;
 
         public ObjectPool(Func<T> createFunc, Action<T> actionOnGet = null, Action<T> actionOnRelease = null, Action<T> actionOnDestroy = null,
             bool collectionCheck = true, int defaultCapacity = 10, int maxSize = 10000)
@@ -28,7 +32,13 @@ namespace UnityEngine.Pool
 
         public T Get()
         {
-            T element = m_Stack.Count == 0 ? m_CreateFunc() : m_Stack.Pop();
+            T element;
+            if (m_Stack.Count == 0)
+            {
+                element = m_CreateFunc();
+                m_CountAll++;
+            }
+            else element = m_Stack.Pop();
             m_ActionOnGet?.Invoke(element);
             return element;
         }
@@ -39,7 +49,19 @@ namespace UnityEngine.Pool
                 throw new InvalidOperationException("Trying to release an object that has already been released to the pool.");
             m_ActionOnRelease?.Invoke(element);
             if (m_Stack.Count < m_MaxSize) m_Stack.Push(element);
-            else m_ActionOnDestroy?.Invoke(element);
+            else
+            {
+                m_CountAll--;
+                m_ActionOnDestroy?.Invoke(element);
+            }
+        }
+
+        /// <summary>Drops the pooled objects; those still out are no longer counted.</summary>
+        public void Clear()
+        {
+            foreach (T element in m_Stack) m_ActionOnDestroy?.Invoke(element);
+            m_Stack.Clear();
+            m_CountAll = 0;
         }
     }
 }
