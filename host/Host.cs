@@ -184,6 +184,8 @@ namespace GameHost
             for (int i = 0; i < SceneManager.sceneCount; i++) AppendRoots(text, SceneManager.GetSceneAt(i).name, SceneManager.GetSceneAt(i).GetRootGameObjects());
             GameObject kept = EngineLoop.SceneObjects().FirstOrDefault(g => g.scene.name == "DontDestroyOnLoad");
             if (kept != null) AppendRoots(text, "DontDestroyOnLoad", kept.scene.GetRootGameObjects());
+            string[] onScreen = FenmeVio.Shared.Debugging.OnScreenDebug.Lines.ToArray();
+            if (onScreen.Length > 0) text.AppendLine("[OnScreenDebug]\n  " + string.Join("\n  ", onScreen));
             return text.ToString();
         }
 
