@@ -157,6 +157,7 @@ namespace UnityEngine
             Networking.UnityWebRequest.PollAll();
             BeforeUpdate?.Invoke();
             Phase("Update");
+            AudioSource.Advance(Time.deltaTime);
             RunInvokes();
             RunCoroutines(Coroutine.Slot.Update);
             Phase("LateUpdate");
@@ -298,6 +299,7 @@ namespace UnityEngine
             deferDepth = 0;
             fixedAccumulator = 0f;
             PlayerPrefs.Reload();
+            InputSystem.InputActionFeed.Clear();
         }
 
         /// <summary>Every GameObject of the loaded scenes, inactive ones too.</summary>
