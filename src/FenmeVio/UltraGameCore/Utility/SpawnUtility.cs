@@ -1,32 +1,31 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Pool;
 
 namespace FenmeVio.UltraGameCore.Utility
 {
     /// <summary>
-    /// Spawns through a pool per prefab: Destroy of an instance made here deactivates it and keeps it
-    /// for the next Instantiate of the same prefab; other objects are destroyed as usual.
+    /// Spawns through a pool per prefab: Destroy of an instance made here deactivates it and gives it
+    /// back for the next Instantiate of the same prefab; other objects are destroyed as usual.
     /// </summary>
     public static class SpawnUtility
     {
-        private static readonly Dictionary<GameObject, Stack<GameObject>> s_Pools = new();
-        private static readonly Dictionary<GameObject, GameObject> s_PrefabOfInstance = new();
+        private static readonly Dictionary<GameObject, ObjectPool<GameObject>> s_Pools = new();
+        private static readonly Dictionary<GameObject, ObjectPool<GameObject>> s_PoolOfInstance = new();
 
         public static GameObject Instantiate(GameObject prefab, Vector3 position, Quaternion rotation)
         {
-            GameObject instance = null;
-            // Instances destroyed while pooled (with their scene) compare equal to null and are skipped.
-            if (s_Pools.TryGetValue(prefab, out Stack<GameObject> pool))
-                while (instance == null && pool.Count > 0)
-                    instance = pool.Pop();
-
-            if (instance == null)
+            if (!s_Pools.TryGetValue(prefab, out ObjectPool<GameObject> pool))
             {
-                instance = Object.Instantiate(prefab, position, rotation);
-                s_PrefabOfInstance[instance] = prefab;
-                return instance;
+                pool = new ObjectPool<GameObject>(() => Object.Instantiate(prefab), actionOnRelease: go => go.SetActive(false));
+                s_Pools[prefab] = pool;
             }
 
+            // Instances destroyed while pooled (with their scene) compare equal to null and are dropped.
+            GameObject instance;
+            do instance = pool.Get(); while (instance == null);
+
+            s_PoolOfInstance[instance] = pool;
             instance.transform.SetPositionAndRotation(position, rotation);
             instance.SetActive(true);
             return instance;
@@ -34,17 +33,10 @@ namespace FenmeVio.UltraGameCore.Utility
 
         public static void Destroy(GameObject instance)
         {
-            if (!s_PrefabOfInstance.TryGetValue(instance, out GameObject prefab))
-            {
+            if (s_PoolOfInstance.TryGetValue(instance, out ObjectPool<GameObject> pool))
+                pool.Release(instance);
+            else
                 Object.Destroy(instance);
-                return;
-            }
-
-            instance.SetActive(false);
-            if (!s_Pools.TryGetValue(prefab, out Stack<GameObject> pool))
-                s_Pools[prefab] = pool = new Stack<GameObject>();
-            if (!pool.Contains(instance))
-                pool.Push(instance);
         }
     }
 }
