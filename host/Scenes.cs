@@ -16,6 +16,7 @@ namespace GameHost
         {
             SceneManager.RegisterScene("Login", Login);
             SceneManager.RegisterScene("Main Menu", MainMenu);
+            SceneManager.RegisterScene("Framework", Framework);
         }
 
         static void SceneButtons(Transform canvas, params (string button, string method, string scene)[] buttons)

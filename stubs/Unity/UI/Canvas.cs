@@ -7,5 +7,6 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
+        public Rect rect { get; set; }
     }
 }
