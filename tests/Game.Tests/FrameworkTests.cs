@@ -1,0 +1,129 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using FenmeVio.UltraGameCore.CharacterController.StateSystem;
+using FenmeVio.UltraGameCore.CharacterController.SurfaceSystem;
+using FenmeVio.UltraGameCore.Utility;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class FrameworkTests
+    {
+        public FrameworkTests()
+        {
+            // A new play session starts with the framework's static state fresh, as a domain reload leaves it.
+            ((HashSet<string>)typeof(StateManager).GetField("m_ActiveStates", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        }
+
+        static GameRun Framework()
+        {
+            var run = new GameRun();
+            run.Run("call SceneSwitcher SceneSwitcher.LoadSceneAdditive Framework");
+            return run;
+        }
+
+        static string Colour(GameRun run) => run.Run("call StateObject StateObjectBoilerPlate.get_SomeTestColor").Trim();
+        const string Red = "=> {\"r\":1.0,\"g\":0.0,\"b\":0.0,\"a\":1.0}", Green = "=> {\"r\":0.0,\"g\":1.0,\"b\":0.0,\"a\":1.0}";
+
+        static IEnumerable<GameObject> Named(string name) => EngineLoop.SceneObjects().Where(g => g.name == name);
+
+        [Fact]
+        public void NamedStateAppliesItsPresetAndRestoresTheDefault()
+        {
+            using var run = Framework();
+            Assert.Equal(Red, Colour(run));
+            run.Run("call FrameworkPanel FrameworkPanel.SetState Sprint true");
+            Assert.Equal(Green, Colour(run));
+            run.Run("call FrameworkPanel FrameworkPanel.SetState Sprint false");
+            Assert.Equal(Red, Colour(run));
+            run.Run("call FrameworkPanel FrameworkPanel.SetState Crouch true");
+            run.Run("call FrameworkPanel FrameworkPanel.SetState Sprint true");
+            Assert.Equal(Red, Colour(run));
+            Assert.True(run.Logged("State 'Sprint' is blocked for StateObject"));
+        }
+
+        [Fact]
+        public void FallingBallsPlayTheResponseOfTheSurfaceTheyHit()
+        {
+            using var run = Framework();
+            run.Host.Wait(2f);
+            string[] clips = Enumerable.Range(0, 4).Select(i => GameObject.Find("Ball" + i).GetComponent<AudioSource>().lastOneShot?.name).ToArray();
+            Assert.Equal(new[] { "ConcreteHit", "MetalHit", "WoodHit", "CarpetHit" }, clips);
+            Assert.Equal(4, Named("Decal(Clone)").Count());
+            GameObject dust = Assert.Single(Named("ConcreteDust(Clone)"));
+
+            // Given back to the pool, the effect is taken again by the next impact on that surface.
+            SpawnUtility.Destroy(dust);
+            Assert.False(dust.activeSelf);
+            GameObject ball = GameObject.Find("Ball0");
+            ball.transform.position = new Vector3(0f, 2f, 0f);
+            run.Host.Wait(2f);
+            Assert.Equal(2, ball.GetComponent<AudioSource>().oneShotCount);
+            Assert.True(dust.activeSelf);
+            Assert.Single(Named("ConcreteDust(Clone)"));
+
+            // A slow landing is under the threshold.
+            ball.transform.position = new Vector3(0f, 0.27f, 0f);
+            run.Host.Wait(1f);
+            Assert.Equal(2, ball.GetComponent<AudioSource>().oneShotCount);
+        }
+
+        [Fact]
+        public void MPDebugLogSendsTheChatMessageSignal()
+        {
+            using var run = Framework();
+            run.Run("call FrameworkPanel FrameworkPanel.Chat \"hello there\"");
+            Assert.True(run.Logged("Chat: hello there"));
+        }
+
+        [Fact]
+        public void ItemIdentifierManagerFindsAnItemUnderARootAndCachesTheRoot()
+        {
+            using var run = Framework();
+            Assert.Equal("=> Rifle", run.Run("call FrameworkPanel FrameworkPanel.FindItem Items 8").Trim());
+            Assert.Equal("=> (nothing)", run.Run("call FrameworkPanel FrameworkPanel.FindItem Items 9").Trim());
+            GameHost.Build.Add<FenmeVio.UltraGameCore.CharacterController.Objects.ItemIdentifier>(GameHost.Build.Obj("Knife", GameObject.Find("Items").transform), ("m_ItemID", 9));
+            Assert.Equal("=> (nothing)", run.Run("call FrameworkPanel FrameworkPanel.FindItem Items 9").Trim());
+        }
+
+        [Fact]
+        public void BlockedStateIsNeitherAppliedNorRestoredAndRestoringKeepsOtherMembers()
+        {
+            using var run = Framework();
+            var state = GameObject.Find("StateObject").GetComponent<StateObjectBoilerPlate>();
+            state.SomeTestInt = 5;
+            StateManager.SetState("Sprint", true);
+            StateManager.SetState("Crouch", true);
+            StateManager.SetState("Sprint", false);
+            Assert.Equal(Color.green, state.SomeTestColor);
+            StateManager.SetState("Crouch", false);
+            StateManager.SetState("Sprint", false);
+            Assert.Equal(Color.red, state.SomeTestColor);
+            Assert.Equal(5, state.SomeTestInt);
+        }
+
+        [Fact]
+        public void SurfaceIsTheOverrideThenTheMaterialOrTextureThenThePhysicsMaterial()
+        {
+            using var run = Framework();
+            run.Host.Wait(0.1f);
+            string SurfaceAt(float x)
+            {
+                Physics.Raycast(new Vector3(x, 1f, 1.5f), Vector3.down, out RaycastHit hit);
+                return SurfaceManager.Instance.GetHitSurface(hit)?.SurfaceName;
+            }
+            Assert.Equal("Metal", SurfaceAt(5f));
+            GameObject floor = GameObject.Find("CarpetFloor");
+            Assert.Equal("Carpet", SurfaceAt(15f));
+            floor.GetComponent<SurfaceTypeOverride>().OverrideSurface = null;
+            Assert.Equal("Concrete", SurfaceAt(15f));
+            floor.GetComponent<Renderer>().sharedMaterial = null;
+            Assert.Equal("Wood", SurfaceAt(15f));
+            floor.GetComponent<Collider>().sharedMaterial = null;
+            Assert.Null(SurfaceAt(15f));
+            Assert.Equal(3, SurfaceManager.GetSurfaceID(SurfaceManager.GetSurfaceByID(3)));
+        }
+    }
+}
