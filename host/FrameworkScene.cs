@@ -5,7 +5,10 @@ using FenmeVio.UltraGameCore;
 using FenmeVio.UltraGameCore.CharacterController.Objects;
 using FenmeVio.UltraGameCore.CharacterController.StateSystem;
 using FenmeVio.UltraGameCore.CharacterController.SurfaceSystem;
+using FenmeVio.UltraGameCore.Extras;
 using FenmeVio.UltraGameCore.Utility;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using static GameHost.Build;
 
@@ -52,6 +55,11 @@ namespace GameHost
             // Items under a root, found by their ids.
             Transform items = Obj("Items").transform;
             foreach (var (name, id) in new[] { ("Pistol", 7), ("Rifle", 8) }) Add<ItemIdentifier>(Obj(name, items), ("m_ItemID", id));
+
+            // A game to host, and a plain object that the server spawns once it runs.
+            GameObject network = Obj("NetworkManager");
+            network.AddComponent<NetworkManager>().NetworkConfig.NetworkTransport = network.AddComponent<UnityTransport>();
+            Add<NetworkizeOnAwake>(Obj("Crate", null, new Vector3(0f, 0f, 5f)), ("m_AssignToFirstClient", true));
         }
 
         static T Asset<T>(string name, params (string field, object value)[] fields) where T : ScriptableObject
@@ -83,14 +91,26 @@ namespace GameHost
         void Awake()
         {
             SignalDispatcher.RegisterSignal<string, bool>("ChatMessage", OnChat);
+            NetworkCallbacks.OnServerStarted += OnServerStarted;
+            NetworkCallbacks.OnClientConnected += OnClientConnected;
+            NetworkCallbacks.OnClientDisconnected += OnClientDisconnected;
+            NetworkCallbacks.OnServerStopped += OnServerStopped;
         }
 
         void OnDestroy()
         {
             SignalDispatcher.UnregisterSignal<string, bool>("ChatMessage", OnChat);
+            NetworkCallbacks.OnServerStarted -= OnServerStarted;
+            NetworkCallbacks.OnClientConnected -= OnClientConnected;
+            NetworkCallbacks.OnClientDisconnected -= OnClientDisconnected;
+            NetworkCallbacks.OnServerStopped -= OnServerStopped;
         }
 
         void OnChat(string message, bool _) => Debug.Log("Chat: " + message);
+        void OnServerStarted() => Debug.Log("NetworkCallbacks: server started");
+        void OnClientConnected(ulong clientId) => Debug.Log("NetworkCallbacks: client " + clientId + " connected");
+        void OnClientDisconnected() => Debug.Log("NetworkCallbacks: a client disconnected");
+        void OnServerStopped() => Debug.Log("NetworkCallbacks: server stopped");
 
         public void SetState(string stateName, bool active) => StateManager.SetState(stateName, active);
 

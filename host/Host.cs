@@ -202,7 +202,7 @@ namespace GameHost
         static void AppendRoots(System.Text.StringBuilder text, string scene, GameObject[] roots)
         {
             text.AppendLine("[" + scene + "]");
-            foreach (GameObject root in roots) AppendTree(text, root.transform, 1);
+            foreach (GameObject root in roots.Where(r => (r.hideFlags & HideFlags.HideInHierarchy) == 0)) AppendTree(text, root.transform, 1);
         }
 
         static void AppendTree(System.Text.StringBuilder text, Transform t, int depth)

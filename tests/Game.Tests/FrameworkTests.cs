@@ -4,6 +4,7 @@ using System.Reflection;
 using FenmeVio.UltraGameCore.CharacterController.StateSystem;
 using FenmeVio.UltraGameCore.CharacterController.SurfaceSystem;
 using FenmeVio.UltraGameCore.Utility;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -15,12 +16,14 @@ namespace Game.Tests
         {
             // A new play session starts with the framework's static state fresh, as a domain reload leaves it.
             ((HashSet<string>)typeof(StateManager).GetField("m_ActiveStates", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            typeof(NetworkCallbacks).GetField("m_IsInitialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         static GameRun Framework()
         {
             var run = new GameRun();
             run.Run("call SceneSwitcher SceneSwitcher.LoadSceneAdditive Framework");
+            run.Host.Wait(0.1f);
             return run;
         }
 
@@ -68,6 +71,35 @@ namespace Game.Tests
             ball.transform.position = new Vector3(0f, 0.27f, 0f);
             run.Host.Wait(1f);
             Assert.Equal(2, ball.GetComponent<AudioSource>().oneShotCount);
+        }
+
+        [Fact]
+        public void NetworkCallbacksRelayHostingAClientComingAndLeavingAndShutdown()
+        {
+            using var run = Framework();
+            run.Run("call NetworkManager NetworkManager.StartHost");
+            run.Run("connect");
+            run.Run("disconnect 1");
+            run.Run("call NetworkManager NetworkManager.Shutdown false");
+            Assert.Equal(new[] { "server started", "client 0 connected", "client 1 connected", "a client disconnected", "server stopped" },
+                run.Log.Where(l => l.StartsWith("NetworkCallbacks: ")).Select(l => l.Substring(18)));
+        }
+
+        [Fact]
+        public void NetworkizeOnAwakeSpawnsAPlainObjectOnceTheGameRunsOwnedByTheFirstClient()
+        {
+            using var run = Framework();
+            Assert.Equal("=> False", run.Run("call Crate NetworkObject.get_IsSpawned").Trim());
+            run.Run("call NetworkManager NetworkManager.StartServer");
+            Assert.Equal("=> True", run.Run("call Crate NetworkObject.get_IsSpawned").Trim());
+
+            // One made while a client is connected is spawned by the component, owned by that client.
+            run.Run("connect");
+            NetworkObject copy = Object.Instantiate(GameObject.Find("Crate")).GetComponent<NetworkObject>();
+            run.Host.Wait(0.1f);
+            Assert.True(copy.IsSpawned);
+            Assert.Equal(1UL, copy.OwnerClientId);
+            Assert.True(run.Logged("[NetworkizeOnAwake] Spawned scene object 'Crate(Clone)'"));
         }
 
         [Fact]

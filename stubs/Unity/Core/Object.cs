@@ -17,7 +17,13 @@ namespace UnityEngine
         internal bool destroyed;
 
         public virtual string name { get => objectName; set => objectName = value; }
-        public HideFlags hideFlags { get; set; }
+        HideFlags flags;
+        /// <summary>A GameObject marked DontSave is not destroyed when a new scene loads, as in Unity.</summary>
+        public HideFlags hideFlags
+        {
+            get => flags;
+            set { flags = value; if (this is GameObject && (value & HideFlags.DontSave) == HideFlags.DontSave) DontDestroyOnLoad(this); }
+        }
         public int GetInstanceID() => instanceId;
         public override string ToString() => (name ?? "") + " (" + GetType().Name + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;

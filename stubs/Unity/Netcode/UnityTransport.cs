@@ -4,7 +4,11 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public abstract class NetworkTransport : MonoBehaviour { }
+    public abstract class NetworkTransport : MonoBehaviour
+    {
+        /// <summary>In milliseconds; nothing travels in one process, so zero.</summary>
+        public virtual ulong GetCurrentRtt(ulong clientId) => 0;
+    }
 }
 
 namespace Unity.Netcode.Transports.UTP

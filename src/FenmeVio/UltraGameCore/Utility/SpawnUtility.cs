@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Pool;
 
@@ -6,7 +7,8 @@ namespace FenmeVio.UltraGameCore.Utility
 {
     /// <summary>
     /// Spawns through a pool per prefab: Destroy of an instance made here deactivates it and gives it
-    /// back for the next Instantiate of the same prefab; other objects are destroyed as usual.
+    /// back for the next Instantiate of the same prefab; other objects are destroyed as usual (a
+    /// spawned network object despawns with it).
     /// </summary>
     public static class SpawnUtility
     {
@@ -28,6 +30,14 @@ namespace FenmeVio.UltraGameCore.Utility
             s_PoolOfInstance[instance] = pool;
             instance.transform.SetPositionAndRotation(position, rotation);
             instance.SetActive(true);
+            return instance;
+        }
+
+        /// <summary>On the server: a new instance spawned for every client, owned by the given client.</summary>
+        public static GameObject NetworkInstantiate(GameObject prefab, Vector3 position, Quaternion rotation, ulong ownerClientId)
+        {
+            GameObject instance = Object.Instantiate(prefab, position, rotation);
+            instance.GetComponent<NetworkObject>().SpawnWithOwnership(ownerClientId);
             return instance;
         }
 

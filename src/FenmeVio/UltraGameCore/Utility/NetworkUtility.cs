@@ -1,0 +1,14 @@
+using Unity.Netcode;
+
+namespace FenmeVio.UltraGameCore.Utility
+{
+    public static class NetworkUtility
+    {
+        /// <summary>The transport's current round trip to the server, in seconds.</summary>
+        public static float GetRTT()
+        {
+            NetworkManager manager = NetworkManager.Singleton;
+            return manager.NetworkConfig.NetworkTransport.GetCurrentRtt(NetworkManager.ServerClientId) / 1000f;
+        }
+    }
+}
