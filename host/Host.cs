@@ -194,13 +194,15 @@ namespace GameHost
             for (int i = 0; i < SceneManager.sceneCount; i++) AppendRoots(text, SceneManager.GetSceneAt(i).name, SceneManager.GetSceneAt(i).GetRootGameObjects());
             GameObject kept = EngineLoop.SceneObjects().FirstOrDefault(g => g.scene.name == "DontDestroyOnLoad");
             if (kept != null) AppendRoots(text, "DontDestroyOnLoad", kept.scene.GetRootGameObjects());
+            string[] onScreen = FenmeVio.Shared.Debugging.OnScreenDebug.Lines.ToArray();
+            if (onScreen.Length > 0) text.AppendLine("[OnScreenDebug]\n  " + string.Join("\n  ", onScreen));
             return text.ToString();
         }
 
         static void AppendRoots(System.Text.StringBuilder text, string scene, GameObject[] roots)
         {
             text.AppendLine("[" + scene + "]");
-            foreach (GameObject root in roots) AppendTree(text, root.transform, 1);
+            foreach (GameObject root in roots.Where(r => (r.hideFlags & HideFlags.HideInHierarchy) == 0)) AppendTree(text, root.transform, 1);
         }
 
         static void AppendTree(System.Text.StringBuilder text, Transform t, int depth)
