@@ -16,6 +16,7 @@ namespace GameHost
         {
             SceneManager.RegisterScene("Login", Login);
             SceneManager.RegisterScene("Main Menu", MainMenu);
+            SceneManager.RegisterScene("Online", Online);
         }
 
         static void SceneButtons(Transform canvas, params (string button, string method, string scene)[] buttons)
@@ -51,6 +52,7 @@ namespace GameHost
             SceneButtons(canvas,
                 ("LoadLogin", "LoadScene", "Login"),
                 ("UnloadMainMenu", "UnloadScene", "Main Menu"));
+            NetworkMenu(canvas);
         }
     }
 }
