@@ -1,4 +1,3 @@
-using FenmeVio;
 using System.Collections;
 using Unity.Netcode;
 using UnityEngine;

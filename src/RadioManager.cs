@@ -39,7 +39,7 @@ public class RadioManager : NetworkBehaviour {
     private NetworkObject networkObject;
     /// <summary>
     /// Set from the first valid station's clip on each sync pass; it starts at zero, so the first
-    /// modulo before any pass yields NaN.
+    /// pass sends the elapsed time unwrapped.
     /// </summary>
     private float cycleLength; // Length of current track
     private float startTime;
@@ -163,7 +163,7 @@ public class RadioManager : NetworkBehaviour {
                 float elapsedTime = Time.time - startTime;
                 // Time wraps within the current track; with a 180 s track, 200 s elapsed is sent
                 // as 20 s.
-                SyncedTime.Value = elapsedTime % cycleLength;
+                SyncedTime.Value = cycleLength > 0f ? elapsedTime % cycleLength : elapsedTime;
 
                 // Check if any station has completed its track
                 for (int i = 0; i < RadioStations.Count; i++) {
