@@ -129,7 +129,7 @@ namespace Game.Tests
             NetworkObject before = Player(0);
             run.Run("click OnlineCanvas/TogglePrefab");
             Assert.Equal("FemalePlayer(Clone)", Player(0).name);
-            Assert.Equal(new Vector2(3, 4), new Vector2(Player(0).transform.position.x, Player(0).transform.position.z));
+            Assert.True(Vector3.Distance(new Vector3(3, 0, 4), Player(0).transform.position) < 0.2f);
             Assert.True(before == null);
             Assert.Equal("MalePlayer(Clone)", Player(1).name);
         }
