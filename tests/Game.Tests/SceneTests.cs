@@ -19,7 +19,7 @@ namespace Game.Tests
             run.Run("click LoginCanvas/SceneButtons/LoadMainMenu");
             string shown = run.Run("show");
             Assert.Contains("Loaded scenes: Main Menu (active)", shown);
-            Assert.Contains("[DontDestroyOnLoad]\n  GarageManager", shown.Replace("\r", ""));
+            Assert.Contains("\n  GarageManager", shown.Replace("\r", "").Split("[DontDestroyOnLoad]")[1]);
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace IxroTro.LoginSystem
             // Kept for refreshing the friends list after an accept; stays null if no
             // FriendsManager is in the scene.
             friendsManager = FindObjectOfType<FriendsManager>();
+            sendFriendRequestButton.onClick.AddListener(SendFriendRequest);
 
             // Subscribe to the OnPlayerDataFetched event
             PlayerDataManager.Instance.OnPlayerDataFetched += OnPlayerDataFetched;

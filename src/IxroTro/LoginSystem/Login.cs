@@ -245,9 +245,8 @@ namespace IxroTro.LoginSystem
                     {
                         userId = response.userId;
                         ShowPanel(twoFactorPanel);
-                        // Clears the login fields and detaches the login, register and reset
-                        // button listeners, but keeps the panels. The 2FA buttons keep their
-                        // listeners.
+                        // Clears the login fields but keeps the panels and every button
+                        // listener, so Cancel on the 2FA panel returns to a working screen.
                         CleanupMemory(false);
                     }
                     else
@@ -549,8 +548,9 @@ namespace IxroTro.LoginSystem
         }
 
         /// <summary>
-        /// clearAll false keeps the panels and is used on the way to 2FA. clearAll true destroys
-        /// the login, register and reset panels; the 2FA panel is never destroyed here. Garbage
+        /// clearAll false keeps the panels and listeners and is used on the way to 2FA. clearAll
+        /// true destroys the login, register and reset panels and detaches their buttons'
+        /// listeners; the 2FA panel is never destroyed here. Garbage
         /// collection and asset unloading run on every call, and UnloadUnusedAssets is started but
         /// not waited for.
         /// </summary>
@@ -574,12 +574,12 @@ namespace IxroTro.LoginSystem
                 loginPanel = null;
                 registerPanel = null;
                 forgotPasswordPanel = null;
-            }
 
-            // Clear event handlers
-            loginButton?.onClick.RemoveAllListeners();
-            registerButton?.onClick.RemoveAllListeners();
-            forgotPasswordButton?.onClick.RemoveAllListeners();
+                // Clear event handlers
+                loginButton?.onClick.RemoveAllListeners();
+                registerButton?.onClick.RemoveAllListeners();
+                forgotPasswordButton?.onClick.RemoveAllListeners();
+            }
 
             // Clear any references
             loginMessageCoroutine = null;
