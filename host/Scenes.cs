@@ -70,10 +70,12 @@ namespace GameHost
             Add<OAuthManager>(canvas.gameObject, ("m_Login", screen),
                 ("m_googleLoginButton", Button(login, "GoogleButton")), ("m_discordLoginButton", Button(login, "DiscordButton")));
 
-            // Account singletons; each keeps itself across scenes.
+            // Account singletons and the backend's managers; each keeps itself across scenes.
             Obj("UserManager").AddComponent<UserManager>();
             Obj("PlayerDataManager").AddComponent<PlayerDataManager>();
             Obj("FriendsManager").AddComponent<FriendsManager>();
+            Obj("CarManager").AddComponent<CarManager>();
+            Obj("WeaponManager").AddComponent<WeaponManager>();
         }
 
         static void MainMenu()
