@@ -11,13 +11,10 @@ using static Game.Tests.Backend;
 namespace Game.Tests
 {
     [Collection("Backend")]
-    public class AccountTests
+    public class AccountTests(Backend backend)
     {
         const string L = "LoginCanvas/LoginPanel/", R = "LoginCanvas/RegisterPanel/", F = "LoginCanvas/ForgotPasswordPanel/";
         const string Friends = "MainMenuCanvas/Friends/", Older = "MainMenuCanvas/FriendRequestPanel/";
-        readonly Backend backend;
-
-        public AccountTests(Backend backend) { this.backend = backend; }
 
         [Fact]
         public void RegisterShowsSuccessAndRefusesWrongCaptchaAndPasswordsThatDiffer()

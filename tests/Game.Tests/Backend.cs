@@ -100,16 +100,14 @@ namespace Game.Tests
             run.Run("click LoginCanvas/TwoFactorPanel/ConfirmButton");
         }
 
-        /// <summary>
-        /// Answers the captcha question shown on the panel, as the player would, and blanks it, so
-        /// that the next answer waits for the question the next fetch brings.
-        /// </summary>
+        /// <summary>Answers the panel's captcha as the player would; blanks the question so the next answer waits for a new one.</summary>
         public static string Answer(GameRun run, string panel)
         {
             TMP_Text question = GameObject.Find(panel + "CaptchaQuestion").GetComponent<TMP_Text>();
             Assert.True(run.Host.RunUntil(() => question.text != ""));
             Match m = Regex.Match(question.text, @"(\d+) ([-+*]) (\d+)");
-            question.text = "";
+            foreach (TMP_Text shown in GameObject.Find("LoginCanvas").GetComponentsInChildren<TMP_Text>(true))
+                if (shown.name == "CaptchaQuestion") shown.text = "";
             int a = int.Parse(m.Groups[1].Value), b = int.Parse(m.Groups[3].Value);
             return (m.Groups[2].Value == "+" ? a + b : m.Groups[2].Value == "-" ? a - b : a * b).ToString();
         }

@@ -2,17 +2,12 @@ using System.Collections.Generic;
 using GameHost;
 using IxroTro.LoginSystem;
 using Xunit;
-using static Game.Tests.Backend;
 
 namespace Game.Tests
 {
     [Collection("Backend")]
-    public class ShopTests
+    public class ShopTests(Backend backend)
     {
-        readonly Backend backend;
-
-        public ShopTests(Backend backend) { this.backend = backend; }
-
         [Fact]
         public void CarShopListsBuysAndSells()
         {
@@ -21,15 +16,11 @@ namespace Game.Tests
             Assert.True(run.Host.RunUntil(() => Build.Get<List<Car>>(cars, "availableCars").Count > 0));
             Assert.Empty(cars.ownedCars);
             Car car = Build.Get<List<Car>>(cars, "availableCars")[1];
-
             run.Run($"call CarManager CarManager.PurchaseCar {car.carId} 2");
             Assert.True(run.Host.RunUntil(() => cars.ownedCars.Count == 1));
             Assert.Equal((car.carId, car.carName, 2), (cars.ownedCars[0].carId, cars.ownedCars[0].carName, cars.ownedCars[0].garageId));
             run.Run($"call CarManager CarManager.SellCar {car.carId}");
             Assert.True(run.Host.RunUntil(() => cars.ownedCars.Count == 0));
-
-            run.Run("call CarManager CarManager.PurchaseCar 42 1");
-            Assert.True(run.Host.RunUntil(() => run.Logged("Error: Request failed: Car not found: 42")));
         }
 
         [Fact]
@@ -40,13 +31,19 @@ namespace Game.Tests
             Assert.True(run.Host.RunUntil(() => Build.Get<List<Weapon>>(WeaponManager.Instance, "availableWeapons").Count > 0));
             Weapon weapon = Build.Get<List<Weapon>>(WeaponManager.Instance, "availableWeapons")[0];
             Assert.Empty(Owned());
-
             run.Run($"call WeaponManager WeaponManager.PurchaseWeapon {weapon.weaponId}");
             Assert.True(run.Host.RunUntil(() => Owned().Count == 1));
             Assert.Equal((weapon.weapon_name, weapon.damage), (Owned()[0].weapon_name, Owned()[0].damage));
+        }
 
+        [Fact]
+        public void UnknownIdsAreRefused()
+        {
+            using var run = backend.SignedIn("max");
+            run.Run("call CarManager CarManager.PurchaseCar 42 1");
             run.Run("call WeaponManager WeaponManager.PurchaseWeapon 77");
-            Assert.True(run.Host.RunUntil(() => run.Logged("Error: Request failed: Weapon not found: 77")));
+            Assert.True(run.Host.RunUntil(() => run.Logged("Error: Request failed: Car not found: 42")
+                && run.Logged("Error: Request failed: Weapon not found: 77")));
         }
 
         [Fact]
