@@ -50,7 +50,14 @@ namespace UnityEngine
     {
         public bool useGUILayout { get; set; }
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)EngineLoop.CallMessage(this, methodName, null));
+        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
+        public Coroutine StartCoroutine(string methodName, object value)
+        {
+            Coroutine co = StartCoroutine((IEnumerator)EngineLoop.CallMessage(this, methodName, value));
+            if (co != null) co.methodName = methodName;
+            return co;
+        }
+        public void StopCoroutine(string methodName) => EngineLoop.StopCoroutine(this, methodName);
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutine(this, routine);
         public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutine(this, routine);
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);

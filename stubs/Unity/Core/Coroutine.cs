@@ -15,6 +15,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         internal int lastFrame;
+        internal string methodName;
         object waitingOn;
         float resumeAt;
 

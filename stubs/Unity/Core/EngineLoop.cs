@@ -220,6 +220,10 @@ namespace UnityEngine
         {
             foreach (Coroutine co in coroutines.Where(c => c.owner == owner && c.root == routine).ToList()) StopCoroutine(owner, co);
         }
+        internal static void StopCoroutine(MonoBehaviour owner, string methodName)
+        {
+            foreach (Coroutine co in coroutines.Where(c => c.owner == owner && c.methodName == methodName).ToList()) StopCoroutine(owner, co);
+        }
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in coroutines.Where(c => ReferenceEquals(c.owner, owner)).ToList()) StopCoroutine(owner, co);
