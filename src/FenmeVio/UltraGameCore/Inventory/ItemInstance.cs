@@ -14,7 +14,6 @@ namespace FenmeVio.UltraGameCore.Inventory
         public ItemType Type => m_Type;
         public int ID;
 
-        [SerializeField]
         public ItemInstance(ItemType type, int id)
         {
             ID = id;
@@ -25,7 +24,7 @@ namespace FenmeVio.UltraGameCore.Inventory
         /// </summary>
         public virtual void SetUniqueID()
         {
-            ID = Utility.UniqueID;
+            ID = FenmeVio.Shared.Utilities.Utility.UniqueID;
         }
     }
 }

@@ -17,6 +17,6 @@ namespace FenmeVio.UltraGameCore.Inventory
         /// Joins the article and the name with a space, so "a" and "Rifle" gives "a Rifle". It is a
         /// computed property, so nothing is serialized for it.
         /// </summary>
-        [SerializeField] public string DisplayNameFull => IndefiniteArticle + " " + DisplayName;
+        public string DisplayNameFull => IndefiniteArticle + " " + DisplayName;
     }
 }

@@ -1,7 +1,5 @@
 using FenmeVio.Shared.Debugging;
 using FenmeVio.UltraGameCore.Utility;
-using FenmeVio.UltraMobileDevelopment.Network;
-using FenmeVio.UltraSeatingController.Common.Playing;
 using Unity.Netcode;
 using Unity.Netcode.Components;
 using UnityEngine;

@@ -7,7 +7,6 @@ using Unity.Netcode;
 using Unity.Netcode.Components;
 using FenmeVio.Shared.Debugging;
 using FenmeVio.Shared.Signalling;
-using FenmeVio.UltraGameCore.Shared;
 using FenmeVio.UltraGameCore.CharacterController.Camera;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.CharacterController.Character.Abilities;
@@ -1139,7 +1138,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 seat.ClientID = clientID;
                 seat.ClientNetworkObjectID = NetworkObject != null ? NetworkObject.NetworkObjectId : 1;
 
-                if (seat.Type == Seat.DriverType.Driver) //driver enters, is maintained true while the vehicle is in "driver is in" state, otherwise led on to m_isEntering
+                if (seat.Type == Seat.SeatType.Driver) //driver enters, is maintained true while the vehicle is in "driver is in" state, otherwise led on to m_isEntering
                 {
                     // Both operands are bool, so & gives the same result as && here. The driver
                     // flag is true only when this call activates the seat.
@@ -1380,7 +1379,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             //driver changes (in case of keyboard&mouse hosting, we need to clear the owner)
-            if(m_ReleaseBoardSourceOwnershipOnDriverExit && seat.Type == Seat.DriverType.Driver)
+            if(m_ReleaseBoardSourceOwnershipOnDriverExit && seat.Type == Seat.SeatType.Driver)
             {
                 m_IsLocalPlayerDriver = seatActive;
                 m_BoardSource.TrySetDriverOwner(clientID);

@@ -2,14 +2,9 @@ using System.Collections.Generic;
 using FenmeVio.Shared.Debugging;
 using FenmeVio.Shared.Signalling;
 using FenmeVio.Shared.Utilities;
-using FenmeVio.UltraGameCore.GameState;
-using FenmeVio.UltraGameCore.InputSystem;
 using FenmeVio.UltraGameCore.CharacterController.StateSystem;
-using FenmeVio.UltraGameCore.CharacterController.Abilities;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.CharacterController.Camera;
-using FenmeVio.UltraGameCore.CharacterController.Interaction;
-using FenmeVio.UltraGameCore.UserInterface;
 
 using Unity.Netcode;
 using Unity.Burst.Intrinsics;
@@ -319,7 +314,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
 
             m_Transform = transform;
 
-            if (m_AutoIgnoreSelfCollision) { Utility.IgnoreSelfCollisions(m_Transform); }
+            if (m_AutoIgnoreSelfCollision) { FenmeVio.Shared.Utilities.Utility.IgnoreSelfCollisions(m_Transform); }
 
             m_Health = (!m_RemoteControlledObject) ? m_GameObject.GetComponent<IDamageableObject>() : m_RemoteControlledObject.GetComponent<IDamageableObject>();
 

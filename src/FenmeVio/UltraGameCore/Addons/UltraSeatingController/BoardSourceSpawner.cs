@@ -1,4 +1,3 @@
-using FenmeVio.UltraGameCore.NetcodeForGameObjects;
 using System;
 using Unity.Netcode;
 using UnityEngine;

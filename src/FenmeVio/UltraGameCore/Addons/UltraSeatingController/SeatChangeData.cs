@@ -1,4 +1,3 @@
-using FenmeVio.UltraGameCore.NetcodeForGameObjects;
 using UnityEngine;
 
 namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController

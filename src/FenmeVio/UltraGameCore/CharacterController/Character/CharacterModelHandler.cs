@@ -1,6 +1,5 @@
 #region Namespaces
 
-using FenmeVio.UltraGameCore.Controller;
 using FenmeVio.UltraGameCore.Addons.UltraSeatingController;
 using FenmeVio.Shared.Signalling;
 using Unity.Netcode;

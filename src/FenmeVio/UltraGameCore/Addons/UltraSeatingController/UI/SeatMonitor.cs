@@ -130,7 +130,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI
                 if (data.IsEntering)
                 {
                     m_ItemIcon.sprite = m_BoardSource.Icon;
-                    Utility.SizeSprite(m_ItemIcon.sprite, m_ItemRectTransform);
+                    FenmeVio.Shared.Utilities.Utility.SizeSprite(m_ItemIcon.sprite, m_ItemRectTransform);
                 }
                 else if (data.IsExiting)
                 {

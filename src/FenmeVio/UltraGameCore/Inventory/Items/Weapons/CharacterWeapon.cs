@@ -1,8 +1,6 @@
 using FenmeVio.Shared.Debugging;
 using FenmeVio.Shared.Utilities;
 using FenmeVio.UltraGameCore.CharacterController.Character;
-using FenmeVio.UltraGameCore.CharacterController.Character.Effects;
-using FenmeVio.UltraGameCore.CharacterController.Inventory.Ammo;
 using FenmeVio.UltraGameCore.CharacterController.Objects;
 using FenmeVio.UltraGameCore.Inventory;
 using System;

@@ -17,7 +17,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
     using CharacterController = UnityEngine.CharacterController;
 
     [RequireComponent(typeof(PlayerInput))]
-    public class CharacterLocomotionAnticipated : NetworkBehaviour, ICharacterLocomotion
+    public class CharacterLocomotionSAPredicted : NetworkBehaviour, ICharacterLocomotion
     {
         public enum PushForceMode
         {
@@ -273,6 +273,10 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         public bool IsServerAuthoritative => m_IsServerAuthoritative;
 
         public bool FaceAimDirection => m_FaceAimDirection;
+
+        // The camera's yaw limits relative to the lower body: the character's look range either way.
+        public float MinYawAngle => -m_MaxLookAngle;
+        public float MaxYawAngle => m_MaxLookAngle;
 
         /// <summary>
         /// Gets the character's radius.

@@ -1,0 +1,9 @@
+namespace FenmeVio.UltraGameCore.Inventory.Items
+{
+    /// <summary>
+    /// Marks an item that is a weapon.
+    /// </summary>
+    public interface IWeaponItem
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Unity.Netcode;
+
+public partial class RCCP_NetworkInputs
+{
+    /// <summary>
+    /// The owner's light toggle, run on the server, which writes the light variables.
+    /// </summary>
+    [ServerRpc]
+    private void ToggleLightsServerRpc(LightType lightType)
+    {
+        ToggleLights(lightType);
+    }
+}
