@@ -7,6 +7,7 @@ using Unity.Netcode;
 using Unity.Netcode.Components;
 using FenmeVio.Shared.Debugging;
 using FenmeVio.Shared.Signalling;
+using FenmeVio.UltraGameCore.Shared;
 using FenmeVio.UltraGameCore.CharacterController.Camera;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.CharacterController.Character.Abilities;
