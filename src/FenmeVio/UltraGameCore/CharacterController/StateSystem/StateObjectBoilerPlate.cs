@@ -44,7 +44,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.StateSystem {
         public Light SomeLight;
 
         // Camera
-        public Camera SomeCamera;
+        public UnityEngine.Camera SomeCamera;
 
         // Canvas
         public Canvas SomeCanvas;
