@@ -110,6 +110,8 @@ namespace GameHost
             {
                 Out.WriteLine("Command failed: " + (ex is TargetInvocationException t ? t.InnerException : ex).Message);
             }
+            // One frame for the command, and one more so that a scene it loaded has started, as a player would see it.
+            Frame();
             Frame();
             return true;
         }

@@ -98,6 +98,7 @@ public class MissionManager : MonoBehaviour
         if (isLoggedIn)
         {
             Debug.Log("Starting mission with ID: " + missionId);
+            startMissionId = missionId; // OnMissionStarted reports this id once the server answers
             StartCoroutine(SendRequest("startMission", missionId));
         }
         else
