@@ -159,14 +159,19 @@ namespace GameHost
             MethodInfo method = component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
                 .FirstOrDefault(m => m.Name == parts[1] && m.GetParameters().Length == args.Length)
                 ?? throw new ArgumentException("No method " + target + " taking " + args.Length + " arguments");
-            object[] values = method.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
+            object[] values = method.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType, component)).ToArray();
             object result = method.Invoke(component, values);
             if (result is IEnumerator routine && component is MonoBehaviour mb) mb.StartCoroutine(routine);
             return result;
         }
 
-        static object Convert(string text, Type type)
+        /// <summary>A typed argument; NAME[i] is item i of the component's list field NAME, and a number for an object is an int.</summary>
+        static object Convert(string text, Type type, Component component)
         {
+            var item = System.Text.RegularExpressions.Regex.Match(text, @"^(\w+)\[(\d+)\]$");
+            if (item.Success && !type.IsValueType && type != typeof(string))
+                return ((IList)component.GetType().GetField(item.Groups[1].Value).GetValue(component))[int.Parse(item.Groups[2].Value)];
+            if (type == typeof(object)) return int.TryParse(text, out int number) ? number : text;
             if (type == typeof(string)) return text;
             if (type.IsEnum) return Enum.Parse(type, text, true);
             if (type == typeof(Vector3))
