@@ -67,5 +67,24 @@ namespace Game.Tests
                 Assert.DoesNotContain("CaptureZone", run.Run("show"));
             }
         }
+
+        [Fact]
+        public void AHashtableOfEachSupportedTypeReadsBackEqualAndOthersAsNull()
+        {
+            var nested = new Hashtable { ["inner"] = 2.5 };
+            var table = new Hashtable
+            {
+                [(object)1] = 2, ["float"] = 1.5f, ["string"] = "text", ["vector"] = new Vector3(1, 2, 3),
+                ["rotation"] = new Quaternion(0.1f, 0.2f, 0.3f, 0.9f), [(byte)7] = (byte)200, [5UL] = ulong.MaxValue,
+                [6U] = 42U, [2.5] = 0.25, ["table"] = nested, ["long"] = 9L, [true] = "key of no supported type",
+            };
+            var writer = new FastBufferWriter(1024, Allocator.Temp);
+            writer.WriteValueSafe(table);
+            new FastBufferReader(writer, Allocator.Temp).ReadValueSafe(out Hashtable read);
+            table.Remove(true);
+            table["long"] = null;
+            Assert.Equal(table, read);
+            Assert.Same(Hashtable.GetBoxedByte(7), Assert.Single(read.Keys, k => k is byte));
+        }
     }
 }
