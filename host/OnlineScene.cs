@@ -22,10 +22,7 @@ namespace GameHost
             if (Option("--spawner=complex")) ComplexSpawner();
             else
             {
-                GameObject player = Prefab("Player");
-                player.AddComponent<NetworkObject>();
-                player.AddComponent<SmoothAnticipationTransform>();
-                Add<CharacterController>(player, ("center", new Vector3(0, 1, 0)));
+                GameObject player = PlayerPrefab();
                 Transform spawnPoint = Obj("PlayerSpawnPoint", null, new Vector3(0, 0, 5)).transform;
                 GameObject spawner = Obj("PlayerSpawner");
                 spawner.AddComponent<NetworkObject>();
@@ -44,6 +41,7 @@ namespace GameHost
             Crossing();
             Radio();
             Cities();
+            PlayerWorld();
         }
 
         /// <summary>A crossing south of the spawn: TrafficLights2 with four arms, each with its lamps and stop colliders.</summary>

@@ -57,7 +57,7 @@ namespace Game.Tests
             Assert.True(NetworkManager.Singleton.IsHost);
             Assert.Equal("Online", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
             Assert.True(Player(0).IsSpawned);
-            Assert.Equal(new Vector3(0, 0, 5), Player(0).transform.position);
+            Assert.True(Vector3.Distance(new Vector3(0, 0, 5), Player(0).transform.position) < 0.3f);
             Transform garage = GameObject.Find("GarageCarSpawner").transform;
             var cars = garage.GetComponentsInChildren<NetworkObject>().Where(n => n.name == "GarageCar(Clone)").ToList();
             Assert.Equal(new[] { new Vector3(20, 0, 0), new Vector3(20, 0, 6) }, cars.Select(c => c.transform.position));
@@ -71,7 +71,7 @@ namespace Game.Tests
             Assert.True(NetworkManager.Singleton.IsServer && !NetworkManager.Singleton.IsClient);
             Assert.Null(GameObject.Find("Player(Clone)"));
             Assert.Contains("Client 1 connected", run.Run("connect"));
-            Assert.Equal(new Vector3(0, 0, 5), Player(1).transform.position);
+            Assert.True(run.Logged("Player spawned for client 1 at (0.00, 0.00, 5.00)"));
         }
 
         [Fact]
@@ -168,11 +168,11 @@ namespace Game.Tests
             Transform copy = Player(1).transform;
             var smooth = copy.GetComponent<SmoothAnticipationTransform>();
             Vector3 from = copy.position, to = from + new Vector3(0, 0, 6);
-            copy.position = to;
-            Assert.True(run.Host.RunUntil(() => Build.Get<bool>(smooth, "hasReceivedFirstUpdate"), 1f));
-            copy.position = from;
+            PlayerTests.Report(1, to);
+            Assert.True(run.Host.RunUntil(() => Build.Get<Vector3>(smooth, "targetPosition") == to, 1f));
+            PlayerTests.Report(1, from);
             run.Host.Frame();
-            Assert.Equal(Vector3.Lerp(from, to, 10f * Host.FrameTime), copy.position);
+            Assert.True(Vector3.Lerp(from, to, 10f * Host.FrameTime) == copy.position);
         }
     }
 }

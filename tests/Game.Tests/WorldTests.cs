@@ -93,10 +93,10 @@ namespace Game.Tests
             run.Run("connect");
             Assert.True(City.IsSpawned);
             Assert.False(City.IsNetworkVisibleTo(1));
-            Player(1).transform.position = new Vector3(55, 0, 0);
+            PlayerTests.Report(1, new Vector3(55, 0, 0));
             run.Host.Wait(0.1f);
             Assert.True(City.IsNetworkVisibleTo(1));
-            Player(1).transform.position = new Vector3(0, 0, 5);
+            PlayerTests.Report(1, new Vector3(0, 0, 5));
             run.Host.Wait(0.1f);
             Assert.False(City.IsNetworkVisibleTo(1));
         }
