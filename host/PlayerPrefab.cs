@@ -35,16 +35,16 @@ namespace GameHost
             GameObject characters = Obj("Characters", player.transform);
             Add<CapsuleCollider>(characters, ("center", new Vector3(0, 1, 0)), ("radius", 0.4f));
             GameObject[] models = { Model("ModelA", characters.transform), Model("ModelB", characters.transform) };
+            var locomotion = Add<CharacterLocomotionSAPredicted>(player, ("m_CharactersParent", characters));
             GameObject camera = Obj("PlayerCamera", player.transform, new Vector3(0, 1.78f, -4));
             camera.AddComponent<Camera>();
             camera.AddComponent<AudioListener>().enabled = false;
-            Add<CameraController>(camera, ("m_StateEntries", new List<StateEntry>
+            Add<CameraController>(camera, ("m_FollowTarget", characters.transform), ("m_CharacterLocomotion", locomotion), ("m_SmartShoulderSwap", false), ("m_StateEntries", new List<StateEntry>
             {
                 CameraState("Sprint", "MaxPitch", 30f),
                 CameraState("Crouch", "MinPitch", -10f),
                 CameraState("Jump", "PlatformYawInfluence", 0f),
             }));
-            Add<CharacterLocomotionSAPredicted>(player, ("m_CharactersParent", characters));
             Add<SmoothAnticipationTransform>(player, ("AuthorityMode", NetworkTransform.AuthorityModes.Owner));
             player.AddComponent<CharacterAnimator>();
             player.AddComponent<NetworkAnimator>();

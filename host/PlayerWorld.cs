@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using FenmeVio.UltraGameCore.CharacterController.StateSystem;
 using FenmeVio.UltraGameCore.CharacterController.SurfaceSystem;
 using FenmeVio.UltraGameCore.Inventory;
@@ -18,7 +19,8 @@ namespace GameHost
         static void PlayerWorld()
         {
             if (s_Surfaces == null) MakeSurfaces();
-            Add<SurfaceManager>(Obj("SurfaceManager"), ("m_SurfaceDatabase", new List<SurfaceType>(s_Surfaces)));
+            GameObject surfaces = Obj("SurfaceManager");
+            Add<SurfaceManager>(surfaces, ("m_SurfaceDatabase", new List<SurfaceType>(s_Surfaces)));
             Patch("Pavement", new Vector3(0, -0.49f, 10), new Vector3(20, 1, 40), s_Surfaces[0]);
             Patch("Grass", new Vector3(0, -0.49f, 50), new Vector3(20, 1, 40), s_Surfaces[1]);
             Add<BoxCollider>(Obj("Wall", null, new Vector3(0, 2, 95)), ("size", new Vector3(40, 4, 1)));
@@ -46,6 +48,17 @@ namespace GameHost
             Streamer<PrefabChunkStreamer>(("chunkDefinitions", tiles), ("offset", Vector2.zero));
             Streamer<SceneChunkStreamer>(("chunkDefinitions", sceneTiles), ("offset", new Vector2(40, 0)));
             Obj("StateTester").AddComponent<StateTester>();
+
+            // Each client that connects asks for the stored looks from its copies of the characters already there, as their
+            // customizers do when they spawn on that client.
+            MethodInfo request = typeof(NetworkCharacterCustomizer).GetMethod("RequestCharacterDataServerRpc", BindingFlags.Instance | BindingFlags.NonPublic);
+            NetworkManager.Singleton.OnClientConnectedCallback += id =>
+            {
+                if (!surfaces) return;
+                foreach (var customizer in Object.FindObjectsByType<NetworkCharacterCustomizer>(FindObjectsSortMode.None))
+                    if (customizer.IsSpawned && customizer.OwnerClientId != id)
+                        request.Invoke(customizer, new object[] { new ServerRpcParams { Receive = { SenderClientId = id } } });
+            };
         }
 
         static void Patch(string name, Vector3 at, Vector3 size, SurfaceType surface)

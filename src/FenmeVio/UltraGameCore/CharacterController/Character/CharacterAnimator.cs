@@ -451,9 +451,11 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
             m_Animator.SetBool(GroundedParam, m_CharacterLocomotion.IsGrounded);
 
-            // Animator wants an "absolute" style speed value for forward/horizontal movement.
-            float forwardSpeed = m_CharacterLocomotion.RawMoveInput.y;
-            float horizontalSpeed = m_CharacterLocomotion.RawMoveInput.x;
+            // Animator wants an "absolute" style speed value for forward/horizontal movement, relative to the character's
+            // facing; the move input comes in world space on the horizontal plane.
+            Vector3 localMove = m_CharacterLocomotion.CharactersParentTransform.InverseTransformDirection(m_CharacterLocomotion.RawMoveInput);
+            float forwardSpeed = localMove.z;
+            float horizontalSpeed = localMove.x;
             var isRunning = m_CharacterLocomotion.IsSprinting;
             var moveStyle = m_CharacterLocomotion.GetMoveStyle;
             var isZooming = m_CharacterLocomotion.IsAiming;

@@ -430,9 +430,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         public event Action<Vector3> OnAimVectorUpdated;
 
         /// <summary>
-        /// Allows the owner to toggle weapon input.
+        /// Allows the owner to toggle weapon input: on until a seat or a frozen round turns it off.
         /// </summary>
-        public bool AllowWeaponInput { get; set; }
+        public bool AllowWeaponInput { get; set; } = true;
 
         /// <summary>
         /// Returns true if the player is crouching.
@@ -1582,7 +1582,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
             for (int i = 0; i < m_HitScanRaycastHits.Length; i++)
             {
-                if (m_HitScanRaycastHits[i].transform == null)
+                // The character's own colliders are passed over, so the closest hit is one beyond them.
+                if (m_HitScanRaycastHits[i].transform == null || m_HitScanRaycastHits[i].transform.root == m_Transform.root)
                 {
                     continue;
                 }

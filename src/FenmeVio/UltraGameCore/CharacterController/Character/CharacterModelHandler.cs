@@ -73,7 +73,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             }
         }
 
-        public override void OnNetworkSpawn() { }
+        public override void OnNetworkSpawn() => Initialize();
 
         /// <summary>
         /// Initializes the CharacterModelHandler with the necessary components and ensures only one character model is active.

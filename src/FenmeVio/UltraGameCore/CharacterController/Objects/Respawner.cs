@@ -84,7 +84,6 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
                 if (m_Health != null)
                 {
                     m_Health.OnDeath += OnDeath;
-                    SignalDispatcher.RegisterSignal<GameObject>(m_GameObject, "Die", OnDeath);
                 }
             }
             // The start location is captured at network spawn, not in Awake, so a position set
@@ -99,14 +98,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
                 if (m_Health != null)
                 {
                     m_Health.OnDeath -= OnDeath;
-                    SignalDispatcher.UnregisterSignal<GameObject>(m_GameObject, "Die", OnDeath);
                 }
             }
-        }
-
-        void OnDeath(GameObject attacker)
-        {
-            OnDeath();
         }
 
         void OnDeath()

@@ -117,8 +117,12 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
 
             UpdateSwitchWeaponInput();
 
+            // Bare hands aim too: the camera's aim view and the look ray need no weapon.
             if (weapon == null)
+            {
+                m_CharacterLocomotion.IsAiming = allowAim;
                 return;
+            }
 
             // Keeps the exposed Shooter pointing at whatever weapon is currently equipped.
             m_Shooter = weapon;
