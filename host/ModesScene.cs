@@ -21,7 +21,7 @@ namespace GameHost
             var spawner = Object.FindObjectOfType<PlayerSpawner>();
             GameObject[] players = spawner ? new[] { Get<GameObject>(spawner, "playerPrefab") }
                 : new[] { "malePlayerPrefab", "femalePlayerPrefab" }.Select(f => Get<GameObject>(Object.FindObjectOfType<PlayerSpawnerComplex>(), f)).ToArray();
-            foreach (GameObject player in players) player.AddComponent<ModesPlayer>();
+            foreach (GameObject player in players.Where(p => p.GetComponent<CharacterLocomotionSAPredicted>() == null)) player.AddComponent<ModesPlayer>();
             GameObject master = Obj("ModesMaster");
             master.AddComponent<NetworkObject>();
             Add<MPDMMaster>(master, ("m_GameType", Option("--mode=ctf") ? GameType.CTF : GameType.DeathMatch));
@@ -43,7 +43,7 @@ namespace GameHost
         }
     }
 
-    /// <summary>Gives the placeholder player, once spawned, MPLocalPlayer on its owner and MPRemotePlayer elsewhere, as the character's locomotion does.</summary>
+    /// <summary>Gives the other spawner form's placeholder player, once spawned, MPLocalPlayer on its owner and MPRemotePlayer elsewhere, as the character's locomotion does.</summary>
     public class ModesPlayer : NetworkBehaviour
     {
         public override void OnNetworkSpawn()
