@@ -17,10 +17,10 @@ namespace GameHost
 {
     public static partial class Scenes
     {
-        /// <summary>The ground's two surfaces (pavement, grass) and the impact types that answer them (footstep, bullet hit),
-        /// made with the player prefab, whose footsteps use them, and handed to the world's SurfaceManager.</summary>
+        /// <summary>The ground's two surfaces (pavement, grass) and the footstep impact type that answers both, made with the
+        /// player prefab, whose footsteps use them, and handed to the world's SurfaceManager.</summary>
         static SurfaceType[] s_Surfaces;
-        static ImpactType s_Footstep, s_BulletHit;
+        static ImpactType s_Footstep;
 
         /// <summary>The player character as the game builds it: the locomotion with its input and controller, the owner-authority
         /// anticipated transform, a child camera, the animator with two placeholder models, footsteps, health and respawn, the
@@ -39,12 +39,14 @@ namespace GameHost
             GameObject camera = Obj("PlayerCamera", player.transform, new Vector3(0, 1.78f, -4));
             camera.AddComponent<Camera>();
             camera.AddComponent<AudioListener>().enabled = false;
-            Add<CameraController>(camera, ("m_FollowTarget", characters.transform), ("m_CharacterLocomotion", locomotion), ("m_SmartShoulderSwap", false), ("m_StateEntries", new List<StateEntry>
+            Add<CameraController>(camera, ("m_FollowTarget", characters.transform), ("m_CharacterLocomotion", locomotion),
+                ("m_SmartShoulderSwap", false), ("m_StateEntries", new List<StateEntry>
             {
                 CameraState("Sprint", "MaxPitch", 30f),
                 CameraState("Crouch", "MinPitch", -10f),
                 CameraState("Jump", "PlatformYawInfluence", 0f),
             }));
+            Set(locomotion, "m_AimTransform", camera.transform);
             Add<SmoothAnticipationTransform>(player, ("AuthorityMode", NetworkTransform.AuthorityModes.Owner));
             player.AddComponent<CharacterAnimator>();
             player.AddComponent<NetworkAnimator>();
@@ -92,7 +94,6 @@ namespace GameHost
         {
             s_Surfaces = new[] { Surface("Pavement", 0), Surface("Grass", 1) };
             s_Footstep = Impact("Footstep");
-            s_BulletHit = Impact("BulletHit");
         }
 
         static SurfaceType Surface(string name, int id)

@@ -14,8 +14,8 @@ namespace GameHost
     public static partial class Scenes
     {
         /// <summary>What the player meets in "Online": the surface manager, a pavement and a grass strip north of the spawn, a wall
-        /// far ahead, two respawn points, a health pickup, the prefab and scene tile streamers (tiles every 40 m northward) and the
-        /// state tester.</summary>
+        /// far ahead, two respawn points, a health pickup, the prefab and scene tile streamers (tiles every 40 m northward), the
+        /// state tester, and the look requests of the clients that connect.</summary>
         static void PlayerWorld()
         {
             if (s_Surfaces == null) MakeSurfaces();
@@ -45,7 +45,7 @@ namespace GameHost
                 sceneTiles.Add(new SceneChunkStreamer.ChunkDefinition { coord = new Vector2Int(1, z), scenePath = scene });
             }
             // The scene tiles lie one column east, so the scene streamer's offset brings the player's x onto that column.
-            Streamer<PrefabChunkStreamer>(("chunkDefinitions", tiles), ("offset", Vector2.zero));
+            Streamer<PrefabChunkStreamer>(("chunkDefinitions", tiles));
             Streamer<SceneChunkStreamer>(("chunkDefinitions", sceneTiles), ("offset", new Vector2(40, 0)));
             Obj("StateTester").AddComponent<StateTester>();
 
