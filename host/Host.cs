@@ -150,14 +150,15 @@ namespace GameHost
             UnityEngine.InputSystem.InputActionFeed.Set(name, v.Length == 2 ? new Vector2(v[0], v[1]) : (object)v[0]);
         }
 
-        /// <summary>Calls a public method of a component, as a UI event would, with the typed arguments.</summary>
+        /// <summary>Calls a public method of a component, as a UI event would, or one of its RPCs (private ones too), as the
+        /// message arriving would, with the typed arguments.</summary>
         public object Call(string path, string target, params string[] args)
         {
             string[] parts = target.Split('.');
             Component component = Find(path).GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == parts[0])
                 ?? throw new ArgumentException("No " + parts[0] + " on " + path);
-            MethodInfo method = component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
-                .FirstOrDefault(m => m.Name == parts[1] && m.GetParameters().Length == args.Length)
+            MethodInfo method = component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(m => m.Name == parts[1] && m.GetParameters().Length == args.Length && (m.IsPublic || m.IsDefined(typeof(Unity.Netcode.RpcAttribute), true)))
                 ?? throw new ArgumentException("No method " + target + " taking " + args.Length + " arguments");
             object[] values = method.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
             object result = method.Invoke(component, values);
@@ -176,6 +177,7 @@ namespace GameHost
             }
             if (type.IsGenericType || type.IsArray)
                 return JsonConvert.DeserializeObject("[" + text + "]", type);
+            if (!type.IsPrimitive) return JsonConvert.DeserializeObject(text, type);
             return System.Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         }
 
@@ -220,7 +222,7 @@ namespace GameHost
             var text = new System.Text.StringBuilder();
             foreach (Component c in Find(path).GetComponentsInChildren<Component>())
             {
-                string value = c is TMP_Text t ? t.text : c is Text ut ? ut.text : c is TMP_InputField f ? "[" + f.text + "]" : null;
+                string value = c is TMP_Text t ? t.text : c is Text ut ? ut.text : c is TextMesh m ? m.text : c is TMP_InputField f ? "[" + f.text + "]" : null;
                 if (value != null) text.AppendLine(c.name + ": " + value);
             }
             return text.ToString();
