@@ -71,7 +71,7 @@ public partial class RCCP_NetworkInputs : NetworkBehaviour
 
     private void AllIndicatorLightsChanged(bool a, bool newValue)
     {
-        m_Input.CarController.Lights.indicatorsRight = newValue;
+        m_Input.CarController.Lights.indicatorsAll = newValue;
     }
 
     private void RightIndicatorChanged(bool a, bool newValue)
@@ -250,12 +250,15 @@ public partial class RCCP_NetworkInputs : NetworkBehaviour
                 break;
             case LightType.LeftIndicator:
                 LeftIndicatorLightsOn.Value = !LeftIndicatorLightsOn.Value;
+                RightIndicatorLightsOn.Value = AllIndicatorLightsOn.Value = false;
                 break;
             case LightType.RightIndicator:
                 RightIndicatorLightsOn.Value = !RightIndicatorLightsOn.Value;
+                LeftIndicatorLightsOn.Value = AllIndicatorLightsOn.Value = false;
                 break;
             case LightType.AllIndicator:
                 AllIndicatorLightsOn.Value = !AllIndicatorLightsOn.Value;
+                LeftIndicatorLightsOn.Value = RightIndicatorLightsOn.Value = false;
                 break;
         }
     }

@@ -203,7 +203,7 @@ namespace FenmeVio.UltraSeatingController
         {
             if (m_Input != null && m_Input.CarController != null)
             {
-                m_Input.CarController.Lights.indicatorsRight = newValue;
+                m_Input.CarController.Lights.indicatorsAll = newValue;
             }
         }
 

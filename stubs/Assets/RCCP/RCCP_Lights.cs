@@ -7,4 +7,5 @@ public class RCCP_Lights : MonoBehaviour
     public bool highBeamHeadlights;
     public bool indicatorsLeft;
     public bool indicatorsRight;
+    public bool indicatorsAll;
 }

@@ -209,7 +209,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
             // The handler does nothing if the input or its car controller is missing.
             if (m_Input != null && m_Input.CarController != null)
             {
-                m_Input.CarController.Lights.indicatorsRight = newValue;
+                m_Input.CarController.Lights.indicatorsAll = newValue;
             }
         }
 

@@ -279,7 +279,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
         private void AllIndicatorLightsChanged(AnticipatedNetworkVariable<bool> variable, in bool previousValue, in bool newValue)
         {
             if (m_Input != null && m_Input.CarController != null)
-                m_Input.CarController.Lights.indicatorsRight = newValue;
+                m_Input.CarController.Lights.indicatorsAll = newValue;
         }
 
         private void RightIndicatorChanged(AnticipatedNetworkVariable<bool> variable, in bool previousValue, in bool newValue)
