@@ -354,8 +354,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
         }
 
         /// <summary>
-        /// The server processes every queued input. A host records its current pose instead of
-        /// simulating again, because its own client tick already moved the car.
+        /// The server processes every queued input. A host records the current pose of a car it
+        /// owns instead of simulating again, because its own client tick already moved the car.
         /// </summary>
         private void HandleServerTick()
         {
@@ -373,8 +373,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 // slot 6.
                 bufferTick = latestServerInput.tick % k_BufferSize;
 
-                // if we're the host, then we don't need to accumulate, just send it directly
-                if (IsHost)
+                // if we're the host driving this car, then we don't need to accumulate, just send it directly
+                if (IsHost && IsOwner)
                 {
                     // Update wheel data
                     WheelData[] currentWheelData = null;
