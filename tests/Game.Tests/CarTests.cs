@@ -40,6 +40,8 @@ namespace Game.Tests
             Assert.Equal(sent.gear, controller.currentGear);
         }
 
+        /// <summary>What the owner's light key runs (the controllers hook the keys only on an owner that is not the server, so a
+        /// host's keys never reach it).</summary>
         static void Toggle(string car, string component, string light)
         {
             Component c = Net(car, component);
