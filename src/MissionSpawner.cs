@@ -51,7 +51,7 @@ public class MissionSpawner : NetworkBehaviour
                 // Spawn the prefab
                 int randomIndex = Random.Range(0, m_MissionPrefabs.Length);
                 MissionPrefabMapping pMapping = m_MissionPrefabs[randomIndex];
-                GameObject missionInstance = Instantiate(pMapping.MissionPrefab, transform.position, Quaternion.identity);
+                GameObject missionInstance = Instantiate(pMapping.MissionPrefab, pMapping.SpawnPoint.position, pMapping.SpawnPoint.rotation);
                 missionInstance.GetComponent<NetworkObject>().Spawn();
 
                 // Track the active mission for this player

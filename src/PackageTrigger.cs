@@ -15,7 +15,7 @@ public class PackageTrigger : NetworkBehaviour
 
     private void Start()
     {
-        packageMission = FindObjectOfType<PackageMission>();
+        packageMission = GetComponentInParent<PackageMission>();
         meshRenderer = GetComponent<MeshRenderer>();
         if (meshRenderer != null)
         {
