@@ -48,6 +48,8 @@ public class MissionSpawner : NetworkBehaviour
 
             if (other.TryGetComponent<NetworkObject>(out var networkObject))
             {
+                CleanupExistingMission(networkObject.OwnerClientId);
+
                 // Spawn the prefab
                 int randomIndex = Random.Range(0, m_MissionPrefabs.Length);
                 MissionPrefabMapping pMapping = m_MissionPrefabs[randomIndex];

@@ -135,7 +135,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EachPlayersTriggersAnswerItsOwnMission()
+        public void EachPlayersTriggersAnswerItsOwnMission_WalkingInAgainReplacesThePlayersMission()
         {
             using var run = Host("two");
             PackageMission mine = Take(run);
@@ -146,6 +146,13 @@ namespace Game.Tests
             PlayerTests.Report(1, Location(theirs, "PickupLocation").position);
             run.Host.Wait(0.5f);
             Assert.Equal((PackageMission.MissionStage.Deliver, PackageMission.MissionStage.Pickup), (theirs.currentStage.Value, mine.currentStage.Value));
+
+            WalkTo(run, Zone + new Vector3(6, 0, 0));
+            WalkTo(run, Zone);
+            run.Host.Wait(0.1f);
+            Assert.True(mine == null);
+            Assert.Equal(2, UnityEngine.Object.FindObjectsByType<PackageMission>(FindObjectsSortMode.None).Length);
+            Assert.Equal(PackageMission.MissionStage.Pickup, Mission().currentStage.Value);
         }
     }
 }
