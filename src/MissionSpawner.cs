@@ -48,10 +48,12 @@ public class MissionSpawner : NetworkBehaviour
 
             if (other.TryGetComponent<NetworkObject>(out var networkObject))
             {
+                CleanupExistingMission(networkObject.OwnerClientId);
+
                 // Spawn the prefab
                 int randomIndex = Random.Range(0, m_MissionPrefabs.Length);
                 MissionPrefabMapping pMapping = m_MissionPrefabs[randomIndex];
-                GameObject missionInstance = Instantiate(pMapping.MissionPrefab, transform.position, Quaternion.identity);
+                GameObject missionInstance = Instantiate(pMapping.MissionPrefab, pMapping.SpawnPoint.position, pMapping.SpawnPoint.rotation);
                 missionInstance.GetComponent<NetworkObject>().Spawn();
 
                 // Track the active mission for this player
