@@ -43,6 +43,7 @@ namespace GameHost
             Cities();
             PlayerWorld();
             if (Option("--mode=deathmatch") || Option("--mode=ctf")) Modes();
+            Weapons();
         }
 
         /// <summary>A crossing south of the spawn: TrafficLights2 with four arms, each with its lamps and stop colliders.</summary>

@@ -60,6 +60,7 @@ namespace GameHost
             Looks(player.transform, "Apparel", "Jacket", "Hat", "Boots");
             player.AddComponent<CharacterCustomizationNew>();
             player.AddComponent<NetworkCharacterCustomizer>();
+            Arm(player);
             return player;
         }
 

@@ -1,3 +1,4 @@
+using FenmeVio.Shared.Signalling;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.Inventory.Items.Weapons;
 using Unity.Netcode;
@@ -182,7 +183,8 @@ namespace FenmeVio.UltraGameCore.Inventory
 
         /// <summary>
         /// Shows and registers the weapon in hand, hides the others and releases the one that was
-        /// registered before.
+        /// registered before; "WeaponEquipped" tells the character's animator and IK what it holds
+        /// (nulls for bare hands).
         /// </summary>
         private void ShowEquippedWeapon()
         {
@@ -207,6 +209,12 @@ namespace FenmeVio.UltraGameCore.Inventory
             {
                 ICharacterLocomotion locomotion = GetComponent<ICharacterLocomotion>();
                 equipped.Register(gameObject, locomotion?.CameraController);
+                SignalDispatcher.DispatchSignal(gameObject, "WeaponEquipped", equipped, equipped.transform, equipped.LeftHandTarget,
+                    equipped.LeftElbowTarget, equipped.RightHandTarget, equipped.RightElbowTarget);
+            }
+            else
+            {
+                SignalDispatcher.DispatchSignal<CharacterWeapon, Transform, Transform, Transform, Transform, Transform>(gameObject, "WeaponEquipped", null, null, null, null, null, null);
             }
         }
 

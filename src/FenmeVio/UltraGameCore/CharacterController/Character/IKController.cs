@@ -1,4 +1,6 @@
 using System;
+using FenmeVio.Shared.Signalling;
+using FenmeVio.UltraGameCore.Inventory;
 using FenmeVio.UltraGameCore.Inventory.Items.Weapons;
 using UnityEngine;
 
@@ -22,6 +24,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         private readonly Transform[] m_AbilityTargets = new Transform[(int)IKGoal.Last];
         private readonly Transform[] m_ItemTargets = new Transform[(int)IKGoal.Last];
         private readonly float[] m_Weights = new float[(int)IKGoal.Last];
+        private GameObject m_Character;
 
         public float RightHandPositionWeight => m_Weights[(int)IKGoal.RightHand];
 
@@ -39,6 +42,20 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             m_ItemTargets[(int)IKGoal.LeftElbow] = leftElbow;
             m_ItemTargets[(int)IKGoal.RightHand] = rightHand;
             m_ItemTargets[(int)IKGoal.RightElbow] = rightElbow;
+        }
+
+        // The held item's targets follow the weapon that the character's inventory equips.
+        private void Awake()
+        {
+            CharacterInventory inventory = GetComponentInParent<CharacterInventory>();
+            if (inventory == null) return;
+            m_Character = inventory.gameObject;
+            SignalDispatcher.RegisterSignal<CharacterWeapon, Transform, Transform, Transform, Transform, Transform>(m_Character, "WeaponEquipped", SetItemIKTargets);
+        }
+
+        private void OnDestroy()
+        {
+            SignalDispatcher.UnregisterSignal<CharacterWeapon, Transform, Transform, Transform, Transform, Transform>(m_Character, "WeaponEquipped", SetItemIKTargets);
         }
 
         /// <summary>
