@@ -53,6 +53,12 @@ namespace UnityEngine
         public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
         public Coroutine StartCoroutine(string methodName, object value)
         {
+            // As in Unity, a value for a routine that takes no parameter fails the call, and nothing starts.
+            if (value != null && EngineLoop.ParameterCount(this, methodName) == 0)
+            {
+                Debug.LogError("Failed to call function " + methodName + " of class " + GetType().Name + ": called with 1 parameter but the function requires 0.");
+                return null;
+            }
             Coroutine co = StartCoroutine((IEnumerator)EngineLoop.CallMessage(this, methodName, value));
             if (co != null) co.methodName = methodName;
             return co;

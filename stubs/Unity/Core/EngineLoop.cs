@@ -122,6 +122,8 @@ namespace UnityEngine
 
         public static bool HasMessage(object target, string name) => Find(target.GetType(), name) != null;
 
+        internal static int ParameterCount(object target, string name) => Find(target.GetType(), name)?.GetParameters().Length ?? -1;
+
         static void Phase(string message)
         {
             foreach (Behaviour b in live.ToArray())

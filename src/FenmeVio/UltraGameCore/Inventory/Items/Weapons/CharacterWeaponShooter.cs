@@ -82,7 +82,9 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
                 if (weapon.Reload())
                     return;
 
-            var allowFire = m_CharacterLocomotion.AllowWeaponInput && m_PlayerInput.Fire(AutoFire);
+            // Only a fully automatic weapon fires while the button is held; the other modes fire once a press.
+            var allowFire = m_CharacterLocomotion.AllowWeaponInput
+                && m_PlayerInput.Fire(AutoFire && (weapon == null || weapon.FireMode == ShooterBase.Firemode.FullyAutomatic));
 
             // Weapons that disallow hip fire force aiming whenever firing is allowed, so pressing
             // fire alone still aims.

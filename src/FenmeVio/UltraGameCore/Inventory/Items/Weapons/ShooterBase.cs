@@ -247,6 +247,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
         public GameObject Projectile => m_Projectile;
         public GameObject SourceOwner => m_Owner;
         public GameObject SourceGameObject => m_RootGameObject;
+        public Firemode FireMode => m_FireMode;
         public int FireCount => m_FireCount;
         public int BurstCount => m_BurstCount;
         public float BurstDelay => m_BurstRate;
@@ -655,7 +656,8 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             {
                 for (var i = 0; i < m_BurstCount; ++i)
                 {
-                    if (m_RemainingClipAmmo <= 0)
+                    // The rounds leave the clip as each Fire runs, so those already invoked count too.
+                    if (m_RemainingClipAmmo <= i * m_FireCount)
                         break;
 
                     Invoke(nameof(Fire), i * m_BurstRate);
@@ -680,7 +682,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
                 }
                 else if (m_HitscanFireDelay > 0) // In case the socket position lags behind the current position, delay the hitscan a small amount.
                 {
-                    StartCoroutine(nameof(HitscanFireDelayed), m_HitscanFireDelay);
+                    StartCoroutine(nameof(HitscanFireDelayed));
                 }
                 else
                 {
@@ -717,7 +719,8 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
 
         private void HitscanFire(float strength, Vector3 firePoint, Vector3 fireDirection, ulong clientID)
         {
-            if (m_CharacterLocomotion.GameObject.TryGetComponent(out MPPlayerStats playerStats))
+            // The shooter's own peer counted the shot in Fire; a host's own shot is not counted twice.
+            if (!IsLocalPlayer && m_CharacterLocomotion.GameObject.TryGetComponent(out MPPlayerStats playerStats))
             {
                 playerStats.Set("Shots", (int) playerStats.Get("Shots") + 1);
             }
