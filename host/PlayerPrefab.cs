@@ -17,10 +17,10 @@ namespace GameHost
 {
     public static partial class Scenes
     {
-        /// <summary>The ground's two surfaces (pavement, grass) and the footstep impact type that answers both, made with the
-        /// player prefab, whose footsteps use them, and handed to the world's SurfaceManager.</summary>
+        /// <summary>The ground's two surfaces (pavement, grass) and the impact types that answer them (footstep, bullet hit),
+        /// made with the player prefab, whose footsteps use them, and handed to the world's SurfaceManager.</summary>
         static SurfaceType[] s_Surfaces;
-        static ImpactType s_Footstep;
+        static ImpactType s_Footstep, s_BulletHit;
 
         /// <summary>The player character as the game builds it: the locomotion with its input and controller, the owner-authority
         /// anticipated transform, a child camera, the animator with two placeholder models, footsteps, health and respawn, the
@@ -62,6 +62,7 @@ namespace GameHost
             Looks(player.transform, "Apparel", "Jacket", "Hat", "Boots");
             player.AddComponent<CharacterCustomizationNew>();
             player.AddComponent<NetworkCharacterCustomizer>();
+            Arm(player);
             return player;
         }
 
@@ -94,6 +95,7 @@ namespace GameHost
         {
             s_Surfaces = new[] { Surface("Pavement", 0), Surface("Grass", 1) };
             s_Footstep = Impact("Footstep");
+            s_BulletHit = Impact("BulletHit");
         }
 
         static SurfaceType Surface(string name, int id)
