@@ -44,6 +44,7 @@ namespace GameHost
             Crossing();
             Radio();
             Cities();
+            Traffic();
         }
 
         /// <summary>A crossing south of the spawn: TrafficLights2 with four arms, each with its lamps and stop colliders.</summary>

@@ -144,23 +144,24 @@ namespace IxroTro
         }
 
         /// <summary>
-        /// Takes out whatever is still active so it can be despawned, then clears the pools. The
-        /// pools and player sets are emptied afterwards, so nothing can be spawned until the pools
-        /// are registered again.
+        /// Despawns the vehicles still out, which the prefab handlers give back to their pools,
+        /// then clears the pools. The pools and player sets are emptied afterwards, so nothing can
+        /// be spawned until the pools are registered again.
         /// </summary>
         public void CleanupPools()
         {
+            foreach (var vehicle in m_PlayerEntities.Values.SelectMany(entities => entities).ToList())
+            {
+                var obj = vehicle != null ? vehicle.NetworkObject : null;
+                if (obj != null && obj.IsSpawned)
+                {
+                    Debug.Log($"Force despawning traffic object: {obj.name}");
+                    obj.Despawn();
+                }
+            }
+
             foreach (var pool in m_PooledObjects.Values)
             {
-                while (pool.CountActive > 0)
-                {
-                    var obj = pool.Get();
-                    if (obj != null && obj.IsSpawned)
-                    {
-                        Debug.Log($"Force despawning traffic object: {obj.name}");
-                        obj.Despawn();
-                    }
-                }
                 pool.Clear();
             }
 

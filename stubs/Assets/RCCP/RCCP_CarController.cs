@@ -57,7 +57,9 @@ public class RCCP_CarController : MonoBehaviour
         if (m_Rigidbody.isKinematic) return;
 
         float dt = Time.fixedDeltaTime;
-        float v = Vector3.Dot(m_Rigidbody.linearVelocity, transform.forward);
+        // The wheels hold the car to the ground: it drives along its heading, levelled.
+        Vector3 heading = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
+        float v = Vector3.Dot(m_Rigidbody.linearVelocity, heading);
         if (m_Input == null) m_Input = GetComponentInChildren<RCCP_Input>(true);
         RCCP_Inputs inputs = m_Input != null ? m_Input.inputs : new RCCP_Inputs();
         float throttle = canControl && engineRunning ? inputs.throttleInput * (1f + inputs.nosInput * 0.5f) : 0f;
@@ -76,7 +78,7 @@ public class RCCP_CarController : MonoBehaviour
         float yawRate = v * (float)Math.Tan(steerAngle * Math.PI / 180.0) / m_WheelBase;
         if (Mathf.Abs(v) > 1f) yawRate = Mathf.Clamp(yawRate, -m_Grip / Mathf.Abs(v), m_Grip / Mathf.Abs(v));
 
-        m_Rigidbody.linearVelocity = transform.forward * v + Vector3.up * m_Rigidbody.linearVelocity.y;
+        m_Rigidbody.linearVelocity = heading * v + Vector3.up * m_Rigidbody.linearVelocity.y;
         m_Rigidbody.angularVelocity = transform.up * yawRate;
 
         speed = v * 3.6f;
