@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Concurrent;
+using System.Linq;
 using UnityEngine;
 using Unity.Collections;
 using Unity.Jobs;
@@ -98,10 +99,11 @@ namespace IxroTro
                 {
                     UpdateVehicle(vehicle);
                 }
-                // The vehicle goes back to the tail even when it is null or inactive, so the queue
-                // keeps its length and each queued vehicle gets a turn in rotation; with N queued
-                // vehicles, each one is updated once every N fixed steps.
-                updateQueue.Enqueue(vehicle);
+                // The vehicle goes back to the tail while it is still driven and not queued again
+                // meanwhile, so each driven vehicle gets one turn in rotation; with N vehicles,
+                // each one is updated once every N fixed steps.
+                if (vehicles.Contains(vehicle) && !updateQueue.Contains(vehicle))
+                    updateQueue.Enqueue(vehicle);
             }
 
             // Prepare and schedule vehicle update jobs
@@ -881,9 +883,6 @@ namespace IxroTro
                     vehicle.NavigatorPoint.position = vehicle.transform.position;
                 }
             }
-
-            // Re-enqueueing puts the vehicle back into the per-step update rotation.
-            updateQueue.Enqueue(vehicle);
         }
 
         // Burst-compiled job for vehicle update
@@ -904,7 +903,7 @@ namespace IxroTro
 
                 // Each index writes only its own slot, which is what lets the parallel job write
                 // to this array without restriction.
-                stoppedFlags[index] = false;
+                stoppedFlags[index] = data.stoppedForReason;
             }
         }
 

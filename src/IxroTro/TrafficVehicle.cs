@@ -104,7 +104,7 @@ namespace IxroTro {
             base.OnNetworkDespawn();
 
             // Only the server registered the car, so only the server removes it; the update queue
-            // is not cleared here.
+            // drops it at its next turn.
             if (!IsServer)
                 return;
 

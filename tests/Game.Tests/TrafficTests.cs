@@ -34,6 +34,31 @@ namespace Game.Tests
             return seen;
         }
 
+        /// <summary>One car only, put on a lane at a waypoint facing the next.</summary>
+        static TrafficVehicle Drive(GameRun run, string from)
+        {
+            TrafficManager.Instance.GetPooledPrefabs()[0].StartAmount = 1;
+            TrafficManager.Instance.GetPooledPrefabs()[1].StartAmount = 0;
+            TrafficVehicle car = RunUntilCars(run, 1)[0];
+            RTC_Waypoint w = GameObject.Find(from).GetComponent<RTC_Waypoint>();
+            car.transform.SetPositionAndRotation(w.transform.position, Quaternion.LookRotation(w.nextWaypoint.transform.position - w.transform.position));
+            car.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
+            car.CurrentWaypoint = w.nextWaypoint;
+            car.NextWaypoint = w.nextWaypoint.nextWaypoint;
+            run.Host.Wait(0.1f);
+            return car;
+        }
+
+        static GameObject Obstacle(Vector3 at, int layer)
+        {
+            var go = new GameObject("Obstacle") { layer = layer };
+            go.transform.position = at;
+            go.AddComponent<BoxCollider>().size = new Vector3(4, 2, 10);
+            return go;
+        }
+
+        static bool Red => GameObject.Find("Crossing/TrafficLight_E/StopCollider") != null;
+
         [Fact]
         public void CarsSpawnFromThePoolOnLanesBetweenTheDistancesAroundThePlayerApartAndFacingAlong()
         {
@@ -107,6 +132,74 @@ namespace Game.Tests
             Assert.Equal(players, AIManager.Instance.debugPlayers);
             List<TrafficVehicle> cars = RunUntilCars(run, 10);
             Assert.Equal(new[] { 5, 5 }, players.Select(p => cars.Count(c => c.AssociatedPlayer == p)));
+        }
+    
+        [Fact]
+        public void ACarFollowsItsLaneAtItsSpeedAndIsHeldAtTheRedLightUntilGreen()
+        {
+            using var run = Start("StartHostGame");
+            TrafficVehicle car = Drive(run, "Loop_2");
+            var route = new List<string>();
+            bool Step(Func<bool> until) => run.Host.RunUntil(() =>
+            {
+                if (route.LastOrDefault() != car.CurrentWaypoint.name) route.Add(car.CurrentWaypoint.name);
+                if (Flat(car.transform.position, car.CurrentWaypoint.transform.position) > 12f)
+                    Assert.Equal(car.willTurnLeft || car.willTurnRight ? 30f : 50f, car.desiredSpeed, 3);
+                return until();
+            }, 20);
+            Assert.True(Step(() => car.stoppedForReason && car.m_CarController.speed < 0.5f));
+            Assert.True(Red);
+            Assert.InRange(car.transform.position.x, 17.5f, 30f);
+            Assert.True(Step(() =>
+            {
+                Assert.True(car.stoppedForReason && !car.reversingNow && car.waitingAtWaypoint == 0f);
+                return !Red;
+            }));
+            Assert.True(Time.time > 13.4f);
+            Assert.True(Step(() => car.CurrentWaypoint.name == "Loop_9"));
+            Assert.Equal(new[] { "Loop_3", "Loop_4", "Loop_5", "Loop_6", "Loop_7", "Loop_8", "Loop_9" }, route);
+            Assert.Equal(new[] { car }, TrafficController.Instance.updateQueue);
+        }
+
+        [Fact]
+        public void ACarThatDrawsTheInterconnectionTurnsOntoTheBranch()
+        {
+            using var run = Start("StartHostGame");
+            TrafficVehicle car = Drive(run, "Loop_11");
+            car.interconnecting = true;
+            Assert.True(run.Host.RunUntil(() => car.CurrentWaypoint.name == "Branch_1", 20));
+            Assert.True(Vector3.Dot(car.transform.forward, Vector3.forward) > 0.9f);
+        }
+
+        [Fact]
+        public void ACarStopsBehindAnObstacleAndGoesOnOnceItIsGone()
+        {
+            using var run = Start("StartHostGame");
+            TrafficVehicle car = Drive(run, "Loop_0");
+            GameObject obstacle = Obstacle(new Vector3(80, 1, -37), GameHost.Scenes.ObstacleLayer);
+            Assert.True(run.Host.RunUntil(() => car.stoppedForReason && car.m_CarController.speed < 0.5f, 20));
+            run.Host.Wait(3f);
+            Assert.InRange(car.transform.position.x, 84f, 95f);
+            Assert.True(car.stoppedForReason && !car.reversingNow && car.waitingAtWaypoint == 0f);
+            Object.Destroy(obstacle);
+            run.Host.Wait(3f);
+            Assert.True(car.transform.position.x < 75f);
+        }
+
+        [Fact]
+        public void AStuckCarReversesOnceItsTimerReachesOneUntilItIsFastOrTheTimerReachesTwoAndAHalf()
+        {
+            using var run = Start("StartHostGame");
+            TrafficVehicle car = Drive(run, "Loop_0");
+            Obstacle(new Vector3(80, 1, -37), 0);
+            Assert.True(run.Host.RunUntil(() => car.transform.position.x < 86f && car.m_CarController.speed < 1f, 20));
+            float stuck = Time.time, x = car.transform.position.x;
+            Assert.True(run.Host.RunUntil(() => car.reversingNow, 5));
+            Assert.InRange(Time.time - stuck, 0.35f, 0.5f);
+            Assert.True(run.Host.RunUntil(() => !car.reversingNow, 5));
+            Assert.True(car.transform.position.x > x + 0.5f);
+            Assert.True(Mathf.Abs(car.m_CarController.speed) >= 10f || car.waitingAtWaypoint == 0f);
+            Assert.Equal(0f, car.waitingAtWaypoint);
         }
     }
 }
