@@ -8,7 +8,7 @@ namespace IxroTro
     /// <summary>
     /// The scene's registry of AI entities, kept in a SpatialGrid that answers the range queries.
     /// On the server, each frame it takes the players from PlayerManager, moves every entity to its
-    /// cell, and updates the pedestrian and police managers.
+    /// cell, updates the pedestrian and police managers and lets TrafficManager despawn far traffic.
     /// </summary>
     public class AIManager : MonoBehaviour
     {
@@ -79,6 +79,7 @@ namespace IxroTro
             }
             m_PedestrianManager.UpdatePedestrians();
             m_PoliceManager.UpdateCops();
+            if (TrafficManager.Instance != null) TrafficManager.Instance.UpdateTraffic();
         }
     }
 }

@@ -83,6 +83,24 @@ namespace Game.Tests
             Assert.Equal(cars.OrderBy(c => c.EntityID), AIManager.Instance.GetEntitiesOfType(EntityType.Traffic).OrderBy(c => c.EntityID));
         }
 
+        [Fact]
+        public void CarsFarFromEveryPlayerGoBackToThePoolAndShuttingDownEmptiesIt()
+        {
+            using var run = Start("StartHostGame");
+            List<TrafficVehicle> cars = RunUntilCars(run, 5);
+            Player(0).transform.position = new Vector3(0, 0, 900);
+            run.Host.Wait(0.5f);
+            Assert.Empty(Cars());
+            Assert.All(cars, c => Assert.False(c.gameObject.activeSelf));
+            Assert.Empty(AIManager.Instance.GetEntitiesOfType(EntityType.Traffic));
+            Assert.Empty(TrafficController.Instance.vehicles);
+            Player(0).transform.position = new Vector3(0, 0, 5);
+            Assert.Equal(cars.OrderBy(c => c.EntityID), RunUntilCars(run, 5).OrderBy(c => c.EntityID));
+            run.Run("call NetworkManager CustomNetworkManager.Shutdown false");
+            Assert.Equal(5, run.Log.Count(l => l.StartsWith("Force despawning traffic object: ")));
+            Assert.Empty(Pooled());
+        }
+
         [Theory]
         [InlineData("IxroTro.PooledPrefabInstanceHandler")]
         [InlineData("FenmeVio.UltraGameCore.PooledPrefabInstanceHandler")]
