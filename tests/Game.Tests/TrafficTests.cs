@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using IxroTro;
+using Unity.Collections;
+using Unity.Jobs;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -218,6 +220,55 @@ namespace Game.Tests
             Assert.True(car.transform.position.x > x + 0.5f);
             Assert.True(Mathf.Abs(car.m_CarController.speed) >= 10f || car.waitingAtWaypoint == 0f);
             Assert.Equal(0f, car.waitingAtWaypoint);
+        }
+    
+        [Fact]
+        public void SpawnPointsScoreOnlyFromTheMinimumToTheMaximumDistanceWithAWayOnBestAheadAtMidRange()
+        {
+            float[] at = { 49f, 50f, 150f, 300f, 301f, -150f, 150f };
+            var positions = new NativeArray<Vector3>(at.Length, Allocator.TempJob);
+            var onward = new NativeArray<bool>(at.Length, Allocator.TempJob);
+            var scores = new NativeArray<float>(at.Length, Allocator.TempJob);
+            for (int i = 0; i < at.Length; i++)
+            {
+                positions[i] = new Vector3(0, 0, at[i]);
+                onward[i] = i < at.Length - 1;
+            }
+            new TrafficManager.WaypointScoreJob
+            {
+                WaypointPositions = positions, PlayerPosition = Vector3.zero, PlayerForward = Vector3.forward,
+                MinSqrDistance = 50f * 50f, MaxSqrDistance = 300f * 300f, HasNextWaypoint = onward, Scores = scores,
+            }.Schedule(at.Length, 64).Complete();
+            float[] expected = { -1f, 0.7333f, 0.9f, 0.65f, -1f, 0.55f, -1f };
+            for (int i = 0; i < at.Length; i++) Assert.Equal(expected[i], scores[i], 4);
+        }
+
+        [Fact]
+        public void TheGridAnswersRangesByTypeCellsDensityAndCrowdingFromThePositions()
+        {
+            using var run = Start("StartHostGame");
+            var pedestrian = Object.FindObjectOfType<PedestrianAI>();
+            var police = Object.FindObjectOfType<PoliceCarController>();
+            var grid = new SpatialGrid(50f);
+            pedestrian.transform.position = new Vector3(-10, 0, 10);
+            police.transform.position = new Vector3(-40, 0, 20);
+            grid.UpdateEntityPosition(pedestrian);
+            grid.UpdateEntityPosition(police);
+            Vector3 at = new Vector3(-10, 0, 20);
+            Assert.Equal(new AIEntity[] { pedestrian }, grid.GetEntitiesInRange(at, 10f));
+            Assert.Equal(new AIEntity[] { police }, grid.GetEntitiesInRange(at, 30f, EntityType.PoliceCar));
+            Assert.Equal(2, grid.GetEntitiesInRange(at, 30f).Count);
+            Assert.Equal(2, grid.GetEntitiesInCell(new Vector3(-49, 0, 49)).Count);
+            Assert.Empty(grid.GetEntitiesInCell(new Vector3(1, 0, 1)));
+            Assert.Equal(2f / (Mathf.PI * 900f), grid.GetDensity(at, 30f), 6);
+            Assert.True(grid.IsAreaOvercrowded(at, 30f, 2));
+            Assert.False(grid.IsAreaOvercrowded(at, 30f, 2, EntityType.Pedestrian));
+            police.transform.position = new Vector3(10, 0, 10);
+            grid.UpdateEntityPosition(police);
+            Assert.Equal(new AIEntity[] { pedestrian }, grid.GetEntitiesInCell(new Vector3(-49, 0, 49)));
+            Assert.Equal(new AIEntity[] { police }, grid.GetEntitiesInCell(new Vector3(1, 0, 1)));
+            grid.RemoveEntity(pedestrian);
+            Assert.Empty(grid.GetEntitiesInCell(new Vector3(-49, 0, 49)));
         }
     }
 }
