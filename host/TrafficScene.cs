@@ -15,7 +15,8 @@ namespace GameHost
         /// (traffic cars stay on the default layer and stop for each other through the AI registry).</summary>
         public const int StopLayer = 8, ObstacleLayer = 9, CarPlayerLayer = 10;
 
-        /// <summary>Traffic in "Online": waypoint lanes (a loop round the crossing's south side with a branch north through it), the AI registry
+        /// <summary>Traffic in "Online": waypoint lanes (a loop south of the spawn whose north side runs west through the crossing, and a branch
+        /// that leaves its south side and crosses northward, turning into it), the AI registry
         /// with its pedestrian and police managers, the traffic manager with two pooled car prefabs, the traffic controller, the player list,
         /// a pedestrian and a police car.</summary>
         static void Traffic()
