@@ -46,6 +46,7 @@ namespace GameHost
             Cars();
             Missions();
             Weapons();
+            Traffic();
         }
 
         /// <summary>A crossing south of the spawn: TrafficLights2 with four arms, each with its lamps and stop colliders.</summary>
