@@ -190,6 +190,7 @@ namespace GameHost
         {
             if (value == null || value is IEnumerator) return "(nothing)";
             if (value is string || value.GetType().IsPrimitive) return value.ToString();
+            if (value.GetType().IsValueType && value.GetType().Assembly == typeof(Vector3).Assembly) return value.ToString();
             try { return JsonConvert.SerializeObject(value, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }); }
             catch (JsonException) { return value.ToString(); }
         }
