@@ -166,7 +166,8 @@ namespace GameHost
             return result;
         }
 
-        /// <summary>A typed argument; NAME[i] is item i of the component's list field NAME, and a number for an object is an int.</summary>
+        /// <summary>A typed argument; NAME[i] is item i of the component's list field NAME, a component (a Transform...) is given by its object's path,
+        /// and a number for an object is an int.</summary>
         static object Convert(string text, Type type, Component component)
         {
             var item = System.Text.RegularExpressions.Regex.Match(text, @"^(\w+)\[(\d+)\]$");
@@ -182,6 +183,7 @@ namespace GameHost
             }
             if (type.IsGenericType || type.IsArray)
                 return JsonConvert.DeserializeObject("[" + text + "]", type);
+            if (typeof(Component).IsAssignableFrom(type)) return Find(text).GetComponent(type);
             if (!type.IsPrimitive) return JsonConvert.DeserializeObject(text, type);
             return System.Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         }

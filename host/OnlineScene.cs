@@ -47,6 +47,7 @@ namespace GameHost
             Missions();
             Weapons();
             Traffic();
+            Navigation();
         }
 
         /// <summary>A crossing south of the spawn: TrafficLights2 with four arms, each with its lamps and stop colliders.</summary>
