@@ -468,8 +468,8 @@ namespace FenmeVio.MiniMap
         }
 
         /// <summary>
-        /// m_IsCalculatingRoute pauses Update until UpdateRouteDisplay or the failure branch clears
-        /// it.
+        /// m_IsCalculatingRoute pauses Update until UpdateRouteDisplay clears it; with no path found
+        /// the display clears the previous route.
         /// </summary>
         private IEnumerator CalculateRouteAsync(RTC_Waypoint startWaypoint, RTC_Waypoint destWaypoint)
         {
@@ -506,14 +506,7 @@ namespace FenmeVio.MiniMap
             m_CurrentRoute = new List<RTC_Waypoint>(); 
             yield return StartCoroutine(CalculateRouteCoroutine(startWaypoint, destWaypoint));
             
-            if (m_CurrentRoute.Count > 0)
-            {
-                UpdateRouteDisplay();
-            }
-            else
-            {
-                m_IsCalculatingRoute = false;
-            }
+            UpdateRouteDisplay();
         }
 
         /// <summary>
@@ -603,12 +596,12 @@ namespace FenmeVio.MiniMap
         {
             m_IsCalculatingRoute = false;
             
-            // Fewer than two points cannot make a line, so the line is cleared; arrows keep their
-            // previous state.
+            // Fewer than two points cannot make a line, so the line and the arrows are cleared.
             if (m_CurrentRoute == null || m_CurrentRoute.Count < 2)
             {
                 OnScreenDebug.LogWarning("UpdateRouteDisplay: Invalid route");
                 m_RouteLine.positionCount = 0;
+                arrowPool.ForEach(arrow => arrow.SetActive(false));
                 return;
             }
 
@@ -894,7 +887,7 @@ namespace FenmeVio.MiniMap
                 return;
             if (m_IsCalculatingRoute)
                 return;
-            if (Time.time < m_NextUpdateTime)
+            if (Time.time < m_NextUpdateTime && !Input.GetKeyDown(m_UpdateRouteKey))
                 return;
             
             m_NextUpdateTime = Time.time + m_UpdateInterval;
@@ -994,13 +987,14 @@ namespace FenmeVio.MiniMap
         }
 
         /// <summary>
-        /// Does not start a route; navigation begins on the next deviation check, when the current
-        /// route is empty or far away, or on the update key.
+        /// Replaces the route at once, stopping a search under way, as a deviation does.
         /// </summary>
         public void SetDestinationPOI(Transform newPOI)
         {
             m_DestinationPOI = newPOI;
             OnScreenDebug.Log("New POI set: " + newPOI.name);
+            StopAllCoroutines();
+            StartNavigation(newPOI.position);
         }
 
         /// <summary>
