@@ -307,6 +307,7 @@ namespace UnityEngine
             fixedAccumulator = 0f;
             PlayerPrefs.Reload();
             InputSystem.InputActionFeed.Clear();
+            Input.Reset();
         }
 
         /// <summary>Every GameObject of the loaded scenes, inactive ones too.</summary>

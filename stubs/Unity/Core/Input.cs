@@ -41,6 +41,11 @@ namespace UnityEngine
         /// <summary>The host sets an axis value (Horizontal, Vertical, Mouse X, ...).</summary>
         public static void SetAxis(string name, float value) => axes[name] = value;
 
+        internal static void Reset()
+        {
+            held.Clear(); downFrame.Clear(); upFrame.Clear(); tapped.Clear(); axes.Clear();
+        }
+
         internal static void EndFrame()
         {
             foreach (KeyCode k in tapped.ToArray())
