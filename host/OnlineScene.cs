@@ -45,6 +45,7 @@ namespace GameHost
             if (Option("--mode=deathmatch") || Option("--mode=ctf")) Modes();
             Cars();
             Missions();
+            Seats();
         }
 
         /// <summary>A crossing south of the spawn: TrafficLights2 with four arms, each with its lamps and stop colliders.</summary>

@@ -1,3 +1,4 @@
+using FenmeVio.Shared.Signalling;
 using FenmeVio.UltraGameCore.CharacterController.Objects;
 using UnityEngine;
 
@@ -7,6 +8,8 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.Addons.Helicopter
     /// The helicopter's flight readouts for its HUD, computed from its body: attitude from its
     /// transform; speeds, climb and lift from its rigidbody; heights from the sea level and a ray
     /// to the ground; health from its MPHealth; and the state of the pilot's and co-pilot's weapons.
+    /// Each character that takes a seat is told to show the HUD of this helicopter, and to hide it
+    /// as it leaves the seat ("ShowHelicopterFullScreenUI").
     /// </summary>
     [RequireComponent(typeof(Rigidbody))]
     public class HelicopterController : MonoBehaviour
@@ -32,6 +35,8 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.Addons.Helicopter
         [SerializeField] protected VehicleWeapon[] m_CoPilotWeapons = new VehicleWeapon[0];
         [Tooltip("The offset of the co-pilot weapon indicator on the HUD.")]
         [SerializeField] protected Vector2 m_CoPilotWeaponIndicatorOffset;
+        [Tooltip("The ID of the helicopter HUD (HelicopterUIMonitor) that shows this helicopter to its riders.")]
+        [SerializeField] protected int m_FullScreenUIID;
 
         private Transform m_Transform;
         private Rigidbody m_Rigidbody;
@@ -97,6 +102,21 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.Addons.Helicopter
             m_Transform = transform;
             m_Rigidbody = GetComponent<Rigidbody>();
             m_Health = GetComponent<MPHealth>();
+        }
+
+        private void OnEnable()
+        {
+            GetComponent<BoardSource>().SetSeatEvent += OnSetSeat;
+        }
+
+        private void OnDisable()
+        {
+            GetComponent<BoardSource>().SetSeatEvent -= OnSetSeat;
+        }
+
+        private void OnSetSeat(SeatChangeData data)
+        {
+            SignalDispatcher.DispatchSignal(data.Character, "ShowHelicopterFullScreenUI", m_FullScreenUIID, data.SeatActive, this);
         }
 
         private void FixedUpdate()
