@@ -34,6 +34,7 @@ namespace FenmeVio.UltraGameCore
 
         UnityAction OnDeath { get; set; }
         bool Invincible { get; set; }
+        bool IsAlive { get; }
 
         void Damage(DamageInfo info);
         void Damage(float amount);

@@ -568,7 +568,8 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             {
                 m_BoardSource.EnablePlayerCollision(m_GameObject, false, false);
                 EntryRequestResponseClientRpc(true, boardSourceNetworkObjectID, m_CurrentSeatIndex);
-                AbilityStarted();
+                // A host starts the ability in the response, which it receives as a client too.
+                if (!IsClient) AbilityStarted();
             }
             else
             {
@@ -1000,9 +1001,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 }
             }
 
-            // The server changes the seat locally first, then broadcasts the chosen index so every
-            // client runs the same ChangeSeat.
-            ChangeSeat(newSeatIndex, false);
+            // A server that is not also a client changes the seat itself; the broadcast of the
+            // chosen index runs the same ChangeSeat on every client, the host included.
+            if (!IsClient) ChangeSeat(newSeatIndex, false);
             TryChangeSeatResponseClientRpc(newSeatIndex);
             
             s_lastInteractTime = Time.time + m_InteractDisableDuration;
@@ -1209,7 +1210,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     if (seatFOV != -1 && m_Camera != null)
                     {
                         // The camera's field of view is saved before the seat value replaces it.
-                        // Leaving the seat and ending a zoom both restore this saved value.
+                        // Leaving the seat restores this saved value.
                         m_OriginalFieldOfViewMultiplier = m_Camera.fieldOfView;
                         m_Camera.fieldOfView = seatFOV;
                     }
@@ -1576,8 +1577,8 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             var seatFOVMultiplier = m_Seats[m_CurrentSeatIndex].FieldOfViewMultiplierZooming;
-            // A zoom value of 0 turns zooming off for the seat. Any other value is used directly
-            // as the zoomed field of view.
+            // A zoom value of 0 turns zooming off for the seat. Any other value multiplies the
+            // field of view while zoomed, and divides it back when the zoom ends.
             if (seatFOVMultiplier == 0)
             {
                 return;
@@ -1589,30 +1590,30 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 var zoomDown = m_PlayerInput.FindAction(m_Seats[m_CurrentSeatIndex].ZoomInput).IsPressed();
                 if (zoomDown && !m_IsZooming)
                 {
-                    m_Camera.fieldOfView = seatFOVMultiplier;
+                    m_Camera.fieldOfView *= seatFOVMultiplier;
 
                     m_IsZooming = true;
                 }
                 else if (m_IsZooming && !zoomDown)
                 {
-                    m_Camera.fieldOfView = m_OriginalFieldOfViewMultiplier;
+                    m_Camera.fieldOfView /= seatFOVMultiplier;
                     m_IsZooming = false;
                 }
             }
             else // Press the zoom button to zoom in/out.
             {
                 // In toggle mode, each press that performs the action flips between zoomed and the
-                // saved field of view.
+                // field of view from before the zoom.
                 var zoomDown = m_PlayerInput.FindAction(m_Seats[m_CurrentSeatIndex].ZoomInput).WasPerformedThisFrame();
                 if (zoomDown && !m_IsZooming)
                 {
-                    m_Camera.fieldOfView = seatFOVMultiplier;
+                    m_Camera.fieldOfView *= seatFOVMultiplier;
 
                     m_IsZooming = true;
                 }
                 else if (m_IsZooming && zoomDown)
                 {
-                    m_Camera.fieldOfView = m_OriginalFieldOfViewMultiplier;
+                    m_Camera.fieldOfView /= seatFOVMultiplier;
                     m_IsZooming = false;
                 }
             }
@@ -1890,7 +1891,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
 
             OnScreenDebug.Log($"StopClientRpc for client {OwnerClientId}, POSITION = {desiredPosition}");
             // respond to clients
-            PerformExit(desiredPosition, desiredRotation);
+            if (!IsClient) PerformExit(desiredPosition, desiredRotation);
             StopClientRpc(desiredPosition, desiredRotation);
         }
 
@@ -1944,7 +1945,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
 
             var desiredPosition = m_EnterExitTarget ? m_EnterExitTarget.TargetPosition : m_IsOnLeft ? m_Seats[m_CurrentSeatIndex].Transform.position - m_Seats[m_CurrentSeatIndex].Transform.right : m_Seats[m_CurrentSeatIndex].Transform.position + m_Seats[m_CurrentSeatIndex].Transform.right;
             OnScreenDebug.Log($"RequestStopServerRpc for client {OwnerClientId}, POSITION = {desiredPosition}, from target of {m_EnterExitTarget}");
-            PerformExit(desiredPosition, desiredRotation);
+            if (!IsClient) PerformExit(desiredPosition, desiredRotation);
             StopClientRpc(desiredPosition, desiredRotation);
         }
 
@@ -1952,8 +1953,8 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         private void StopClientRpc(Vector3 desiredPosition, Quaternion desiredRotation)
         {
             OnScreenDebug.Log($"StopClientRpc for client {OwnerClientId}, POSITION = {desiredPosition}");
-            // This runs on every client, including the host, so the server's PerformExit and this
-            // one both run there.
+            // This runs on every client, including the host, so the server runs PerformExit itself
+            // only when it is not a client.
             PerformExit(desiredPosition, desiredRotation);
         }
 

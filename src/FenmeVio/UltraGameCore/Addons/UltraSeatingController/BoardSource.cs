@@ -236,8 +236,6 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         {
             if (m_Seats == null) { return false; }
 
-            if (m_IsLocked) { return false; }
-
             for (int i = 0; i < m_Seats.Count; i++)
             {
                 if (IsSeatEngagedInternal(i)) { return false; }
@@ -1059,6 +1057,10 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     }
                 }
             }
+
+            // Riders ejected from a vehicle that still lives, as from water, leave it whole: it is
+            // wrecked and disabled when it dies.
+            if (m_Health != null && m_Health.IsAlive) { return; }
 
             if (m_DeathPrefabs != null && m_DeathPrefabs.Length > 0)
             {

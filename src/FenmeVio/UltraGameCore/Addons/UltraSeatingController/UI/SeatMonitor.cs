@@ -46,11 +46,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI
             }
             m_ItemRectTransform = m_ItemIcon.GetComponent<RectTransform>();
             m_ItemIcon.sprite = null;
-        }
 
-        private void Start()
-        {
             //Register for signals. Character signals cannot be statically registered because the local player may be switched.
+            //In Awake, as the local player attaches when it spawns, before the scene's Start.
             SignalDispatcher.RegisterSignal<GameObject>("CharacterAttached", OnCharacterAttached);
         }
 

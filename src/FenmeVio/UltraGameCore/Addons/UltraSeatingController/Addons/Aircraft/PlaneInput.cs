@@ -50,6 +50,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.Addons.Aircraft
 
         private void OnSetSeat(SeatChangeData seatChangeData)
         {
+            // Only the pilot's seat hands the controls over; passengers come and go.
+            if (seatChangeData.BoardSource.GetSeats[seatChangeData.SeatIndex].Type != Seat.SeatType.Driver) return;
+
             if (seatChangeData.SeatActive)
             {
                 m_Active = true;
