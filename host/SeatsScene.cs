@@ -78,6 +78,7 @@ namespace GameHost
             car.AddComponent<MPHealth>();
             GameObject wreck = Prefab(name + "Wreck");
             wreck.AddComponent<Rigidbody>();
+            Add<BoxCollider>(wreck, ("center", new Vector3(0, 0.6f, 0)), ("size", new Vector3(1.8f, 1.2f, 4.2f)));
             Add<BoardSource>(car, ("m_Seats", new List<Seat> { driver, passenger, gunner }), ("m_ClosestSeatEntry", true), ("m_SeatMonitorUIID", 0),
                 ("m_Icon", new Sprite { name = "CarIcon", rect = new Rect(0, 0, 64, 32) }), ("m_HintDisplayName", "Car"),
                 ("m_DisableColliders", new GameObject[0]), ("m_DeathPrefabs", new[] { wreck }));
