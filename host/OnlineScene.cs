@@ -48,6 +48,7 @@ namespace GameHost
             Weapons();
             Traffic();
             Navigation();
+            Seats();
         }
 
         /// <summary>A crossing south of the spawn: TrafficLights2 with four arms, each with its lamps and stop colliders.</summary>

@@ -28,7 +28,7 @@ namespace Game.Tests
         }
 
         static string Colour(GameRun run) => run.Run("call StateObject StateObjectBoilerPlate.get_SomeTestColor").Trim();
-        const string Red = "=> {\"r\":1.0,\"g\":0.0,\"b\":0.0,\"a\":1.0}", Green = "=> {\"r\":0.0,\"g\":1.0,\"b\":0.0,\"a\":1.0}";
+        const string Red = "=> RGBA(1.000, 0.000, 0.000, 1.000)", Green = "=> RGBA(0.000, 1.000, 0.000, 1.000)";
 
         static IEnumerable<GameObject> Named(string name) => EngineLoop.SceneObjects().Where(g => g.name == name);
 
