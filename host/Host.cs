@@ -55,13 +55,15 @@ namespace GameHost
             while (Time.time < end) Frame();
         }
 
-        /// <summary>Runs frames until the condition holds (web requests answer in real time), at most the timeout.</summary>
+        /// <summary>Runs frames until the condition holds, at most the timeout both in real time (web requests answer in
+        /// real time) and in game time (a slow machine runs fewer frames a second).</summary>
         public bool RunUntil(Func<bool> condition, float timeoutSeconds = 10f)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+            float gameEnd = Time.time + timeoutSeconds;
             while (!condition())
             {
-                if (DateTime.UtcNow > end) return false;
+                if (DateTime.UtcNow > end && Time.time > gameEnd) return false;
                 Frame();
                 if (!paced) Thread.Sleep(1);
             }
