@@ -171,13 +171,13 @@ public class RadioManager : NetworkBehaviour {
                         RadioTrack track = RadioStations[i].Tracks[StationTrackIndices[i].Value];
                         cycleLength = track.TrackClip.length;
 
-                        // When the shared timer passes this track's length, the station moves on
-                        // and the timer restarts for every station.
+                        // When the shared timer passes this track's length, the timer restarts for
+                        // every station, then the station moves on, so its listeners start the new track at 0.
                         if (elapsedTime >= cycleLength) {
                             // Track completed, move to next one
                             int nextTrack = (StationTrackIndices[i].Value + 1) % RadioStations[i].Tracks.Count;
-                            StationTrackIndices[i].Value = nextTrack;
                             SyncedTime.Value = 0f;
+                            StationTrackIndices[i].Value = nextTrack;
                             startTime = Time.time; // Reset timer
                         }
                     }

@@ -72,6 +72,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EveryListenerStartsTheNextTrackFromItsStart()
+        {
+            using var run = Start("StartHostGame");
+            var manager = Object.FindObjectOfType<RadioManager>();
+            Assert.True(run.Host.RunUntil(() => manager.StationTrackIndices[0].Value == 1, 8f));
+            foreach (string path in new[] { "RadioManager", "RadioController" })
+                Assert.InRange(GameObject.Find(path).GetComponents<AudioSource>().Single(s => s.clip?.name == "Track A2").time, 0f, 0.1f);
+        }
+
+        [Fact]
         public void AStationMovesOnAtTheFirstSyncPastTheTracksEndAndWraps()
         {
             using var run = Start("StartHostGame");
