@@ -48,7 +48,7 @@ namespace GameHost
 
         /// <summary>A car from CarPrefab with BoardSource and health: the driver's seat (left front, the car camera, the steering wheel),
         /// the passenger's (right front, a SeatCameraController pivot that turns with the look) and the gunner's (a turret on the roof
-        /// with a VehicleWeapon and its lazy aimer, able to aim and zoom); enter and exit locations either side, a water sensor and a wreck
+        /// with a VehicleWeapon and its lazy aimer, able to aim and zoom; its camera pivot is the sight above the gun, clear of the gunner); enter and exit locations either side, a water sensor and a wreck
         /// spawned on death.</summary>
         static GameObject SeatCar(string name)
         {
@@ -71,7 +71,7 @@ namespace GameHost
             var shooter = new VehicleWeaponShooter();
             Set(shooter, "m_Weapon", weapon);
             Seat gunner = NewSeat("Gunner", Seat.SeatType.Gunner, Obj("GunnerSeat", turret, new Vector3(0, -0.3f, -0.5f)), ("m_CanAim", true),
-                ("m_CameraPivot", Obj("GunnerPivot", barrel, new Vector3(0, 0.5f, -1.5f)).transform), ("m_ControllableVehicleWeapons", new List<VehicleWeaponShooter> { shooter }));
+                ("m_CameraPivot", Obj("GunnerPivot", barrel, new Vector3(0, 0.2f, 0.3f)).transform), ("m_ControllableVehicleWeapons", new List<VehicleWeaponShooter> { shooter }));
 
             Transform wheel = Obj("SteeringWheel", car.transform, new Vector3(-0.45f, 0.9f, 0.7f)).transform;
             Add<DemoSteeringWheel>(car, ("m_SteeringWheelModel", wheel), ("m_AxisToRotateAround", DemoSteeringWheel.AxisToRotateAround.Z));

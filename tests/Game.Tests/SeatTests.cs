@@ -153,6 +153,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALevelShotFromTheGunnersSeatHitsTheTargetAheadWithOneShotCounted()
+        {
+            using var run = Hosting();
+            run.Run("call Target Transform.set_position 30,0,5");
+            Board(run, 30, -15);
+            Press(run, "F3");
+            Hold(run, "Fire1", "1", 0.1f);
+            Assert.Equal((75f, 1), (GameObject.Find("Target").GetComponent<MPHealth>().CurrentHealth, (int)Me.GetComponent<MPPlayerStats>().Get("Shots")));
+        }
+
+        [Fact]
         public void ThePassengersCameraPivotTurnsWithTheLookAndEasesBackWhenTheSeatEmpties()
         {
             using var run = Hosting();

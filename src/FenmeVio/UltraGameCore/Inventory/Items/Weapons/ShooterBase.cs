@@ -719,8 +719,8 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
 
         private void HitscanFire(float strength, Vector3 firePoint, Vector3 fireDirection, ulong clientID)
         {
-            // The shooter's own peer counted the shot in Fire; a host's own shot is not counted twice.
-            if (!IsLocalPlayer && m_CharacterLocomotion.GameObject.TryGetComponent(out MPPlayerStats playerStats))
+            // The shooter's own peer counted the shot in Fire; a host's own shot, in the hand or on a vehicle, is not counted twice.
+            if (clientID != NetworkManager.LocalClientId && m_CharacterLocomotion.GameObject.TryGetComponent(out MPPlayerStats playerStats))
             {
                 playerStats.Set("Shots", (int) playerStats.Get("Shots") + 1);
             }
