@@ -48,8 +48,8 @@ namespace GameHost
 
         /// <summary>A car from CarPrefab with BoardSource and health: the driver's seat (left front, the car camera, the steering wheel),
         /// the passenger's (right front, a SeatCameraController pivot that turns with the look) and the gunner's (a turret on the roof
-        /// with a VehicleWeapon and its lazy aimer, able to aim and zoom; its camera pivot is the sight above the gun, clear of the gunner); enter and exit locations either side, a water sensor and a wreck
-        /// spawned on death.</summary>
+        /// with a VehicleWeapon and its lazy aimer, able to aim and zoom; its camera pivot is the sight above the gun, clear of the gunner);
+        /// enter and exit locations either side, a water sensor and a wreck spawned on death.</summary>
         static GameObject SeatCar(string name)
         {
             GameObject car = CarPrefab(name);

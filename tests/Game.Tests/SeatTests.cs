@@ -160,7 +160,7 @@ namespace Game.Tests
             Board(run, 30, -15);
             Press(run, "F3");
             Hold(run, "Fire1", "1", 0.1f);
-            Assert.Equal((75f, 1), (GameObject.Find("Target").GetComponent<MPHealth>().CurrentHealth, (int)Me.GetComponent<MPPlayerStats>().Get("Shots")));
+            Assert.Equal((75f, 1), (WeaponTests.Target.CurrentHealth, WeaponTests.Shots));
         }
 
         [Fact]

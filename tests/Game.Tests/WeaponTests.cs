@@ -18,8 +18,8 @@ namespace Game.Tests
         static CharacterWeapon Weapon(string name) => Me.Find("Characters/ModelA/RightHand/WeaponGrip/" + name).GetComponent<CharacterWeapon>();
         static Animator Animator => Me.Find("Characters/ModelA").GetComponent<Animator>();
         static IKController IK => Me.Find("Characters/ModelA").GetComponent<IKController>();
-        static MPHealth Target => GameObject.Find("Target").GetComponent<MPHealth>();
-        static int Shots => (int)Me.GetComponent<MPPlayerStats>().Get("Shots");
+        internal static MPHealth Target => GameObject.Find("Target").GetComponent<MPHealth>();
+        internal static int Shots => (int)Me.GetComponent<MPPlayerStats>().Get("Shots");
         static int Clip(CharacterWeapon weapon) => Build.Get<int>(weapon, "m_RemainingClipAmmo");
         static bool Exists(string name) => GameObject.Find(name) != null;
 
