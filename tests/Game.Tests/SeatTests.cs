@@ -123,6 +123,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACharacterWithoutHealthBoardsAndGetsOutWithItsControlsBack()
+        {
+            using var run = Hosting();
+            Set(Rider(0), "m_CharacterHealth", null);
+            Board(run, 30, -15);
+            Assert.True(Rider(0).IsActive && Me.parent != null);
+            Press(run, "Interact");
+            Assert.True(Me.GetComponent<CharacterController>().enabled && !Rider(0).IsActive && Me.parent == null);
+        }
+
+        [Fact]
         public void TheGunnerTurnsTheTurretWithinItsLimitsAndFiresItWhileTheSightShowsAndZoomScalesTheView()
         {
             using var run = Hosting();

@@ -718,7 +718,10 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             // Stop the board ability if the boated object stops being controlled, get notified of death event to stop board
-            m_CharacterHealth.OnDeath += OnDeath;
+            if (m_CharacterHealth != null)
+            {
+                m_CharacterHealth.OnDeath += OnDeath;
+            }
 
             // The ability has started.
             m_IsLocalPlayerBoarded = true;
@@ -2109,7 +2112,10 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             // Detach from the death event and re-enable the components.
-            m_CharacterHealth.OnDeath -= OnDeath;
+            if (m_CharacterHealth != null)
+            {
+                m_CharacterHealth.OnDeath -= OnDeath;
+            }
             m_EnableDisableComponentsEvent?.Invoke(true);
 
             NetworkTransform networkTransform;
