@@ -324,6 +324,8 @@ namespace Game.Tests
             using (var run = Hosting())
             {
                 Board(run, 30, -15);
+                GameObject right = Part("SeatCar", "EnterExitRight").gameObject; // its room a capsule, and free
+                Set(right.GetComponent<EnterExitLocation>(), "m_Collider", Add<CapsuleCollider>(right, ("isTrigger", true), ("center", new Vector3(0, 1.05f, 0)), ("height", 1.8f), ("radius", 0.4f)));
                 Block("EnterExitLeft");
                 Press(run, "Interact");
                 Near(Part("SeatCar", "EnterExitRight").position, Flat(Me.position));

@@ -513,8 +513,8 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             if (collider is CapsuleCollider)
             {
                 var capsuleCollider = collider as CapsuleCollider;
-                overlapCount = Physics.OverlapCapsuleNonAlloc(transform.TransformPoint(capsuleCollider.center) * -capsuleCollider.height / 2,
-                                                      transform.TransformPoint(capsuleCollider.center) * capsuleCollider.height / 2,
+                overlapCount = Physics.OverlapCapsuleNonAlloc(transform.TransformPoint(capsuleCollider.center) - transform.up * (capsuleCollider.height / 2 - capsuleCollider.radius),
+                                                      transform.TransformPoint(capsuleCollider.center) + transform.up * (capsuleCollider.height / 2 - capsuleCollider.radius),
                                                       capsuleCollider.radius, m_OverlapColliders, m_CharacterLocomotion.SolidObjectLayers, QueryTriggerInteraction.Ignore);
             }
             else if (collider is BoxCollider)
