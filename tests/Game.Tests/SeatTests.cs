@@ -193,11 +193,14 @@ namespace Game.Tests
         public void ACarThatDiesEjectsAndKillsItsRidersAndLeavesItsWreck()
         {
             using var run = Hosting();
+            GameObject car = Vehicle("SeatCar");
+            car.SetActive(false); // put away and out again: it still dies once
+            car.SetActive(true);
             Board(run, 30, -15);
-            Vehicle("SeatCar").GetComponent<MPHealth>().Damage(1000f);
+            car.GetComponent<MPHealth>().Damage(1000f);
             run.Host.Wait(0.1f);
             Assert.True(Me.parent == null && !Player(0).GetComponent<MPHealth>().IsAlive && Vehicle("SeatCar") == null);
-            Near(new Vector3(30, 0, -15), Flat(GameObject.Find("SeatCarWreck(Clone)").transform.position));
+            Near(new Vector3(30, 0, -15), Flat(Assert.Single(Object.FindObjectsOfType<Transform>(), t => t.name == "SeatCarWreck(Clone)").position));
         }
 
         [Fact]

@@ -486,6 +486,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
 
         private void OnDisable()
         {
+            if (m_Health != null) { SignalDispatcher.UnregisterSignal<GameObject>(m_GameObject, "Die", EjectPlayers); }
         }
 
         private void ValidateAttackColliders()
