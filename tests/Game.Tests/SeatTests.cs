@@ -1,5 +1,6 @@
 using FenmeVio.UltraGameCore.Addons.UltraSeatingController;
 using FenmeVio.UltraGameCore.Addons.UltraSeatingController.Demo.UnityStandardAssets.Vehicles.Aircraft;
+using FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.CharacterController.Objects;
 using Unity.Netcode;
@@ -172,6 +173,17 @@ namespace Game.Tests
             Press(run, "F3");
             Hold(run, "Fire1", "1", 0.1f);
             Assert.Equal((75f, 1), (WeaponTests.Target.CurrentHealth, WeaponTests.Shots));
+        }
+
+        [Fact]
+        public void ADestroyedGunSightIsNotShownAgainByTheGunnersSeat()
+        {
+            using var run = Hosting();
+            GameObject sight = Object.FindObjectsOfType<VehicleFullScreenUIMonitor>(true)[0].gameObject;
+            Object.Destroy(sight);
+            Board(run, 30, -15);
+            Press(run, "F3");
+            Assert.False(sight.activeSelf);
         }
 
         [Fact]

@@ -24,6 +24,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI
         private void OnDestroy()
         {
             SignalDispatcher.UnregisterSignal<GameObject>("CharacterAttached", OnCharacterAttached);
+            SignalDispatcher.UnregisterSignal<bool>(m_Character, "OnShowUI", ShowUI);
+            SignalDispatcher.UnregisterSignal<VehicleWeapon>("RegisteredVehicleWeapon", OnRegisteredVehicleWeapon);
+            SignalDispatcher.UnregisterSignal<VehicleWeapon>("UnregisteredVehicleWeapon", OnUnregisteredVehicleWeapon);
         }
 
         #endregion Private Methods
