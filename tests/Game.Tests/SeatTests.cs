@@ -176,6 +176,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGivenLookPositionTurnsTheTurretToFaceIt()
+        {
+            using var run = Hosting();
+            Board(run, 30, -15);
+            Press(run, "F3");
+            Transform turret = Part("SeatCar", "Turret");
+            Rider(0).AIFireVehicleWeapon(false, 0, turret.position + new Vector3(5, 0, 5));
+            run.Host.Wait(0.1f);
+            Assert.Equal(45f, turret.localEulerAngles.y, 1);
+        }
+
+        [Fact]
         public void ADestroyedGunSightIsNotShownAgainByTheGunnersSeat()
         {
             using var run = Hosting();

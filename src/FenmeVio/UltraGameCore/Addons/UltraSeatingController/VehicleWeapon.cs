@@ -169,7 +169,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 {
                     ObjectToRotate objectToRotate = m_ObjectsToRotate[i];
                     Transform lookTransform = objectToRotate.TransformToRotate;
-                    Vector3 relative = lookTransform.InverseTransformDirection(m_CustomLookPos);
+                    Vector3 relative = lookTransform.InverseTransformPoint(m_CustomLookPos);
                     relative[(int)objectToRotate.AxisToRotateAround] = 0;
                     Vector3 newPos = lookTransform.TransformPoint(relative);
                     lookTransform.LookAt(newPos, lookTransform.up);
