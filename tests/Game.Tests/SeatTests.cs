@@ -257,6 +257,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ASeatPlacesTheLimbsOnTheIKTargetsItFindsOnlyWhileFindingThemIsOn()
+        {
+            using var run = Hosting();
+            foreach (string seat in new[] { "DriverSeat", "PassengerSeat" })
+            {
+                var hand = new GameObject("Hand", typeof(IKTarget));
+                hand.transform.SetParent(Part("SeatCar", seat), false);
+            }
+            Vehicle("SeatCar").GetComponent<BoardSource>().GetSeats[0].AutoFindIKLinks = false;
+            Board(run, 30, -15);
+            Transform LeftHand() => Get<Transform[]>(Me.GetComponentInChildren<IKController>(), "m_AbilityTargets")[(int)IKGoal.LeftHand];
+            Assert.Null(LeftHand());
+            Press(run, "F2");
+            Assert.Equal(Part("SeatCar", "PassengerSeat/Hand"), LeftHand());
+        }
+
+        [Fact]
         public void ThePlanesAxesFeedItsControllerAndThePilotKeepsThemWhenAPassengerLeaves()
         {
             using var run = Hosting();

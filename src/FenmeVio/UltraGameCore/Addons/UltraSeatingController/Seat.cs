@@ -313,10 +313,10 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                         }
                     }
 
-                    // With fewer than two roots, the search covers everything under the seat
-                    // object. The inactive-including pass below may add targets that this pass
-                    // skipped.
-                    if (numberOfRoots < 2)
+                    // With fewer than two roots and automatic finding on, the search covers
+                    // everything under the seat object. The inactive-including pass below may add
+                    // targets that this pass skipped.
+                    if (numberOfRoots < 2 && m_AutoFindIKLinks)
                     {
                         ikTargets = GameObject.GetComponentsInChildren<IKTarget>();
                         if (ikTargets != null && ikTargets.Length > 0)
