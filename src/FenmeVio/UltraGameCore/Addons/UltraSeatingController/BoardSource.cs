@@ -773,11 +773,25 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         {
             if (!UseTeams) { return; }
 
-            ReceiveTeamOwnerServerRpc(teamNumber);
+            if (IsServer)
+            {
+                ReceiveTeamOwnerClientRpc(teamNumber);
+            }
+            else
+            {
+                ReceiveTeamOwnerServerRpc(teamNumber);
+            }
         }
 
         [Rpc(SendTo.Server)]
         private void ReceiveTeamOwnerServerRpc(int teamNumber)
+        {
+            SetTeamOwner(teamNumber, false);
+            ReceiveTeamOwnerClientRpc(teamNumber);
+        }
+
+        [Rpc(SendTo.ClientsAndHost)]
+        private void ReceiveTeamOwnerClientRpc(int teamNumber)
         {
             SetTeamOwner(teamNumber, false);
         }
