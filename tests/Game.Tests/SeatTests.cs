@@ -115,6 +115,7 @@ namespace Game.Tests
             Board(run, 30, -15);
             Press(run, "Interact");
             Assert.Null(Me.parent);
+            Assert.Single(run.Log, l => l.Contains("Deactivating seat")); // the host sets its player down once, not again through its own response
             Near(Part("SeatCar", "EnterExitLeft").position, Flat(Me.position));
             var controller = Me.GetComponent<CharacterController>();
             Assert.True(controller.enabled && controller.detectCollisions && Me.GetComponent<SmoothAnticipationTransform>().enabled);
