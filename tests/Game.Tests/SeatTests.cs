@@ -1,5 +1,6 @@
 using FenmeVio.UltraGameCore.Addons.UltraSeatingController;
 using FenmeVio.UltraGameCore.Addons.UltraSeatingController.Demo.UnityStandardAssets.Vehicles.Aircraft;
+using FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.CharacterController.Objects;
 using Unity.Netcode;
@@ -114,12 +115,24 @@ namespace Game.Tests
             Board(run, 30, -15);
             Press(run, "Interact");
             Assert.Null(Me.parent);
+            Assert.Single(run.Log, l => l.Contains("Deactivating seat")); // the host sets its player down once, not again through its own response
             Near(Part("SeatCar", "EnterExitLeft").position, Flat(Me.position));
             var controller = Me.GetComponent<CharacterController>();
             Assert.True(controller.enabled && controller.detectCollisions && Me.GetComponent<SmoothAnticipationTransform>().enabled);
             Assert.False(Car.canControl || Car.engineRunning);
             Assert.True(Me.Find("PlayerCamera").gameObject.activeSelf && Shown("PlayerHUD"));
             Assert.False(Rider(0).IsActive);
+        }
+
+        [Fact]
+        public void ACharacterWithoutHealthBoardsAndGetsOutWithItsControlsBack()
+        {
+            using var run = Hosting();
+            Set(Rider(0), "m_CharacterHealth", null);
+            Board(run, 30, -15);
+            Assert.True(Rider(0).IsActive && Me.parent != null);
+            Press(run, "Interact");
+            Assert.True(Me.GetComponent<CharacterController>().enabled && !Rider(0).IsActive && Me.parent == null);
         }
 
         [Fact]
@@ -164,6 +177,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGivenLookPositionTurnsTheTurretToFaceIt()
+        {
+            using var run = Hosting();
+            Board(run, 30, -15);
+            Press(run, "F3");
+            Transform turret = Part("SeatCar", "Turret");
+            Rider(0).AIFireVehicleWeapon(false, 0, turret.position + new Vector3(5, 0, 5));
+            run.Host.Wait(0.1f);
+            Assert.Equal(45f, turret.localEulerAngles.y, 1);
+        }
+
+        [Fact]
+        public void ADestroyedGunSightIsNotShownAgainByTheGunnersSeat()
+        {
+            using var run = Hosting();
+            GameObject sight = Object.FindObjectsOfType<VehicleFullScreenUIMonitor>(true)[0].gameObject;
+            Object.Destroy(sight);
+            Board(run, 30, -15);
+            Press(run, "F3");
+            Assert.False(sight.activeSelf);
+        }
+
+        [Fact]
         public void ThePassengersCameraPivotTurnsWithTheLookAndEasesBackWhenTheSeatEmpties()
         {
             using var run = Hosting();
@@ -182,11 +218,14 @@ namespace Game.Tests
         public void ACarThatDiesEjectsAndKillsItsRidersAndLeavesItsWreck()
         {
             using var run = Hosting();
+            GameObject car = Vehicle("SeatCar");
+            car.SetActive(false); // put away and out again: it still dies once
+            car.SetActive(true);
             Board(run, 30, -15);
-            Vehicle("SeatCar").GetComponent<MPHealth>().Damage(1000f);
+            car.GetComponent<MPHealth>().Damage(1000f);
             run.Host.Wait(0.1f);
             Assert.True(Me.parent == null && !Player(0).GetComponent<MPHealth>().IsAlive && Vehicle("SeatCar") == null);
-            Near(new Vector3(30, 0, -15), Flat(GameObject.Find("SeatCarWreck(Clone)").transform.position));
+            Near(new Vector3(30, 0, -15), Flat(Assert.Single(Object.FindObjectsOfType<Transform>(), t => t.name == "SeatCarWreck(Clone)").position));
         }
 
         [Fact]
@@ -216,6 +255,23 @@ namespace Game.Tests
                 empty.Host.Wait(0.6f);
                 Assert.Null(Vehicle("SeatCar"));
             }
+        }
+
+        [Fact]
+        public void ASeatPlacesTheLimbsOnTheIKTargetsItFindsOnlyWhileFindingThemIsOn()
+        {
+            using var run = Hosting();
+            foreach (string seat in new[] { "DriverSeat", "PassengerSeat" })
+            {
+                var hand = new GameObject("Hand", typeof(IKTarget));
+                hand.transform.SetParent(Part("SeatCar", seat), false);
+            }
+            Vehicle("SeatCar").GetComponent<BoardSource>().GetSeats[0].AutoFindIKLinks = false;
+            Board(run, 30, -15);
+            Transform LeftHand() => Get<Transform[]>(Me.GetComponentInChildren<IKController>(), "m_AbilityTargets")[(int)IKGoal.LeftHand];
+            Assert.Null(LeftHand());
+            Press(run, "F2");
+            Assert.Equal(Part("SeatCar", "PassengerSeat/Hand"), LeftHand());
         }
 
         [Fact]
@@ -313,6 +369,8 @@ namespace Game.Tests
             using (var run = Hosting())
             {
                 Board(run, 30, -15);
+                GameObject right = Part("SeatCar", "EnterExitRight").gameObject; // its room a capsule, and free
+                Set(right.GetComponent<EnterExitLocation>(), "m_Collider", Add<CapsuleCollider>(right, ("isTrigger", true), ("center", new Vector3(0, 1.05f, 0)), ("height", 1.8f), ("radius", 0.4f)));
                 Block("EnterExitLeft");
                 Press(run, "Interact");
                 Near(Part("SeatCar", "EnterExitRight").position, Flat(Me.position));
