@@ -246,6 +246,34 @@ namespace Game.Tests
             Assert.Equal((0.3f, 0.7f, 0.9f), (Inputs("CarSync").throttleInput, Inputs("CarSync").brakeInput, Inputs("CarSync").steerInput));
         }
 
+        /// <summary>A copy of a car put out later, 8 m north of the row, facing north: given to client 1, or with a wheel
+        /// list naming the wheel colliders, which carry no AnticipatedNetworkTransform.</summary>
+        static GameObject PutOut(string car, string component, ulong? owner, bool wheelColliders = false)
+        {
+            GameObject copy = UnityEngine.Object.Instantiate(Car(car), Car(car).transform.position + new Vector3(0, 0, 8), Quaternion.identity);
+            if (wheelColliders) Set(Net(copy, component), "m_Wheels", copy.GetComponentsInChildren<WheelCollider>().Select(w => w.transform).ToArray());
+            if (owner.HasValue) copy.GetComponent<NetworkObject>().SpawnWithOwnership(owner.Value);
+            else copy.GetComponent<NetworkObject>().Spawn();
+            return copy;
+        }
+
+        static Component Net(GameObject car, string component) => car.GetComponents<Component>().Single(c => c.GetType().Name == component);
+
+        [Theory]
+        [InlineData("CarAnticipated", "RCCP_NetworkCarControllerAnticipated")]
+        [InlineData("CarCustom", "RCCP_NetworkCarController_Custom")]
+        [InlineData("CarTransform", "RCCP_AnticipatedVehicleTransform")]
+        public void ACarWhoseWheelsHaveNoNetworkTransformDrives(string car, string component)
+        {
+            using var run = Start("StartHostGame");
+            GameObject copy = PutOut(car, component, null, wheelColliders: true);
+            float z = copy.transform.position.z;
+            run.Run("axis Vertical 1");
+            run.Host.Wait(0.5f);
+            Assert.DoesNotContain(run.Log, l => l.StartsWith("Exception"));
+            Assert.True(copy.transform.position.z - z > 0.5f);
+        }
+
         /// <summary>The host checks the server's state a tick back against its own prediction for that tick: past 5 m across or
         /// 10 m up or down it snaps the car to the server's state.</summary>
         [Theory]

@@ -243,13 +243,13 @@ namespace FenmeVio.UltraSeatingController.RCCP
         {
             m_IsServerAuthoritative = AuthorityMode == AuthorityModes.Server;
 
+            if (m_WheelAnticipatedNetworkTransforms == null)
+                m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
+
             for (int i = 0; i < m_Wheels.Length; i++)
             {
                 if (m_Wheels[i] != null && m_Wheels[i].TryGetComponent<AnticipatedNetworkTransform>(out AnticipatedNetworkTransform anticipatedNetworkTransform))
                 {
-                    if (m_WheelAnticipatedNetworkTransforms == null)
-                        m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
-
                     m_WheelAnticipatedNetworkTransforms[i] = anticipatedNetworkTransform;
                 }
             }

@@ -109,13 +109,13 @@ namespace FenmeVio.UltraSeatingController.RCCP
         {
             m_IsServerAuthoritative = TryGetComponent(out m_AnticipatedNetworkTransform) && m_AnticipatedNetworkTransform.AuthorityMode == NetworkTransform.AuthorityModes.Server;
 
+            if (m_WheelAnticipatedNetworkTransforms == null)
+                m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
+
             for (int i = 0; i < m_Wheels.Length; i++)
             {
                 if (m_Wheels[i] != null && m_Wheels[i].TryGetComponent(out AnticipatedNetworkTransform wheelNetTransform))
                 {
-                    if (m_WheelAnticipatedNetworkTransforms == null)
-                        m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
-
                     m_WheelAnticipatedNetworkTransforms[i] = wheelNetTransform;
                 }
             }

@@ -120,11 +120,11 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
         public override void OnNetworkSpawn()
         {
+            m_WheelAnticipatedNetworkTransforms ??= new AnticipatedNetworkTransform[m_Wheels.Length];
             for (int i = 0; i < m_Wheels.Length; i++)
             {
                 if (m_Wheels[i] != null && m_Wheels[i].TryGetComponent(out AnticipatedNetworkTransform anticipatedNetworkTransform))
                 {
-                    m_WheelAnticipatedNetworkTransforms ??= new AnticipatedNetworkTransform[m_Wheels.Length];
                     m_WheelAnticipatedNetworkTransforms[i] = anticipatedNetworkTransform;
                 }
             }
