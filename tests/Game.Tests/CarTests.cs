@@ -274,6 +274,23 @@ namespace Game.Tests
             Assert.True(copy.transform.position.z - z > 0.5f);
         }
 
+        /// <summary>The full anticipated transform: the host's copy commits its pose from spawn, and once a client drives the
+        /// car the server drives its copy by the inputs that client sends.</summary>
+        [Fact]
+        public void TheAnticipatedTransformCarCommitsItsPoseAndAClientsInputsDriveTheServersCopy()
+        {
+            using var run = Start("StartHostGame");
+            var transformCar = Car("CarTransform").GetComponent<RCCP_AnticipatedVehicleTransform>();
+            Assert.True(transformCar.CanCommitToTransform);
+            run.Run("connect");
+            run.Run("call CarTransform(Clone) NetworkObject.ChangeOwnership 1");
+            Vector3 start = transformCar.transform.position;
+            run.Run("call CarTransform(Clone) RCCP_AnticipatedVehicleTransform.TransmitInputsRpc 1 0 0.5 0 0 0");
+            run.Host.Wait(1f);
+            Assert.Equal((1f, 0.5f), (Inputs("CarTransform").throttleInput, Inputs("CarTransform").steerInput));
+            Assert.True(transformCar.transform.position.z - start.z > 2f && transformCar.transform.position.x - start.x > 0.2f, (transformCar.transform.position - start).ToString());
+        }
+
         /// <summary>The host checks the server's state a tick back against its own prediction for that tick: past 5 m across or
         /// 10 m up or down it snaps the car to the server's state.</summary>
         [Theory]

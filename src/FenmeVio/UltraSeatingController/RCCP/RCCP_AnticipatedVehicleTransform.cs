@@ -101,6 +101,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 m_NetworkedHandbrakeInput.Anticipate(inputs.handbrakeInput);
                 m_NetworkedClutchInput.Anticipate(inputs.clutchInput);
                 m_NetworkedNosInput.Anticipate(inputs.nosInput);
+                if (!IsServer)
+                    TransmitInputsRpc(inputs.throttleInput, inputs.brakeInput, inputs.steerInput, inputs.handbrakeInput, inputs.clutchInput, inputs.nosInput);
 
                 m_Input.OverrideInputs(new RCCP_Inputs()
                 {
@@ -241,6 +243,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
         public override void OnNetworkSpawn()
         {
+            base.OnNetworkSpawn();
+
             m_IsServerAuthoritative = AuthorityMode == AuthorityModes.Server;
 
             if (m_WheelAnticipatedNetworkTransforms == null)
@@ -307,6 +311,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
         public override void OnNetworkDespawn()
         {
+            base.OnNetworkDespawn();
+
             // Unsubscribe from network variable changes
             LowBeamLightsOn.OnAuthoritativeValueChanged -= LowBeamChanged;
             HighBeamLightsOn.OnAuthoritativeValueChanged -= HighBeamChanged;
@@ -382,11 +388,21 @@ namespace FenmeVio.UltraSeatingController.RCCP
             }
         }
 
-        [Rpc(SendTo.NotMe)]
+        [Rpc(SendTo.NotMe, RequireOwnership = true)]
         public void TransmitInputsRpc(float throttle, float brake, float steer, float handbrake, float clutch, float nos)
         {
             if (NetworkManager == null || !NetworkManager.IsListening)
                 return;
+
+            if (IsServer)
+            {
+                m_NetworkedThrottleInput.AuthoritativeValue = throttle;
+                m_NetworkedBrakeInput.AuthoritativeValue = brake;
+                m_NetworkedSteerInput.AuthoritativeValue = steer;
+                m_NetworkedHandbrakeInput.AuthoritativeValue = handbrake;
+                m_NetworkedClutchInput.AuthoritativeValue = clutch;
+                m_NetworkedNosInput.AuthoritativeValue = nos;
+            }
 
             ApplyInputs(new RCCP_Inputs()
             {
