@@ -260,6 +260,20 @@ namespace Game.Tests
         static Component Net(GameObject car, string component) => car.GetComponents<Component>().Single(c => c.GetType().Name == component);
 
         [Theory]
+        [InlineData("CarBase", "RCCP_NetworkCarController")]
+        [InlineData("CarAnticipated", "RCCP_NetworkCarControllerAnticipated")]
+        [InlineData("CarCustom", "RCCP_NetworkCarController_Custom")]
+        public void ACarPutOutForAClientStaysWhereItWasPutUntilItsDriverSendsAPose(string car, string component)
+        {
+            using var run = Start("StartHostGame");
+            run.Run("connect");
+            GameObject copy = PutOut(car, component, 1);
+            Vector3 put = copy.transform.position;
+            run.Host.Wait(0.3f);
+            Assert.True(Vector3.Distance(put, copy.transform.position) < 0.01f && copy.transform.rotation.Equals(Quaternion.identity), copy.transform.position + " " + copy.transform.rotation);
+        }
+
+        [Theory]
         [InlineData("CarAnticipated", "RCCP_NetworkCarControllerAnticipated")]
         [InlineData("CarCustom", "RCCP_NetworkCarController_Custom")]
         [InlineData("CarTransform", "RCCP_AnticipatedVehicleTransform")]

@@ -389,7 +389,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 if (m_Rigidbody != null)
                     m_Rigidbody.isKinematic = true; // don't apply physics affects to remote cars, for clients.
 
-                if(IsServer)
+                // The owner's pose is applied once the owner has written one (a rotation is never all zero).
+                if(IsServer && !m_OwnerRotation.Value.Equals(default(Quaternion)))
                 {
                     // Server maintains the authoratative position for all vehicles.
                     m_Transform.SetPositionAndRotation(m_OwnerPosition.Value, m_OwnerRotation.Value);

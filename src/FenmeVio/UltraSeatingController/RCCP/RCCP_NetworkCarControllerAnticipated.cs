@@ -332,9 +332,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             m_NetworkLinearVelocity.Anticipate(m_Rigidbody.linearVelocity);
             m_NetworkAngularVelocity.Anticipate(m_Rigidbody.angularVelocity);
 
-            // body
-            m_AnticipatedNetworkTransform.AnticipateMove(m_OwnerPosition.Value);
-            m_AnticipatedNetworkTransform.AnticipateRotate(m_OwnerRotation.Value);
+            // body, once the owner has written its pose
+            if (!m_OwnerRotation.Value.Equals(new Quaternion(0, 0, 0, 0)))
+            {
+                m_AnticipatedNetworkTransform.AnticipateMove(m_OwnerPosition.Value);
+                m_AnticipatedNetworkTransform.AnticipateRotate(m_OwnerRotation.Value);
+            }
 
             // wheels
             if (m_WheelData.Count == m_Wheels.Length)

@@ -134,6 +134,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 m_NetworkedSpeed.AuthoritativeValue = m_CarController.speed;
                 m_NetworkedEngineRPM.AuthoritativeValue = m_CarController.engineRPM;
                 m_NetworkedCurrentGear.AuthoritativeValue = m_CarController.currentGear;
+                m_NetworkedPosition.AuthoritativeValue = m_Transform.position;
+                m_NetworkedRotation.AuthoritativeValue = m_Transform.rotation;
             }
             else
             {
@@ -329,9 +331,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             m_CarController.engineRPM = m_NetworkedEngineRPM.Value;
             m_CarController.currentGear = m_NetworkedCurrentGear.Value;
 
-            // Anticipate network variables to keep server state snappy
-            m_NetworkedPosition.Anticipate(m_OwnerPosition.Value);
-            m_NetworkedRotation.Anticipate(m_OwnerRotation.Value);
+            // Anticipate network variables to keep server state snappy, once the owner has written its pose
+            if (!m_OwnerRotation.Value.Equals(new Quaternion(0, 0, 0, 0)))
+            {
+                m_NetworkedPosition.Anticipate(m_OwnerPosition.Value);
+                m_NetworkedRotation.Anticipate(m_OwnerRotation.Value);
+            }
 
             if (m_WheelData.Count == m_Wheels.Length)
             {
