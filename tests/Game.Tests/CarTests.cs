@@ -305,6 +305,24 @@ namespace Game.Tests
             Assert.True(transformCar.transform.position.z - start.z > 2f && transformCar.transform.position.x - start.x > 0.2f, (transformCar.transform.position - start).ToString());
         }
 
+        /// <summary>A client's input that took 0.1 s to reach the server: the server carries the car on by its velocity over
+        /// that time, not by a velocity's worth each frame.</summary>
+        [Fact]
+        public void TheServerExtrapolatesAClientsCarByItsVelocityOverTime()
+        {
+            using var run = Start("StartHostGame");
+            var predicted = Car("CarPredicted").GetComponent<RCCP_NetworkCarController_SA_Predicted>();
+            run.Run("connect");
+            run.Run("call CarPredicted(Clone) NetworkObject.ChangeOwnership 1");
+            run.Run("call CarPredicted(Clone) RCCP_NetworkCarController_SA_Predicted.SendToServerRpc {\"tick\":100,\"throttleInput\":1}");
+            run.Host.Wait(1f);
+            Vector3 start = predicted.transform.position;
+            double sent = NetworkManager.Singleton.ServerTime.Time - 0.1;
+            Rpc(predicted, "SendToServerRpc", new RCCP_NetworkCarController_SA_Predicted.InputPayload { tick = 200, timestamp = sent, throttleInput = 1 });
+            run.Host.Wait(0.5f);
+            Assert.InRange(Vector3.Distance(start, predicted.transform.position), 3f, 30f);
+        }
+
         /// <summary>The host checks the server's state a tick back against its own prediction for that tick: past 5 m across or
         /// 10 m up or down it snaps the car to the server's state.</summary>
         [Theory]

@@ -423,7 +423,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
         {
             if (IsServer && m_ExtrapolationTimer.IsRunning)
             {
-                m_Transform.position += m_ExtrapolationState.position;
+                m_Transform.position += m_ExtrapolationState.position * Time.deltaTime;
             }
         }
 
@@ -439,8 +439,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 if (m_ExtrapolationState.position != default)
                     latest = m_ExtrapolationState;
 
-                // This is a per-step offset, not a target position. With velocity (10,0,0),
-                // latency 0.1 and multiplier 1.2, the offset is 10 × 1.12 = (11.2,0,0).
+                // This is a velocity, applied over each step's time, not a target position. With
+                // velocity (10,0,0), latency 0.1 and multiplier 1.2, it is 10 × 1.12 = (11.2,0,0).
                 Vector3 position = latest.velocity * (1 + latency * m_ExtrapolationMultiplier);
 
                 m_ExtrapolationState.position = position;
