@@ -377,7 +377,9 @@ namespace FenmeVio.UltraSeatingController.RCCP
             }
 
             float clampedRTT = Mathf.Clamp(m_CurrentRTT, 0.05f, 0.2f);
-            Smooth(previousTransformState, AnticipatedState, clampedRTT);
+            // Only a new state starts a smoothing; while one runs the two states are equal.
+            if (!previousTransformState.Equals(AnticipatedState))
+                Smooth(previousTransformState, AnticipatedState, clampedRTT);
 
             for (uint i = 0; i < m_Wheels.Length; i++)
             {

@@ -438,7 +438,9 @@ namespace FenmeVio.UltraSeatingController.RCCP
             // Clamp between 50ms and 200ms
             float smoothingTimeInSeconds = Mathf.Clamp(m_CurrentRTT, 0.05f, 0.2f);
 
-            m_AnticipatedNetworkTransform.Smooth(previousTransformState, m_AnticipatedNetworkTransform.AnticipatedState, smoothingTimeInSeconds);
+            // Only a new state starts a smoothing; while one runs the two states are equal.
+            if (!previousTransformState.Equals(m_AnticipatedNetworkTransform.AnticipatedState))
+                m_AnticipatedNetworkTransform.Smooth(previousTransformState, m_AnticipatedNetworkTransform.AnticipatedState, smoothingTimeInSeconds);
 
             for (uint i = 0; i < m_Wheels.Length; i++)
             {
