@@ -30,8 +30,8 @@ public partial class RCCP_NetworkInputs : NetworkBehaviour
     }
 
     /// <summary>
-    /// Light key handlers are hooked only on a non-server owner and unhooked in OnLostOwnership. A
-    /// host never subscribes here.
+    /// Light key handlers are hooked only on a non-server owner and unhooked in OnLostOwnership or
+    /// at despawn. A host never subscribes here.
     /// </summary>
     public override void OnGainedOwnership()
     {
@@ -67,6 +67,12 @@ public partial class RCCP_NetworkInputs : NetworkBehaviour
         LeftIndicatorLightsOn.OnValueChanged -= LeftIndicatorChanged;
         RightIndicatorLightsOn.OnValueChanged -= RightIndicatorChanged;
         AllIndicatorLightsOn.OnValueChanged -= AllIndicatorLightsChanged;
+
+        RCCP_InputManager.OnPressedLowBeamLights -= OnLowBeamPressed;
+        RCCP_InputManager.OnPressedHighBeamLights -= OnHighBeamPressed;
+        RCCP_InputManager.OnPressedLeftIndicatorLights -= OnLeftIndicatorPressed;
+        RCCP_InputManager.OnPressedRightIndicatorLights -= OnRightIndicatorPressed;
+        RCCP_InputManager.OnPressedIndicatorLights -= OnAllIndicatorPressed;
     }
 
     private void AllIndicatorLightsChanged(bool a, bool newValue)

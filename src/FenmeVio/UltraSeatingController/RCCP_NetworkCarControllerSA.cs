@@ -176,6 +176,12 @@ namespace FenmeVio.UltraSeatingController
             LeftIndicatorLightsOn.OnValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= HandleLowBeamPressed;
+            RCCP_InputManager.OnPressedHighBeamLights -= HandleHighBeamPressed;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= HandleLeftIndicatorPressed;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= HandleRightIndicatorPressed;
+            RCCP_InputManager.OnPressedIndicatorLights -= HandleAllIndicatorPressed;
         }
 
         private void OnSpeedChanged(float oldSpeed, float newSpeed)

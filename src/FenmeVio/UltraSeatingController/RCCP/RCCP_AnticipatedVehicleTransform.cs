@@ -319,6 +319,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnAuthoritativeValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnAuthoritativeValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnAuthoritativeValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= OnPressedLowBeamLights;
+            RCCP_InputManager.OnPressedHighBeamLights -= OnPressedHighBeamLights;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= OnPressedLeftIndicatorLights;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= OnPressedRightIndicatorLights;
+            RCCP_InputManager.OnPressedIndicatorLights -= OnPressedIndicatorLights;
         }
 
         public override void OnLostOwnership()

@@ -164,8 +164,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
         }
 
         /// <summary>
-        /// Only variable callbacks are removed here. The light-button events are removed in
-        /// OnLostOwnership.
+        /// Variable callbacks are removed here, and the light-button events too, as a car can
+        /// despawn while still owned. They are otherwise removed in OnLostOwnership.
         /// </summary>
         public override void OnNetworkDespawn()
         {
@@ -178,6 +178,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= OnLowBeamPressed;
+            RCCP_InputManager.OnPressedHighBeamLights -= OnHighBeamPressed;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= OnLeftIndicatorPressed;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= OnRightIndicatorPressed;
+            RCCP_InputManager.OnPressedIndicatorLights -= OnAllIndicatorPressed;
         }
 
         #endregion

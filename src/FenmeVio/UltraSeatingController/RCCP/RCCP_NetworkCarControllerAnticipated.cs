@@ -186,6 +186,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnAuthoritativeValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnAuthoritativeValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnAuthoritativeValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= OnLowBeamPressed;
+            RCCP_InputManager.OnPressedHighBeamLights -= OnHighBeamPressed;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= OnLeftIndicatorPressed;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= OnRightIndicatorPressed;
+            RCCP_InputManager.OnPressedIndicatorLights -= OnAllIndicatorPressed;
         }
 
         public override void OnLostOwnership()

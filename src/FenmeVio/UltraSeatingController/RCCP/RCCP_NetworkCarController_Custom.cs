@@ -197,6 +197,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnAuthoritativeValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnAuthoritativeValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnAuthoritativeValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= HandleLowBeamPressed;
+            RCCP_InputManager.OnPressedHighBeamLights -= HandleHighBeamPressed;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= HandleLeftIndicatorPressed;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= HandleRightIndicatorPressed;
+            RCCP_InputManager.OnPressedIndicatorLights -= HandleAllIndicatorPressed;
         }
 
         public override void OnLostOwnership()

@@ -256,6 +256,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnAuthoritativeValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnAuthoritativeValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnAuthoritativeValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= OnPressedLowBeamLights;
+            RCCP_InputManager.OnPressedHighBeamLights -= OnPressedHighBeamLights;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= OnPressedLeftIndicatorLights;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= OnPressedRightIndicatorLights;
+            RCCP_InputManager.OnPressedIndicatorLights -= OnPressedIndicatorLights;
         }
 
         private void OnSpeedChanged(float oldSpeed, float newSpeed)
