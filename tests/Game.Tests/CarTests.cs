@@ -246,6 +246,83 @@ namespace Game.Tests
             Assert.Equal((0.3f, 0.7f, 0.9f), (Inputs("CarSync").throttleInput, Inputs("CarSync").brakeInput, Inputs("CarSync").steerInput));
         }
 
+        /// <summary>A copy of a car put out later, 8 m north of the row, facing north: given to client 1, or with a wheel
+        /// list naming the wheel colliders, which carry no AnticipatedNetworkTransform.</summary>
+        static GameObject PutOut(string car, string component, ulong? owner, bool wheelColliders = false)
+        {
+            GameObject copy = UnityEngine.Object.Instantiate(Car(car), Car(car).transform.position + new Vector3(0, 0, 8), Quaternion.identity);
+            if (wheelColliders) Set(Net(copy, component), "m_Wheels", copy.GetComponentsInChildren<WheelCollider>().Select(w => w.transform).ToArray());
+            if (owner.HasValue) copy.GetComponent<NetworkObject>().SpawnWithOwnership(owner.Value);
+            else copy.GetComponent<NetworkObject>().Spawn();
+            return copy;
+        }
+
+        static Component Net(GameObject car, string component) => car.GetComponents<Component>().Single(c => c.GetType().Name == component);
+
+        [Theory]
+        [InlineData("CarBase", "RCCP_NetworkCarController")]
+        [InlineData("CarAnticipated", "RCCP_NetworkCarControllerAnticipated")]
+        [InlineData("CarCustom", "RCCP_NetworkCarController_Custom")]
+        public void ACarPutOutForAClientStaysWhereItWasPutUntilItsDriverSendsAPose(string car, string component)
+        {
+            using var run = Start("StartHostGame");
+            run.Run("connect");
+            GameObject copy = PutOut(car, component, 1);
+            Vector3 put = copy.transform.position;
+            run.Host.Wait(0.3f);
+            Assert.True(Vector3.Distance(put, copy.transform.position) < 0.01f && copy.transform.rotation.Equals(Quaternion.identity), copy.transform.position + " " + copy.transform.rotation);
+        }
+
+        [Theory]
+        [InlineData("CarAnticipated", "RCCP_NetworkCarControllerAnticipated")]
+        [InlineData("CarCustom", "RCCP_NetworkCarController_Custom")]
+        [InlineData("CarTransform", "RCCP_AnticipatedVehicleTransform")]
+        public void ACarWhoseWheelsHaveNoNetworkTransformDrives(string car, string component)
+        {
+            using var run = Start("StartHostGame");
+            GameObject copy = PutOut(car, component, null, wheelColliders: true);
+            float z = copy.transform.position.z;
+            run.Run("axis Vertical 1");
+            run.Host.Wait(0.5f);
+            Assert.DoesNotContain(run.Log, l => l.StartsWith("Exception"));
+            Assert.True(copy.transform.position.z - z > 0.5f);
+        }
+
+        /// <summary>The full anticipated transform: the host's copy commits its pose from spawn, and once a client drives the
+        /// car the server drives its copy by the inputs that client sends.</summary>
+        [Fact]
+        public void TheAnticipatedTransformCarCommitsItsPoseAndAClientsInputsDriveTheServersCopy()
+        {
+            using var run = Start("StartHostGame");
+            var transformCar = Car("CarTransform").GetComponent<RCCP_AnticipatedVehicleTransform>();
+            Assert.True(transformCar.CanCommitToTransform);
+            run.Run("connect");
+            run.Run("call CarTransform(Clone) NetworkObject.ChangeOwnership 1");
+            Vector3 start = transformCar.transform.position;
+            run.Run("call CarTransform(Clone) RCCP_AnticipatedVehicleTransform.TransmitInputsRpc 1 0 0.5 0 0 0");
+            run.Host.Wait(1f);
+            Assert.Equal((1f, 0.5f), (Inputs("CarTransform").throttleInput, Inputs("CarTransform").steerInput));
+            Assert.True(transformCar.transform.position.z - start.z > 2f && transformCar.transform.position.x - start.x > 0.2f, (transformCar.transform.position - start).ToString());
+        }
+
+        /// <summary>A client's input that took 0.1 s to reach the server: the server carries the car on by its velocity over
+        /// that time, not by a velocity's worth each frame.</summary>
+        [Fact]
+        public void TheServerExtrapolatesAClientsCarByItsVelocityOverTime()
+        {
+            using var run = Start("StartHostGame");
+            var predicted = Car("CarPredicted").GetComponent<RCCP_NetworkCarController_SA_Predicted>();
+            run.Run("connect");
+            run.Run("call CarPredicted(Clone) NetworkObject.ChangeOwnership 1");
+            run.Run("call CarPredicted(Clone) RCCP_NetworkCarController_SA_Predicted.SendToServerRpc {\"tick\":100,\"throttleInput\":1}");
+            run.Host.Wait(1f);
+            Vector3 start = predicted.transform.position;
+            double sent = NetworkManager.Singleton.ServerTime.Time - 0.1;
+            Rpc(predicted, "SendToServerRpc", new RCCP_NetworkCarController_SA_Predicted.InputPayload { tick = 200, timestamp = sent, throttleInput = 1 });
+            run.Host.Wait(0.5f);
+            Assert.InRange(Vector3.Distance(start, predicted.transform.position), 3f, 30f);
+        }
+
         /// <summary>The host checks the server's state a tick back against its own prediction for that tick: past 5 m across or
         /// 10 m up or down it snaps the car to the server's state.</summary>
         [Theory]

@@ -101,6 +101,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 m_NetworkedHandbrakeInput.Anticipate(inputs.handbrakeInput);
                 m_NetworkedClutchInput.Anticipate(inputs.clutchInput);
                 m_NetworkedNosInput.Anticipate(inputs.nosInput);
+                if (!IsServer)
+                    TransmitInputsRpc(inputs.throttleInput, inputs.brakeInput, inputs.steerInput, inputs.handbrakeInput, inputs.clutchInput, inputs.nosInput);
 
                 m_Input.OverrideInputs(new RCCP_Inputs()
                 {
@@ -241,15 +243,17 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
         public override void OnNetworkSpawn()
         {
+            base.OnNetworkSpawn();
+
             m_IsServerAuthoritative = AuthorityMode == AuthorityModes.Server;
+
+            if (m_WheelAnticipatedNetworkTransforms == null)
+                m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
 
             for (int i = 0; i < m_Wheels.Length; i++)
             {
                 if (m_Wheels[i] != null && m_Wheels[i].TryGetComponent<AnticipatedNetworkTransform>(out AnticipatedNetworkTransform anticipatedNetworkTransform))
                 {
-                    if (m_WheelAnticipatedNetworkTransforms == null)
-                        m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
-
                     m_WheelAnticipatedNetworkTransforms[i] = anticipatedNetworkTransform;
                 }
             }
@@ -307,12 +311,20 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
         public override void OnNetworkDespawn()
         {
+            base.OnNetworkDespawn();
+
             // Unsubscribe from network variable changes
             LowBeamLightsOn.OnAuthoritativeValueChanged -= LowBeamChanged;
             HighBeamLightsOn.OnAuthoritativeValueChanged -= HighBeamChanged;
             LeftIndicatorLightsOn.OnAuthoritativeValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnAuthoritativeValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnAuthoritativeValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= OnPressedLowBeamLights;
+            RCCP_InputManager.OnPressedHighBeamLights -= OnPressedHighBeamLights;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= OnPressedLeftIndicatorLights;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= OnPressedRightIndicatorLights;
+            RCCP_InputManager.OnPressedIndicatorLights -= OnPressedIndicatorLights;
         }
 
         public override void OnLostOwnership()
@@ -371,7 +383,9 @@ namespace FenmeVio.UltraSeatingController.RCCP
             }
 
             float clampedRTT = Mathf.Clamp(m_CurrentRTT, 0.05f, 0.2f);
-            Smooth(previousTransformState, AnticipatedState, clampedRTT);
+            // Only a new state starts a smoothing; while one runs the two states are equal.
+            if (!previousTransformState.Equals(AnticipatedState))
+                Smooth(previousTransformState, AnticipatedState, clampedRTT);
 
             for (uint i = 0; i < m_Wheels.Length; i++)
             {
@@ -382,11 +396,21 @@ namespace FenmeVio.UltraSeatingController.RCCP
             }
         }
 
-        [Rpc(SendTo.NotMe)]
+        [Rpc(SendTo.NotMe, RequireOwnership = true)]
         public void TransmitInputsRpc(float throttle, float brake, float steer, float handbrake, float clutch, float nos)
         {
             if (NetworkManager == null || !NetworkManager.IsListening)
                 return;
+
+            if (IsServer)
+            {
+                m_NetworkedThrottleInput.AuthoritativeValue = throttle;
+                m_NetworkedBrakeInput.AuthoritativeValue = brake;
+                m_NetworkedSteerInput.AuthoritativeValue = steer;
+                m_NetworkedHandbrakeInput.AuthoritativeValue = handbrake;
+                m_NetworkedClutchInput.AuthoritativeValue = clutch;
+                m_NetworkedNosInput.AuthoritativeValue = nos;
+            }
 
             ApplyInputs(new RCCP_Inputs()
             {

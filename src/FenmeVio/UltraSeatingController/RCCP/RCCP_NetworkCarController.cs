@@ -164,8 +164,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
         }
 
         /// <summary>
-        /// Only variable callbacks are removed here. The light-button events are removed in
-        /// OnLostOwnership.
+        /// Variable callbacks are removed here, and the light-button events too, as a car can
+        /// despawn while still owned. They are otherwise removed in OnLostOwnership.
         /// </summary>
         public override void OnNetworkDespawn()
         {
@@ -178,6 +178,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= OnLowBeamPressed;
+            RCCP_InputManager.OnPressedHighBeamLights -= OnHighBeamPressed;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= OnLeftIndicatorPressed;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= OnRightIndicatorPressed;
+            RCCP_InputManager.OnPressedIndicatorLights -= OnAllIndicatorPressed;
         }
 
         #endregion
@@ -389,7 +395,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 if (m_Rigidbody != null)
                     m_Rigidbody.isKinematic = true; // don't apply physics affects to remote cars, for clients.
 
-                if(IsServer)
+                // The owner's pose is applied once the owner has written one (a rotation is never all zero).
+                if(IsServer && !m_OwnerRotation.Value.Equals(default(Quaternion)))
                 {
                     // Server maintains the authoratative position for all vehicles.
                     m_Transform.SetPositionAndRotation(m_OwnerPosition.Value, m_OwnerRotation.Value);

@@ -109,13 +109,13 @@ namespace FenmeVio.UltraSeatingController.RCCP
         {
             m_IsServerAuthoritative = TryGetComponent(out m_AnticipatedNetworkTransform) && m_AnticipatedNetworkTransform.AuthorityMode == NetworkTransform.AuthorityModes.Server;
 
+            if (m_WheelAnticipatedNetworkTransforms == null)
+                m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
+
             for (int i = 0; i < m_Wheels.Length; i++)
             {
                 if (m_Wheels[i] != null && m_Wheels[i].TryGetComponent(out AnticipatedNetworkTransform wheelNetTransform))
                 {
-                    if (m_WheelAnticipatedNetworkTransforms == null)
-                        m_WheelAnticipatedNetworkTransforms = new AnticipatedNetworkTransform[m_Wheels.Length];
-
                     m_WheelAnticipatedNetworkTransforms[i] = wheelNetTransform;
                 }
             }
@@ -186,6 +186,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnAuthoritativeValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnAuthoritativeValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnAuthoritativeValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= OnLowBeamPressed;
+            RCCP_InputManager.OnPressedHighBeamLights -= OnHighBeamPressed;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= OnLeftIndicatorPressed;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= OnRightIndicatorPressed;
+            RCCP_InputManager.OnPressedIndicatorLights -= OnAllIndicatorPressed;
         }
 
         public override void OnLostOwnership()
@@ -332,9 +338,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             m_NetworkLinearVelocity.Anticipate(m_Rigidbody.linearVelocity);
             m_NetworkAngularVelocity.Anticipate(m_Rigidbody.angularVelocity);
 
-            // body
-            m_AnticipatedNetworkTransform.AnticipateMove(m_OwnerPosition.Value);
-            m_AnticipatedNetworkTransform.AnticipateRotate(m_OwnerRotation.Value);
+            // body, once the owner has written its pose
+            if (!m_OwnerRotation.Value.Equals(new Quaternion(0, 0, 0, 0)))
+            {
+                m_AnticipatedNetworkTransform.AnticipateMove(m_OwnerPosition.Value);
+                m_AnticipatedNetworkTransform.AnticipateRotate(m_OwnerRotation.Value);
+            }
 
             // wheels
             if (m_WheelData.Count == m_Wheels.Length)
@@ -435,7 +444,9 @@ namespace FenmeVio.UltraSeatingController.RCCP
             // Clamp between 50ms and 200ms
             float smoothingTimeInSeconds = Mathf.Clamp(m_CurrentRTT, 0.05f, 0.2f);
 
-            m_AnticipatedNetworkTransform.Smooth(previousTransformState, m_AnticipatedNetworkTransform.AnticipatedState, smoothingTimeInSeconds);
+            // Only a new state starts a smoothing; while one runs the two states are equal.
+            if (!previousTransformState.Equals(m_AnticipatedNetworkTransform.AnticipatedState))
+                m_AnticipatedNetworkTransform.Smooth(previousTransformState, m_AnticipatedNetworkTransform.AnticipatedState, smoothingTimeInSeconds);
 
             for (uint i = 0; i < m_Wheels.Length; i++)
             {

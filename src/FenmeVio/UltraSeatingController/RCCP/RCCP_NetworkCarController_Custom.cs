@@ -120,11 +120,11 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
         public override void OnNetworkSpawn()
         {
+            m_WheelAnticipatedNetworkTransforms ??= new AnticipatedNetworkTransform[m_Wheels.Length];
             for (int i = 0; i < m_Wheels.Length; i++)
             {
                 if (m_Wheels[i] != null && m_Wheels[i].TryGetComponent(out AnticipatedNetworkTransform anticipatedNetworkTransform))
                 {
-                    m_WheelAnticipatedNetworkTransforms ??= new AnticipatedNetworkTransform[m_Wheels.Length];
                     m_WheelAnticipatedNetworkTransforms[i] = anticipatedNetworkTransform;
                 }
             }
@@ -134,6 +134,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 m_NetworkedSpeed.AuthoritativeValue = m_CarController.speed;
                 m_NetworkedEngineRPM.AuthoritativeValue = m_CarController.engineRPM;
                 m_NetworkedCurrentGear.AuthoritativeValue = m_CarController.currentGear;
+                m_NetworkedPosition.AuthoritativeValue = m_Transform.position;
+                m_NetworkedRotation.AuthoritativeValue = m_Transform.rotation;
             }
             else
             {
@@ -195,6 +197,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             LeftIndicatorLightsOn.OnAuthoritativeValueChanged -= LeftIndicatorChanged;
             RightIndicatorLightsOn.OnAuthoritativeValueChanged -= RightIndicatorChanged;
             AllIndicatorLightsOn.OnAuthoritativeValueChanged -= AllIndicatorLightsChanged;
+
+            RCCP_InputManager.OnPressedLowBeamLights -= HandleLowBeamPressed;
+            RCCP_InputManager.OnPressedHighBeamLights -= HandleHighBeamPressed;
+            RCCP_InputManager.OnPressedLeftIndicatorLights -= HandleLeftIndicatorPressed;
+            RCCP_InputManager.OnPressedRightIndicatorLights -= HandleRightIndicatorPressed;
+            RCCP_InputManager.OnPressedIndicatorLights -= HandleAllIndicatorPressed;
         }
 
         public override void OnLostOwnership()
@@ -329,9 +337,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
             m_CarController.engineRPM = m_NetworkedEngineRPM.Value;
             m_CarController.currentGear = m_NetworkedCurrentGear.Value;
 
-            // Anticipate network variables to keep server state snappy
-            m_NetworkedPosition.Anticipate(m_OwnerPosition.Value);
-            m_NetworkedRotation.Anticipate(m_OwnerRotation.Value);
+            // Anticipate network variables to keep server state snappy, once the owner has written its pose
+            if (!m_OwnerRotation.Value.Equals(new Quaternion(0, 0, 0, 0)))
+            {
+                m_NetworkedPosition.Anticipate(m_OwnerPosition.Value);
+                m_NetworkedRotation.Anticipate(m_OwnerRotation.Value);
+            }
 
             if (m_WheelData.Count == m_Wheels.Length)
             {
