@@ -185,7 +185,10 @@ namespace IxroTro
         private void CompleteJobs()
         {
             // The list holds every handle scheduled this step; it is cleared after completion so
-            // the same handle is never completed twice.
+            // the same handle is never completed twice. A second controller, removed in Awake,
+            // never creates it.
+            if (!_jobHandles.IsCreated)
+                return;
             for (int i = 0; i < _jobHandles.Length; i++)
             {
                 _jobHandles[i].Complete();

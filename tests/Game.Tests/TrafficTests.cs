@@ -223,6 +223,19 @@ namespace Game.Tests
         }
     
         [Fact]
+        public void ASecondControllerRemovesItselfWithoutAnError()
+        {
+            using var run = Start("StartHostGame");
+            TrafficController first = TrafficController.Instance;
+            int logged = run.Log.Count;
+            TrafficController second = new GameObject("TrafficController").AddComponent<TrafficController>();
+            run.Host.Frame();
+            Assert.True(second == null);
+            Assert.Same(first, TrafficController.Instance);
+            Assert.DoesNotContain(run.Log.Skip(logged), l => l.StartsWith("Exception"));
+        }
+
+        [Fact]
         public void SpawnPointsScoreOnlyFromTheMinimumToTheMaximumDistanceWithAWayOnBestAheadAtMidRange()
         {
             float[] at = { 49f, 50f, 150f, 300f, 301f, -150f, 150f };
