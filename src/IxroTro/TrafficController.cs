@@ -282,9 +282,10 @@ namespace IxroTro
             // Call obstacle checks after navigation logic
             CheckForObstacles(vehicle);
 
-            // This runs after the mode-specific speed is set and overwrites it whenever the
-            // vehicle has a current waypoint.
-            UpdateDesiredSpeed(vehicle);
+            // Only waypoint following takes its speed from the current waypoint here; the chase
+            // and follow modes keep the speed they set above.
+            if (vehicle.navigationMode == NavigationMode.FollowWaypoints)
+                UpdateDesiredSpeed(vehicle);
             CalculateInputs(vehicle);
         }
 

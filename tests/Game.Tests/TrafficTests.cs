@@ -223,6 +223,20 @@ namespace Game.Tests
         }
     
         [Fact]
+        public void ACarFollowingATargetSlowsWithTheDistanceAndStaysShortOfIt()
+        {
+            using var run = Start("StartHostGame");
+            TrafficVehicle car = Drive(run, "Loop_0");
+            Transform leader = new GameObject("Leader").transform;
+            leader.position = car.transform.position + car.transform.forward * 20f;
+            car.targetChase = leader;
+            car.navigationMode = TrafficController.NavigationMode.FollowTarget;
+            float closest = 20f;
+            Assert.False(run.Host.RunUntil(() => (closest = Mathf.Min(closest, Flat(car.transform.position, leader.position))) < 3f, 6));
+            Assert.True(closest < 8f);
+        }
+
+        [Fact]
         public void ASecondControllerRemovesItselfWithoutAnError()
         {
             using var run = Start("StartHostGame");
