@@ -55,13 +55,13 @@ namespace IxroTro
             debugPlayers = new List<FenmeVio.UltraGameCore.CharacterController.Character.CharacterLocomotionSAPredicted>();
 
         /// <summary>
-        /// Squared thresholds let distance checks skip a square root. They are computed once in the
-        /// constructor from the field values at that moment.
+        /// Squared thresholds let distance checks skip a square root. They are computed once in
+        /// Awake, after the inspector values have loaded.
         /// </summary>
-        private readonly float sqrSpawnRadius;
-        private readonly float sqrDespawnDistance;
-        private readonly float sqrMinSpawnDistance;
-        private readonly float sqrMinVehicleDistance;
+        private float sqrSpawnRadius;
+        private float sqrDespawnDistance;
+        private float sqrMinSpawnDistance;
+        private float sqrMinVehicleDistance;
         private Transform cachedTransform;
         private float lastGlobalSpawnTime;
         private readonly Vector3 DefaultForward = Vector3.forward;
@@ -87,17 +87,13 @@ namespace IxroTro
 
         public IReadOnlyList<PoolConfigObject> GetPooledPrefabs() => pooledPrefabsList.AsReadOnly();
 
-        public TrafficManager()
+        private void Awake()
         {
+            cachedTransform = transform;
             sqrSpawnRadius = spawnRadius * spawnRadius;
             sqrDespawnDistance = despawnDistance * despawnDistance;
             sqrMinSpawnDistance = minSpawnDistanceFromPlayer * minSpawnDistanceFromPlayer;
             sqrMinVehicleDistance = minSpawnDistanceBetweenVehicles * minSpawnDistanceBetweenVehicles;
-        }
-
-        private void Awake()
-        {
-            cachedTransform = transform;
 
             if (Instance != null && Instance != this)
             {

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using IxroTro;
 using Unity.Collections;
 using Unity.Jobs;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using static Game.Tests.OnlineTests;
 using Object = UnityEngine.Object;
@@ -101,6 +103,28 @@ namespace Game.Tests
             run.Run("call NetworkManager CustomNetworkManager.Shutdown false");
             Assert.Equal(5, run.Log.Count(l => l.StartsWith("Force despawning traffic object: ")));
             Assert.Empty(Pooled());
+        }
+
+        [Fact]
+        public void CarsSpawnAndGoWithinTheDistancesSetOnTheManager()
+        {
+            using var run = new GameRun();
+            MethodInfo online = typeof(GameHost.Scenes).GetMethod("Online", BindingFlags.NonPublic | BindingFlags.Static);
+            SceneManager.RegisterScene("Online", () =>
+            {
+                online.Invoke(null, null);
+                TrafficManager manager = GameObject.Find("TrafficManager").GetComponent<TrafficManager>();
+                manager.spawnRadius = 100f;
+                manager.despawnDistance = 150f;
+            });
+            run.Run("click LoginCanvas/SceneButtons/LoadMainMenu");
+            run.Host.Wait(0.1f);
+            run.Run("click MainMenuCanvas/NetworkButtons/StartHostGame");
+            Vector3 player = new Vector3(0, 0, 5);
+            RunUntilCars(run, 3, car => Assert.InRange(Flat(car.transform.position, player), 50f, 100f));
+            Player(0).transform.position = new Vector3(0, 0, 200);
+            run.Host.Wait(0.5f);
+            Assert.Empty(Cars());
         }
 
         [Theory]
