@@ -75,16 +75,27 @@ namespace Game.Tests
         }
 
         [Theory]
-        [InlineData("Google")]
-        [InlineData("Discord")]
-        public void ProviderSignInOpensMainMenuWithThatAccount(string provider)
+        [InlineData("Google", false)]
+        [InlineData("Discord", false)]
+        [InlineData("Google", true)]
+        public void ProviderSignInOpensMainMenuWithThatAccount(string provider, bool notJsonFirst)
         {
             using var run = new GameRun();
             TextWriter console = Console.Out;
             var printed = new StringWriter();
             Console.SetOut(printed);
-            try { run.Run($"click {L}{provider}Button"); }
-            finally { Console.SetOut(console); }
+            // While the sign-in is pending, the first poll gets a page that is not JSON.
+            if (notJsonFirst) Environment.SetEnvironmentVariable("WEB_BASE_URL", backend.Url + "/broken.php?");
+            try
+            {
+                run.Run($"click {L}{provider}Button");
+                if (notJsonFirst) run.Host.Wait(1);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Environment.SetEnvironmentVariable("WEB_BASE_URL", backend.Url);
+            }
             string url = Regex.Match(printed.ToString(), @"\[OpenURL\] (\S+)").Groups[1].Value;
             Assert.StartsWith($"https://login.example/auth/oauth/{provider.ToLowerInvariant()}?redirect=", url);
 

@@ -55,8 +55,8 @@ namespace IxroTro.LoginSystem
             form.AddField("action", "checkOAuthStatus");
             form.AddField("session", sessionId);
 
-            // Ends only when a token arrives. Failed requests and empty answers wait 2 seconds and
-            // retry, which is about 30 requests a minute.
+            // Ends only when a token arrives. Failed requests and empty or unreadable answers wait
+            // 2 seconds and retry, which is about 30 requests a minute.
             while (true)
             {
                 using (UnityWebRequest www = UnityWebRequest.Post("https://games.example/crime-city/php/oauth.php", form))
@@ -67,9 +67,17 @@ namespace IxroTro.LoginSystem
                     {
                         string response = www.downloadHandler.text;
                         Debug.Log("[OAuth] Received response.");
-                        TokenResponse tokenResponse = JsonUtility.FromJson<TokenResponse>(response);
+                        TokenResponse tokenResponse = null;
+                        try
+                        {
+                            tokenResponse = JsonUtility.FromJson<TokenResponse>(response);
+                        }
+                        catch (ArgumentException)
+                        {
+                            // Not JSON: polled again like an empty answer.
+                        }
                         
-                        if (tokenResponse.success && !string.IsNullOrEmpty(tokenResponse.token))
+                        if (tokenResponse != null && tokenResponse.success && !string.IsNullOrEmpty(tokenResponse.token))
                         {
                             Debug.Log("[OAuth] Received valid token");
                             // Same key as Login's TokenKey. Until UserId and UserEmail are also
