@@ -186,6 +186,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void OlderPanelSendsRightAfterSigningIn()
+        {
+            backend.Register("lena");
+            backend.Register("mona");
+            using var run = new GameRun();
+            LogIn(run, "lena", "pw");
+            TwoFactor(run);
+            Assert.True(run.Host.RunUntil(() => SceneManager.GetActiveScene().name == "Main Menu"));
+            run.Host.Wait(0.1f);
+            Submit(run, Older + "SendButton", "UserName", "mona");
+            Assert.True(run.Host.RunUntil(() => run.Logged("Friend request sent successfully!")));
+        }
+
+        [Fact]
         public void LoginScreenRefusesMissingOrWrongInput()
         {
             backend.Register("reto");

@@ -29,8 +29,13 @@ namespace IxroTro.LoginSystem
             friendsManager = FindObjectOfType<FriendsManager>();
             sendFriendRequestButton.onClick.AddListener(SendFriendRequest);
 
-            // Subscribe to the OnPlayerDataFetched event
+            // Subscribe to the OnPlayerDataFetched event; after a sign-in on the Login screen the
+            // data is already fetched before this scene starts.
             PlayerDataManager.Instance.OnPlayerDataFetched += OnPlayerDataFetched;
+            if (PlayerDataManager.Instance.IsDataFetched)
+            {
+                OnPlayerDataFetched();
+            }
         }
 
         private void OnDestroy()
@@ -44,8 +49,8 @@ namespace IxroTro.LoginSystem
 
         private void OnPlayerDataFetched()
         {
-            // Login is inferred only from this event; nothing here ever sets the flag back to
-            // false.
+            // Login is inferred only from fetched player data; nothing here ever sets the flag
+            // back to false.
             isLoggedIn = true;
             FetchFriendRequests();
         }
