@@ -185,7 +185,10 @@ namespace IxroTro
         private void CompleteJobs()
         {
             // The list holds every handle scheduled this step; it is cleared after completion so
-            // the same handle is never completed twice.
+            // the same handle is never completed twice. A second controller, removed in Awake,
+            // never creates it.
+            if (!_jobHandles.IsCreated)
+                return;
             for (int i = 0; i < _jobHandles.Length; i++)
             {
                 _jobHandles[i].Complete();
@@ -279,9 +282,10 @@ namespace IxroTro
             // Call obstacle checks after navigation logic
             CheckForObstacles(vehicle);
 
-            // This runs after the mode-specific speed is set and overwrites it whenever the
-            // vehicle has a current waypoint.
-            UpdateDesiredSpeed(vehicle);
+            // Only waypoint following takes its speed from the current waypoint here; the chase
+            // and follow modes keep the speed they set above.
+            if (vehicle.navigationMode == NavigationMode.FollowWaypoints)
+                UpdateDesiredSpeed(vehicle);
             CalculateInputs(vehicle);
         }
 

@@ -75,16 +75,27 @@ namespace Game.Tests
         }
 
         [Theory]
-        [InlineData("Google")]
-        [InlineData("Discord")]
-        public void ProviderSignInOpensMainMenuWithThatAccount(string provider)
+        [InlineData("Google", false)]
+        [InlineData("Discord", false)]
+        [InlineData("Google", true)]
+        public void ProviderSignInOpensMainMenuWithThatAccount(string provider, bool notJsonFirst)
         {
             using var run = new GameRun();
             TextWriter console = Console.Out;
             var printed = new StringWriter();
             Console.SetOut(printed);
-            try { run.Run($"click {L}{provider}Button"); }
-            finally { Console.SetOut(console); }
+            // While the sign-in is pending, the first poll gets a page that is not JSON.
+            if (notJsonFirst) Environment.SetEnvironmentVariable("WEB_BASE_URL", backend.Url + "/broken.php?");
+            try
+            {
+                run.Run($"click {L}{provider}Button");
+                if (notJsonFirst) run.Host.Wait(1);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Environment.SetEnvironmentVariable("WEB_BASE_URL", backend.Url);
+            }
             string url = Regex.Match(printed.ToString(), @"\[OpenURL\] (\S+)").Groups[1].Value;
             Assert.StartsWith($"https://login.example/auth/oauth/{provider.ToLowerInvariant()}?redirect=", url);
 
@@ -172,6 +183,20 @@ namespace Game.Tests
             Assert.True(jills.Host.RunUntil(() => jills.Run($"show {Older}Content").StartsWith("Name: kurt")));
             jills.Run($"click {Older}Content/FriendRequestItem(Clone)/RejectButton");
             Assert.True(jills.Host.RunUntil(() => jills.Logged("Friend request rejected successfully!") && jills.Run($"show {Older}Content") == ""));
+        }
+
+        [Fact]
+        public void OlderPanelSendsRightAfterSigningIn()
+        {
+            backend.Register("lena");
+            backend.Register("mona");
+            using var run = new GameRun();
+            LogIn(run, "lena", "pw");
+            TwoFactor(run);
+            Assert.True(run.Host.RunUntil(() => SceneManager.GetActiveScene().name == "Main Menu"));
+            run.Host.Wait(0.1f);
+            Submit(run, Older + "SendButton", "UserName", "mona");
+            Assert.True(run.Host.RunUntil(() => run.Logged("Friend request sent successfully!")));
         }
 
         [Fact]

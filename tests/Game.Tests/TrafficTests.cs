@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using IxroTro;
 using Unity.Collections;
 using Unity.Jobs;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using static Game.Tests.OnlineTests;
 using Object = UnityEngine.Object;
@@ -101,6 +103,28 @@ namespace Game.Tests
             run.Run("call NetworkManager CustomNetworkManager.Shutdown false");
             Assert.Equal(5, run.Log.Count(l => l.StartsWith("Force despawning traffic object: ")));
             Assert.Empty(Pooled());
+        }
+
+        [Fact]
+        public void CarsSpawnAndGoWithinTheDistancesSetOnTheManager()
+        {
+            using var run = new GameRun();
+            MethodInfo online = typeof(GameHost.Scenes).GetMethod("Online", BindingFlags.NonPublic | BindingFlags.Static);
+            SceneManager.RegisterScene("Online", () =>
+            {
+                online.Invoke(null, null);
+                TrafficManager manager = GameObject.Find("TrafficManager").GetComponent<TrafficManager>();
+                manager.spawnRadius = 100f;
+                manager.despawnDistance = 150f;
+            });
+            run.Run("click LoginCanvas/SceneButtons/LoadMainMenu");
+            run.Host.Wait(0.1f);
+            run.Run("click MainMenuCanvas/NetworkButtons/StartHostGame");
+            Vector3 player = new Vector3(0, 0, 5);
+            RunUntilCars(run, 3, car => Assert.InRange(Flat(car.transform.position, player), 50f, 100f));
+            Player(0).transform.position = new Vector3(0, 0, 200);
+            run.Host.Wait(0.5f);
+            Assert.Empty(Cars());
         }
 
         [Theory]
@@ -222,6 +246,33 @@ namespace Game.Tests
             Assert.Equal(0f, car.waitingAtWaypoint);
         }
     
+        [Fact]
+        public void ACarFollowingATargetSlowsWithTheDistanceAndStaysShortOfIt()
+        {
+            using var run = Start("StartHostGame");
+            TrafficVehicle car = Drive(run, "Loop_0");
+            Transform leader = new GameObject("Leader").transform;
+            leader.position = car.transform.position + car.transform.forward * 20f;
+            car.targetChase = leader;
+            car.navigationMode = TrafficController.NavigationMode.FollowTarget;
+            float closest = 20f;
+            Assert.False(run.Host.RunUntil(() => (closest = Mathf.Min(closest, Flat(car.transform.position, leader.position))) < 3f, 6));
+            Assert.True(closest < 8f);
+        }
+
+        [Fact]
+        public void ASecondControllerRemovesItselfWithoutAnError()
+        {
+            using var run = Start("StartHostGame");
+            TrafficController first = TrafficController.Instance;
+            int logged = run.Log.Count;
+            TrafficController second = new GameObject("TrafficController").AddComponent<TrafficController>();
+            run.Host.Frame();
+            Assert.True(second == null);
+            Assert.Same(first, TrafficController.Instance);
+            Assert.DoesNotContain(run.Log.Skip(logged), l => l.StartsWith("Exception"));
+        }
+
         [Fact]
         public void SpawnPointsScoreOnlyFromTheMinimumToTheMaximumDistanceWithAWayOnBestAheadAtMidRange()
         {
