@@ -5,6 +5,8 @@ using FenmeVio.UltraGameCore.CharacterController.Objects;
 using FenmeVio.UltraGameCore.Inventory;
 using FenmeVio.UltraGameCore.Inventory.Items.Weapons;
 using GameHost;
+using System.Reflection;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using static Game.Tests.OnlineTests;
@@ -205,6 +207,20 @@ namespace Game.Tests
             Build.Set(rifle, "m_FireMode", ShooterBase.Firemode.FullyAutomatic);
             Hold(run, "Fire1", "1", 1f);
             Assert.InRange(Clip(rifle), 18, 20);
+        }
+
+        [Fact]
+        public void AConnectedGunnersTurretShotDamagesTheTargetAheadOnTheServerCreditedToThatGunner()
+        {
+            using var run = Start("StartHostGame");
+            run.Run("call Target Transform.set_position 30,0,5");
+            run.Run("connect");
+            Transform muzzle = GameObject.Find("SeatCar(Clone)/Turret/Barrel/Gun/Muzzle").transform;
+            GameObject attacker = null;
+            SignalDispatcher.RegisterSignal<IDamageableObject.DamageInfo>(Target.gameObject, "Damage", info => attacker = info.Attacker);
+            typeof(ShooterBase).GetMethod("HitscanFireServerRpc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(muzzle.GetComponentInParent<ShooterBase>(),
+                new object[] { 1f, muzzle.position, muzzle.forward, new ServerRpcParams { Receive = { SenderClientId = 1 } } });
+            Assert.Equal((75f, Player(1).gameObject), (Target.CurrentHealth, attacker));
         }
 
         [Fact]

@@ -95,6 +95,10 @@ namespace Unity.Netcode
     {
         public ServerRpcReceiveParams Receive;
     }
+    public struct RpcParams
+    {
+        public ServerRpcReceiveParams Receive;
+    }
 
     public struct ClientRpcSendParams
     {

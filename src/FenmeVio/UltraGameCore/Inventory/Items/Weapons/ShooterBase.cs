@@ -712,15 +712,15 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             }
             else if (m_OwnerClientID != ulong.MaxValue)
             {
-                HitscanFireServerRpc(strength, firePoint, fireDirection, m_OwnerClientID, m_RemainingAmmo,
-                    m_RemainingClipAmmo);
+                HitscanFireServerRpc(strength, firePoint, fireDirection);
             }
         }
 
         private void HitscanFire(float strength, Vector3 firePoint, Vector3 fireDirection, ulong clientID)
         {
             // The shooter's own peer counted the shot in Fire; a host's own shot, in the hand or on a vehicle, is not counted twice.
-            if (clientID != NetworkManager.LocalClientId && m_CharacterLocomotion.GameObject.TryGetComponent(out MPPlayerStats playerStats))
+            // A vehicle weapon is registered on its gunner's peer alone, so the server may hold no locomotion for it.
+            if (clientID != NetworkManager.LocalClientId && m_CharacterLocomotion != null && m_CharacterLocomotion.GameObject.TryGetComponent(out MPPlayerStats playerStats))
             {
                 playerStats.Set("Shots", (int) playerStats.Get("Shots") + 1);
             }
@@ -812,8 +812,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             }
             else if (m_OwnerClientID != ulong.MaxValue)
             {
-                ProjectileFireServerRpc(strength, firePoint, fireDirection, m_OwnerClientID, m_RemainingAmmo,
-                    m_RemainingClipAmmo);
+                ProjectileFireServerRpc(strength, firePoint, fireDirection);
             }
         }
 
@@ -950,16 +949,15 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             OnScreenDebug.Log("UpdateRemainingAmmoRpc: " + amount);
         }
         [ServerRpc(RequireOwnership = false)]
-        private void HitscanFireServerRpc(float strength, Vector3 firePoint, Vector3 fireDirection, ulong clientID, int remainingAmmo, int remainingClipAmmo)
+        private void HitscanFireServerRpc(float strength, Vector3 firePoint, Vector3 fireDirection, ServerRpcParams rpcParams = default)
         {
             if (!NetworkManager.IsListening)
             {
                 return;
             }
 
-            m_RemainingAmmo = remainingAmmo;
-            m_RemainingClipAmmo = remainingClipAmmo;
-            HitscanFire(strength, firePoint, fireDirection, clientID);
+            // The shooter is the message's sender; the server keeps its own ammo rather than taking the client's counts.
+            HitscanFire(strength, firePoint, fireDirection, rpcParams.Receive.SenderClientId);
         }
 
         [Rpc(SendTo.ClientsAndHost)]
@@ -985,16 +983,15 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
         }
 
         [Rpc(SendTo.Server, RequireOwnership = false)]
-        private void ProjectileFireServerRpc(float strength, Vector3 firePoint, Vector3 fireDirection, ulong clientID, int remainingAmmo, int remainingClipAmmo)
+        private void ProjectileFireServerRpc(float strength, Vector3 firePoint, Vector3 fireDirection, RpcParams rpcParams = default)
         {
             if (!NetworkManager.IsListening)
             {
                 return;
             }
 
-            m_RemainingAmmo = remainingAmmo;
-            m_RemainingClipAmmo = remainingClipAmmo;
-            ProjectileFire(strength, firePoint, fireDirection, clientID);
+            // The shooter is the message's sender; the server keeps its own ammo rather than taking the client's counts.
+            ProjectileFire(strength, firePoint, fireDirection, rpcParams.Receive.SenderClientId);
         }
 
         [Rpc(SendTo.NotMe)]
