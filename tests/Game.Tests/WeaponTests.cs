@@ -210,6 +210,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheGunArcsFromWhereItSitsAndItsFireLocationAimsFromItsOwnRestWithOrWithoutTheHandAndAnIKController()
+        {
+            using var run = Armed();
+            CharacterWeapon rifle = Weapon("Rifle");
+            Transform muzzle = rifle.transform.Find("Muzzle");
+            rifle.transform.localPosition = new Vector3(0.2f, 0, 0);
+            rifle.transform.localRotation = Quaternion.Euler(0, 30, 0); // turned in the grip, its muzzle turned back to fire ahead
+            muzzle.localRotation = Quaternion.Euler(0, -30, 0);
+            Build.Set(rifle, "m_IKController", null); // a character without an IK controller
+            Build.Set(rifle, "m_AimFacingType", CharacterWeapon.AimFacingType.FireLocation);
+            Build.Set(rifle, "m_MoveInVerticalArc", true);
+            run.Host.Wait(1f);
+            Assert.Equal(0.2f, rifle.transform.localPosition.x, 2);
+            foreach (var mode in new[] { CharacterWeapon.AimFacingType.FireLocation, CharacterWeapon.AimFacingType.HandAndFireLocation })
+            {
+                Build.Set(rifle, "m_AimFacingType", mode);
+                Hold(run, "Aim", "1", 0.3f);
+                Assert.True(muzzle.forward.z > 0.99f, mode + " " + muzzle.forward);
+            }
+            Assert.False(run.Logged("NullReferenceException"));
+        }
+
+        [Fact]
         public void AConnectedGunnersTurretShotDamagesTheTargetAheadOnTheServerCreditedToThatGunner()
         {
             using var run = Start("StartHostGame");

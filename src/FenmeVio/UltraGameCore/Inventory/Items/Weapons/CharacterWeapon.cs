@@ -90,6 +90,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
 
         Vector3 m_OriginalGunPosition;
         Quaternion m_OriginalGunRotation;
+        Quaternion m_OriginalFireLocationRotation;
 
         private IKController m_IKController;
         private CharacterAnimator m_CharacterAnimator;
@@ -153,11 +154,12 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
                 if (m_RightHandBone == null)
                 {
                     // Assumes the weapon is the child of a grip bone under the hand bone. If the
-                    // bone is still null, the lines below throw even though a warning was logged.
+                    // bone is still null, the hand's reference pose is left unset.
                     m_RightHandBone = m_Transform.parent.parent;
                     if (m_RightHandBone == null)
                     {
                         Debug.LogWarning("Right hand bone not found, aiming will not work correctly.");
+                        return;
                     }
                 }
                 // The reference look and up directions are the model's forward and up expressed in
@@ -179,8 +181,8 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             }
         }
         /// <summary>
-        /// Records the gun's local pose only once. Arc movement and deviation clamps measure
-        /// against this first pose.
+        /// Records the gun's local pose and the fire location's local rotation only once. Arc
+        /// movement and deviation clamps measure against this first pose.
         /// </summary>
         void StoreGunPos()
         {
@@ -188,6 +190,8 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             m_GunInitialized = true;
             m_OriginalGunPosition = m_Transform.localPosition;
             m_OriginalGunRotation = m_Transform.localRotation;
+            if (m_FireLocation != null)
+                m_OriginalFireLocationRotation = m_FireLocation.localRotation;
         }
         /// <summary>
         /// Hides the holstered copy while the weapon is active and shows it again when the weapon
@@ -255,7 +259,8 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             if (m_CharacterLocomotion == null)
                 return;
 
-            OnScreenDebug.LogSticky("weight", "weight: " + m_IKController.RightHandPositionWeight.ToString());
+            if (m_IKController != null)
+                OnScreenDebug.LogSticky("weight", "weight: " + m_IKController.RightHandPositionWeight.ToString());
 
             // Aims the hand's forward at the look position using the character's up. If the look
             // position equals the hand position, the direction is zero.
@@ -358,18 +363,18 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             Quaternion parentRot = target.parent.rotation;          // hand world rotation
             Quaternion localAimRot = Quaternion.Inverse(parentRot) * lookRot;
 
-            // Optional: clamp relative to default gun local rotation
+            // Optional: clamp relative to the target's default local rotation
             if (m_MaxLookDeviation > 0f)
             {
-                // The clamp compares against the gun's stored rest rotation even when the target
-                // is the fire location.
-                float angle = Quaternion.Angle(m_OriginalGunRotation, localAimRot);
+                // The clamp compares against the target's own stored rest rotation.
+                Quaternion restRot = target == m_Transform ? m_OriginalGunRotation : m_OriginalFireLocationRotation;
+                float angle = Quaternion.Angle(restRot, localAimRot);
                 if (angle > m_MaxLookDeviation)
                 {
                     // Slerping by max/angle limits the turn to exactly the maximum. With a 20°
                     // error and a 5° limit, t is 0.25, giving 5° from rest.
                     float t = m_MaxLookDeviation / angle;
-                    localAimRot = Quaternion.Slerp(m_OriginalGunRotation, localAimRot, t);
+                    localAimRot = Quaternion.Slerp(restRot, localAimRot, t);
                 }
             }
 
@@ -394,11 +399,12 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             // Optional: don't let the weapon deviate too far from its resting local rotation
             if (m_MaxLookDeviation > 0f)
             {
-                float angle = Quaternion.Angle(m_OriginalGunRotation, localAimRot);
+                Quaternion restRot = target == m_Transform ? m_OriginalGunRotation : m_OriginalFireLocationRotation;
+                float angle = Quaternion.Angle(restRot, localAimRot);
                 if (angle > m_MaxLookDeviation)
                 {
                     float t = m_MaxLookDeviation / angle;
-                    localAimRot = Quaternion.Slerp(m_OriginalGunRotation, localAimRot, t);
+                    localAimRot = Quaternion.Slerp(restRot, localAimRot, t);
                 }
             }
 
@@ -441,6 +447,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
         /// </summary>
         void MoveInVerticalArc()
         {
+            StoreGunPos();
             // Get the pitch angle from the camera
             float pitchAngle = m_CharacterLocomotion.Camera.transform.localEulerAngles.x;
             // Euler x is returned as 0 to 360, so it is remapped to -180 to 180 first. For
@@ -456,8 +463,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             // lowers the gun and pulls it back.
             float offsetZ = Mathf.Cos(clampedPitch * Mathf.Deg2Rad) * m_AimArcRadius;
 
-            // The arc is offset from the first stored local position. If StoreGunPos has not run
-            // yet, that position is still zero.
+            // The arc is offset from the first stored local position.
             Vector3 targetPosition = m_OriginalGunPosition + new Vector3(0, offsetY, offsetZ);
 
             // Smoothly update position
