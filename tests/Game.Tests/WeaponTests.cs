@@ -70,6 +70,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void APickupTakenByAConnectedPlayerArmsThemAndPlaysItsSoundForThemNotTheHost()
+        {
+            using var run = Start("StartHostGame");
+            run.Run("connect");
+            PlayerTests.Report(1, new Vector3(-2, 0.1f, 5));
+            Assert.True(run.Host.RunUntil(() => !Exists("PistolPickup"), 2f));
+            Assert.Equal((0, -1, false), (Player(1).GetComponent<CharacterInventory>().EquippedWeaponIndex, Inventory.EquippedWeaponIndex, Exists("One shot audio")));
+        }
+
+        [Fact]
         public void NextPreviousAndTheNumberKeysSwitchWeaponsZeroHolstersAndTheAnimatorFollows()
         {
             using var run = Armed();

@@ -6,8 +6,8 @@ namespace FenmeVio.UltraGameCore.Inventory
 
     /// <summary>
     /// Base network pickup. Only the server decides a pickup, then tells every client and the host
-    /// to destroy or hide their copy. Subclasses override CanPickup to apply the effect and report
-    /// whether it was taken.
+    /// to hide their copy, or destroys it, which removes every copy. Subclasses override CanPickup
+    /// to apply the effect and report whether it was taken.
     /// </summary>
     public class MPPickup : NetworkBehaviour
     {
@@ -47,9 +47,9 @@ namespace FenmeVio.UltraGameCore.Inventory
             // would stop the message from going out.
             if (CanPickup(playerNetworkObject))
             {
-                // The id sent is the owner of this pickup, not of the player who walked into it.
-                // Only that client plays the sound.
-                PickupClientRpc(NetworkObject.OwnerClientId);
+                // The id sent is that of the client whose player walked into it. Only that client
+                // plays the sound.
+                PickupClientRpc(playerNetworkObject.OwnerClientId);
                 Pickup();
             }
         }
@@ -82,10 +82,11 @@ namespace FenmeVio.UltraGameCore.Inventory
             }
 
             // Destroy takes priority over disable; with both flags false the pickup stays visible
-            // after it is taken.
+            // after it is taken. Only the server destroys the spawned pickup; its despawn removes
+            // the clients' copies.
             if (m_DestroyOnPickup)
             {
-                Destroy(this.gameObject);
+                if (IsServer) Destroy(this.gameObject);
             }
             else if (m_DisableOnPickup)
             {
