@@ -141,8 +141,10 @@ namespace Game.Tests
             Press(run, "Item3");
             run.Run("action Aim 1");
             run.Host.Wait(0.6f);
+            Vector3 aim = Me.GetComponent<CharacterLocomotionSAPredicted>().CameraForward;
             Press(run, "Fire1");
             Assert.True(Exists("Rocket(Clone)"));
+            Assert.InRange(Vector3.Angle(aim, GameObject.Find("Rocket(Clone)").GetComponent<Rigidbody>().linearVelocity), 0f, 0.05f);
             run.Host.Wait(1f);
             Assert.Equal(50f, Target.CurrentHealth);
             Assert.False(Exists("Rocket(Clone)"));
@@ -162,18 +164,24 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EachShotShowsTheMuzzleFlashWhichFadesAndKicksTheCamera()
+        public void EachShotShowsTheMuzzleFlashWhichFadesAndTheSmokeWhichGoesAndKicksTheCamera()
         {
             using var run = Armed();
             Transform muzzle = Weapon("Rifle").transform.Find("Muzzle/MuzzleFlash"), camera = Me.Find("PlayerCamera");
+            GameObject smoke = Build.Prefab("Smoke");
+            ParticleSystem.MainModule puff = smoke.AddComponent<ParticleSystem>().main;
+            puff.startLifetime = 1f;
+            Build.Set(Weapon("Rifle"), "m_Smoke", smoke);
+            Build.Set(Weapon("Rifle"), "m_SmokeLocation", muzzle.parent);
             Assert.False(muzzle.GetComponent<MeshRenderer>().enabled);
             Press(run, "Fire1");
             Assert.True(muzzle.GetComponent<MeshRenderer>().enabled && muzzle.GetComponent<Light>().intensity > 0f);
-            Assert.True(camera.forward.y > 0.001f);
+            Assert.True(camera.forward.y > 0.001f && GameObject.Find("Smoke(Clone)").GetComponent<ParticleSystem>().isPlaying);
             run.Host.Wait(0.2f);
             Assert.False(muzzle.GetComponent<MeshRenderer>().enabled || muzzle.GetComponent<Light>().enabled);
             run.Host.Wait(1.5f);
             Assert.Equal(0f, camera.forward.y, 2);
+            Assert.False(Exists("Smoke(Clone)"));
         }
 
         [Fact]
@@ -211,6 +219,7 @@ namespace Game.Tests
             Press(run, "Item2");
             CharacterWeapon rifle = Weapon("Rifle");
             Build.Set(rifle, "m_FireMode", ShooterBase.Firemode.SemiAutomatic);
+            Build.Set(rifle, "m_StopUseAbilityDelay", 1f); // its default, longer than the rifle's use rate
             Hold(run, "Fire1", "1", 1f);
             Assert.Equal(29, Clip(rifle));
             run.Host.Wait(0.5f);

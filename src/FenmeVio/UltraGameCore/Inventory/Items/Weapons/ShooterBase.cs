@@ -650,6 +650,9 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             }
 
             m_NextAllowedUseTime = Time.time + m_UseRate;
+            // Only a fully automatic weapon fires on through the stop-use window; the other modes fire once a press.
+            if (m_FireMode != Firemode.FullyAutomatic)
+                m_LastUseTime = float.MinValue;
 
             // Fire now or at a later point.
             if (m_FireMode == Firemode.Burst)
@@ -838,7 +841,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             firePoint = m_FireLocation.position;
             var lookRotation = Quaternion.LookRotation(fireDirection);
             var newInstance = false;
-            Vector3 velocity = m_FireLocation.forward * m_ProjectileFireVelocityMagnitude +
+            Vector3 velocity = fireDirection.normalized * m_ProjectileFireVelocityMagnitude +
                                (m_AddObjectVelocityToProjectile && m_RootRigidbody ? m_RootRigidbody.linearVelocity : Vector3.zero);
             if (m_SpawnedProjectile == null)
             {
@@ -1082,6 +1085,12 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
                     {
                         maxLifetime = lifetime;
                     }
+                }
+
+                // A copy made for this shot goes once its particles are done; the smoke object in the scene is kept.
+                if (instance != m_Smoke)
+                {
+                    Destroy(instance, maxLifetime);
                 }
             }
         }
