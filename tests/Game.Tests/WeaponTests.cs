@@ -5,6 +5,8 @@ using FenmeVio.UltraGameCore.CharacterController.Objects;
 using FenmeVio.UltraGameCore.Inventory;
 using FenmeVio.UltraGameCore.Inventory.Items.Weapons;
 using GameHost;
+using System.Reflection;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using static Game.Tests.OnlineTests;
@@ -65,6 +67,16 @@ namespace Game.Tests
             run.Run("action Move 0,0");
             Assert.Equal((0, true), (Inventory.EquippedWeaponIndex, Weapon("Pistol").gameObject.activeSelf));
             Assert.True(Exists("RiflePickup"));
+        }
+
+        [Fact]
+        public void APickupTakenByAConnectedPlayerArmsThemAndPlaysItsSoundForThemNotTheHost()
+        {
+            using var run = Start("StartHostGame");
+            run.Run("connect");
+            PlayerTests.Report(1, new Vector3(-2, 0.1f, 5));
+            Assert.True(run.Host.RunUntil(() => !Exists("PistolPickup"), 2f));
+            Assert.Equal((0, -1, false), (Player(1).GetComponent<CharacterInventory>().EquippedWeaponIndex, Inventory.EquippedWeaponIndex, Exists("One shot audio")));
         }
 
         [Fact]
@@ -129,8 +141,10 @@ namespace Game.Tests
             Press(run, "Item3");
             run.Run("action Aim 1");
             run.Host.Wait(0.6f);
+            Vector3 aim = Me.GetComponent<CharacterLocomotionSAPredicted>().CameraForward;
             Press(run, "Fire1");
             Assert.True(Exists("Rocket(Clone)"));
+            Assert.InRange(Vector3.Angle(aim, GameObject.Find("Rocket(Clone)").GetComponent<Rigidbody>().linearVelocity), 0f, 0.05f);
             run.Host.Wait(1f);
             Assert.Equal(50f, Target.CurrentHealth);
             Assert.False(Exists("Rocket(Clone)"));
@@ -150,18 +164,24 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EachShotShowsTheMuzzleFlashWhichFadesAndKicksTheCamera()
+        public void EachShotShowsTheMuzzleFlashWhichFadesAndTheSmokeWhichGoesAndKicksTheCamera()
         {
             using var run = Armed();
             Transform muzzle = Weapon("Rifle").transform.Find("Muzzle/MuzzleFlash"), camera = Me.Find("PlayerCamera");
+            GameObject smoke = Build.Prefab("Smoke");
+            ParticleSystem.MainModule puff = smoke.AddComponent<ParticleSystem>().main;
+            puff.startLifetime = 1f;
+            Build.Set(Weapon("Rifle"), "m_Smoke", smoke);
+            Build.Set(Weapon("Rifle"), "m_SmokeLocation", muzzle.parent);
             Assert.False(muzzle.GetComponent<MeshRenderer>().enabled);
             Press(run, "Fire1");
             Assert.True(muzzle.GetComponent<MeshRenderer>().enabled && muzzle.GetComponent<Light>().intensity > 0f);
-            Assert.True(camera.forward.y > 0.001f);
+            Assert.True(camera.forward.y > 0.001f && GameObject.Find("Smoke(Clone)").GetComponent<ParticleSystem>().isPlaying);
             run.Host.Wait(0.2f);
             Assert.False(muzzle.GetComponent<MeshRenderer>().enabled || muzzle.GetComponent<Light>().enabled);
             run.Host.Wait(1.5f);
             Assert.Equal(0f, camera.forward.y, 2);
+            Assert.False(Exists("Smoke(Clone)"));
         }
 
         [Fact]
@@ -199,12 +219,50 @@ namespace Game.Tests
             Press(run, "Item2");
             CharacterWeapon rifle = Weapon("Rifle");
             Build.Set(rifle, "m_FireMode", ShooterBase.Firemode.SemiAutomatic);
+            Build.Set(rifle, "m_StopUseAbilityDelay", 1f); // its default, longer than the rifle's use rate
             Hold(run, "Fire1", "1", 1f);
             Assert.Equal(29, Clip(rifle));
             run.Host.Wait(0.5f);
             Build.Set(rifle, "m_FireMode", ShooterBase.Firemode.FullyAutomatic);
             Hold(run, "Fire1", "1", 1f);
             Assert.InRange(Clip(rifle), 18, 20);
+        }
+
+        [Fact]
+        public void TheGunArcsFromWhereItSitsAndItsFireLocationAimsFromItsOwnRestWithOrWithoutTheHandAndAnIKController()
+        {
+            using var run = Armed();
+            CharacterWeapon rifle = Weapon("Rifle");
+            Transform muzzle = rifle.transform.Find("Muzzle");
+            rifle.transform.localPosition = new Vector3(0.2f, 0, 0);
+            rifle.transform.localRotation = Quaternion.Euler(0, 30, 0); // turned in the grip, its muzzle turned back to fire ahead
+            muzzle.localRotation = Quaternion.Euler(0, -30, 0);
+            Build.Set(rifle, "m_IKController", null); // a character without an IK controller
+            Build.Set(rifle, "m_AimFacingType", CharacterWeapon.AimFacingType.FireLocation);
+            Build.Set(rifle, "m_MoveInVerticalArc", true);
+            run.Host.Wait(1f);
+            Assert.Equal(0.2f, rifle.transform.localPosition.x, 2);
+            foreach (var mode in new[] { CharacterWeapon.AimFacingType.FireLocation, CharacterWeapon.AimFacingType.HandAndFireLocation })
+            {
+                Build.Set(rifle, "m_AimFacingType", mode);
+                Hold(run, "Aim", "1", 0.3f);
+                Assert.True(muzzle.forward.z > 0.99f, mode + " " + muzzle.forward);
+            }
+            Assert.False(run.Logged("NullReferenceException"));
+        }
+
+        [Fact]
+        public void AConnectedGunnersTurretShotDamagesTheTargetAheadOnTheServerCreditedToThatGunner()
+        {
+            using var run = Start("StartHostGame");
+            run.Run("call Target Transform.set_position 30,0,5");
+            run.Run("connect");
+            Transform muzzle = GameObject.Find("SeatCar(Clone)/Turret/Barrel/Gun/Muzzle").transform;
+            GameObject attacker = null;
+            SignalDispatcher.RegisterSignal<IDamageableObject.DamageInfo>(Target.gameObject, "Damage", info => attacker = info.Attacker);
+            typeof(ShooterBase).GetMethod("HitscanFireServerRpc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(muzzle.GetComponentInParent<ShooterBase>(),
+                new object[] { 1f, muzzle.position, muzzle.forward, new ServerRpcParams { Receive = { SenderClientId = 1 } } });
+            Assert.Equal((75f, Player(1).gameObject), (Target.CurrentHealth, attacker));
         }
 
         [Fact]
