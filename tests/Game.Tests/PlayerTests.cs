@@ -74,6 +74,28 @@ namespace Game.Tests
             Assert.Equal((1f, true), (Animator(1).GetFloat("Forward"), Animator(1).GetBool("IsMoving")));
         }
 
+        /// <summary>With a server-authority transform, or none, the server moves the characters by their input.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheServerMovesCharactersByTheirInputWithAServerAuthorityTransformOrNone(bool serverAuthority)
+        {
+            using var run = Start("StartHostGame");
+            var transform = Build.Get<GameObject>(Object.FindObjectOfType<PlayerSpawner>(), "playerPrefab").GetComponent<AnticipatedNetworkTransform>();
+            if (!serverAuthority) Object.DestroyImmediate(transform);
+            else
+            {
+                transform.AuthorityMode = Mine<AnticipatedNetworkTransform>().AuthorityMode = NetworkTransform.AuthorityModes.Server;
+                Build.Set(Mine<CharacterLocomotionSAPredicted>(), "m_IsServerAuthoritative", true); // as its spawn finds it
+            }
+            run.Run("connect");
+            Vector3 me = Me.position, them = Player(1).transform.position;
+            Report(1, default, new Vector3(0, 0, 1));
+            Hold(run, "Move", "0,1", 1f);
+            Assert.InRange(Me.position.z - me.z, 4.5f, 5.5f);
+            Assert.InRange(Player(1).transform.position.z - them.z, 3f, 7f);
+        }
+
         [Fact]
         public void AimMovesTheCameraToItsAimViewAndTheLookRayPassesTheCharactersOwnCollider()
         {

@@ -123,12 +123,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             writePerm: NetworkVariableWritePermission.Owner);
 
         NetworkVariable<float> m_NetworkedTurnInput = new NetworkVariable<float>(
-            readPerm: NetworkVariableReadPermission.Owner,
+            readPerm: NetworkVariableReadPermission.Everyone,
             writePerm: NetworkVariableWritePermission.Owner);
         Vector3 m_AdditionalMoveInput = Vector3.zero;
 
         NetworkVariable<bool> m_NetworkedIsSprinting = new NetworkVariable<bool>(
-            readPerm: NetworkVariableReadPermission.Owner,
+            readPerm: NetworkVariableReadPermission.Everyone,
             writePerm: NetworkVariableWritePermission.Owner);
 
         NetworkVariable<Vector3> m_NetworkedLookPosition = new NetworkVariable<Vector3>(
@@ -1459,17 +1459,23 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                     m_NetworkTransform.AnticipateRotate(m_Transform.rotation);
                     m_NetworkedOwnerPosition.Value = m_Transform.position;
                 }
+
+                else if (m_IsServerAuthoritative && IsServer)
+                {
+                    Move(m_FinalMoveInput);
+                    Turn(m_FinalTurnInput);
+                }
             }
 
             else
             {
-                if (IsServer)
+                if (IsServer && m_NetworkTransform && !m_IsServerAuthoritative)
                 {
                     m_NetworkTransform.AnticipateMove(m_NetworkedOwnerPosition.Value);
                     m_NetworkTransform.AnticipateRotate(m_Transform.rotation);
                 }
 
-                if (!IsOwner && !IsServer)
+                if (!IsOwner && !IsServer && m_NetworkTransform)
                 {
                     ApplySmoothing();
                     m_NetworkTransform.Smooth(state, m_NetworkTransform.AnticipatedState, 0.1f);
