@@ -111,6 +111,15 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACameraGivenItsFollowTargetWaitsForItsCharacterWithoutThrowing()
+        {
+            using var run = new GameRun();
+            Build.Add<CameraController>(Build.Obj("SpareCamera"), ("m_FollowTarget", Build.Obj("Target").transform));
+            run.Host.Wait(0.1f);
+            Assert.DoesNotContain(run.Log, l => l.Contains("CameraController.UpdateCamera"));
+        }
+
+        [Fact]
         public void ChangeModelActivatesTheNextModelAndRebindsTheAnimator()
         {
             using var run = Start("StartHostGame");

@@ -255,7 +255,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
                 return; // If locked, don't update normal camera logic
             }
 
-            if (m_FollowTarget == null)
+            // Following starts once the character is attached and its input is known.
+            if (m_FollowTarget == null || m_PlayerInput == null)
             {
                 return;
             }
