@@ -161,21 +161,49 @@ namespace Game.Tests
             health.OnDeath += () => deaths++;
             SignalDispatcher.RegisterSignal<GameObject>(Me.gameObject, "Die", _ => dies++);
             Mine<Respawner>().OnRespawn += _ => respawns++;
+            health.DeathLayer = 1 << 8;
             health.Damage(60f);
             Assert.Equal((40f, true), (health.CurrentHealth, health.IsAlive));
             health.Damage(50f);
             var locomotion = Mine<CharacterLocomotionSAPredicted>();
             Assert.Equal((0f, false, 1, 1), (health.CurrentHealth, health.IsAlive, deaths, dies));
             Assert.True(locomotion.Dead && !locomotion.AllowMovementInput);
+            Assert.Equal(8, Me.gameObject.layer);
             Vector3 deadAt = Me.position;
             Hold(run, "Move", "0,1", 2.8f);
             Assert.Equal((deadAt, false), (Me.position, health.IsAlive));
             run.Host.Wait(0.3f);
-            Assert.Equal((100f, true, false), (health.CurrentHealth, health.IsAlive, locomotion.Dead));
+            Assert.Equal((100f, true, false, 0), (health.CurrentHealth, health.IsAlive, locomotion.Dead, Me.gameObject.layer));
             Assert.Equal((6f, 0f), (Mathf.Abs(Me.position.x), Mathf.Round(Me.position.z)));
             run.Host.Wait(4f);
             // One respawn raises OnRespawn twice on a host: itself, and through its client RPC, which the host runs too.
             Assert.Equal(2, respawns);
+        }
+
+        [Fact]
+        public void AHostSendsDamageAndHealsToTheOtherClientsAndNamesTheAttackerItWasGiven()
+        {
+            using var run = Start("StartHostGame");
+            run.Run("connect");
+            var health = Mine<MPHealth>();
+            GameObject killer = null, attacker = Player(1).gameObject;
+            SignalDispatcher.RegisterSignal<GameObject>(Me.gameObject, "Die", a => killer = a);
+            health.Damage(30f, attacker);
+            Assert.True(run.Logged("Client received updated health: 70 and was attacked by: " + Player(1).NetworkObjectId));
+            health.Heal(10f);
+            Assert.True(run.Logged("Client received updated health: 80"));
+            health.Damage(80f, attacker);
+            Assert.Equal(attacker, killer);
+        }
+
+        [Fact]
+        public void ADedicatedServerTakesDamageFromAHazardWithNoNetworkObject()
+        {
+            using var run = Start("StartServerGame");
+            run.Run("connect");
+            var health = Player(1).GetComponent<MPHealth>();
+            health.Damage(20f, Build.Add<Explosion>(Build.Obj("Hazard", null, new Vector3(0, -100, 0))));
+            Assert.Equal(80f, health.CurrentHealth);
         }
 
         [Fact]

@@ -268,6 +268,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
                 attackerNetworkObjectID = networkObject.NetworkObjectId;
                 attacker = networkObject.gameObject;
                 info.Attacker = attacker;
+            } else if(attacker != null && attacker.TryGetComponent(out NetworkObject attackerNetworkObject)) {
+                attackerNetworkObjectID = attackerNetworkObject.NetworkObjectId;
             }
 
             if(CanDispatchDamageSignal(true))
@@ -284,9 +286,11 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
             SignalDispatcher.DispatchSignal("Damage", m_Transform, info);
 
             // A host is both server and client, so it applies the change locally through the
-            // client path. That path sends the local Heal or Damage signal and runs Die at zero.
+            // client path, and sends it to the other clients. That path sends the local Heal or
+            // Damage signal and runs Die at zero.
             if(IsHost) {
                 ApplyClientHealthInternal(newHealth, attackerNetworkObjectID);
+                UpdateHealthClientRpc(newHealth, attackerNetworkObjectID);
             } else {
                 // The health sent here is the raw value and may be negative. Each client clamps it
                 // to zero and runs its own death handling.
@@ -357,7 +361,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
             DamageInternal(new IDamageableObject.DamageInfo(attackerClientID, amount, Transform.position, Vector3.zero, null, damageInflictor));
         }
         public void Damage(float amount, GameObject attacker, IDamageInflictor damageInflictor) {
-            ulong attackerClientID = 0;
+            ulong attackerClientID = ulong.MaxValue;
             if(attacker != null && attacker.TryGetComponent(out NetworkObject networkObject))
             {
                 attackerClientID = networkObject.OwnerClientId;
@@ -367,12 +371,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
         }
         public void Damage(float amount, IDamageInflictor damageInflictor)
         {
-            ulong attackerClientID = 0;
-            // When there is no inflictor GameObject or NetworkObject, the ID stays 0 and
-            // DamageInternal treats it as client 0.
+            ulong attackerClientID = ulong.MaxValue;
+            // When there is no inflictor GameObject or NetworkObject, the ID stays ulong.MaxValue
+            // and DamageInternal treats the damage as having no attacker.
             if(damageInflictor != null && damageInflictor.GameObject != null && damageInflictor.GameObject.TryGetComponent(out NetworkObject networkObject))
             {
-                // If the networkObject is null, the default value is 0.
+                // If the networkObject is null, the default value is ulong.MaxValue.
                 attackerClientID = networkObject.OwnerClientId;
             }
 
@@ -423,6 +427,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
                 // ulong.MaxValue as the attacker ID makes the client path skip the network object
                 // lookup.
                 ApplyClientHealthInternal(newHealth, ulong.MaxValue);
+                UpdateHealthClientRpc(newHealth);
             } else {
                 UpdateHealthClientRpc(m_CurrentHealth);
             }
@@ -549,9 +554,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
                 // Keep track of the current layer to switch to upon respawn.
                 m_AliveLayer = m_GameObject.layer;
 
-                // A LayerMask is assigned to an int layer here, so it is converted to its mask
-                // value and not to a bit index.
-                m_GameObject.layer = m_DeathLayer;
+                // The LayerMask holds the death layer as a bit, so the layer is that bit's index.
+                m_GameObject.layer = (int)Mathf.Log(m_DeathLayer.value, 2);
             }
 
             // Optionally deactivate the object after a delay.
