@@ -130,6 +130,14 @@ namespace Game.Tests
             Assert.Equal((false, true, b, b), (a.gameObject.activeSelf, b.gameObject.activeSelf, Animator(), Mine<NetworkAnimator>().Animator));
             run.Run("action ChangeModel 1");
             Assert.Equal(a, Animator());
+
+            // Set in code: the index, then another object as the active model.
+            var handler = Mine<CharacterModelHandler>();
+            handler.CharacterIndex = 1;
+            Assert.Equal((false, true, b), (a.gameObject.activeSelf, b.gameObject.activeSelf, Animator()));
+            Animator c = Object.Instantiate(a.gameObject, a.transform.parent).GetComponent<Animator>();
+            handler.ActiveCharacterModel = c.gameObject;
+            Assert.Equal((false, true, c), (b.gameObject.activeSelf, c.gameObject.activeSelf, Animator()));
         }
 
         [Fact]

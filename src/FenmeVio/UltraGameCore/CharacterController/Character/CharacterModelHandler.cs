@@ -51,9 +51,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             get => m_CharacterIndex;
             set
             {
-                m_CharacterIndex = value;
-                if (!IsOwner) return;
-                SwitchModelServerRpc(m_CharacterIndex);
+                if (!IsOwner) m_CharacterIndex = value;
+                else SwitchModelServerRpc(value);
             }
         }
 
@@ -68,8 +67,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             {
                 if (m_CharacterModels == null || m_CharacterModels.Length == 0) return;
                 if (m_CharacterModels[m_CharacterIndex] == value) return;
+                m_CharacterModels[m_CharacterIndex].SetActive(false);
                 m_CharacterModels[m_CharacterIndex] = value;
-                SwitchModelInternal(m_CharacterIndex);
+                SwitchModelInternal(m_CharacterIndex, true);
             }
         }
 
@@ -102,9 +102,10 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         /// Internal method to switch the character model.
         /// </summary>
         /// <param name="index">The index of the character model to switch to.</param>
-        private void SwitchModelInternal(int index)
+        /// <param name="force">Switches even to the current index, as for a new model at that index.</param>
+        private void SwitchModelInternal(int index, bool force = false)
         {
-            if ((m_CharacterIndex == index) && m_Initialized) return;
+            if ((m_CharacterIndex == index) && m_Initialized && !force) return;
 
             m_CharacterModels[m_CharacterIndex].SetActive(false);
             m_CharacterIndex = index;
