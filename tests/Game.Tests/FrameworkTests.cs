@@ -92,6 +92,7 @@ namespace Game.Tests
             Assert.Equal("=> False", run.Run("call Crate NetworkObject.get_IsSpawned").Trim());
             run.Run("call NetworkManager NetworkManager.StartServer");
             Assert.Equal("=> True", run.Run("call Crate NetworkObject.get_IsSpawned").Trim());
+            Assert.True(run.Logged("[NetworkizeOnAwake] Auto-detected scene object: 'Crate'"));
 
             // One made while a client is connected is spawned by the component, owned by that client.
             run.Run("connect");
@@ -99,7 +100,7 @@ namespace Game.Tests
             run.Host.Wait(0.1f);
             Assert.True(copy.IsSpawned);
             Assert.Equal(1UL, copy.OwnerClientId);
-            Assert.True(run.Logged("[NetworkizeOnAwake] Spawned scene object 'Crate(Clone)'"));
+            Assert.True(run.Logged("[NetworkizeOnAwake] Spawned runtime object 'Crate(Clone)'"));
         }
 
         [Fact]

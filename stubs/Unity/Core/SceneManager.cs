@@ -138,7 +138,7 @@ namespace UnityEngine.SceneManagement
         static Scene Load(string name, LoadSceneMode mode)
         {
             if (mode == LoadSceneMode.Single) foreach (SceneData s in loaded.ToList()) Unload(s);
-            var data = new SceneData { name = name, buildIndex = buildOrder.IndexOf(name), isLoaded = true };
+            var data = new SceneData { name = name, buildIndex = buildOrder.IndexOf(name) };
             loaded.Add(data);
             Scene old = GetActiveScene();
             if (mode == LoadSceneMode.Single || active == null) active = data;
@@ -148,6 +148,7 @@ namespace UnityEngine.SceneManagement
                 try { registry[name](); }
                 finally { building = null; }
             }
+            data.isLoaded = true; // as in Unity, only once its objects have woken
             LevelLoadTime = Time.time;
             if (active == data) activeSceneChanged?.Invoke(old, new Scene(data));
             sceneLoaded?.Invoke(new Scene(data), mode);

@@ -49,11 +49,13 @@ namespace FenmeVio.UltraGameCore.Extras
         }
 
         /// <summary>
-        /// Determines if this object belongs to a loaded scene (not DontDestroyOnLoad).
+        /// Determines if this object was placed in a scene (not DontDestroyOnLoad): it wakes while its
+        /// scene is still loading, where one instantiated at runtime wakes in a loaded scene.
         /// </summary>
         private void DetectIfSceneObject()
         {
             m_IsSceneObject = gameObject.scene.IsValid()
+                && !gameObject.scene.isLoaded
                 && gameObject.scene.name != null
                 && gameObject.scene.name != "DontDestroyOnLoad"
                 && transform.root.gameObject.scene == gameObject.scene;
