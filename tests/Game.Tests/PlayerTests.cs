@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CC;
@@ -6,6 +7,7 @@ using FenmeVio.UltraGameCore.Addons.UltraSeatingController;
 using FenmeVio.UltraGameCore.CharacterController.Camera;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.CharacterController.Objects;
+using FenmeVio.UltraGameCore.CharacterController.SurfaceSystem;
 using GameHost;
 using Unity.Netcode;
 using Unity.Netcode.Components;
@@ -158,6 +160,18 @@ namespace Game.Tests
                 run.Host.Frame();
             }
             Assert.Equal(steps, audio.oneShotCount);
+        }
+
+        [Fact]
+        public void AFootstepOnASurfaceWithoutFootstepDecalsSoundsWithNoDecal()
+        {
+            using var run = Start("StartHostGame");
+            var pavement = Build.Get<List<ImpactResponse>>(Build.Get<ImpactType>(Mine<Footsteps>(), "m_LeftFootImpactType"), "m_Responses")[0];
+            Build.Set(pavement.Surface, "m_AllowFootstepDecals", false);
+            Build.Set(pavement, "m_DecalPrefab", Build.Prefab("Footprint"));
+            Hold(run, "Move", "0,1", 1.5f);
+            Assert.Equal((3, "Pavement Footstep"), (Mine<AudioSource>().oneShotCount, Mine<AudioSource>().lastOneShot?.name));
+            Assert.False(Exists("Footprint(Clone)"));
         }
 
         [Fact]

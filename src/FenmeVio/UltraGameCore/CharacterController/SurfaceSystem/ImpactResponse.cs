@@ -48,9 +48,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
         /// <summary>
         /// Plays one impact with a rotation the caller chooses, used by the footstep and override
         /// paths. Audio, effects and decal are each skipped on their own when unset, so any subset
-        /// can be configured.
+        /// can be configured; the decal also when the caller leaves it out.
         /// </summary>
-        public void Play(Vector3 position, Vector3 normal, Quaternion rotation, ulong ownerClientID, AudioSource audioSource)
+        public void Play(Vector3 position, Vector3 normal, Quaternion rotation, ulong ownerClientID, AudioSource audioSource, bool spawnDecal = true)
         {
             // Play audio
             if (m_AudioClips != null && m_AudioClips.Length > 0 && audioSource != null)
@@ -90,7 +90,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
                 
             }
 
-            if (m_DecalPrefab)
+            if (m_DecalPrefab && spawnDecal)
             {
                 // Spawn decal
                 Vector3 raisedPosition = position + normal * m_DecalOffset;

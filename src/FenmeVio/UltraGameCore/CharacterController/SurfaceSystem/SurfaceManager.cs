@@ -75,14 +75,11 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
         public static void SpawnEffects(ImpactType impactType, RaycastHit hit, Transform forwardSource,
             ulong ownerClientID, AudioSource audioSource = null)
         {
-            // Footstep path: it returns early unless the surface allows footstep decals, so audio
-            // and effects are skipped too.
+            // Footstep path: the decal is left out unless the surface allows footstep decals; audio
+            // and effects play either way.
             SurfaceType surface = Instance.GetHitSurface(hit);
 
             if (surface == null)
-                return;
-
-            if (!surface.AllowFootstepDecals)
                 return;
 
             // Project forward source's forward onto the impact normal plane
@@ -91,7 +88,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
             Quaternion decalRotation = Quaternion.LookRotation(-hit.normal, projectedForward);
 
             SpawnEffectsInternal(impactType, surface, hit.point, hit.normal, decalRotation,
-                ownerClientID, audioSource);
+                ownerClientID, audioSource, surface.AllowFootstepDecals);
         }
 
         public static void SpawnEffects(ImpactType impactType, SurfaceType surface, Vector3 position, Vector3 normal,
@@ -111,13 +108,14 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
             Vector3 normal,
             Quaternion rotation,
             ulong ownerClientID,
-            AudioSource audioSource = null)
+            AudioSource audioSource = null,
+            bool spawnDecal = true)
         {
             if (impactType == null || surface == null)
                 return;
 
             var response = impactType.GetResponseForSurface(surface);
-            response?.Play(position, normal, rotation, ownerClientID, audioSource);
+            response?.Play(position, normal, rotation, ownerClientID, audioSource, spawnDecal);
         }
 
 
@@ -203,10 +201,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
                         // Check if the hit triangle is in this submesh
                         for (int i = 0; i < submeshTriangles.Length; i += 3)
                         {
-                            // Matches on the first vertex index only, so a shared vertex can
-                            // credit an earlier submesh. mesh.triangles copies the array on each
+                            // Matches all three vertex indices, since a vertex can be shared with a
+                            // triangle of an earlier submesh. mesh.triangles copies the array on each
                             // access, which makes this loop costly on large meshes.
-                            if (submeshTriangles[i] == mesh.triangles[triangleIndex * 3])
+                            if (submeshTriangles[i] == mesh.triangles[triangleIndex * 3]
+                                && submeshTriangles[i + 1] == mesh.triangles[triangleIndex * 3 + 1]
+                                && submeshTriangles[i + 2] == mesh.triangles[triangleIndex * 3 + 2])
                             {
                                 // Found the submesh containing the hit triangle
                                 Material submeshMaterial = renderer.sharedMaterials[subMeshIndex];

@@ -26,8 +26,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
         [SerializeField] private bool m_AllowDecals = true;
 
         /// <summary>
-        /// Checked only by the footstep SpawnEffects overload; when false, that path skips the
-        /// whole response.
+        /// Checked only by the footstep SpawnEffects overload; when false, that path spawns no
+        /// decal.
         /// </summary>
         [SerializeField] private bool m_AllowFootstepDecals = true;
 
