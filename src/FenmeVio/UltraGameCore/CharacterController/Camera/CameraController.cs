@@ -197,6 +197,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
         protected override void OnDestroy()
         {
             SignalDispatcher.UnregisterSignal<GameObject>("CharacterAttached", OnCharacterAttached);
+            base.OnDestroy();
         }
 
         private void Update()

@@ -63,6 +63,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.StateSystem {
             {
                 StateManager.Unregister(entry.StateName, this);
             }
+            base.OnDestroy();
         }
     }
 
