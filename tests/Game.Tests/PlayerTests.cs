@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CC;
@@ -6,6 +7,7 @@ using FenmeVio.UltraGameCore.Addons.UltraSeatingController;
 using FenmeVio.UltraGameCore.CharacterController.Camera;
 using FenmeVio.UltraGameCore.CharacterController.Character;
 using FenmeVio.UltraGameCore.CharacterController.Objects;
+using FenmeVio.UltraGameCore.CharacterController.SurfaceSystem;
 using GameHost;
 using Unity.Netcode;
 using Unity.Netcode.Components;
@@ -74,6 +76,28 @@ namespace Game.Tests
             Assert.Equal((1f, true), (Animator(1).GetFloat("Forward"), Animator(1).GetBool("IsMoving")));
         }
 
+        /// <summary>With a server-authority transform, or none, the server moves the characters by their input.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheServerMovesCharactersByTheirInputWithAServerAuthorityTransformOrNone(bool serverAuthority)
+        {
+            using var run = Start("StartHostGame");
+            var transform = Build.Get<GameObject>(Object.FindObjectOfType<PlayerSpawner>(), "playerPrefab").GetComponent<AnticipatedNetworkTransform>();
+            if (!serverAuthority) Object.DestroyImmediate(transform);
+            else
+            {
+                transform.AuthorityMode = Mine<AnticipatedNetworkTransform>().AuthorityMode = NetworkTransform.AuthorityModes.Server;
+                Build.Set(Mine<CharacterLocomotionSAPredicted>(), "m_IsServerAuthoritative", true); // as its spawn finds it
+            }
+            run.Run("connect");
+            Vector3 me = Me.position, them = Player(1).transform.position;
+            Report(1, default, new Vector3(0, 0, 1));
+            Hold(run, "Move", "0,1", 1f);
+            Assert.InRange(Me.position.z - me.z, 4.5f, 5.5f);
+            Assert.InRange(Player(1).transform.position.z - them.z, 3f, 7f);
+        }
+
         [Fact]
         public void AimMovesTheCameraToItsAimViewAndTheLookRayPassesTheCharactersOwnCollider()
         {
@@ -89,6 +113,15 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACameraGivenItsFollowTargetWaitsForItsCharacterWithoutThrowing()
+        {
+            using var run = new GameRun();
+            Build.Add<CameraController>(Build.Obj("SpareCamera"), ("m_FollowTarget", Build.Obj("Target").transform));
+            run.Host.Wait(0.1f);
+            Assert.DoesNotContain(run.Log, l => l.Contains("CameraController.UpdateCamera"));
+        }
+
+        [Fact]
         public void ChangeModelActivatesTheNextModelAndRebindsTheAnimator()
         {
             using var run = Start("StartHostGame");
@@ -99,6 +132,14 @@ namespace Game.Tests
             Assert.Equal((false, true, b, b), (a.gameObject.activeSelf, b.gameObject.activeSelf, Animator(), Mine<NetworkAnimator>().Animator));
             run.Run("action ChangeModel 1");
             Assert.Equal(a, Animator());
+
+            // Set in code: the index, then another object as the active model.
+            var handler = Mine<CharacterModelHandler>();
+            handler.CharacterIndex = 1;
+            Assert.Equal((false, true, b), (a.gameObject.activeSelf, b.gameObject.activeSelf, Animator()));
+            Animator c = Object.Instantiate(a.gameObject, a.transform.parent).GetComponent<Animator>();
+            handler.ActiveCharacterModel = c.gameObject;
+            Assert.Equal((false, true, c), (b.gameObject.activeSelf, c.gameObject.activeSelf, Animator()));
         }
 
         [Fact]
@@ -122,6 +163,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AFootstepOnASurfaceWithoutFootstepDecalsSoundsWithNoDecal()
+        {
+            using var run = Start("StartHostGame");
+            var pavement = Build.Get<List<ImpactResponse>>(Build.Get<ImpactType>(Mine<Footsteps>(), "m_LeftFootImpactType"), "m_Responses")[0];
+            Build.Set(pavement.Surface, "m_AllowFootstepDecals", false);
+            Build.Set(pavement, "m_DecalPrefab", Build.Prefab("Footprint"));
+            Hold(run, "Move", "0,1", 1.5f);
+            Assert.Equal((3, "Pavement Footstep"), (Mine<AudioSource>().oneShotCount, Mine<AudioSource>().lastOneShot?.name));
+            Assert.False(Exists("Footprint(Clone)"));
+        }
+
+        [Fact]
         public void AtZeroHealthTheCharacterDiesAndRespawnsOnceAtASpawnPointAfterItsDelay()
         {
             using var run = Start("StartHostGame");
@@ -130,21 +183,49 @@ namespace Game.Tests
             health.OnDeath += () => deaths++;
             SignalDispatcher.RegisterSignal<GameObject>(Me.gameObject, "Die", _ => dies++);
             Mine<Respawner>().OnRespawn += _ => respawns++;
+            health.DeathLayer = 1 << 8;
             health.Damage(60f);
             Assert.Equal((40f, true), (health.CurrentHealth, health.IsAlive));
             health.Damage(50f);
             var locomotion = Mine<CharacterLocomotionSAPredicted>();
             Assert.Equal((0f, false, 1, 1), (health.CurrentHealth, health.IsAlive, deaths, dies));
             Assert.True(locomotion.Dead && !locomotion.AllowMovementInput);
+            Assert.Equal(8, Me.gameObject.layer);
             Vector3 deadAt = Me.position;
             Hold(run, "Move", "0,1", 2.8f);
             Assert.Equal((deadAt, false), (Me.position, health.IsAlive));
             run.Host.Wait(0.3f);
-            Assert.Equal((100f, true, false), (health.CurrentHealth, health.IsAlive, locomotion.Dead));
+            Assert.Equal((100f, true, false, 0), (health.CurrentHealth, health.IsAlive, locomotion.Dead, Me.gameObject.layer));
             Assert.Equal((6f, 0f), (Mathf.Abs(Me.position.x), Mathf.Round(Me.position.z)));
             run.Host.Wait(4f);
             // One respawn raises OnRespawn twice on a host: itself, and through its client RPC, which the host runs too.
             Assert.Equal(2, respawns);
+        }
+
+        [Fact]
+        public void AHostSendsDamageAndHealsToTheOtherClientsAndNamesTheAttackerItWasGiven()
+        {
+            using var run = Start("StartHostGame");
+            run.Run("connect");
+            var health = Mine<MPHealth>();
+            GameObject killer = null, attacker = Player(1).gameObject;
+            SignalDispatcher.RegisterSignal<GameObject>(Me.gameObject, "Die", a => killer = a);
+            health.Damage(30f, attacker);
+            Assert.True(run.Logged("Client received updated health: 70 and was attacked by: " + Player(1).NetworkObjectId));
+            health.Heal(10f);
+            Assert.True(run.Logged("Client received updated health: 80"));
+            health.Damage(80f, attacker);
+            Assert.Equal(attacker, killer);
+        }
+
+        [Fact]
+        public void ADedicatedServerTakesDamageFromAHazardWithNoNetworkObject()
+        {
+            using var run = Start("StartServerGame");
+            run.Run("connect");
+            var health = Player(1).GetComponent<MPHealth>();
+            health.Damage(20f, Build.Add<Explosion>(Build.Obj("Hazard", null, new Vector3(0, -100, 0))));
+            Assert.Equal(80f, health.CurrentHealth);
         }
 
         [Fact]
