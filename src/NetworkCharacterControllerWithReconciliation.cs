@@ -17,6 +17,12 @@ public class NetworkCharacterControllerWithReconciliation : NetworkTransform
     /// Beyond 5 units the owner snaps instead of easing.
     /// </summary>
     private const float HardResetThreshold = 5f;
+    /// <summary>
+    /// The fastest a claim may move the character since the last accepted one: 5 units per second
+    /// across plus gravity's 9.81 per second down, rounded up.
+    /// </summary>
+    private const float MaxSpeed = 15f;
+    private float lastAcceptedTime;
 
     private void Update()
     {
@@ -76,8 +82,8 @@ public class NetworkCharacterControllerWithReconciliation : NetworkTransform
     {
         if (!IsServer) return;
 
-        // The server compares the claim with its own last accepted transform, so steps over 0.5
-        // units in one frame are rejected.
+        // The server compares the claim with its own last accepted transform, so a step over 0.5
+        // units, or further than MaxSpeed allows in the time since that claim, is rejected.
         if (!VerifyClientPosition(clientPosition))
         {
             Debug.LogWarning($"Invalid client state detected. Correcting... Server: {transform.position}, Client: {clientPosition}");
@@ -88,6 +94,7 @@ public class NetworkCharacterControllerWithReconciliation : NetworkTransform
         {
             transform.position = clientPosition;
             transform.rotation = clientRotation;
+            lastAcceptedTime = Time.time;
             BroadcastReconciliationClientRpc(clientPosition, clientRotation);
         }
     }
@@ -119,7 +126,7 @@ public class NetworkCharacterControllerWithReconciliation : NetworkTransform
     private bool VerifyClientPosition(Vector3 clientPosition)
     {
         // Verify client position to avoid cheating
-        return Vector3.Distance(clientPosition, transform.position) <= MaxAllowedDeviation;
+        return Vector3.Distance(clientPosition, transform.position) <= Mathf.Min(MaxAllowedDeviation, MaxSpeed * (Time.time - lastAcceptedTime));
     }
 
     /// <summary>

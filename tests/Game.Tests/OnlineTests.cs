@@ -148,16 +148,22 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheServerAcceptsAMoveWithinItsLimitAndKeepsItsOwnPoseBeyondIt()
+        public void TheServerAcceptsAMoveWithinItsLimitAndSpeedAndKeepsItsOwnPoseBeyondThem()
         {
             using var run = Start("StartHostGame", "--spawner=complex");
-            var controller = Player(0).GetComponent<NetworkCharacterControllerWithReconciliation>();
-            Vector3 start = controller.transform.position;
-            Rpc(controller, "SubmitMovementToServerRpc", start + new Vector3(0.4f, 0, 0), Quaternion.identity);
-            Assert.Equal(start + new Vector3(0.4f, 0, 0), controller.transform.position);
+            run.Run("connect");
+            var controller = Player(1).GetComponent<NetworkCharacterControllerWithReconciliation>();
+            Vector3 start = controller.transform.position, step = new Vector3(0.4f, 0, 0);
+            Rpc(controller, "SubmitMovementToServerRpc", start + step, Quaternion.identity);
+            Assert.Equal(start + step, controller.transform.position);
             Rpc(controller, "SubmitMovementToServerRpc", start + new Vector3(3, 0, 0), Quaternion.identity);
             Assert.True(run.Logged("Warning: Invalid client state detected. Correcting..."));
-            Assert.Equal(start + new Vector3(0.4f, 0, 0), controller.transform.position);
+            Assert.Equal(start + step, controller.transform.position);
+            Rpc(controller, "SubmitMovementToServerRpc", start + 2 * step, Quaternion.identity);
+            Assert.Equal(start + step, controller.transform.position);
+            run.Host.Wait(0.1f);
+            Rpc(controller, "SubmitMovementToServerRpc", start + 2 * step, Quaternion.identity);
+            Assert.Equal(start + 2 * step, controller.transform.position);
         }
 
         [Fact]
