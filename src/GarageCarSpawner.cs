@@ -8,8 +8,9 @@ public class GarageCarSpawner : NetworkBehaviour
 
     private void Awake()
     {
-        // Ensure the NetworkObject is spawned
-        if (!NetworkObject.IsSpawned)
+        // Ensure the NetworkObject is spawned; only a running server can, and it spawns the
+        // scene's objects when it starts
+        if (IsServer && !NetworkObject.IsSpawned)
         {
             NetworkObject.Spawn();
         }

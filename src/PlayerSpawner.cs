@@ -35,7 +35,7 @@ public class PlayerSpawner : NetworkBehaviour
     private void HandleClientConnected(ulong clientId)
     {
         // Avoid duplicate spawn for the host
-        if (NetworkManager.Singleton.IsServer && !NetworkManager.Singleton.IsHost && clientId == NetworkManager.Singleton.LocalClientId)
+        if (NetworkManager.Singleton.IsHost && clientId == NetworkManager.Singleton.LocalClientId)
         {
             return;
         }

@@ -62,6 +62,21 @@ namespace Game.Tests
             var cars = garage.GetComponentsInChildren<NetworkObject>().Where(n => n.name == "GarageCar(Clone)").ToList();
             Assert.Equal(new[] { new Vector3(20, 0, 0), new Vector3(20, 0, 6) }, cars.Select(c => c.transform.position));
             Assert.All(cars, c => Assert.True(c.IsSpawned));
+            // The host's own connect callback, arriving after the spawner has subscribed, spawns no second player.
+            Rpc(UnityEngine.Object.FindObjectOfType<PlayerSpawner>(), "HandleClientConnected", 0UL);
+            Assert.Single(NetworkManager.Singleton.SpawnManager.SpawnedObjectsList, n => n.IsPlayerObject);
+        }
+
+        [Fact]
+        public void OnlineLoadedBeforeNetworkingStartsLeavesTheGarageToTheServer()
+        {
+            using var run = new GameRun();
+            run.Run("click LoginCanvas/SceneButtons/LoadMainMenu");
+            run.Host.Wait(0.1f);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Online");
+            run.Host.Wait(0.2f);
+            Assert.NotNull(GameObject.Find("GarageCarSpawner"));
+            Assert.False(run.Logged("GarageCarSpawner.Awake"));
         }
 
         [Fact]
