@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Unity.Mathematics;
 using UnityEngine;
 using Unity.Netcode;
@@ -6,7 +7,7 @@ public class PlayerSpawnerComplex : NetworkBehaviour
 {
     public GameObject malePlayerPrefab; // Male player prefab
     public GameObject femalePlayerPrefab; // Female player prefab
-    private NetworkVariable<int> currentModelIndex = new NetworkVariable<int>(0); // 0 for male, 1 for female
+    private Dictionary<ulong, int> currentModelIndex = new Dictionary<ulong, int>(); // Per client on the server: 0 for male, 1 for female
 
     public override void OnNetworkSpawn()
     {
@@ -29,7 +30,8 @@ public class PlayerSpawnerComplex : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     private void RequestSpawnServerRpc(ServerRpcParams rpcParams = default)
     {
-        SpawnPlayerPrefab(currentModelIndex.Value, rpcParams.Receive.SenderClientId);
+        currentModelIndex.TryGetValue(rpcParams.Receive.SenderClientId, out int modelIndex);
+        SpawnPlayerPrefab(modelIndex, rpcParams.Receive.SenderClientId);
     }
 
     // This method is called by the button click via UnityEvent
@@ -48,10 +50,11 @@ public class PlayerSpawnerComplex : NetworkBehaviour
 
         
 
-        // Toggle the model index (0 = male, 1 = female)
-        currentModelIndex.Value = currentModelIndex.Value == 0 ? 1 : 0;
+        // Toggle the sender's model index (0 = male, 1 = female)
+        currentModelIndex.TryGetValue(rpcParams.Receive.SenderClientId, out int modelIndex);
+        currentModelIndex[rpcParams.Receive.SenderClientId] = modelIndex == 0 ? 1 : 0;
 
-        SpawnPlayerPrefab(currentModelIndex.Value, rpcParams.Receive.SenderClientId);
+        SpawnPlayerPrefab(currentModelIndex[rpcParams.Receive.SenderClientId], rpcParams.Receive.SenderClientId);
     }
 
     private void SpawnPlayerPrefab(int modelIndex, ulong clientId)

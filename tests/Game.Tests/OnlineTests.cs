@@ -134,7 +134,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EachClientGetsTheMaleModelAndTheToggleSwapsItWhereItStood()
+        public void EachClientGetsTheMaleModelAndItsOwnToggleSwapsItWhereItStood()
         {
             using var run = Start("StartHostGame", "--spawner=complex");
             run.Run("connect");
@@ -147,6 +147,10 @@ namespace Game.Tests
             Assert.True(Vector3.Distance(new Vector3(3, 0, 4), Player(0).transform.position) < 0.2f);
             Assert.True(before == null);
             Assert.Equal("MalePlayer(Clone)", Player(1).name);
+            run.Run("connect");
+            Assert.Equal("MalePlayer(Clone)", Player(2).name);
+            Rpc(UnityEngine.Object.FindObjectOfType<PlayerSpawnerComplex>(), "RequestPrefabChangeServerRpc", new ServerRpcParams { Receive = { SenderClientId = 1 } });
+            Assert.Equal(("FemalePlayer(Clone)", "FemalePlayer(Clone)", "MalePlayer(Clone)"), (Player(0).name, Player(1).name, Player(2).name));
         }
 
         [Fact]
