@@ -92,7 +92,7 @@ namespace GameHost
                 Tracks = tracks.Select(t => new RadioTrack { ArtistName = t.artist, TrackName = t.track, TrackClip = AudioClip.Create(t.track, t.seconds * 1000, 1, 1000, false) }).ToList(),
             };
 
-        /// <summary>CityManager with one city east of the spawn, its spawn point and its trigger; and a CityChunkCreator for the same city.</summary>
+        /// <summary>CityManager with one city east of the spawn, its spawn point and its trigger, which answers the player's layer; and a CityChunkCreator for the same city.</summary>
         static void Cities()
         {
             GameObject city = Obj("City");
@@ -109,7 +109,7 @@ namespace GameHost
             manager.AddComponent<NetworkObject>();
             GameObject trigger = Obj("CityTrigger", manager.transform, new Vector3(60, 0, 0));
             Add<BoxCollider>(trigger, ("isTrigger", true), ("size", new Vector3(40, 10, 40)));
-            trigger.AddComponent<CityTrigger>();
+            Add<CityTrigger>(trigger, ("triggerLayers", (LayerMask)PlayerLayers));
             Add<CityManager>(manager, ("cities", new[] { new City { cityName = "East City", cityPrefab = city, triggerObject = trigger, spawnPoint = Obj("CitySpawnPoint", manager.transform, new Vector3(60, 0, 0)).transform } }));
             Add<CityChunkCreator>(Obj("CityChunkCreator"), ("cityPrefab", city));
         }

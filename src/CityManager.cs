@@ -50,6 +50,9 @@ public class CityManager : NetworkBehaviour
     /// </summary>
     private void OnClientConnected(ulong clientId)
     {
+        // The server always sees every city, so a host's own client is left as it is.
+        if (clientId == NetworkManager.ServerClientId) return;
+
         // Initialize all cities as hidden for the new client
         foreach (City city in cities)
         {
@@ -60,7 +63,8 @@ public class CityManager : NetworkBehaviour
 
     public void OnTriggerDetected(GameObject trigger, bool isEntering, ulong clientId)
     {
-        if (!IsServer) return;
+        // The server's own client (a host's, or the owner of server-owned objects) sees every city.
+        if (!IsServer || clientId == NetworkManager.ServerClientId) return;
         
         // Matches the trigger by its GameObject; triggers not linked to a city are ignored.
         City city = System.Array.Find(cities, c => c.triggerObject == trigger);

@@ -109,6 +109,25 @@ namespace Game.Tests
             PlayerTests.Report(1, new Vector3(0, 0, 5));
             run.Host.Wait(0.1f);
             Assert.False(City.IsNetworkVisibleTo(1));
+            // Off the trigger's layers, the same player passes unseen.
+            foreach (Transform t in Player(1).GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
+            PlayerTests.Report(1, new Vector3(55, 0, 0));
+            run.Host.Wait(0.1f);
+            Assert.False(City.IsNetworkVisibleTo(1));
+        }
+
+        [Fact]
+        public void TheHostsOwnClientIsLeftAloneByTheCities()
+        {
+            using var run = Start("StartHostGame");
+            Rpc(Object.FindObjectOfType<CityManager>(), "OnClientConnected", 0UL);
+            foreach (Vector3 at in new[] { new Vector3(55, 0.1f, 0), new Vector3(0, 0.1f, 5) })
+            {
+                Player(0).transform.position = at;
+                run.Host.Wait(0.2f);
+            }
+            Assert.True(City.IsNetworkVisibleTo(0));
+            Assert.False(run.Logged("VisibilityChangeException"));
         }
 
         [Fact]
