@@ -194,8 +194,11 @@ public class PrefabChunkStreamer : MonoBehaviour
                 // player's Y.
                 Vector3 chunkPos = new(coord.x * chunkSize, 0f, coord.y * chunkSize);
                 chunkPos += new Vector3(offset.x, 0f, offset.y);
+                // The tile spans chunkSize from that corner, so the distance is to its nearest point,
+                // which is zero anywhere above the tile.
+                Vector3 nearest = new(Mathf.Clamp(playerPos.x, chunkPos.x, chunkPos.x + chunkSize), 0f, Mathf.Clamp(playerPos.z, chunkPos.z, chunkPos.z + chunkSize));
 
-                float distance = Vector3.Distance(playerPos, chunkPos);
+                float distance = Vector3.Distance(playerPos, nearest);
                 
                 Debug.Log($"[PrefabChunkStreamer] Chunk {coord} at {chunkPos}, distance: {distance:F1}, loadDist: {loadDistance}, unloadDist: {unloadDistance}");
                 

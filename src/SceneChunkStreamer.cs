@@ -170,6 +170,8 @@ public class SceneChunkStreamer : MonoBehaviour
             Vector3 playerPos = _player.position + new Vector3(offset.x, 0f, offset.y);
             List<string> toLoad = new();
             List<string> toUnload = new();
+            // A path shared by several coords stays loaded while any of them is within unload distance.
+            HashSet<string> inRange = new();
 
             // Track which chunks need loading/unloading
             foreach (var kvp in _coordToScene)
@@ -178,7 +180,10 @@ public class SceneChunkStreamer : MonoBehaviour
                 var scenePath = kvp.Value;
 
                 Vector3 chunkPos = new(coord.x * chunkSize, 0f, coord.y * chunkSize);
-                float distance = Vector3.Distance(playerPos, chunkPos);
+                // The tile spans chunkSize from that corner, so the distance is to its nearest point,
+                // which is zero anywhere above the tile.
+                Vector3 nearest = new(Mathf.Clamp(playerPos.x, chunkPos.x, chunkPos.x + chunkSize), 0f, Mathf.Clamp(playerPos.z, chunkPos.z, chunkPos.z + chunkSize));
+                float distance = Vector3.Distance(playerPos, nearest);
                 
                 Debug.Log($"[SceneChunkStreamer] Chunk {coord} at {chunkPos}, distance: {distance:F1}, loadDist: {loadDistance}, unloadDist: {unloadDistance}");
                 
@@ -187,6 +192,7 @@ public class SceneChunkStreamer : MonoBehaviour
                 bool isLoaded = _loadedScenes.Contains(scenePath);
                 bool isLoading = _loadingOps.ContainsKey(scenePath);
                 bool isUnloading = _unloadingScenes.Contains(scenePath);
+                if (distance <= unloadDistance) inRange.Add(scenePath);
 
                 // Load chunk if within load distance and not already loaded/loading
                 if (distance <= loadDistance && !isLoaded && !isLoading && !isUnloading)
@@ -227,6 +233,7 @@ public class SceneChunkStreamer : MonoBehaviour
             }
 
             // Process unloading (limited per tick)
+            toUnload.RemoveAll(inRange.Contains);
             int unloadCount = 0;
             foreach (var scenePath in toUnload)
             {

@@ -193,7 +193,7 @@ namespace Game.Tests
             run.Run("action Sprint 1");
             Hold(run, "Move", "0,1", 2f);
             Assert.True(Exists("Tile_0_1") && Exists("SceneTile_1_1") && Exists("Tile_0_0"));
-            Hold(run, "Move", "0,1", 3.5f);
+            Hold(run, "Move", "0,1", 7f);
             Assert.True(Exists("Tile_0_2") && Exists("SceneTile_1_2"));
             Assert.False(Exists("Tile_0_0") || Exists("SceneTile_1_0"));
         }

@@ -147,6 +147,31 @@ namespace Game.Tests
             Assert.False(City.IsNetworkVisibleTo(2));
         }
 
+        /// <summary>A streamer of 400 m tiles at the default distances, its fields set before it wakes.</summary>
+        static void Streamer<T>(params (string field, object value)[] fields) where T : MonoBehaviour
+        {
+            var go = new GameObject(typeof(T).Name + "400");
+            go.SetActive(false);
+            Build.Add<T>(go, fields);
+            go.SetActive(true);
+        }
+
+        [Fact]
+        public void TheTileUnderThePlayerLoadsAndStaysLoaded()
+        {
+            using var run = Start("StartHostGame");
+            // Each offset puts the player, at (0, 0, 5), near the middle of tile (0, 0); the scene's tile (3, 0) shares its scene.
+            Streamer<PrefabChunkStreamer>(("chunkDefinitions", new List<PrefabChunkStreamer.ChunkDefinition> { new() { coord = Vector2Int.zero, chunkPrefab = Build.Prefab("BigTile") } }),
+                ("offset", new Vector2(-200, -200)));
+            UnityEngine.SceneManagement.SceneManager.RegisterScene("BigSceneTile", () => Build.Obj("BigSceneTile"));
+            Streamer<SceneChunkStreamer>(("chunkDefinitions", new List<SceneChunkStreamer.ChunkDefinition> { new() { coord = Vector2Int.zero, scenePath = "BigSceneTile" },
+                new() { coord = new Vector2Int(3, 0), scenePath = "BigSceneTile" } }), ("offset", new Vector2(200, 200)));
+            run.Host.Wait(2.5f);
+            Assert.NotNull(GameObject.Find("BigTile_0_0"));
+            Assert.NotNull(GameObject.Find("BigSceneTile"));
+            Assert.False(run.Logged("Successfully unloaded scene: BigSceneTile"));
+        }
+
         [Fact]
         public void CreateCityChunkWrapsTheCityInATriggerOfItsBounds()
         {
