@@ -138,8 +138,8 @@ public class RadioController : NetworkBehaviour
 
             // Prepare new track
             newSource.clip = track.TrackClip;
-            // Starts at the shared synced time so all clients hear the same position.
-            newSource.time = radioManager.SyncedTime.Value;
+            // Starts at the station's time on the shared clock so all clients hear the same position.
+            newSource.time = radioManager.SyncedTime.Value - radioManager.StationTrackStarts[radioManager.clientStationIndex];
             newSource.Play();
 
             // Crossfade

@@ -30,6 +30,11 @@ public class RadioManager : NetworkBehaviour {
 
     // Shared sync variables
     public Dictionary<int, NetworkVariable<int>> StationTrackIndices = new Dictionary<int, NetworkVariable<int>>();
+    /// <summary>
+    /// When each station's current track began on the shared clock, so a listener is at SyncedTime
+    /// minus this in that track.
+    /// </summary>
+    public Dictionary<int, float> StationTrackStarts = new Dictionary<int, float>();
     public NetworkVariable<float> SyncedTime = new NetworkVariable<float>(0f);
     public float syncInterval = 2f; // How often server syncs time
 
@@ -38,8 +43,7 @@ public class RadioManager : NetworkBehaviour {
 
     private NetworkObject networkObject;
     /// <summary>
-    /// Set from the first valid station's clip on each sync pass; it starts at zero, so the first
-    /// pass sends the elapsed time unwrapped.
+    /// Set from each valid station's clip in turn on each sync pass.
     /// </summary>
     private float cycleLength; // Length of current track
     private float startTime;
@@ -93,20 +97,21 @@ public class RadioManager : NetworkBehaviour {
     }
 
     /// <summary>
-    /// The server creates one track index per station before anything reads StationTrackIndices,
-    /// then starts the time sync loop.
+    /// Every peer creates one track index and start per station before anything reads
+    /// StationTrackIndices, then the server starts the time sync loop.
     /// </summary>
     public override void OnNetworkSpawn() {
+        for (int i = 0; i < RadioStations.Count; i++) {
+            StationTrackIndices[i] = new NetworkVariable<int>(defaultTrackIndex);
+            StationTrackStarts[i] = 0f;
+
+            // Track changes
+            int index = i; // Capture current value
+            StationTrackIndices[i].OnValueChanged += (oldVal, newVal) => OnTrackChanged(index, oldVal, newVal);
+        }
+
         if (IsServer) {
             // Server starts music immediately when spawned
-            for (int i = 0; i < RadioStations.Count; i++) {
-                StationTrackIndices[i] = new NetworkVariable<int>(defaultTrackIndex);
-
-                // Track changes
-                int index = i; // Capture current value
-                StationTrackIndices[i].OnValueChanged += (oldVal, newVal) => OnTrackChanged(index, oldVal, newVal);
-            }
-
             // Server maintains its own version of time
             SyncedTime.Value = 0f;
             startTime = Time.time;
@@ -159,11 +164,9 @@ public class RadioManager : NetworkBehaviour {
 
         while (true) {
             if (IsServer) {
-                // Calculate time within current track
+                // Time on the shared clock; each station's track runs from its own start on it
                 float elapsedTime = Time.time - startTime;
-                // Time wraps within the current track; with a 180 s track, 200 s elapsed is sent
-                // as 20 s.
-                SyncedTime.Value = cycleLength > 0f ? elapsedTime % cycleLength : elapsedTime;
+                SyncedTime.Value = elapsedTime;
 
                 // Check if any station has completed its track
                 for (int i = 0; i < RadioStations.Count; i++) {
@@ -171,14 +174,13 @@ public class RadioManager : NetworkBehaviour {
                         RadioTrack track = RadioStations[i].Tracks[StationTrackIndices[i].Value];
                         cycleLength = track.TrackClip.length;
 
-                        // When the shared timer passes this track's length, the timer restarts for
-                        // every station, then the station moves on, so its listeners start the new track at 0.
-                        if (elapsedTime >= cycleLength) {
+                        // When this station's time passes its track's length, its next track starts
+                        // now, then the station moves on, so its listeners start the new track at 0.
+                        if (elapsedTime - StationTrackStarts[i] >= cycleLength) {
                             // Track completed, move to next one
                             int nextTrack = (StationTrackIndices[i].Value + 1) % RadioStations[i].Tracks.Count;
-                            SyncedTime.Value = 0f;
+                            StationTrackStarts[i] = elapsedTime;
                             StationTrackIndices[i].Value = nextTrack;
-                            startTime = Time.time; // Reset timer
                         }
                     }
                 }
@@ -196,8 +198,9 @@ public class RadioManager : NetworkBehaviour {
 
             if (source.clip != null) {
                 // Only adjust if time difference is significant
-                if (Mathf.Abs(source.time - newTime) > 0.1f) {
-                    source.time = newTime;
+                float trackTime = newTime - StationTrackStarts[clientStationIndex];
+                if (Mathf.Abs(source.time - trackTime) > 0.1f) {
+                    source.time = trackTime;
                 }
 
                 // Ensure source is playing
@@ -242,7 +245,7 @@ public class RadioManager : NetworkBehaviour {
         // Set up new audio
         newSource.clip = track.TrackClip;
         // Starts part-way through, at the server's position, so a late listener joins mid-track.
-        newSource.time = SyncedTime.Value; // Sync with server time
+        newSource.time = SyncedTime.Value - StationTrackStarts[clientStationIndex]; // Sync with server time
         newSource.Play();
 
         // Crossfade
@@ -321,16 +324,16 @@ public class RadioManager : NetworkBehaviour {
             Send = new ClientRpcSendParams { TargetClientIds = new ulong[] { rpcParams.Receive.SenderClientId } }
         };
 
-        SyncTrackClientRpc(StationTrackIndices[stationIndex].Value, SyncedTime.Value, clientRpcParams);
+        SyncTrackClientRpc(StationTrackIndices[stationIndex].Value, StationTrackStarts[stationIndex], clientRpcParams);
     }
 
     [ClientRpc]
-    private void SyncTrackClientRpc(int trackIndex, float syncedTime, ClientRpcParams clientRpcParams = default) {
+    private void SyncTrackClientRpc(int trackIndex, float trackStart, ClientRpcParams clientRpcParams = default) {
         // Applies the track to whichever station the client is on when the reply arrives, which
-        // can differ from the one requested.
+        // can differ from the one requested. The shared clock itself is the server's to write.
         if (IsValidTrackIndex(clientStationIndex, trackIndex)) {
+            StationTrackStarts[clientStationIndex] = trackStart;
             StationTrackIndices[clientStationIndex].Value = trackIndex;
-            SyncedTime.Value = syncedTime;
             PlayTrack();
             UpdateUI();
         }

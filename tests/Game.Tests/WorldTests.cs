@@ -82,7 +82,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AStationMovesOnAtTheFirstSyncPastTheTracksEndAndWraps()
+        public void EachStationMovesOnAtTheFirstSyncPastItsTracksEndAndWraps()
         {
             using var run = Start("StartHostGame");
             var manager = Object.FindObjectOfType<RadioManager>();
@@ -90,10 +90,11 @@ namespace Game.Tests
             Assert.Equal(0, manager.StationTrackIndices[0].Value);
             run.Host.Wait(0.5f);
             Assert.Equal(1, manager.StationTrackIndices[0].Value);
-            Assert.Equal(0f, manager.SyncedTime.Value);
+            Assert.Equal(manager.StationTrackStarts[0], manager.SyncedTime.Value);
+            // Station B's first track, 10 s long, ends on its own time although A's shorter one moved on.
             run.Host.Wait(8.5f);
             Assert.Equal(0, manager.StationTrackIndices[0].Value);
-            Assert.Equal(0, manager.StationTrackIndices[1].Value);
+            Assert.Equal(1, manager.StationTrackIndices[1].Value);
         }
 
         [Fact]
