@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using TMPro;
@@ -23,6 +24,11 @@ public class RadioController : NetworkBehaviour
     /// </summary>
     bool usingFirstSource = true; // Tracks which source is active
     float crossfadeDuration = 1f;
+    /// <summary>
+    /// The handler added to each station's track index in Start, kept so OnDestroy removes the
+    /// same ones.
+    /// </summary>
+    readonly Dictionary<int, NetworkVariable<int>.OnValueChangedDelegate> trackChangedHandlers = new Dictionary<int, NetworkVariable<int>.OnValueChangedDelegate>();
 
     private void Start()
     {
@@ -68,15 +74,17 @@ public class RadioController : NetworkBehaviour
             // Subscribe to network variables
             radioManager.SyncedTime.OnValueChanged += OnPlaybackTimeChanged;
 
-            // Subscribes only to the track index of the station selected at start; changing
-            // clientStationIndex later does not move this subscription.
-            if (radioManager.StationTrackIndices.ContainsKey(radioManager.clientStationIndex))
+            // Subscribes to every station's track index and follows the one selected when it
+            // changes, so a station chosen after start is heard too.
+            foreach (var trackIndex in radioManager.StationTrackIndices)
             {
-                radioManager.StationTrackIndices[radioManager.clientStationIndex].OnValueChanged += OnTrackChanged;
+                int station = trackIndex.Key;
+                trackChangedHandlers[station] = (previousValue, newValue) => { if (station == radioManager.clientStationIndex) OnTrackChanged(previousValue, newValue); };
+                trackIndex.Value.OnValueChanged += trackChangedHandlers[station];
             }
 
-            // Indexes StationTrackIndices without the key check above, so it throws if the station
-            // key is missing.
+            // Indexes StationTrackIndices without a key check, so it throws if the station key is
+            // missing.
             Debug.Log($"Initial Station: {radioManager.clientStationIndex}, Track: {radioManager.StationTrackIndices[radioManager.clientStationIndex].Value}, Playback Time: {radioManager.SyncedTime.Value}");
 
             UpdateUI();
@@ -92,11 +100,10 @@ public class RadioController : NetworkBehaviour
         {
             Debug.Log("Unsubscribing from network variable change events.");
 
-            // Must match the subscription in Start; it uses the station index as it is now, so it
-            // only detaches correctly if that index has not changed.
-            if (radioManager.StationTrackIndices.ContainsKey(radioManager.clientStationIndex))
+            // Removes the handlers that Start added, whatever station is selected now.
+            foreach (var handler in trackChangedHandlers)
             {
-                radioManager.StationTrackIndices[radioManager.clientStationIndex].OnValueChanged -= OnTrackChanged;
+                radioManager.StationTrackIndices[handler.Key].OnValueChanged -= handler.Value;
             }
 
             radioManager.SyncedTime.OnValueChanged -= OnPlaybackTimeChanged;

@@ -98,6 +98,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheControllerFollowsTheStationChosenAfterStart()
+        {
+            using var run = Start("StartHostGame");
+            var manager = Object.FindObjectOfType<RadioManager>();
+            run.Run("call RadioManager RadioManager.ChangeStation 1");
+            Assert.True(run.Host.RunUntil(() => manager.StationTrackIndices[1].Value == 1, 12f));
+            run.Host.Frame();
+            Assert.Contains(GameObject.Find("RadioController").GetComponents<AudioSource>(), s => s.isPlaying && s.clip.name == "Track B2" && s.time < 0.1f);
+            Assert.Contains("Track: Track: Track B2", run.Run("show RadioCanvas/Controller"));
+        }
+
+        [Fact]
         public void AClientSeesTheCityOnlyWhileItsPlayerIsInside()
         {
             using var run = Start("StartServerGame");
