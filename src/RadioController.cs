@@ -24,6 +24,7 @@ public class RadioController : NetworkBehaviour
     /// </summary>
     bool usingFirstSource = true; // Tracks which source is active
     float crossfadeDuration = 1f;
+    Coroutine crossfadeCoroutine;
     /// <summary>
     /// The handler added to each station's track index in Start, kept so OnDestroy removes the
     /// same ones.
@@ -149,8 +150,9 @@ public class RadioController : NetworkBehaviour
             newSource.time = radioManager.SyncedTime.Value - radioManager.StationTrackStarts[radioManager.clientStationIndex];
             newSource.Play();
 
-            // Crossfade
-            StartCoroutine(Crossfade(oldSource, newSource));
+            // Crossfade; a crossfade still running would end by stopping the source just started
+            if (crossfadeCoroutine != null) StopCoroutine(crossfadeCoroutine);
+            crossfadeCoroutine = StartCoroutine(Crossfade(oldSource, newSource));
             // Toggled after starting the fade, so the next call fades out the source just started.
             usingFirstSource = !usingFirstSource; // Toggle
         }

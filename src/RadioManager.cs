@@ -55,6 +55,7 @@ public class RadioManager : NetworkBehaviour {
     /// </summary>
     private bool usingFirstSource = true;
     private float crossfadeDuration = 1f;
+    private Coroutine crossfadeCoroutine;
 
     #region Lifecycle Methods
     private void Awake() {
@@ -248,8 +249,9 @@ public class RadioManager : NetworkBehaviour {
         newSource.time = SyncedTime.Value - StationTrackStarts[clientStationIndex]; // Sync with server time
         newSource.Play();
 
-        // Crossfade
-        StartCoroutine(Crossfade(oldSource, newSource));
+        // Crossfade; a crossfade still running would end by stopping the source just started
+        if (crossfadeCoroutine != null) StopCoroutine(crossfadeCoroutine);
+        crossfadeCoroutine = StartCoroutine(Crossfade(oldSource, newSource));
 
         // Alternate which source we use next time
         usingFirstSource = !usingFirstSource;

@@ -110,6 +110,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TwoTrackChangesWithinACrossfadeLeaveTheNewestPlaying()
+        {
+            using var run = Start("StartHostGame");
+            var manager = Object.FindObjectOfType<RadioManager>();
+            Assert.True(run.Host.RunUntil(() => manager.SyncedTime.Value != 0f, 5f));
+            manager.StationTrackIndices[0].Value = 1;
+            run.Host.Wait(0.5f);
+            manager.StationTrackIndices[0].Value = 0;
+            run.Host.Wait(1.1f);
+            Assert.Equal(("Track A1", "Track A1"), (Playing("RadioManager"), Playing("RadioController")));
+        }
+
+        [Fact]
         public void AClientSeesTheCityOnlyWhileItsPlayerIsInside()
         {
             using var run = Start("StartServerGame");
