@@ -139,7 +139,7 @@ public class RadioController : NetworkBehaviour
                 return;
             }
 
-            Debug.Log($"Playing track '{track.TrackName}' by '{track.ArtistName}' at time {radioManager.SyncedTime.Value}");
+            Debug.Log($"Playing track '{track.TrackName}' by '{track.ArtistName}' at time {radioManager.SyncedTime.Value - radioManager.StationTrackStarts[radioManager.clientStationIndex]}");
 
             AudioSource newSource = usingFirstSource ? radioAudioSource2 : radioAudioSource;
             AudioSource oldSource = usingFirstSource ? radioAudioSource : radioAudioSource2;
