@@ -62,6 +62,21 @@ namespace Game.Tests
             var cars = garage.GetComponentsInChildren<NetworkObject>().Where(n => n.name == "GarageCar(Clone)").ToList();
             Assert.Equal(new[] { new Vector3(20, 0, 0), new Vector3(20, 0, 6) }, cars.Select(c => c.transform.position));
             Assert.All(cars, c => Assert.True(c.IsSpawned));
+            // The host's own connect callback, arriving after the spawner has subscribed, spawns no second player.
+            Rpc(UnityEngine.Object.FindObjectOfType<PlayerSpawner>(), "HandleClientConnected", 0UL);
+            Assert.Single(NetworkManager.Singleton.SpawnManager.SpawnedObjectsList, n => n.IsPlayerObject);
+        }
+
+        [Fact]
+        public void OnlineLoadedBeforeNetworkingStartsLeavesTheGarageToTheServer()
+        {
+            using var run = new GameRun();
+            run.Run("click LoginCanvas/SceneButtons/LoadMainMenu");
+            run.Host.Wait(0.1f);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Online");
+            run.Host.Wait(0.2f);
+            Assert.NotNull(GameObject.Find("GarageCarSpawner"));
+            Assert.False(run.Logged("GarageCarSpawner.Awake"));
         }
 
         [Fact]
@@ -119,7 +134,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EachClientGetsTheMaleModelAndTheToggleSwapsItWhereItStood()
+        public void EachClientGetsTheMaleModelAndItsOwnToggleSwapsItWhereItStood()
         {
             using var run = Start("StartHostGame", "--spawner=complex");
             run.Run("connect");
@@ -132,6 +147,10 @@ namespace Game.Tests
             Assert.True(Vector3.Distance(new Vector3(3, 0, 4), Player(0).transform.position) < 0.2f);
             Assert.True(before == null);
             Assert.Equal("MalePlayer(Clone)", Player(1).name);
+            run.Run("connect");
+            Assert.Equal("MalePlayer(Clone)", Player(2).name);
+            Rpc(UnityEngine.Object.FindObjectOfType<PlayerSpawnerComplex>(), "RequestPrefabChangeServerRpc", new ServerRpcParams { Receive = { SenderClientId = 1 } });
+            Assert.Equal(("FemalePlayer(Clone)", "FemalePlayer(Clone)", "MalePlayer(Clone)"), (Player(0).name, Player(1).name, Player(2).name));
         }
 
         [Fact]
@@ -148,16 +167,22 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheServerAcceptsAMoveWithinItsLimitAndKeepsItsOwnPoseBeyondIt()
+        public void TheServerAcceptsAMoveWithinItsLimitAndSpeedAndKeepsItsOwnPoseBeyondThem()
         {
             using var run = Start("StartHostGame", "--spawner=complex");
-            var controller = Player(0).GetComponent<NetworkCharacterControllerWithReconciliation>();
-            Vector3 start = controller.transform.position;
-            Rpc(controller, "SubmitMovementToServerRpc", start + new Vector3(0.4f, 0, 0), Quaternion.identity);
-            Assert.Equal(start + new Vector3(0.4f, 0, 0), controller.transform.position);
+            run.Run("connect");
+            var controller = Player(1).GetComponent<NetworkCharacterControllerWithReconciliation>();
+            Vector3 start = controller.transform.position, step = new Vector3(0.4f, 0, 0);
+            Rpc(controller, "SubmitMovementToServerRpc", start + step, Quaternion.identity);
+            Assert.Equal(start + step, controller.transform.position);
             Rpc(controller, "SubmitMovementToServerRpc", start + new Vector3(3, 0, 0), Quaternion.identity);
             Assert.True(run.Logged("Warning: Invalid client state detected. Correcting..."));
-            Assert.Equal(start + new Vector3(0.4f, 0, 0), controller.transform.position);
+            Assert.Equal(start + step, controller.transform.position);
+            Rpc(controller, "SubmitMovementToServerRpc", start + 2 * step, Quaternion.identity);
+            Assert.Equal(start + step, controller.transform.position);
+            run.Host.Wait(0.1f);
+            Rpc(controller, "SubmitMovementToServerRpc", start + 2 * step, Quaternion.identity);
+            Assert.Equal(start + 2 * step, controller.transform.position);
         }
 
         [Fact]

@@ -82,7 +82,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AStationMovesOnAtTheFirstSyncPastTheTracksEndAndWraps()
+        public void EachStationMovesOnAtTheFirstSyncPastItsTracksEndAndWraps()
         {
             using var run = Start("StartHostGame");
             var manager = Object.FindObjectOfType<RadioManager>();
@@ -90,10 +90,36 @@ namespace Game.Tests
             Assert.Equal(0, manager.StationTrackIndices[0].Value);
             run.Host.Wait(0.5f);
             Assert.Equal(1, manager.StationTrackIndices[0].Value);
-            Assert.Equal(0f, manager.SyncedTime.Value);
+            Assert.Equal(manager.StationTrackStarts[0], manager.SyncedTime.Value);
+            // Station B's first track, 10 s long, ends on its own time although A's shorter one moved on.
             run.Host.Wait(8.5f);
             Assert.Equal(0, manager.StationTrackIndices[0].Value);
-            Assert.Equal(0, manager.StationTrackIndices[1].Value);
+            Assert.Equal(1, manager.StationTrackIndices[1].Value);
+        }
+
+        [Fact]
+        public void TheControllerFollowsTheStationChosenAfterStart()
+        {
+            using var run = Start("StartHostGame");
+            var manager = Object.FindObjectOfType<RadioManager>();
+            run.Run("call RadioManager RadioManager.ChangeStation 1");
+            Assert.True(run.Host.RunUntil(() => manager.StationTrackIndices[1].Value == 1, 12f));
+            run.Host.Frame();
+            Assert.Contains(GameObject.Find("RadioController").GetComponents<AudioSource>(), s => s.isPlaying && s.clip.name == "Track B2" && s.time < 0.1f);
+            Assert.Contains("Track: Track: Track B2", run.Run("show RadioCanvas/Controller"));
+        }
+
+        [Fact]
+        public void TwoTrackChangesWithinACrossfadeLeaveTheNewestPlaying()
+        {
+            using var run = Start("StartHostGame");
+            var manager = Object.FindObjectOfType<RadioManager>();
+            Assert.True(run.Host.RunUntil(() => manager.SyncedTime.Value != 0f, 5f));
+            manager.StationTrackIndices[0].Value = 1;
+            run.Host.Wait(0.5f);
+            manager.StationTrackIndices[0].Value = 0;
+            run.Host.Wait(1.1f);
+            Assert.Equal(("Track A1", "Track A1"), (Playing("RadioManager"), Playing("RadioController")));
         }
 
         [Fact]
@@ -109,6 +135,25 @@ namespace Game.Tests
             PlayerTests.Report(1, new Vector3(0, 0, 5));
             run.Host.Wait(0.1f);
             Assert.False(City.IsNetworkVisibleTo(1));
+            // Off the trigger's layers, the same player passes unseen.
+            foreach (Transform t in Player(1).GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
+            PlayerTests.Report(1, new Vector3(55, 0, 0));
+            run.Host.Wait(0.1f);
+            Assert.False(City.IsNetworkVisibleTo(1));
+        }
+
+        [Fact]
+        public void TheHostsOwnClientIsLeftAloneByTheCities()
+        {
+            using var run = Start("StartHostGame");
+            Rpc(Object.FindObjectOfType<CityManager>(), "OnClientConnected", 0UL);
+            foreach (Vector3 at in new[] { new Vector3(55, 0.1f, 0), new Vector3(0, 0.1f, 5) })
+            {
+                Player(0).transform.position = at;
+                run.Host.Wait(0.2f);
+            }
+            Assert.True(City.IsNetworkVisibleTo(0));
+            Assert.False(run.Logged("VisibilityChangeException"));
         }
 
         [Fact]
@@ -126,6 +171,31 @@ namespace Game.Tests
             Assert.Equal((true, true, false), (City.IsNetworkVisibleTo(0), City.IsNetworkVisibleTo(1), City.IsNetworkVisibleTo(2)));
             manager.OnTriggerDetected(GameObject.Find("Crossing"), true, 2);
             Assert.False(City.IsNetworkVisibleTo(2));
+        }
+
+        /// <summary>A streamer of 400 m tiles at the default distances, its fields set before it wakes.</summary>
+        static void Streamer<T>(params (string field, object value)[] fields) where T : MonoBehaviour
+        {
+            var go = new GameObject(typeof(T).Name + "400");
+            go.SetActive(false);
+            Build.Add<T>(go, fields);
+            go.SetActive(true);
+        }
+
+        [Fact]
+        public void TheTileUnderThePlayerLoadsAndStaysLoaded()
+        {
+            using var run = Start("StartHostGame");
+            // Each offset puts the player, at (0, 0, 5), near the middle of tile (0, 0); the scene's tile (3, 0) shares its scene.
+            Streamer<PrefabChunkStreamer>(("chunkDefinitions", new List<PrefabChunkStreamer.ChunkDefinition> { new() { coord = Vector2Int.zero, chunkPrefab = Build.Prefab("BigTile") } }),
+                ("offset", new Vector2(-200, -200)));
+            UnityEngine.SceneManagement.SceneManager.RegisterScene("BigSceneTile", () => Build.Obj("BigSceneTile"));
+            Streamer<SceneChunkStreamer>(("chunkDefinitions", new List<SceneChunkStreamer.ChunkDefinition> { new() { coord = Vector2Int.zero, scenePath = "BigSceneTile" },
+                new() { coord = new Vector2Int(3, 0), scenePath = "BigSceneTile" } }), ("offset", new Vector2(200, 200)));
+            run.Host.Wait(2.5f);
+            Assert.NotNull(GameObject.Find("BigTile_0_0"));
+            Assert.NotNull(GameObject.Find("BigSceneTile"));
+            Assert.False(run.Logged("Successfully unloaded scene: BigSceneTile"));
         }
 
         [Fact]
