@@ -189,14 +189,17 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ADestroyedGunSightIsNotShownAgainByTheGunnersSeat()
+        public void ADestroyedGunSightOrSeatMonitorIsNotShownAgainByTheSeats()
         {
             using var run = Hosting();
             GameObject sight = Object.FindObjectsOfType<VehicleFullScreenUIMonitor>(true)[0].gameObject;
+            GameObject monitor = Object.FindObjectsOfType<SeatMonitor>(true)[0].gameObject;
             Object.Destroy(sight);
+            Object.Destroy(monitor);
             Board(run, 30, -15);
             Press(run, "F3");
             Assert.False(sight.activeSelf);
+            Assert.False(monitor.activeSelf);
         }
 
         [Fact]

@@ -55,6 +55,14 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI
         private void OnDestroy()
         {
             SignalDispatcher.UnregisterSignal<GameObject>("CharacterAttached", OnCharacterAttached);
+            if (m_Character != null)
+            {
+                Board board = m_Character.GetComponent<Board>();
+                if (board != null)
+                {
+                    board.SetSeatEvent -= OnSetSeat;
+                }
+            }
         }
 
         #endregion Private Methods
