@@ -302,6 +302,7 @@ namespace UnityEngine
         {
             foreach (GameObject root in SceneManager.LoadedRoots().ToList()) DestroyNow(root);
             SceneManager.Reset();
+            Physics.Reset();
             live.Clear(); pending.Clear(); coroutines.Clear(); invokes.Clear(); destroyQueue.Clear();
             deferDepth = 0;
             fixedAccumulator = 0f;

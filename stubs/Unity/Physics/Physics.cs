@@ -36,6 +36,9 @@ namespace UnityEngine
         internal static void Register(Collider c) => colliders.Add(c);
         internal static void Register(Rigidbody rb) => bodies.Add(rb);
 
+        /// <summary>Forgets every collider and body, those of prefab assets too, as a new play session starts with none.</summary>
+        internal static void Reset() { colliders.Clear(); bodies.Clear(); ignored.Clear(); touching.Clear(); overlapping.Clear(); }
+
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
             if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); }
