@@ -40,9 +40,9 @@ namespace FCG
 
             // Gives the position in the 23-second cycle; e.g. synced time 50 gives 50 % 23 = 4,
             // which is North-South green.
-            float SynchedTime = m_TrafficLightTimeSync.syncedTime.Value % 23;
+            float cycleTime = m_TrafficLightTimeSync.syncedTime.Value % 23;
 
-            LightPhase startPhase = DeterminePhase(SynchedTime);
+            LightPhase startPhase = DeterminePhase(cycleTime);
 
             UpdateLights(startPhase);
 
@@ -56,9 +56,9 @@ namespace FCG
 
             void CheckPhaseChange(float oldValue, float newValue)
                 {
-                float SychedTime = newValue % 23;
+                float cycleTime = newValue % 23;
 
-                LightPhase newPhase = DeterminePhase(SychedTime);
+                LightPhase newPhase = DeterminePhase(cycleTime);
 
                 // Time updates within the same phase do nothing, so lights and the event change
                 // only at phase boundaries.
@@ -73,19 +73,19 @@ namespace FCG
                 }
 
             //Ciclos de Tempo dos Sinais de Trânsito (em 23 segundos)    
-            LightPhase DeterminePhase(float syncedTime)
+            LightPhase DeterminePhase(float cycleTime)
                 {
                 // Bounds are inclusive: 0–10 is NS green, up to 13 NS yellow, up to 20 EW green,
                 // and the rest until 23 EW yellow. A negative time also lands here.
-                if (syncedTime <= 10)
+                if (cycleTime <= 10)
                     {
                     return LightPhase.NorthSouthGreen;
                     }
-                else if (syncedTime <= 13)
+                else if (cycleTime <= 13)
                     {
                     return LightPhase.NorthSouthYellow;
                     }
-                else if (syncedTime <= 20)
+                else if (cycleTime <= 20)
                     {
                     return LightPhase.EastWestGreen;
                     }
