@@ -75,27 +75,27 @@ public partial class RCCP_NetworkInputs : NetworkBehaviour
         RCCP_InputManager.OnPressedIndicatorLights -= OnAllIndicatorPressed;
     }
 
-    private void AllIndicatorLightsChanged(bool a, bool newValue)
+    private void AllIndicatorLightsChanged(bool previousValue, bool newValue)
     {
         m_Input.CarController.Lights.indicatorsAll = newValue;
     }
 
-    private void RightIndicatorChanged(bool a, bool newValue)
+    private void RightIndicatorChanged(bool previousValue, bool newValue)
     {
         m_Input.CarController.Lights.indicatorsRight = newValue;
     }
 
-    private void LeftIndicatorChanged(bool a, bool newValue)
+    private void LeftIndicatorChanged(bool previousValue, bool newValue)
     {
         m_Input.CarController.Lights.indicatorsLeft = newValue;
     }
 
-    private void HighBeamChanged(bool a, bool newValue)
+    private void HighBeamChanged(bool previousValue, bool newValue)
     {
         m_Input.CarController.Lights.highBeamHeadlights = newValue;
     }
 
-    private void LowBeamChanged(bool a, bool newValue)
+    private void LowBeamChanged(bool previousValue, bool newValue)
     {
         m_Input.CarController.Lights.lowBeamHeadlights = newValue;
     }
