@@ -52,8 +52,8 @@ public class MissionSpawner : NetworkBehaviour
 
                 // Spawn the prefab
                 int randomIndex = Random.Range(0, m_MissionPrefabs.Length);
-                MissionPrefabMapping pMapping = m_MissionPrefabs[randomIndex];
-                GameObject missionInstance = Instantiate(pMapping.MissionPrefab, pMapping.SpawnPoint.position, pMapping.SpawnPoint.rotation);
+                MissionPrefabMapping mapping = m_MissionPrefabs[randomIndex];
+                GameObject missionInstance = Instantiate(mapping.MissionPrefab, mapping.SpawnPoint.position, mapping.SpawnPoint.rotation);
                 missionInstance.GetComponent<NetworkObject>().Spawn();
 
                 // Track the active mission for this player
@@ -62,7 +62,7 @@ public class MissionSpawner : NetworkBehaviour
                 // Initialize mission logic on server
                 if (missionInstance.TryGetComponent<PackageMission>(out var missionLogic))
                 {
-                    missionLogic.InitializeMissionWithID(pMapping.MissionId, networkObject.OwnerClientId);
+                    missionLogic.InitializeMissionWithID(mapping.MissionId, networkObject.OwnerClientId);
                 }
 
                 // Tell all clients to play effects
