@@ -17,7 +17,7 @@ public class MissionUIManager : MonoBehaviour
     /// This is the wait before the fade-out starts, not the fade length; the fade-out reuses
     /// fadeInDuration, so a mission end keeps the banner for about 11 seconds in all.
     /// </summary>
-    private float fadeOutDuration = 10f; // Time to wait before fading out
+    private float fadeOutDelay = 10f; // Time to wait before fading out
 
     private Coroutine fadeCoroutine; // Manage fade coroutines
 
@@ -176,7 +176,7 @@ public class MissionUIManager : MonoBehaviour
     /// </summary>
     private IEnumerator FadeOutAndHide()
     {
-        yield return new WaitForSeconds(fadeOutDuration);
+        yield return new WaitForSeconds(fadeOutDelay);
 
         float elapsed = 0f;
 
