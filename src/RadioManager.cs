@@ -45,7 +45,7 @@ public class RadioManager : NetworkBehaviour {
     /// <summary>
     /// Set from each valid station's clip in turn on each sync pass.
     /// </summary>
-    private float cycleLength; // Length of current track
+    private float trackLength; // Length of current track
     private float startTime;
 
     // Cached clips to avoid lag spikes
@@ -173,11 +173,11 @@ public class RadioManager : NetworkBehaviour {
                 for (int i = 0; i < RadioStations.Count; i++) {
                     if (IsValidTrackIndex(i, StationTrackIndices[i].Value)) {
                         RadioTrack track = RadioStations[i].Tracks[StationTrackIndices[i].Value];
-                        cycleLength = track.TrackClip.length;
+                        trackLength = track.TrackClip.length;
 
                         // When this station's time passes its track's length, its next track starts
                         // now, then the station moves on, so its listeners start the new track at 0.
-                        if (elapsedTime - StationTrackStarts[i] >= cycleLength) {
+                        if (elapsedTime - StationTrackStarts[i] >= trackLength) {
                             // Track completed, move to next one
                             int nextTrack = (StationTrackIndices[i].Value + 1) % RadioStations[i].Tracks.Count;
                             StationTrackStarts[i] = elapsedTime;
