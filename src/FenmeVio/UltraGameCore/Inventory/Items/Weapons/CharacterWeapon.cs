@@ -125,14 +125,14 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             m_CharacterAnimator = GetComponentInParent<CharacterAnimator>();
             if (m_GameObject.TryGetComponent(out NetworkTransform networkTransform))
             {
-                if (m_CharacterLocomotion.GameObject.TryGetComponent(out NetworkTransform cl_networkTransform))
+                if (m_CharacterLocomotion.GameObject.TryGetComponent(out NetworkTransform characterNetworkTransform))
                 {
                     // The weapon's NetworkTransform authority is forced to match the character's,
                     // so both are driven from the same side.
-                    if (networkTransform.AuthorityMode != cl_networkTransform.AuthorityMode)
+                    if (networkTransform.AuthorityMode != characterNetworkTransform.AuthorityMode)
                     {
                         Debug.LogWarning("CharacterWeapon " + m_GameObject.name + " has a different AuthorityMode than the CharacterLocomotion " + m_CharacterLocomotion.GameObject.name + ". Setting to match.");
-                        networkTransform.AuthorityMode = cl_networkTransform.AuthorityMode;
+                        networkTransform.AuthorityMode = characterNetworkTransform.AuthorityMode;
                     }
                 }
             }
@@ -164,20 +164,20 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
                 }
                 // The reference look and up directions are the model's forward and up expressed in
                 // the hand's parent space.
-                Quaternion obase = Quaternion.Inverse(m_RightHandBone.parent.rotation);
-                m_ReferenceLookDir = obase * m_CharacterModelRoot.rotation * Vector3.forward;
-                m_ReferenceUpDir = obase * m_CharacterModelRoot.rotation * Vector3.up;
+                Quaternion inverseParentRot = Quaternion.Inverse(m_RightHandBone.parent.rotation);
+                m_ReferenceLookDir = inverseParentRot * m_CharacterModelRoot.rotation * Vector3.forward;
+                m_ReferenceUpDir = inverseParentRot * m_CharacterModelRoot.rotation * Vector3.up;
 
                 // Temporarily aligns the hand with the model root to read a resting pose, then
                 // puts it back. The result is the offset between the live pose and the
                 // model-aligned pose.
-                Quaternion currentHandBoneLocalRot = m_RightHandBone.rotation;
+                Quaternion currentHandBoneRot = m_RightHandBone.rotation;
                 m_RightHandBone.rotation = m_CharacterModelRoot.rotation;
-                Quaternion restingLocalHandRot = m_RightHandBone.rotation;
+                Quaternion restingHandRot = m_RightHandBone.rotation;
 
-                m_RightHandBone.rotation = currentHandBoneLocalRot;
+                m_RightHandBone.rotation = currentHandBoneRot;
 
-                m_HandBoneRotDif = Quaternion.Inverse(restingLocalHandRot) * currentHandBoneLocalRot;
+                m_HandBoneRotDif = Quaternion.Inverse(restingHandRot) * currentHandBoneRot;
             }
         }
         /// <summary>
@@ -391,10 +391,10 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
         {
             StoreGunPos();
 
-            Quaternion targetLocalRotation = Quaternion.LookRotation(m_CharacterLocomotion.LookPosition - target.position, m_CharacterLocomotion.Up);
+            Quaternion lookRot = Quaternion.LookRotation(m_CharacterLocomotion.LookPosition - target.position, m_CharacterLocomotion.Up);
 
             Quaternion parentRot = target.parent.rotation;
-            Quaternion localAimRot = Quaternion.Inverse(parentRot) * targetLocalRotation;
+            Quaternion localAimRot = Quaternion.Inverse(parentRot) * lookRot;
 
             // Optional: don't let the weapon deviate too far from its resting local rotation
             if (m_MaxLookDeviation > 0f)
