@@ -18,15 +18,15 @@ namespace FenmeVio.UltraGameCore.Inventory
         /// </summary>
         protected override bool CanPickup(NetworkObject player)
         {
-            if (player.TryGetComponent(out IDamageableObject damagable))
+            if (player.TryGetComponent(out IDamageableObject damageable))
             {
                 if (m_HealthAmount > 0)
                 {
-                    return damagable.Heal(m_HealthAmount);
+                    return damageable.Heal(m_HealthAmount);
                 }
                 else
                 {
-                    damagable.Damage(Mathf.Abs(m_HealthAmount));
+                    damageable.Damage(Mathf.Abs(m_HealthAmount));
                     return true;
                 }
 
