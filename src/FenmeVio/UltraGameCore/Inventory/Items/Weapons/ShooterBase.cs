@@ -593,7 +593,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
 
             if (m_Projectile && m_Projectile.TryGetComponent(out Grenade grenade))
             {
-                GrenadeThrow(grenade);
+                PreviewGrenadeThrow(grenade);
             }
 
             if (m_IsFiring)
@@ -819,7 +819,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             }
         }
 
-        private void GrenadeThrow(Grenade grenade)
+        private void PreviewGrenadeThrow(Grenade grenade)
         {
             if (!m_IsReloading && !m_IsFiring && m_IsAiming)
             {
