@@ -923,7 +923,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             OnScreenDebug.Log($"TEST ME HERE: FireDirection: {fireInCameraDirection}");
             var fireDirection = fireInCameraDirection
                 ? m_CharacterLocomotion.CameraForward
-                : (Vector3) m_FireLocation.forward;
+                : m_FireLocation.forward;
 
             if (m_Spread > 0f)
             {
