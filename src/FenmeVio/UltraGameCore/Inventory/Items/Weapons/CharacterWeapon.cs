@@ -268,8 +268,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
 
             if (m_HandAimOffsetEuler != Vector3.zero)
             {
-                Quaternion offset = Quaternion.Euler(m_HandAimOffsetEuler);
-                rotationDir *= offset;
+                rotationDir *= Quaternion.Euler(m_HandAimOffsetEuler);
             }
 
             m_RightHandBone.rotation = rotationDir;

@@ -105,8 +105,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             {
                 // Scaled to a 60 fps baseline: at 0.075 per frame, alpha 0.5 drops by 4.5 per
                 // second, reaching zero in about 0.11 s regardless of frame rate.
-                var delta = m_FadeSpeed * Time.deltaTime * 60f;
-                m_Color.a -= delta;
+                m_Color.a -= m_FadeSpeed * Time.deltaTime * 60f;
 
                 if (m_Light != null)
                 {
