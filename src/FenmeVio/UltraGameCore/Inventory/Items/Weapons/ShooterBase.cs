@@ -593,7 +593,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
 
             if (m_Projectile && m_Projectile.TryGetComponent(out Grenade grenade))
             {
-                GrenadeThrow(grenade);
+                PreviewGrenadeThrow(grenade);
             }
 
             if (m_IsFiring)
@@ -819,7 +819,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             }
         }
 
-        private void GrenadeThrow(Grenade grenade)
+        private void PreviewGrenadeThrow(Grenade grenade)
         {
             if (!m_IsReloading && !m_IsFiring && m_IsAiming)
             {
@@ -923,7 +923,7 @@ namespace FenmeVio.UltraGameCore.Inventory.Items.Weapons
             OnScreenDebug.Log($"TEST ME HERE: FireDirection: {fireInCameraDirection}");
             var fireDirection = fireInCameraDirection
                 ? m_CharacterLocomotion.CameraForward
-                : (Vector3) m_FireLocation.forward;
+                : m_FireLocation.forward;
 
             if (m_Spread > 0f)
             {
