@@ -81,7 +81,7 @@ namespace FenmeVio.MiniMap
         [SerializeField] private float m_RouteWidth = 2f;
         [SerializeField] private float m_RouteHeight = 0.5f;
 
-        private List<GameObject> arrowPool = new List<GameObject>();
+        private List<GameObject> m_ArrowPool = new List<GameObject>();
         [SerializeField] private float m_ArrowRotation = 180f;
 
         private void Awake()
@@ -140,38 +140,38 @@ namespace FenmeVio.MiniMap
             if (m_RouteCache == null) return null;
             
             // Candidates are grouped by the lane index of their stored start waypoint.
-            var startLaneWaypoints = new Dictionary<int, List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>>();
+            var startLaneRoutes = new Dictionary<int, List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>>();
             foreach (var route in m_RouteCache)
             {
                 if (Vector3.Distance(route.Key.Item1.position.ToVector3(), start.transform.position) < 10f)
                 {
                     int lane = route.Key.Item1.laneIndex;
-                    if (!startLaneWaypoints.ContainsKey(lane))
-                        startLaneWaypoints[lane] = new List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>();
-                    startLaneWaypoints[lane].Add(route);
+                    if (!startLaneRoutes.ContainsKey(lane))
+                        startLaneRoutes[lane] = new List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>();
+                    startLaneRoutes[lane].Add(route);
                 }
             }
             
-            // endLaneWaypoints only controls how often the scoring loop below repeats; the scoring
+            // endLaneRoutes only controls how often the scoring loop below repeats; the scoring
             // itself reads only the start groups.
-            var endLaneWaypoints = new Dictionary<int, List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>>();
+            var endLaneRoutes = new Dictionary<int, List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>>();
             foreach (var route in m_RouteCache)
             {
                 if (Vector3.Distance(route.Key.Item2.position.ToVector3(), end.transform.position) < 10f)
                 {
                     int lane = route.Key.Item2.laneIndex;
-                    if (!endLaneWaypoints.ContainsKey(lane))
-                        endLaneWaypoints[lane] = new List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>();
-                    endLaneWaypoints[lane].Add(route);
+                    if (!endLaneRoutes.ContainsKey(lane))
+                        endLaneRoutes[lane] = new List<KeyValuePair<(SerializableWaypoint, SerializableWaypoint), List<SerializableWaypoint>>>();
+                    endLaneRoutes[lane].Add(route);
                 }
             }
             
             List<RTC_Waypoint> bestRoute = null;
             float bestRouteCost = float.MaxValue;
             
-            foreach (var startLane in startLaneWaypoints)
+            foreach (var startLane in startLaneRoutes)
             {
-                foreach (var endLane in endLaneWaypoints)
+                foreach (var endLane in endLaneRoutes)
                 {
                     foreach (var startRoute in startLane.Value)
                     {
@@ -304,7 +304,7 @@ namespace FenmeVio.MiniMap
                 SpriteRenderer sr = arrow.AddComponent<SpriteRenderer>();
                 sr.sprite = m_ArrowSprite;
                 sr.sortingOrder = 1;
-                arrowPool.Add(arrow);
+                m_ArrowPool.Add(arrow);
             }
         }
 
@@ -601,7 +601,7 @@ namespace FenmeVio.MiniMap
             {
                 OnScreenDebug.LogWarning("UpdateRouteDisplay: Invalid route");
                 m_RouteLine.positionCount = 0;
-                arrowPool.ForEach(arrow => arrow.SetActive(false));
+                m_ArrowPool.ForEach(arrow => arrow.SetActive(false));
                 return;
             }
 
@@ -637,8 +637,8 @@ namespace FenmeVio.MiniMap
             int arrowIndex = 0;
             for (int i = closestIndex; i < m_CurrentRoute.Count; i++)
             {
-                if (arrowIndex >= arrowPool.Count) break;
-                GameObject arrow = arrowPool[arrowIndex];
+                if (arrowIndex >= m_ArrowPool.Count) break;
+                GameObject arrow = m_ArrowPool[arrowIndex];
                 // Arrows use a fixed 0.5 offset rather than m_RouteHeight, so they can sit apart
                 // from the line when that height is changed.
                 arrow.transform.position = m_CurrentRoute[i].transform.position + Vector3.up * 0.5f;
@@ -648,9 +648,9 @@ namespace FenmeVio.MiniMap
                 arrowIndex++;
             }
 
-            for (int i = arrowIndex; i < arrowPool.Count; i++)
+            for (int i = arrowIndex; i < m_ArrowPool.Count; i++)
             {
-                arrowPool[i].SetActive(false);
+                m_ArrowPool[i].SetActive(false);
             }
         }
 
@@ -771,8 +771,8 @@ namespace FenmeVio.MiniMap
             float distance = Vector3.Distance(from.transform.position, to.transform.position);
             // Same-lane pairs are weighted 0.9 and lane changes 1.1, which favours staying in a
             // lane.
-            float heightWeight = (from.connectedLane == to.connectedLane) ? 0.9f : 1.1f;
-            return distance * heightWeight;
+            float laneWeight = (from.connectedLane == to.connectedLane) ? 0.9f : 1.1f;
+            return distance * laneWeight;
         }
 
         /// <summary>
@@ -792,12 +792,12 @@ namespace FenmeVio.MiniMap
             if (waypoint.lastWaypoint)
             {
                 Vector3 pos = waypoint.transform.position;
-                float nearestDistangeSqr = 25f * 25f;
+                float nearestDistanceSqr = 25f * 25f;
                 foreach (RTC_Waypoint nextPossible in FindNearbyWaypoints(pos, 25f))
                 {
                     if (nextPossible.connectedLane != waypoint.connectedLane)
                     {
-                        if ((pos - nextPossible.transform.position).sqrMagnitude < nearestDistangeSqr)
+                        if ((pos - nextPossible.transform.position).sqrMagnitude < nearestDistanceSqr)
                             nextIterationWaypoints.Add(nextPossible);
                     }
                 }
@@ -896,10 +896,8 @@ namespace FenmeVio.MiniMap
 
             if (m_DestinationPOI != null)
             {
-                // Despite the name this holds the plain distance, in line with
-                // m_ArrivedAtDestination.
-                float distanceSqrd = Vector3.Distance(playerPos, m_DestinationPOI.position);
-                if (distanceSqrd <= m_ArrivedAtDestination)
+                float distance = Vector3.Distance(playerPos, m_DestinationPOI.position);
+                if (distance <= m_ArrivedAtDestination)
                 {
                     OnDestinationReached();
                     return;
@@ -971,7 +969,7 @@ namespace FenmeVio.MiniMap
                 m_RouteLine.positionCount = 0;
             }
 
-            foreach (GameObject arrow in arrowPool)
+            foreach (GameObject arrow in m_ArrowPool)
             {
                 if (arrow != null)
                     arrow.SetActive(false);
