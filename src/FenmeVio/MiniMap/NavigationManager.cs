@@ -64,8 +64,7 @@ namespace FenmeVio.MiniMap
         private const int MAX_CONNECTIONS = 500;
         private bool m_IsCalculatingRoute = false;
         /// <summary>
-        /// Used both as the off-route distance in HasDeviatedFromPath and as the lane-change
-        /// penalty in GetConnectionCost, so changing it affects both.
+        /// The off-route distance in HasDeviatedFromPath.
         /// </summary>
         private const float MAX_DISTANCE = 30f;
         /// <summary>
@@ -808,7 +807,7 @@ namespace FenmeVio.MiniMap
 
         /// <summary>
         /// Distance plus three penalties. Lane change: 5 or 15 at a lane end, otherwise 10 or
-        /// MAX_DISTANCE. Turning: (1 - dot of forwards) * 20, so a reversal adds 40. Speed change:
+        /// 30. Turning: (1 - dot of forwards) * 20, so a reversal adds 40. Speed change:
         /// half the difference in target speed. For example, a 20-unit hop within one lane, turning
         /// 90 degrees with speeds 50 and 40, costs 20 + 20 + 5 = 45.
         /// </summary>
@@ -824,7 +823,7 @@ namespace FenmeVio.MiniMap
                 if (from.lastWaypoint)
                     distance += isNextWaypoint ? 5f : 15f;
                 else
-                    distance += isNextWaypoint ? 10f : MAX_DISTANCE;
+                    distance += isNextWaypoint ? 10f : 30f;
             }
             
             float directionCost = Vector3.Dot(from.transform.forward, to.transform.forward);

@@ -421,7 +421,7 @@ namespace FenmeVio.UltraSeatingController
 
                 // Lerp is applied over network time for smooth position correction
                 m_Transform.SetPositionAndRotation(
-                    Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * ReconcileSnapThreshold),
+                    Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * 10f),
                     m_Transform.rotation);
 
                 OnScreenDebug.Log($"[Client] Post-reconciliation position: {m_Transform.position}", true);
@@ -472,7 +472,7 @@ namespace FenmeVio.UltraSeatingController
                 OnScreenDebug.Log($"[Client] Smooth Reconciliation. Deviation: {deviation}, Client: {clientPosition}, Server: {m_NetworkedServerPosition.Value}, SmoothFactor: {smoothFactor}", true);
 
                 Vector3 correctedPosition =
-                    Vector3.Lerp(clientPosition, m_NetworkedServerPosition.Value, smoothFactor * Time.deltaTime * ReconcileSnapThreshold);
+                    Vector3.Lerp(clientPosition, m_NetworkedServerPosition.Value, smoothFactor * Time.deltaTime * 10f);
                 m_Transform.position = correctedPosition;
             }
         }
@@ -518,7 +518,7 @@ namespace FenmeVio.UltraSeatingController
                 OnScreenDebug.Log($"[Client] Smooth ROTATION Reconciliation. Angular Deviation: {angularDeviation}, Client: {clientRotation.eulerAngles}, Server: {m_NetworkedServerRotation.Value.eulerAngles}", true);
 
                 // Calculate a dynamic smoothing factor similar to angular velocity
-                float smoothingFactor = Mathf.Lerp(2f, ReconcileSnapThreshold, (angularDeviation - smoothAngleThreshold) / (snapAngleThreshold - smoothAngleThreshold));
+                float smoothingFactor = Mathf.Lerp(2f, 10f, (angularDeviation - smoothAngleThreshold) / (snapAngleThreshold - smoothAngleThreshold));
 
                 // Apply a gradual correction towards the server rotation, Slerp ensures proper angular interpolation
                 m_Transform.rotation = Quaternion.Slerp(clientRotation, m_NetworkedServerRotation.Value, Time.deltaTime * smoothingFactor);
@@ -570,7 +570,7 @@ namespace FenmeVio.UltraSeatingController
                 Quaternion correctedRotation = Quaternion.Slerp(
                     clientRotation,
                     m_NetworkedServerRotation.Value,
-                    fixedCorrectionFactor * Time.deltaTime * ReconcileSnapThreshold // Apply the constant correction
+                    fixedCorrectionFactor * Time.deltaTime * 10f // Apply the constant correction
                 );
 
                 m_Transform.rotation = correctedRotation;
@@ -616,7 +616,7 @@ namespace FenmeVio.UltraSeatingController
                 OnScreenDebug.Log($"[Client] Smooth Reconciliation. Deviation: {deviation}, Client: {clientPosition}, Networked: {m_NetworkedServerPosition.Value}", true);
 
                 m_Transform.SetPositionAndRotation(
-                    Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * ReconcileSnapThreshold),
+                    Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * 10f),
                     m_Transform.rotation);
             }
         }

@@ -53,17 +53,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
         private bool m_UseRotationReconciliation;
 
         private float m_RTTUpdateInterval = -1;
-        /// <summary>
-        /// Besides being a distance, this 10 is reused as a blend rate and as the rounding scale
-        /// for traffic inputs. Changing it changes all three.
-        /// </summary>
         const float ReconcileSmoothThreshold = 5;     // Minimum distance threshold before smoothing occurs on non-owner clients.
         const float ReconcileSnapThreshold = 10;     // Distance threshold before snapping to server-authoritative position on non-owner clients.
         private float m_CurrentRTT = 0;
         private float m_NextRTTUpdateTime = 0;
         /// <summary>
-        /// Also used as the nickname label scale, and as the fixed part of the dynamic snap
-        /// threshold.
+        /// The fixed part of the dynamic snap threshold.
         /// </summary>
         const float BaseDeviationThreshold = 0.25f;     // Minimum distance before snapping to server-authoritative position on non-owner clients.
         const float BaseAngleThreshold = 45;     // Minimum angle difference before snapping on non-owner clients.
@@ -277,9 +272,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
             GameObject NickNameTextMeshGO = new GameObject("NickName TextMesh");
             NickNameTextMeshGO.transform.SetParent(transform, false);
             NickNameTextMeshGO.transform.localPosition = new Vector3(0, 2, 0);
-            // The scale reuses BaseDeviationThreshold, so the nickname text is drawn at 0.25
-            // scale. Changing that threshold also resizes the label.
-            NickNameTextMeshGO.transform.localScale = new Vector3(BaseDeviationThreshold, BaseDeviationThreshold, BaseDeviationThreshold);
+            NickNameTextMeshGO.transform.localScale = new Vector3(0.25f, 0.25f, 0.25f);
 
             m_NicknameText = NickNameTextMeshGO.AddComponent<TextMesh>();
             m_NicknameText.anchor = TextAnchor.MiddleCenter;
@@ -460,7 +453,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
 
                 // The Time.deltaTime-based interpolation is more suitable for CLIENT-PREDICTIVE correction.
-                m_Transform.position = Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * ReconcileSnapThreshold);
+                m_Transform.position = Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * 10f);
                 OnScreenDebug.Log($"[Client] Post-reconciliation position: {m_Transform.position}", true);
             }
             // If the deviation is less than the SmoothThreshold, no movement is applied, maintaining client prediction.
@@ -591,8 +584,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
             {
                 OnScreenDebug.Log($"[Client] Smooth ROTATION Reconciliation. Angular Deviation: {angularDeviation}, Client: {currentClientRotation.eulerAngles}, Server: {m_NetworkedServerRotation.Value.eulerAngles}", true);
 
-                // Blend speed grows with the deviation, from 2 up to the snap threshold.
-                float blendSpeed = Mathf.Lerp(2f, ReconcileSnapThreshold, (angularDeviation - smoothThreshold) / (snapThreshold - smoothThreshold));
+                // Blend speed grows with the deviation, from 2 up to 10.
+                float blendSpeed = Mathf.Lerp(2f, 10f, (angularDeviation - smoothThreshold) / (snapThreshold - smoothThreshold));
 
                 m_Transform.rotation = Quaternion.Slerp(currentClientRotation, m_NetworkedServerRotation.Value, Time.deltaTime * blendSpeed);
             }
@@ -647,7 +640,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 Quaternion newRotation = Quaternion.Slerp(
                     currentClientPosition,
                     m_NetworkedServerRotation.Value,
-                    blendFactor *  Time.deltaTime * ReconcileSnapThreshold
+                    blendFactor *  Time.deltaTime * 10f
                 );
 
                 m_Transform.rotation = newRotation;
@@ -736,7 +729,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
                 // The blend factor is deltaTime * 10. At 60 fps that is about 0.17 of the gap per
                 // frame. Vector3.Lerp clamps it to 1, so at 10 fps or slower this is a full snap.
-                m_Transform.SetPositionAndRotation(Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * ReconcileSnapThreshold), m_Transform.rotation);
+                m_Transform.SetPositionAndRotation(Vector3.Lerp(m_Transform.position, m_NetworkedServerPosition.Value, Time.deltaTime * 10f), m_Transform.rotation);
             }
 
             // C. Otherwise do nothing: Deviation is too low to matter.
@@ -855,10 +848,10 @@ namespace FenmeVio.UltraSeatingController.RCCP
         {
             if (IsServer)
                 BroadcastTrafficInputsClientRpc(
-                    throttle: Mathf.Round(inputs.throttleInput * ReconcileSnapThreshold) / ReconcileSnapThreshold,
-                    brake: Mathf.Round(inputs.brakeInput * ReconcileSnapThreshold) / ReconcileSnapThreshold,
-                    steer: Mathf.Round(inputs.steerInput * ReconcileSnapThreshold) / ReconcileSnapThreshold,
-                    handbrake: Mathf.Round(inputs.handbrakeInput * ReconcileSnapThreshold) / ReconcileSnapThreshold);
+                    throttle: Mathf.Round(inputs.throttleInput * 10f) / 10f,
+                    brake: Mathf.Round(inputs.brakeInput * 10f) / 10f,
+                    steer: Mathf.Round(inputs.steerInput * 10f) / 10f,
+                    handbrake: Mathf.Round(inputs.handbrakeInput * 10f) / 10f);
         }
 
         [ClientRpc]
