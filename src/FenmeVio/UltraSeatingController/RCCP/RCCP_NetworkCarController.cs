@@ -269,12 +269,12 @@ namespace FenmeVio.UltraSeatingController.RCCP
         private void Start()
         {
             // Parent for NickName Text.
-            GameObject NickNameTextMeshGO = new GameObject("NickName TextMesh");
-            NickNameTextMeshGO.transform.SetParent(transform, false);
-            NickNameTextMeshGO.transform.localPosition = new Vector3(0, 2, 0);
-            NickNameTextMeshGO.transform.localScale = new Vector3(0.25f, 0.25f, 0.25f);
+            GameObject nickNameTextMeshGO = new GameObject("NickName TextMesh");
+            nickNameTextMeshGO.transform.SetParent(transform, false);
+            nickNameTextMeshGO.transform.localPosition = new Vector3(0, 2, 0);
+            nickNameTextMeshGO.transform.localScale = new Vector3(0.25f, 0.25f, 0.25f);
 
-            m_NicknameText = NickNameTextMeshGO.AddComponent<TextMesh>();
+            m_NicknameText = nickNameTextMeshGO.AddComponent<TextMesh>();
             m_NicknameText.anchor = TextAnchor.MiddleCenter;
             m_NicknameText.fontSize = 25;
         }
@@ -612,25 +612,25 @@ namespace FenmeVio.UltraSeatingController.RCCP
             if (m_NetworkTransform && !IsOwner)
                 return;
 
-            float dynamicSnapThreshold = BaseAngleThreshold;
-            float dynamicSmoothThreshold = dynamicSnapThreshold * 0.5f;
+            float snapThreshold = BaseAngleThreshold;
+            float smoothThreshold = snapThreshold * 0.5f;
 
-            Quaternion currentClientPosition = m_Transform.rotation;
-            float angularDeviation = Quaternion.Angle(m_NetworkedServerRotation.Value, currentClientPosition);
+            Quaternion currentClientRotation = m_Transform.rotation;
+            float angularDeviation = Quaternion.Angle(m_NetworkedServerRotation.Value, currentClientRotation);
 
 
             // Check if the deviation is large enough to warrant correction (above threshold)
-            if (angularDeviation > dynamicSnapThreshold)
+            if (angularDeviation > snapThreshold)
             {
                 // INSTANT SNAP: If the deviation is significant for acute corners and hard accelaration, 
                 // override the client's predicted rotation.
-                OnScreenDebug.Log($"[Client] SNAP ROTATION Reconciliation. Angular Deviation: {angularDeviation}, Client: {currentClientPosition.eulerAngles}, Server: {m_NetworkedServerRotation.Value.eulerAngles}", true);
+                OnScreenDebug.Log($"[Client] SNAP ROTATION Reconciliation. Angular Deviation: {angularDeviation}, Client: {currentClientRotation.eulerAngles}, Server: {m_NetworkedServerRotation.Value.eulerAngles}", true);
 
                 m_Transform.rotation = m_NetworkedServerRotation.Value;
             }
-            else if (angularDeviation > dynamicSmoothThreshold)
+            else if (angularDeviation > smoothThreshold)
             {
-                OnScreenDebug.Log($"[Client] Smooth ROTATION Reconciliation. Angular Deviation: {angularDeviation}, Client: {currentClientPosition.eulerAngles}, Server: {m_NetworkedServerRotation.Value.eulerAngles}", true);
+                OnScreenDebug.Log($"[Client] Smooth ROTATION Reconciliation. Angular Deviation: {angularDeviation}, Client: {currentClientRotation.eulerAngles}, Server: {m_NetworkedServerRotation.Value.eulerAngles}", true);
 
                 // SMOOTH SLIDE: If the deviation is small, blend the client's predicted rotation 
                 // towards the server's value. This prevents negligible lag on straights.
@@ -638,7 +638,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
                 // Quaternion.Slerp (Spherical Linear Interpolation) is used to smoothly blend rotations.
                 Quaternion newRotation = Quaternion.Slerp(
-                    currentClientPosition,
+                    currentClientRotation,
                     m_NetworkedServerRotation.Value,
                     blendFactor *  Time.deltaTime * 10f
                 );

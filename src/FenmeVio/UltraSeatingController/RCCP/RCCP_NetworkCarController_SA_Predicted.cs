@@ -438,8 +438,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
             if (ShouldExtrapolate(latency))
             {
                 // Angle in degrees = angular velocity in radians  *  Mathf.Rad2Deg  *  time
-                float axisLength = latency * latest.angularVelocity.magnitude * Mathf.Rad2Deg;
-                Quaternion angularRotation = Quaternion.AngleAxis(axisLength, latest.angularVelocity);
+                float angle = latency * latest.angularVelocity.magnitude * Mathf.Rad2Deg;
+                Quaternion angularRotation = Quaternion.AngleAxis(angle, latest.angularVelocity);
                 // If an extrapolation is already running, it continues from its own state rather
                 // than the fresh server state.
                 if (m_ExtrapolationState.position != default)
@@ -447,9 +447,9 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
                 // This is a velocity, applied over each step's time, not a target position. With
                 // velocity (10,0,0), latency 0.1 and multiplier 1.2, it is 10 × 1.12 = (11.2,0,0).
-                Vector3 position = latest.velocity * (1 + latency * m_ExtrapolationMultiplier);
+                Vector3 extrapolatedVelocity = latest.velocity * (1 + latency * m_ExtrapolationMultiplier);
 
-                m_ExtrapolationState.position = position;
+                m_ExtrapolationState.position = extrapolatedVelocity;
                 m_ExtrapolationState.rotation = angularRotation * m_Transform.rotation;
 
                 m_ExtrapolationState.velocity = latest.velocity;
@@ -543,8 +543,8 @@ namespace FenmeVio.UltraSeatingController.RCCP
             // when the newest server state was already processed, and while either timer is
             // running.
             bool hasServerState = !m_LastServerState.Equals(default);
-            bool hasLastProcessedState = m_LastProcessedState.Equals(default) || !m_LastProcessedState.Equals(m_LastServerState);
-            return hasServerState && hasLastProcessedState && !m_ReconciliationTimer.IsRunning && !m_ExtrapolationTimer.IsRunning;
+            bool isNewServerState = m_LastProcessedState.Equals(default) || !m_LastProcessedState.Equals(m_LastServerState);
+            return hasServerState && isNewServerState && !m_ReconciliationTimer.IsRunning && !m_ExtrapolationTimer.IsRunning;
         }
 
         private void HandleServerReconciliation()
@@ -562,18 +562,18 @@ namespace FenmeVio.UltraSeatingController.RCCP
             // The host compares the previous slot of its own server buffer with its prediction. A
             // remote client compares the received server state with its prediction for the same
             // tick.
-            StatePayload inputState = IsHost ? m_ServerStateBuffer.Get(bufferIndex - 1) : m_LastServerState;
+            StatePayload serverState = IsHost ? m_ServerStateBuffer.Get(bufferIndex - 1) : m_LastServerState;
             StatePayload clientState = IsHost ? m_ClientStateBuffer.Get(bufferIndex - 1) : m_ClientStateBuffer.Get(bufferIndex);
-            Vector3 inputPosition, clientPosition;
+            Vector3 serverPosition, clientPosition;
 
-            inputPosition = inputState.position;
+            serverPosition = serverState.position;
             clientPosition = clientState.position;
 
             // Height is checked on its own first, so a large vertical gap snaps even when the
             // horizontal gap is small.
-            if (Mathf.Abs(inputPosition.y - clientPosition.y) > m_ReconciliationVerticalSnapThreshold)
+            if (Mathf.Abs(serverPosition.y - clientPosition.y) > m_ReconciliationVerticalSnapThreshold)
             {
-                ReconcileState(inputState);
+                ReconcileState(serverState);
                 m_ReconciliationTimer.Start();
             }
             else
@@ -581,19 +581,19 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 // Height is zeroed so the horizontal check ignores it. For example, (3,8,4)
                 // against (0,0,0) gives an error of 5, which does not exceed the default threshold
                 // of 5.
-                inputPosition.y = 0;
+                serverPosition.y = 0;
                 clientPosition.y = 0;
 
-                positionError = Vector3.Distance(inputPosition, clientPosition);
+                positionError = Vector3.Distance(serverPosition, clientPosition);
                 if (positionError > m_ReconciliationHorizontalSnapThreshold)
                 {
-                    ReconcileState(inputState);
+                    ReconcileState(serverState);
                     m_ReconciliationTimer.Start();
                 }
             }
 
             // Remembered so the same server state is not reconciled twice.
-            m_LastProcessedState = inputState;
+            m_LastProcessedState = serverState;
         }
 
         /// <summary>
@@ -810,13 +810,13 @@ namespace FenmeVio.UltraSeatingController.RCCP
 
             //Determine Snap Thresholds for Position and Rotation
             float velocity = m_LastServerState.velocity.magnitude;
-            float angularMultiplier = m_LastServerState.angularVelocity.magnitude;
+            float angularSpeed = m_LastServerState.angularVelocity.magnitude;
 
             //Keeps Position accurate in low-velocity situations and on heigher velocities it prevents unnecessary snapping
             float positionThreshold = IsOwner ? m_ReconciliationOwnerPositionSnapThreshold : m_ReconciliationClientPositionSnapThreshold + (velocity * 0.1f);
 
             //Keeps Rotation smooth during sharp turns and at low speeds
-            float rotationThreshold = IsOwner ? m_ReconciliationOwnerRotationSnapThreshold : m_ReconciliationClientRotationSnapThreshold + (angularMultiplier * 0.1f);
+            float rotationThreshold = IsOwner ? m_ReconciliationOwnerRotationSnapThreshold : m_ReconciliationClientRotationSnapThreshold + (angularSpeed * 0.1f);
 
             if (positionError > positionThreshold)
             {
@@ -899,19 +899,19 @@ namespace FenmeVio.UltraSeatingController.RCCP
         private Vector3 PredictPosition(Vector3 startPosition, Vector3 velocity, Vector3 angularVelocity, float deltaTime)
         {
             var angularRotation = Quaternion.AngleAxis(deltaTime * angularVelocity.magnitude * Mathf.Rad2Deg, angularVelocity);
-            Vector3 calculateVelocity = deltaTime * velocity;
+            Vector3 displacement = deltaTime * velocity;
 
             if (m_PredictOwnerPosition && IsOwner)
             {
-                return startPosition + calculateVelocity;
+                return startPosition + displacement;
             }
             else if (m_PredictObserverPosition && IsClient)
             {
-                return startPosition + calculateVelocity;
+                return startPosition + displacement;
             }
             else if (m_PredictServerPosition && IsServer)
             {
-                return startPosition + calculateVelocity;
+                return startPosition + displacement;
             }
             else
             {
