@@ -398,8 +398,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
         {
             if (m_NicknameText)
             {
-                string ownerName = IsOwner ? "Owner" : "Remote Player";
-                m_NicknameText.text = "[RCCP CUSTOM] " + ownerName;
+                m_NicknameText.text = "[RCCP CUSTOM] " + (IsOwner ? "Owner" : "Remote Player");
             }
 
             // Update Kinematic state

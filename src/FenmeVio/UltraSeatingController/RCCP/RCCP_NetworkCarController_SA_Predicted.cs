@@ -794,11 +794,9 @@ namespace FenmeVio.UltraSeatingController.RCCP
                 float latency = !IsOwner ? m_TotalLatency : m_ServerToClientLatency;
 
                 //Predict the position and rotation based on the server state and the latency values
-                Vector3 freshPosition = PredictPosition(m_LastServerState.position, m_LastServerState.velocity, m_LastServerState.angularVelocity, latency);
-                m_FreshServerStatePosition = freshPosition;
+                m_FreshServerStatePosition = PredictPosition(m_LastServerState.position, m_LastServerState.velocity, m_LastServerState.angularVelocity, latency);
 
-                Quaternion freshRotation = PredictRotation(m_LastServerState.rotation, m_LastServerState.angularVelocity, latency);
-                m_FreshServerStateRotation = freshRotation;
+                m_FreshServerStateRotation = PredictRotation(m_LastServerState.rotation, m_LastServerState.angularVelocity, latency);
 
                 m_HasFreshState = false;
             }
