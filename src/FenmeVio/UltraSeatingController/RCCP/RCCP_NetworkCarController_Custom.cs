@@ -12,7 +12,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
     /// </summary>
     public partial class RCCP_NetworkCarController_Custom : NetworkBehaviour
     {
-        #region Unchanged Efficient Components & Variables
+        #region Components & Variables
         [SerializeField] protected Transform[] m_Wheels;
         [SerializeField] private float m_LerpSpeed = 0.2f;
         
@@ -87,7 +87,7 @@ namespace FenmeVio.UltraSeatingController.RCCP
         private AnticipatedNetworkTransform[] m_WheelAnticipatedNetworkTransforms;
         #endregion
 
-        #region Movement smoothing (Optimized)
+        #region Movement smoothing
         private Vector3 m_PreviousAnticipatedPosition;
         private AnticipatedNetworkTransform.TransformState m_PreviousTransformState;
         private AnticipatedNetworkVariable<Vector3>.SmoothDelegate m_SmoothPositionDelegate = (from, to, t) => Vector3.Lerp(from, to, t);
