@@ -19,7 +19,7 @@ namespace IxroTro
 
         public EntityType Type { get; protected set; }
 
-        public string GameObjectObjectName
+        public string GameObjectName
         {
             get => this.name;
             set => this.name = value;

@@ -341,7 +341,7 @@ namespace IxroTro
                 // Matches vehicles by name prefix, which relies on the naming rule in
                 // SpawnVehicle: "<prefab> - Player <name>".
                 int currentCount = currentEntities.Count(e =>
-                    e != null && e.GameObjectObjectName.StartsWith(prefab.name));
+                    e != null && e.GameObjectName.StartsWith(prefab.name));
 
                 var config = GetConfigForPrefab(prefab);
                 // StartAmount is used as the per-player target for each prefab, not just the
@@ -376,7 +376,7 @@ namespace IxroTro
                 vehicle.NextWaypoint = end;
                 vehicle.PastWaypoint = null;
                 vehicle.AssociatedPlayer = player;
-                vehicle.GameObjectObjectName = $"{prefab.name} - Player {player.name}";
+                vehicle.GameObjectName = $"{prefab.name} - Player {player.name}";
 
                 AIManager.Instance.RegisterEntity(vehicle);
 
