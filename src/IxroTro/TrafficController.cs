@@ -344,12 +344,12 @@ namespace IxroTro
         {
             Vector3 origin = vehicle.transform.position;
             Vector3 direction = vehicle.transform.forward;
-            float distance = 5f;
+            float radius = 5f;
             int layerMask = RedLightlayersToStopFor | ObjectlayersToStopFor | CarPlayerlayersToStopFor;
 
             // The sphere has radius 5 and is centred 3 units ahead, so it covers from 2 units
             // behind the origin to 8 units in front.
-            Collider[] colliders = Physics.OverlapSphere(origin + direction * 3f, distance, layerMask);
+            Collider[] colliders = Physics.OverlapSphere(origin + direction * 3f, radius, layerMask);
             return colliders.Length > 0;
         }
 
@@ -544,7 +544,7 @@ namespace IxroTro
 
             Vector3 target;
             // Look-ahead distance is half the speed, clamped between 5 and 30.
-            float currentSpeed = Mathf.Clamp(vehicle.m_CarController.speed * 0.5f, 5f, 30f);
+            float lookAheadDistance = Mathf.Clamp(vehicle.m_CarController.speed * 0.5f, 5f, 30f);
 
             if (vehicle.willTurnLeft || vehicle.willTurnRight)
             {
@@ -553,7 +553,7 @@ namespace IxroTro
                     Vector3 directionToNextWP = (vehicle.NextWaypoint.transform.position - vehicle.CurrentWaypoint.transform.position).normalized;
                     // In a turn, the aim point is just past the corner along the next segment, at
                     // half the look-ahead distance, so the car cuts toward the exit.
-                    target = vehicle.CurrentWaypoint.transform.position + directionToNextWP * currentSpeed * 0.5f;
+                    target = vehicle.CurrentWaypoint.transform.position + directionToNextWP * lookAheadDistance * 0.5f;
                 }
                 else
                 {
@@ -567,7 +567,7 @@ namespace IxroTro
                     Vector3 directionToNextWP = (vehicle.NextWaypoint.transform.position - vehicle.CurrentWaypoint.transform.position).normalized;
                     // On straight segments, the aim point is projected from the car itself along
                     // the segment direction, not from the waypoint.
-                    target = vehicle.transform.position + directionToNextWP * currentSpeed;
+                    target = vehicle.transform.position + directionToNextWP * lookAheadDistance;
                 }
                 else
                 {
@@ -838,15 +838,15 @@ namespace IxroTro
 
         public void CreateNavigator(TrafficVehicle vehicle)
         {
-            GameObject Navigator = new GameObject("RCCP_Navigator");
-            Navigator.transform.SetParent(vehicle.transform);
-            vehicle.Navigator = Navigator.transform;
+            GameObject navigator = new GameObject("RCCP_Navigator");
+            navigator.transform.SetParent(vehicle.transform);
+            vehicle.Navigator = navigator.transform;
             vehicle.Navigator.localPosition = Vector3.zero;
             vehicle.Navigator.localRotation = Quaternion.identity;
 
-            GameObject NavigatorPoint = new GameObject("RCCP_NavTarget");
-            NavigatorPoint.transform.SetParent(vehicle.transform);
-            vehicle.NavigatorPoint = NavigatorPoint.transform;
+            GameObject navigatorPoint = new GameObject("RCCP_NavTarget");
+            navigatorPoint.transform.SetParent(vehicle.transform);
+            vehicle.NavigatorPoint = navigatorPoint.transform;
             vehicle.NavigatorPoint.localPosition = Vector3.zero;
             vehicle.NavigatorPoint.localRotation = Quaternion.identity;
 
