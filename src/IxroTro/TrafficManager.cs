@@ -148,11 +148,11 @@ namespace IxroTro
         {
             foreach (var vehicle in m_PlayerEntities.Values.SelectMany(entities => entities).ToList())
             {
-                var obj = vehicle != null ? vehicle.NetworkObject : null;
-                if (obj != null && obj.IsSpawned)
+                var networkObject = vehicle != null ? vehicle.NetworkObject : null;
+                if (networkObject != null && networkObject.IsSpawned)
                 {
-                    Debug.Log($"Force despawning traffic object: {obj.name}");
-                    obj.Despawn();
+                    Debug.Log($"Force despawning traffic object: {networkObject.name}");
+                    networkObject.Despawn();
                 }
             }
 
@@ -487,10 +487,10 @@ namespace IxroTro
                 }
 
                 // Calculate forward score
-                Vector3 toPlayer = (waypointPos - PlayerPosition).normalized;
+                Vector3 toWaypoint = (waypointPos - PlayerPosition).normalized;
                 // Direction runs from the player to the waypoint. A waypoint straight ahead maps
                 // to 1, one to the side to 0.5, and one behind to 0.
-                float forwardDot = Vector3.Dot(toPlayer, PlayerForward);
+                float forwardDot = Vector3.Dot(toWaypoint, PlayerForward);
                 float forwardScore = Mathf.Clamp01((forwardDot + 1f) * 0.5f);
 
                 // Distance score (peak around 150m)
