@@ -197,7 +197,7 @@ namespace IxroTro.LoginSystem
                 {
                     // The callbacks ignore their argument and capture sender_id from the loop
                     // item, which is what the server expects for accept and reject.
-                    requestItemComponent.SetupFriendRequest(friendRequest.sender_username, (SenderId) => AcceptFriendRequest(friendRequest.sender_id), (RequestId) => RejectFriendRequest(friendRequest.sender_id), friendRequest.friend_request_id);
+                    requestItemComponent.SetupFriendRequest(friendRequest.sender_username, (requestId) => AcceptFriendRequest(friendRequest.sender_id), (requestId) => RejectFriendRequest(friendRequest.sender_id), friendRequest.friend_request_id);
                 }
                 else
                 {
