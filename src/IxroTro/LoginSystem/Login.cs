@@ -194,7 +194,7 @@ namespace IxroTro.LoginSystem
             textComponent.gameObject.SetActive(false);
         }
 
-        // ✅ Login Function with Error/Success Messages
+        // Login Function with Error/Success Messages
         private void AccountLogin()
         {
             // Checks run in order and only the first missing field is reported. Whitespace-only
@@ -334,7 +334,7 @@ namespace IxroTro.LoginSystem
             }
         }
 
-        // ✅ Registration Function with Error/Success Messages
+        // Registration Function with Error/Success Messages
         private void RegisterAccount()
         {
             // Only the first failing check is reported. The password comparison is an exact,
@@ -413,7 +413,7 @@ namespace IxroTro.LoginSystem
             }
         }
 
-        // ✅ Forgot Password Function with Error/Success Messages
+        // Forgot Password Function with Error/Success Messages
         private void ForgotPassword()
         {
             if (string.IsNullOrEmpty(forgotPasswordEmail.text))

@@ -15,7 +15,7 @@ namespace IxroTro.LoginSystem
     {
         [SerializeField] private Button m_googleLoginButton;
         [SerializeField] private Button m_discordLoginButton;
-        [SerializeField] private Login m_Login;  // Add reference to Login class
+        [SerializeField] private Login m_Login;
         
         private string sessionId;
 
