@@ -471,7 +471,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
             // If the game uses a tank style control set, ignore if we are "looking" left or right, as that is required for camera rotation
             // if using this movement style.
-            if (moveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonTankControl)
+            if (moveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonTankControl)
             {
                 // Strafe takes the x input and Forward takes the y input, the same mapping as the
                 // other styles, without clamping or sprint scaling.
@@ -490,7 +490,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             else
             {
 
-                if (moveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+                if (moveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
                 {
                     // if we don't face the aim direction, or aren't aiming or attacking, let all movement be forward.
                     if (!m_CharacterLocomotion.FaceAimDirection || (!isZooming && !isAttacking))

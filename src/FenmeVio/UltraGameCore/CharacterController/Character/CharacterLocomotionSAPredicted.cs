@@ -27,8 +27,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
         [Tooltip("The style of movement the character will use.")]
         [SerializeField]
-        private ICharacterLocomotion.MovementSyle m_MoveStyle =
-            ICharacterLocomotion.MovementSyle.ThirdPersonAdventure;
+        private ICharacterLocomotion.MovementStyle m_MoveStyle =
+            ICharacterLocomotion.MovementStyle.ThirdPersonAdventure;
 
         [Tooltip("The speed at which the character moves.")]
         [SerializeField]
@@ -750,7 +750,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         /// <summary>
         /// Gets the style of movement the character uses.
         /// </summary>
-        public ICharacterLocomotion.MovementSyle GetMoveStyle
+        public ICharacterLocomotion.MovementStyle GetMoveStyle
         {
             get
             {
@@ -1129,12 +1129,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         {
             float newRotation;
 
-            if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+            if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
             {
                 newRotation = Mathf.LerpAngle(m_Transform.eulerAngles.y, input, Time.deltaTime * m_TurnSpeed);
                 return Quaternion.Euler(0f, newRotation, 0f);
             }
-            else if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+            else if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
             {
                 if (CanTurnCharacterController())
                 {
@@ -1189,12 +1189,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         {
             float newRotation;
 
-            if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+            if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
             {
                 newRotation = input;
                 return Quaternion.Euler(0f, newRotation, 0f);
             }
-            else if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+            else if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
             {
                 if (CanTurnCharacterController())
                 {
@@ -1302,12 +1302,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
             float newRotation;
 
-            if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+            if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
             {
                 newRotation = Mathf.LerpAngle(m_Transform.eulerAngles.y, input, Time.deltaTime * m_TurnSpeed * 50f);
                 m_Transform.rotation = Quaternion.Euler(0f, newRotation, 0f);
             }
-            else if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+            else if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
             {
                 if (CanTurnCharacterController())
                 {
@@ -1348,9 +1348,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
             if (m_AllowRotationInput)
             {
-                if (m_MoveStyle != default(ICharacterLocomotion.MovementSyle))
+                if (m_MoveStyle != default(ICharacterLocomotion.MovementStyle))
                 {
-                    if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+                    if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
                     {
                         Vector3 move = m_FinalMoveInput;
                         move.y = 0f;
@@ -1371,7 +1371,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                         }
                     }
 
-                    if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+                    if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
                     {
                         Vector3 flatForward = m_CameraForward;
                         flatForward.y = 0f;
@@ -1386,11 +1386,11 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                 // Convert input into props for the transform's drive model
                 Quaternion turnRot = GetDesiredTurnRotation(lookInput.x);
 
-                Vector3 flatForward2 = m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure ? m_CameraForward : turnRot * Vector3.forward;
+                Vector3 flatForward2 = m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure ? m_CameraForward : turnRot * Vector3.forward;
                 flatForward2.y = 0f;
                 flatForward2.Normalize();
 
-                Vector3 flatRight = m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure ? m_CameraTransform.right : turnRot * Vector3.right;
+                Vector3 flatRight = m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure ? m_CameraTransform.right : turnRot * Vector3.right;
                 flatRight.y = 0f;
                 flatRight.Normalize();
 

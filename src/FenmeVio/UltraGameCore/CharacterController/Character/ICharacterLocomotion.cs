@@ -11,14 +11,14 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         /// How the character turns: tank control turns it by the look input, adventure turns it
         /// toward its movement, combat keeps it facing the camera.
         /// </summary>
-        public enum MovementSyle
+        public enum MovementStyle
         {
             ThirdPersonTankControl = 0,
             ThirdPersonAdventure,
             ThirdPersonCombat
         }
 
-        MovementSyle GetMoveStyle { get; }
+        MovementStyle GetMoveStyle { get; }
         bool Enabled { get; }
         bool Dead { get; }
         GameObject GameObject { get; }
