@@ -106,15 +106,15 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         [Tooltip("Assign your lowest spine bone (just above hips).")]
         [SerializeField] private Transform LowestSpineBone;
 
-        private List<Transform> _headLookBones;
-        private List<Vector3> _refUpDirs;
-        private List<Vector3> _refLookDirs;
-        private List<float> _boneFalloffs;
-        private List<float> _currentFalloffs;
-        private List<float> _targetFalloffs;
-        private Vector3 _currentLookWorldDir;
-        private Vector3 _targetLookWorldDir;
-        private bool _wasMoving;
+        private List<Transform> m_HeadLookBones;
+        private List<Vector3> m_RefUpDirs;
+        private List<Vector3> m_RefLookDirs;
+        private List<float> m_BoneFalloffs;
+        private List<float> m_CurrentFalloffs;
+        private List<float> m_TargetFalloffs;
+        private Vector3 m_CurrentLookWorldDir;
+        private Vector3 m_TargetLookWorldDir;
+        private bool m_WasMoving;
 
 
         #region Mono
@@ -158,12 +158,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             base.Awake();
 
             // Initialize cached components
-            _headLookBones = new();
+            m_HeadLookBones = new();
 
             // find our bones if we need to
             if (HeadBone == null || LowestSpineBone == null)
             {
-                // Bones looked up from the animator here are not added to _headLookBones. Only
+                // Bones looked up from the animator here are not added to m_HeadLookBones. Only
                 // inspector-assigned bones fill the list and the reference pose below.
                 if (m_Animator)
                 {
@@ -177,50 +177,50 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                 // head first and the lowest spine bone last. LowestSpineBone must be an ancestor
                 // of HeadBone, or the walk never meets the stop condition.
                 for (Transform boneTransform = HeadBone; boneTransform != LowestSpineBone.parent; boneTransform = boneTransform.parent)
-                    _headLookBones.Add(boneTransform);
+                    m_HeadLookBones.Add(boneTransform);
             }
 
             // cache our reference pose for the game start so we can properly calculate Head&Spine rotations from now on.
             {
-                _refUpDirs = new();
-                _refLookDirs = new();
-                _boneFalloffs = new();
+                m_RefUpDirs = new();
+                m_RefLookDirs = new();
+                m_BoneFalloffs = new();
                 var falloffSum = 0f;
-                for (int i = _headLookBones.Count - 1; i >= 0; i--)
+                for (int i = m_HeadLookBones.Count - 1; i >= 0; i--)
                 {
                     // Each bone's weight is the cube of (i + 1) / count, and the loop runs from
                     // the last index down, so index 0 (the head) gets the largest weight. With 3
                     // bones the raw weights are 1, 0.296 and 0.037. After normalizing they become
                     // 0.75, 0.222 and 0.028.
-                    var falloff = Mathf.Lerp(0, 1, ((float)i + 1) / (_headLookBones.Count));
+                    var falloff = Mathf.Lerp(0, 1, ((float)i + 1) / (m_HeadLookBones.Count));
                     falloff = falloff * falloff * falloff;
 
-                    _boneFalloffs.Add(falloff);
+                    m_BoneFalloffs.Add(falloff);
                     falloffSum += falloff;
                 }
                 //normalize
-                for (int i = 0; i < _boneFalloffs.Count; i++)
+                for (int i = 0; i < m_BoneFalloffs.Count; i++)
                 {
                     // With an empty bone list, falloffSum stays 0 but this loop has no entries, so
                     // the division is never used.
-                    _boneFalloffs[i] = _boneFalloffs[i] * (1 / falloffSum);
+                    m_BoneFalloffs[i] = m_BoneFalloffs[i] * (1 / falloffSum);
                 }
 
-                _currentFalloffs = new List<float>(_boneFalloffs);
-                _targetFalloffs = new List<float>(_boneFalloffs);
+                m_CurrentFalloffs = new List<float>(m_BoneFalloffs);
+                m_TargetFalloffs = new List<float>(m_BoneFalloffs);
 
-                foreach (Transform item in _headLookBones)
+                foreach (Transform item in m_HeadLookBones)
                 {
                     // Reference directions are stored in parent space so they stay valid while the
                     // parent bone moves.
                     Quaternion parentInverse = Quaternion.Inverse(item.parent.rotation);
-                    _refLookDirs.Add(parentInverse * (item.rotation * Vector3.forward));
-                    _refUpDirs.Add(parentInverse * (item.rotation * Vector3.up));
+                    m_RefLookDirs.Add(parentInverse * (item.rotation * Vector3.forward));
+                    m_RefUpDirs.Add(parentInverse * (item.rotation * Vector3.up));
                 }
 
                 // Both look directions start at world forward until a target is set.
-                _currentLookWorldDir = Vector3.forward;
-                _targetLookWorldDir = Vector3.forward;
+                m_CurrentLookWorldDir = Vector3.forward;
+                m_TargetLookWorldDir = Vector3.forward;
             }
         }
 
