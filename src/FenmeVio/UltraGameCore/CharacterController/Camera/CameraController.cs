@@ -584,9 +584,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
         /// <param name="rotationSpeed">The rotation speed</param>
         /// <param name="positionReturnSpeed">The position return speed</param>
         /// <param name="rotationReturnSpeed">The rotation return speed</param>
-        /// <param name="stackPostion">Whether to stack the position</param>
+        /// <param name="stackPosition">Whether to stack the position</param>
         /// <param name="stackRotation">Whether to stack the rotation</param>
-        public void ApplyRecoil(Vector3 positionAmount, Vector3 rotationAmount, float positionSpeed, float rotationSpeed, float positionReturnSpeed, float rotationReturnSpeed, bool stackPostion, bool stackRotation)
+        public void ApplyRecoil(Vector3 positionAmount, Vector3 rotationAmount, float positionSpeed, float rotationSpeed, float positionReturnSpeed, float rotationReturnSpeed, bool stackPosition, bool stackRotation)
         {
             m_RecoilPositionSpeed = positionSpeed;
             m_RecoilRotationSpeed = rotationSpeed;
@@ -599,7 +599,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
                 UnityEngine.Random.Range(-positionAmount.y, positionAmount.y),
                 UnityEngine.Random.Range(0f, -positionAmount.z)
                 );
-            if (stackPostion)
+            if (stackPosition)
             {
                 m_TargetRecoilPos += targetPos;
             }
@@ -610,11 +610,11 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
 
             // The pitch kick is drawn between -x and -x/2, so it is always one-sided. For example,
             // x = 4 gives -4 to -2 degrees about the camera's right axis.
-            Quaternion targetRotation = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.x, -rotationAmount.x * 0.5f), m_Transform.right);
+            Quaternion rotationX = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.x, -rotationAmount.x * 0.5f), m_Transform.right);
             Quaternion rotationY = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.y, rotationAmount.y), m_Transform.up);
             Quaternion rotationZ = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.z, rotationAmount.z), m_Transform.forward);
 
-            Quaternion finalRot = rotationZ * rotationY * targetRotation;
+            Quaternion finalRot = rotationZ * rotationY * rotationX;
             if (stackRotation)
             {
                 // Stacking combines the new rotation with the existing target, so repeated shots
@@ -757,9 +757,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
             // 6, halfway between 4 and 8. At or above the threshold, the camera sits at the
             // maximum distance.
             float normalizedSpeed = Mathf.Clamp01(speed / minSpeed);
-            float distOffset = Mathf.Lerp(m_Distance, m_MaxDistance, normalizedSpeed);
+            float targetDistance = Mathf.Lerp(m_Distance, m_MaxDistance, normalizedSpeed);
 
-            m_CurrentDistance = Mathf.Lerp(m_CurrentDistance, distOffset, deltaTime * m_DistanceSmoothingSpeed);
+            m_CurrentDistance = Mathf.Lerp(m_CurrentDistance, targetDistance, deltaTime * m_DistanceSmoothingSpeed);
 
             // 8) Desired camera position behind the pivot
             Vector3 desiredPos = pivot + yawRot * new Vector3(0f, 0f, -m_CurrentDistance);

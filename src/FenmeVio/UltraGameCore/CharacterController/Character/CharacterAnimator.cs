@@ -439,13 +439,13 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                 m_IsUpdatingAnimator = true;
             }
 
-            var cameraTransform = m_CharacterLocomotion.CameraForward;
-            var worldRight = Vector3.Cross(cameraTransform, Vector3.up);
+            var cameraForward = m_CharacterLocomotion.CameraForward;
+            var worldRight = Vector3.Cross(cameraForward, Vector3.up);
 
             // project onto horizontal
-            cameraTransform.y = 0.0f;
+            cameraForward.y = 0.0f;
             worldRight.y = 0.0f;
-            cameraTransform.Normalize();
+            cameraForward.Normalize();
             worldRight.Normalize();
 
 
@@ -475,13 +475,13 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             {
                 // Strafe takes the x input and Forward takes the y input, the same mapping as the
                 // other styles, without clamping or sprint scaling.
-                float v = m_CharacterLocomotion.RawMoveInput.x;
-                float h = m_CharacterLocomotion.RawMoveInput.y;
+                float h = m_CharacterLocomotion.RawMoveInput.x;
+                float v = m_CharacterLocomotion.RawMoveInput.y;
 
 
-                m_Animator.SetFloat(HorizontalMovementParam, v);
-                m_Animator.SetFloat(ForwardParam, h);
-                m_Animator.SetBool(MovingParam, Mathf.Abs(v) > 0.01f || Mathf.Abs(h) > 0.01f);
+                m_Animator.SetFloat(HorizontalMovementParam, h);
+                m_Animator.SetFloat(ForwardParam, v);
+                m_Animator.SetBool(MovingParam, Mathf.Abs(h) > 0.01f || Mathf.Abs(v) > 0.01f);
                 m_Animator.SetBool(RunningParam, m_CharacterLocomotion.IsSprinting);
                 // This early return means tank mode never updates VerticalMove, IsCrouching or
                 // Pitch.

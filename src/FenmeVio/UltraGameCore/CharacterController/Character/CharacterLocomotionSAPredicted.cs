@@ -880,9 +880,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             m_CameraController = FindFirstObjectByType<Camera.CameraController>();
         }
 
-        private void NetworkManager_OnConnectionEvent(NetworkManager arg1, ConnectionEventData arg2)
+        private void NetworkManager_OnConnectionEvent(NetworkManager networkManager, ConnectionEventData eventData)
         {
-            switch (arg2.EventType)
+            switch (eventData.EventType)
             {
                 case ConnectionEvent.ClientDisconnected:
                     break;
@@ -1386,16 +1386,16 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                 // Convert input into props for the transform's drive model
                 Quaternion turnRot = GetDesiredTurnRotation(lookInput.x);
 
-                Vector3 flatForward2 = m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure ? m_CameraForward : turnRot * Vector3.forward;
-                flatForward2.y = 0f;
-                flatForward2.Normalize();
+                Vector3 flatMoveForward = m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure ? m_CameraForward : turnRot * Vector3.forward;
+                flatMoveForward.y = 0f;
+                flatMoveForward.Normalize();
 
                 Vector3 flatRight = m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure ? m_CameraTransform.right : turnRot * Vector3.right;
                 flatRight.y = 0f;
                 flatRight.Normalize();
 
                 // Find orientation for this frame
-                Vector3 newMove = (moveInput.x * flatRight) + (moveInput.z * flatForward2);
+                Vector3 newMove = (moveInput.x * flatRight) + (moveInput.z * flatMoveForward);
                 moveInput.x = newMove.x;
                 moveInput.z = newMove.z;
 
@@ -1606,14 +1606,14 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             for (int i = 0; i < hitCount; i++)
             {
                 Transform hitTransform = closestHit.transform;
-                GameObject hittedObject = hitTransform.gameObject;
+                GameObject hitObject = hitTransform.gameObject;
 
-                if (hittedObject == m_GameObject)
+                if (hitObject == m_GameObject)
                 {
                     continue;
                 }
 
-                if (hittedObject.transform.root == m_GameObject.transform.root)
+                if (hitObject.transform.root == m_GameObject.transform.root)
                 {
                     continue;
                 }
@@ -1812,16 +1812,16 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         /// </summary>
         /// <param name="rigidbody">Target rigidbody (e.g. found with <see cref="RaycastHit"/> or <see cref="ControllerColliderHit"/>)</param>
         /// <param name="moveDirection">Applied force direction</param>
-        /// <param name="pushForcemode">The method of applying the force</param>
+        /// <param name="pushForceMode">The method of applying the force</param>
         /// <param name="point">The point the force is applied at (uses closestPointOnBounds by default)</param>
-        public void PushRigidbody(Rigidbody rigidbody, Vector3 moveDirection, PushForceMode pushForcemode, Vector3 point)
+        public void PushRigidbody(Rigidbody rigidbody, Vector3 moveDirection, PushForceMode pushForceMode, Vector3 point)
         {
             if (PhysicsPushForce == 0f)
             {
                 return;
             }
 
-            switch (pushForcemode)
+            switch (pushForceMode)
             {
                 case PushForceMode.Simplified:
                     {

@@ -152,13 +152,13 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             if (foot == null) return;
 
             Vector3 footPosition = foot.position;
-            Vector3 deltaY = footPosition - lastPos;
+            Vector3 footDelta = footPosition - lastPos;
             lastPos = footPosition;
 
             bool isGrounded = Physics.Raycast(footPosition + foot.up * m_RaycastStartHeight, -foot.up, out RaycastHit hit, m_RaycastDistance, m_GroundMask);
 
             // Footstep triggers when foot touches the ground and is moving downward
-            if (!wasGrounded && isGrounded && deltaY.y < -0.01f)
+            if (!wasGrounded && isGrounded && footDelta.y < -0.01f)
                 SurfaceManager.SpawnEffects(impactType, hit, foot, ulong.MinValue, m_AudioSource);
 
             wasGrounded = isGrounded;

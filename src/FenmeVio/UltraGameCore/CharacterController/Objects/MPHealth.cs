@@ -633,14 +633,14 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
             Damage(damageAmount, m_Transform.position, Vector3.zero, 0, m_GameObject);
         }
 
-        public static IDamageableObject GetDamageableObjectOfCollider(Collider m_TargetCollider)
+        public static IDamageableObject GetDamageableObjectOfCollider(Collider targetCollider)
         {
-            if(m_TargetCollider == null) return null;
+            if(targetCollider == null) return null;
             // Colliders that are not in the map, such as extra child colliders, are not damageable
             // through this lookup.
-            if(!Instances.ContainsKey(m_TargetCollider)) return null;
+            if(!Instances.ContainsKey(targetCollider)) return null;
 
-            return Instances[m_TargetCollider];
+            return Instances[targetCollider];
         }
     }
 }
