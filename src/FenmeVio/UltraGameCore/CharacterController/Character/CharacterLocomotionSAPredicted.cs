@@ -843,7 +843,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         private int m_TwoClicks = 0;
 
         private bool m_UseReconciliation = false;
-        private AnticipatedNetworkTransform.TransformState state;
+        private AnticipatedNetworkTransform.TransformState m_PreviousAnticipatedState;
 
         private Transform m_LastGroundHitTransform;
         private Transform m_GroundHitTransform;
@@ -1478,7 +1478,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                 if (!IsOwner && !IsServer && m_NetworkTransform)
                 {
                     ApplySmoothing();
-                    m_NetworkTransform.Smooth(state, m_NetworkTransform.AnticipatedState, 0.1f);
+                    m_NetworkTransform.Smooth(m_PreviousAnticipatedState, m_NetworkTransform.AnticipatedState, 0.1f);
                 }
 
                 m_FinalMoveInput = m_NetworkedMoveInput.Value;
@@ -1520,9 +1520,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             if (m_NetworkTransform != null)
             {
                 var newState = m_NetworkTransform.AnticipatedState;
-                m_NetworkTransform.Smooth(state, newState, 0.1f);
+                m_NetworkTransform.Smooth(m_PreviousAnticipatedState, newState, 0.1f);
 
-                state = newState;
+                m_PreviousAnticipatedState = newState;
             }
         }
 
