@@ -7,8 +7,7 @@ namespace FenmeVio.UltraGameCore.Utility
         /// <summary>The transport's current round trip to the server, in seconds.</summary>
         public static float GetRTT()
         {
-            NetworkManager manager = NetworkManager.Singleton;
-            return manager.NetworkConfig.NetworkTransport.GetCurrentRtt(NetworkManager.ServerClientId) / 1000f;
+            return NetworkManager.Singleton.NetworkConfig.NetworkTransport.GetCurrentRtt(NetworkManager.ServerClientId) / 1000f;
         }
     }
 }

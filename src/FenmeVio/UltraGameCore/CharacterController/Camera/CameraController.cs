@@ -544,8 +544,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
 
             // Comma peeks left and period peeks right. If both are held, comma wins.
             m_PeekInput = Input.GetKey(KeyCode.Comma) ? -1f : Input.GetKey(KeyCode.Period) ? 1f : 0f;
-            float peekOffset = m_PeekInput * m_PeekOffset;
-            horizontalOffset += peekOffset;
+            horizontalOffset += m_PeekInput * m_PeekOffset;
 
             // --- Smooth horizontal offset ---
             if (m_OffsetSmoothingSpeed > 0)
@@ -730,8 +729,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
             if (!m_CamInputActive && m_CarYawSnapTimer >= m_CarYawSnapDelay)
             {
                 float carYaw = m_FollowTarget.eulerAngles.y;
-                float lastYaw = m_Yaw;
-                m_Yaw = Mathf.LerpAngle(lastYaw, carYaw, m_CarYawSnapSpeed * deltaTime);
+                m_Yaw = Mathf.LerpAngle(m_Yaw, carYaw, m_CarYawSnapSpeed * deltaTime);
             }
 
             // 4) Update pitch from input
@@ -742,8 +740,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
             Quaternion yawRot = Quaternion.Euler(m_Pitch, m_Yaw, 0f);
 
             // 6) Horizontal offset around central orbit
-            float hOffset = m_HorizontalOffset;
-            Vector3 zoomOffset = yawRot * new Vector3(hOffset, 0f, 0f);
+            Vector3 zoomOffset = yawRot * new Vector3(m_HorizontalOffset, 0f, 0f);
 
             // 7) Pivot at car head with vertical offset
             Vector3 pivot = m_FollowTarget.position + Vector3.up * m_StandHeight + zoomOffset;
@@ -752,11 +749,10 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
             Vector3 estimatedVelocity = (m_FollowTarget.position - m_LastTargetPosition) / deltaTime;
             float speed = estimatedVelocity.magnitude;
 
-            float minSpeed = m_SpeedThreshold;
             // With a threshold of 10 and a speed of 5, this gives 0.5, and the distance target is
             // 6, halfway between 4 and 8. At or above the threshold, the camera sits at the
             // maximum distance.
-            float normalizedSpeed = Mathf.Clamp01(speed / minSpeed);
+            float normalizedSpeed = Mathf.Clamp01(speed / m_SpeedThreshold);
             float targetDistance = Mathf.Lerp(m_Distance, m_MaxDistance, normalizedSpeed);
 
             m_CurrentDistance = Mathf.Lerp(m_CurrentDistance, targetDistance, deltaTime * m_DistanceSmoothingSpeed);

@@ -1267,8 +1267,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
                 m_AccumulatedGravity += Time.deltaTime * m_Gravity * m_FallMultiplier;
 
-                float gravity = m_AccumulatedGravity;
-                moveDirection.y = gravity;
+                moveDirection.y = m_AccumulatedGravity;
             }
 
             m_FinalMoveInput = moveDirection;

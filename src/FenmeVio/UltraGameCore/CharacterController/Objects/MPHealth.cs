@@ -440,14 +440,10 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
             ? (long)player.ID
             : -1);
 
-            var damageInfo = new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, attacker);
-            DamageInternal(damageInfo);
+            DamageInternal(new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, attacker));
         }
         public void Damage(float amount, Vector3 position, Vector3 direction, float forceMagnitude, ulong attackerClientID) {
-            GameObject attacker = null;
-
-            var damageInfo = new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, attacker);
-            DamageInternal(damageInfo);
+            DamageInternal(new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, null));
         }
 
         [Rpc(SendTo.NotServer)]

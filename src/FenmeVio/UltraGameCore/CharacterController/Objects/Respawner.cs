@@ -160,8 +160,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
             }
             else if (m_SpawnPositioningMode == SpawnPositioningMode.RandomSpawnPoint)
             {
-                var point = m_SpawnPoints[UnityEngine.Random.Range(0, m_SpawnPoints.Length)].Position;
-                position = point;
+                position = m_SpawnPoints[UnityEngine.Random.Range(0, m_SpawnPoints.Length)].Position;
             }
 
             Respawn(position, rotation);

@@ -95,8 +95,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.StateSystem {
                     {
                         // Only the properties this preset overrode are restored. Values set by
                         // other active states stay as they are.
-                        List<string> list2 = preset.PropertyOverrides.Select(o => o.PropertyName).ToList();
-                        obj.RestoreDefaults(list2);
+                        obj.RestoreDefaults(preset.PropertyOverrides.Select(o => o.PropertyName).ToList());
                     }
                 }
             }
