@@ -70,7 +70,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects {
             // If we have an explosion object, show the explosion.
             if (m_Explosion)
             {
-                GameObject go = SpawnUtility.Instantiate(m_Explosion.gameObject, position, Quaternion.identity) as GameObject;
+                GameObject go = SpawnUtility.Instantiate(m_Explosion.gameObject, position, Quaternion.identity);
                 Explosion explosion = go.GetComponent<Explosion>();
                 if (explosion)
                 {

@@ -98,9 +98,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
 
                 if (m_PoolFX)
                 {
-                    // The cast assumes SpawnUtility hands back a GameObject; if it does not,
-                    // decalObj is null and the random rotation below would throw.
-                    var decalObj = SpawnUtility.Instantiate(m_DecalPrefab, raisedPosition, decalRotation) as GameObject;
+                    var decalObj = SpawnUtility.Instantiate(m_DecalPrefab, raisedPosition, decalRotation);
 
                     if (m_UseRandomDecalRotation)
                     {
@@ -167,7 +165,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.SurfaceSystem
 
                 if (m_PoolFX)
                 {
-                    var decalObj = SpawnUtility.Instantiate(m_DecalPrefab, raisedPosition, decalRotation) as GameObject;
+                    var decalObj = SpawnUtility.Instantiate(m_DecalPrefab, raisedPosition, decalRotation);
 
                     if (m_UseRandomDecalRotation)
                     {
