@@ -711,7 +711,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
             float horizontalInput = m_PlayerInput.HorizontalLook * m_InputMultiplier;
             float verticalInput = m_PlayerInput.VerticalLook * m_InputMultiplier;
 
-            // 1) Track input timer: if any look input, reset timer, otherwise accumulate
+            // Track input timer: if any look input, reset timer, otherwise accumulate
             if (Mathf.Abs(horizontalInput) > 0.01f || Mathf.Abs(verticalInput) > 0.01f)
             {
                 m_CarYawSnapTimer = 0f;
@@ -725,27 +725,27 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
 
             m_Yaw += horizontalInput * m_YawSpeed * deltaTime;
 
-            // 3) If no look input for long enough, snap camera yaw to the car yaw
+            // If no look input for long enough, snap camera yaw to the car yaw
             if (!m_CamInputActive && m_CarYawSnapTimer >= m_CarYawSnapDelay)
             {
                 float carYaw = m_FollowTarget.eulerAngles.y;
                 m_Yaw = Mathf.LerpAngle(m_Yaw, carYaw, m_CarYawSnapSpeed * deltaTime);
             }
 
-            // 4) Update pitch from input
+            // Update pitch from input
             m_Pitch -= verticalInput * m_PitchSpeed * deltaTime;
             m_Pitch = Mathf.Clamp(m_Pitch, m_MinPitch, m_MaxPitch);
 
-            // 5) Build rotation from yaw and clamped pitch
+            // Build rotation from yaw and clamped pitch
             Quaternion yawRot = Quaternion.Euler(m_Pitch, m_Yaw, 0f);
 
-            // 6) Horizontal offset around central orbit
+            // Horizontal offset around central orbit
             Vector3 zoomOffset = yawRot * new Vector3(m_HorizontalOffset, 0f, 0f);
 
-            // 7) Pivot at car head with vertical offset
+            // Pivot at car head with vertical offset
             Vector3 pivot = m_FollowTarget.position + Vector3.up * m_StandHeight + zoomOffset;
 
-            // 4) Distance based on speed (velocity magnitude)
+            // Distance based on speed (velocity magnitude)
             Vector3 estimatedVelocity = (m_FollowTarget.position - m_LastTargetPosition) / deltaTime;
             float speed = estimatedVelocity.magnitude;
 
@@ -757,10 +757,10 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
 
             m_CurrentDistance = Mathf.Lerp(m_CurrentDistance, targetDistance, deltaTime * m_DistanceSmoothingSpeed);
 
-            // 8) Desired camera position behind the pivot
+            // Desired camera position behind the pivot
             Vector3 desiredPos = pivot + yawRot * new Vector3(0f, 0f, -m_CurrentDistance);
 
-            // 9) Obstacle avoidance from pivot
+            // Obstacle avoidance from pivot
             Vector3 dir = (desiredPos - pivot).normalized;
             if (Physics.SphereCast(
                     pivot,
@@ -840,7 +840,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
                 desiredPos = Vector3.Lerp(desiredPos, predictedPivot + zoomOffset, m_PredictionAmount * deltaTime);
             }
 
-            // 10) Final smoothing toward desiredPos
+            // Final smoothing toward desiredPos
             float smooth = m_CarPositionSmoothing;
             // Car mode has its own smoothing setting. At 0 it places the camera exactly.
             Vector3 finalPos = smooth > 0f ? Vector3.Lerp(m_Transform.position, desiredPos, smooth * deltaTime) : desiredPos;
