@@ -544,8 +544,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
 
             // Comma peeks left and period peeks right. If both are held, comma wins.
             m_PeekInput = Input.GetKey(KeyCode.Comma) ? -1f : Input.GetKey(KeyCode.Period) ? 1f : 0f;
-            float peekOffset = m_PeekInput * m_PeekOffset;
-            horizontalOffset += peekOffset;
+            horizontalOffset += m_PeekInput * m_PeekOffset;
 
             // --- Smooth horizontal offset ---
             if (m_OffsetSmoothingSpeed > 0)
@@ -584,9 +583,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
         /// <param name="rotationSpeed">The rotation speed</param>
         /// <param name="positionReturnSpeed">The position return speed</param>
         /// <param name="rotationReturnSpeed">The rotation return speed</param>
-        /// <param name="stackPostion">Whether to stack the position</param>
+        /// <param name="stackPosition">Whether to stack the position</param>
         /// <param name="stackRotation">Whether to stack the rotation</param>
-        public void ApplyRecoil(Vector3 positionAmount, Vector3 rotationAmount, float positionSpeed, float rotationSpeed, float positionReturnSpeed, float rotationReturnSpeed, bool stackPostion, bool stackRotation)
+        public void ApplyRecoil(Vector3 positionAmount, Vector3 rotationAmount, float positionSpeed, float rotationSpeed, float positionReturnSpeed, float rotationReturnSpeed, bool stackPosition, bool stackRotation)
         {
             m_RecoilPositionSpeed = positionSpeed;
             m_RecoilRotationSpeed = rotationSpeed;
@@ -599,7 +598,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
                 UnityEngine.Random.Range(-positionAmount.y, positionAmount.y),
                 UnityEngine.Random.Range(0f, -positionAmount.z)
                 );
-            if (stackPostion)
+            if (stackPosition)
             {
                 m_TargetRecoilPos += targetPos;
             }
@@ -610,11 +609,11 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
 
             // The pitch kick is drawn between -x and -x/2, so it is always one-sided. For example,
             // x = 4 gives -4 to -2 degrees about the camera's right axis.
-            Quaternion targetRotation = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.x, -rotationAmount.x * 0.5f), m_Transform.right);
+            Quaternion rotationX = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.x, -rotationAmount.x * 0.5f), m_Transform.right);
             Quaternion rotationY = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.y, rotationAmount.y), m_Transform.up);
             Quaternion rotationZ = Quaternion.AngleAxis(UnityEngine.Random.Range(-rotationAmount.z, rotationAmount.z), m_Transform.forward);
 
-            Quaternion finalRot = rotationZ * rotationY * targetRotation;
+            Quaternion finalRot = rotationZ * rotationY * rotationX;
             if (stackRotation)
             {
                 // Stacking combines the new rotation with the existing target, so repeated shots
@@ -712,7 +711,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
             float horizontalInput = m_PlayerInput.HorizontalLook * m_InputMultiplier;
             float verticalInput = m_PlayerInput.VerticalLook * m_InputMultiplier;
 
-            // 1) Track input timer: if any look input, reset timer, otherwise accumulate
+            // Track input timer: if any look input, reset timer, otherwise accumulate
             if (Mathf.Abs(horizontalInput) > 0.01f || Mathf.Abs(verticalInput) > 0.01f)
             {
                 m_CarYawSnapTimer = 0f;
@@ -726,45 +725,42 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
 
             m_Yaw += horizontalInput * m_YawSpeed * deltaTime;
 
-            // 3) If no look input for long enough, snap camera yaw to the car yaw
+            // If no look input for long enough, snap camera yaw to the car yaw
             if (!m_CamInputActive && m_CarYawSnapTimer >= m_CarYawSnapDelay)
             {
                 float carYaw = m_FollowTarget.eulerAngles.y;
-                float lastYaw = m_Yaw;
-                m_Yaw = Mathf.LerpAngle(lastYaw, carYaw, m_CarYawSnapSpeed * deltaTime);
+                m_Yaw = Mathf.LerpAngle(m_Yaw, carYaw, m_CarYawSnapSpeed * deltaTime);
             }
 
-            // 4) Update pitch from input
+            // Update pitch from input
             m_Pitch -= verticalInput * m_PitchSpeed * deltaTime;
             m_Pitch = Mathf.Clamp(m_Pitch, m_MinPitch, m_MaxPitch);
 
-            // 5) Build rotation from yaw and clamped pitch
+            // Build rotation from yaw and clamped pitch
             Quaternion yawRot = Quaternion.Euler(m_Pitch, m_Yaw, 0f);
 
-            // 6) Horizontal offset around central orbit
-            float hOffset = m_HorizontalOffset;
-            Vector3 zoomOffset = yawRot * new Vector3(hOffset, 0f, 0f);
+            // Horizontal offset around central orbit
+            Vector3 zoomOffset = yawRot * new Vector3(m_HorizontalOffset, 0f, 0f);
 
-            // 7) Pivot at car head with vertical offset
+            // Pivot at car head with vertical offset
             Vector3 pivot = m_FollowTarget.position + Vector3.up * m_StandHeight + zoomOffset;
 
-            // 4) Distance based on speed (velocity magnitude)
+            // Distance based on speed (velocity magnitude)
             Vector3 estimatedVelocity = (m_FollowTarget.position - m_LastTargetPosition) / deltaTime;
             float speed = estimatedVelocity.magnitude;
 
-            float minSpeed = m_SpeedThreshold;
             // With a threshold of 10 and a speed of 5, this gives 0.5, and the distance target is
             // 6, halfway between 4 and 8. At or above the threshold, the camera sits at the
             // maximum distance.
-            float normalizedSpeed = Mathf.Clamp01(speed / minSpeed);
-            float distOffset = Mathf.Lerp(m_Distance, m_MaxDistance, normalizedSpeed);
+            float normalizedSpeed = Mathf.Clamp01(speed / m_SpeedThreshold);
+            float targetDistance = Mathf.Lerp(m_Distance, m_MaxDistance, normalizedSpeed);
 
-            m_CurrentDistance = Mathf.Lerp(m_CurrentDistance, distOffset, deltaTime * m_DistanceSmoothingSpeed);
+            m_CurrentDistance = Mathf.Lerp(m_CurrentDistance, targetDistance, deltaTime * m_DistanceSmoothingSpeed);
 
-            // 8) Desired camera position behind the pivot
+            // Desired camera position behind the pivot
             Vector3 desiredPos = pivot + yawRot * new Vector3(0f, 0f, -m_CurrentDistance);
 
-            // 9) Obstacle avoidance from pivot
+            // Obstacle avoidance from pivot
             Vector3 dir = (desiredPos - pivot).normalized;
             if (Physics.SphereCast(
                     pivot,
@@ -844,7 +840,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Camera
                 desiredPos = Vector3.Lerp(desiredPos, predictedPivot + zoomOffset, m_PredictionAmount * deltaTime);
             }
 
-            // 10) Final smoothing toward desiredPos
+            // Final smoothing toward desiredPos
             float smooth = m_CarPositionSmoothing;
             // Car mode has its own smoothing setting. At 0 it places the camera exactly.
             Vector3 finalPos = smooth > 0f ? Vector3.Lerp(m_Transform.position, desiredPos, smooth * deltaTime) : desiredPos;

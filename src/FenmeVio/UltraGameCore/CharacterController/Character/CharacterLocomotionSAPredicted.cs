@@ -27,8 +27,8 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
         [Tooltip("The style of movement the character will use.")]
         [SerializeField]
-        private ICharacterLocomotion.MovementSyle m_MoveStyle =
-            ICharacterLocomotion.MovementSyle.ThirdPersonAdventure;
+        private ICharacterLocomotion.MovementStyle m_MoveStyle =
+            ICharacterLocomotion.MovementStyle.ThirdPersonAdventure;
 
         [Tooltip("The speed at which the character moves.")]
         [SerializeField]
@@ -750,7 +750,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         /// <summary>
         /// Gets the style of movement the character uses.
         /// </summary>
-        public ICharacterLocomotion.MovementSyle GetMoveStyle
+        public ICharacterLocomotion.MovementStyle GetMoveStyle
         {
             get
             {
@@ -843,7 +843,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         private int m_TwoClicks = 0;
 
         private bool m_UseReconciliation = false;
-        private AnticipatedNetworkTransform.TransformState state;
+        private AnticipatedNetworkTransform.TransformState m_PreviousAnticipatedState;
 
         private Transform m_LastGroundHitTransform;
         private Transform m_GroundHitTransform;
@@ -880,9 +880,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             m_CameraController = FindFirstObjectByType<Camera.CameraController>();
         }
 
-        private void NetworkManager_OnConnectionEvent(NetworkManager arg1, ConnectionEventData arg2)
+        private void NetworkManager_OnConnectionEvent(NetworkManager networkManager, ConnectionEventData eventData)
         {
-            switch (arg2.EventType)
+            switch (eventData.EventType)
             {
                 case ConnectionEvent.ClientDisconnected:
                     break;
@@ -1129,12 +1129,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         {
             float newRotation;
 
-            if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+            if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
             {
                 newRotation = Mathf.LerpAngle(m_Transform.eulerAngles.y, input, Time.deltaTime * m_TurnSpeed);
                 return Quaternion.Euler(0f, newRotation, 0f);
             }
-            else if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+            else if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
             {
                 if (CanTurnCharacterController())
                 {
@@ -1189,12 +1189,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         {
             float newRotation;
 
-            if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+            if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
             {
                 newRotation = input;
                 return Quaternion.Euler(0f, newRotation, 0f);
             }
-            else if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+            else if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
             {
                 if (CanTurnCharacterController())
                 {
@@ -1267,8 +1267,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
                 m_AccumulatedGravity += Time.deltaTime * m_Gravity * m_FallMultiplier;
 
-                float gravity = m_AccumulatedGravity;
-                moveDirection.y = gravity;
+                moveDirection.y = m_AccumulatedGravity;
             }
 
             m_FinalMoveInput = moveDirection;
@@ -1302,12 +1301,12 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
             float newRotation;
 
-            if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+            if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
             {
                 newRotation = Mathf.LerpAngle(m_Transform.eulerAngles.y, input, Time.deltaTime * m_TurnSpeed * 50f);
                 m_Transform.rotation = Quaternion.Euler(0f, newRotation, 0f);
             }
-            else if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+            else if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
             {
                 if (CanTurnCharacterController())
                 {
@@ -1348,9 +1347,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
 
             if (m_AllowRotationInput)
             {
-                if (m_MoveStyle != default(ICharacterLocomotion.MovementSyle))
+                if (m_MoveStyle != default(ICharacterLocomotion.MovementStyle))
                 {
-                    if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure)
+                    if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure)
                     {
                         Vector3 move = m_FinalMoveInput;
                         move.y = 0f;
@@ -1371,7 +1370,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                         }
                     }
 
-                    if (m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonCombat)
+                    if (m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonCombat)
                     {
                         Vector3 flatForward = m_CameraForward;
                         flatForward.y = 0f;
@@ -1386,16 +1385,16 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                 // Convert input into props for the transform's drive model
                 Quaternion turnRot = GetDesiredTurnRotation(lookInput.x);
 
-                Vector3 flatForward2 = m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure ? m_CameraForward : turnRot * Vector3.forward;
-                flatForward2.y = 0f;
-                flatForward2.Normalize();
+                Vector3 flatMoveForward = m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure ? m_CameraForward : turnRot * Vector3.forward;
+                flatMoveForward.y = 0f;
+                flatMoveForward.Normalize();
 
-                Vector3 flatRight = m_MoveStyle == ICharacterLocomotion.MovementSyle.ThirdPersonAdventure ? m_CameraTransform.right : turnRot * Vector3.right;
+                Vector3 flatRight = m_MoveStyle == ICharacterLocomotion.MovementStyle.ThirdPersonAdventure ? m_CameraTransform.right : turnRot * Vector3.right;
                 flatRight.y = 0f;
                 flatRight.Normalize();
 
                 // Find orientation for this frame
-                Vector3 newMove = (moveInput.x * flatRight) + (moveInput.z * flatForward2);
+                Vector3 newMove = (moveInput.x * flatRight) + (moveInput.z * flatMoveForward);
                 moveInput.x = newMove.x;
                 moveInput.z = newMove.z;
 
@@ -1478,7 +1477,7 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
                 if (!IsOwner && !IsServer && m_NetworkTransform)
                 {
                     ApplySmoothing();
-                    m_NetworkTransform.Smooth(state, m_NetworkTransform.AnticipatedState, 0.1f);
+                    m_NetworkTransform.Smooth(m_PreviousAnticipatedState, m_NetworkTransform.AnticipatedState, 0.1f);
                 }
 
                 m_FinalMoveInput = m_NetworkedMoveInput.Value;
@@ -1520,9 +1519,9 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             if (m_NetworkTransform != null)
             {
                 var newState = m_NetworkTransform.AnticipatedState;
-                m_NetworkTransform.Smooth(state, newState, 0.1f);
+                m_NetworkTransform.Smooth(m_PreviousAnticipatedState, newState, 0.1f);
 
-                state = newState;
+                m_PreviousAnticipatedState = newState;
             }
         }
 
@@ -1606,14 +1605,14 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
             for (int i = 0; i < hitCount; i++)
             {
                 Transform hitTransform = closestHit.transform;
-                GameObject hittedObject = hitTransform.gameObject;
+                GameObject hitObject = hitTransform.gameObject;
 
-                if (hittedObject == m_GameObject)
+                if (hitObject == m_GameObject)
                 {
                     continue;
                 }
 
-                if (hittedObject.transform.root == m_GameObject.transform.root)
+                if (hitObject.transform.root == m_GameObject.transform.root)
                 {
                     continue;
                 }
@@ -1812,16 +1811,16 @@ namespace FenmeVio.UltraGameCore.CharacterController.Character
         /// </summary>
         /// <param name="rigidbody">Target rigidbody (e.g. found with <see cref="RaycastHit"/> or <see cref="ControllerColliderHit"/>)</param>
         /// <param name="moveDirection">Applied force direction</param>
-        /// <param name="pushForcemode">The method of applying the force</param>
+        /// <param name="pushForceMode">The method of applying the force</param>
         /// <param name="point">The point the force is applied at (uses closestPointOnBounds by default)</param>
-        public void PushRigidbody(Rigidbody rigidbody, Vector3 moveDirection, PushForceMode pushForcemode, Vector3 point)
+        public void PushRigidbody(Rigidbody rigidbody, Vector3 moveDirection, PushForceMode pushForceMode, Vector3 point)
         {
             if (PhysicsPushForce == 0f)
             {
                 return;
             }
 
-            switch (pushForcemode)
+            switch (pushForceMode)
             {
                 case PushForceMode.Simplified:
                     {

@@ -440,14 +440,10 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
             ? (long)player.ID
             : -1);
 
-            var damageInfo = new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, attacker);
-            DamageInternal(damageInfo);
+            DamageInternal(new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, attacker));
         }
         public void Damage(float amount, Vector3 position, Vector3 direction, float forceMagnitude, ulong attackerClientID) {
-            GameObject attacker = null;
-
-            var damageInfo = new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, attacker);
-            DamageInternal(damageInfo);
+            DamageInternal(new IDamageableObject.DamageInfo(attackerClientID, amount, position, direction.normalized * forceMagnitude, null));
         }
 
         [Rpc(SendTo.NotServer)]
@@ -633,14 +629,14 @@ namespace FenmeVio.UltraGameCore.CharacterController.Objects
             Damage(damageAmount, m_Transform.position, Vector3.zero, 0, m_GameObject);
         }
 
-        public static IDamageableObject GetDamageableObjectOfCollider(Collider m_TargetCollider)
+        public static IDamageableObject GetDamageableObjectOfCollider(Collider targetCollider)
         {
-            if(m_TargetCollider == null) return null;
+            if(targetCollider == null) return null;
             // Colliders that are not in the map, such as extra child colliders, are not damageable
             // through this lookup.
-            if(!Instances.ContainsKey(m_TargetCollider)) return null;
+            if(!Instances.ContainsKey(targetCollider)) return null;
 
-            return Instances[m_TargetCollider];
+            return Instances[targetCollider];
         }
     }
 }
