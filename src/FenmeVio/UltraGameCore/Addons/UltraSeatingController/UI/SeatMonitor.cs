@@ -119,7 +119,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI
 
             for (int i = 0; i < m_BoardSource.GetSeats.Count; i++)
             {
-                m_SeatIndicatorImages[i].color = (m_BoardSource.GetSeats[i].ClientID < 18446744073709551615 ? m_ColorEngaged : m_ColorEmpty);
+                m_SeatIndicatorImages[i].color = (m_BoardSource.GetSeats[i].ClientID < ulong.MaxValue ? m_ColorEngaged : m_ColorEmpty);
             }
 
         }
