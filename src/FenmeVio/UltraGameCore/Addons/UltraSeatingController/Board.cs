@@ -95,7 +95,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         /// <summary>
         /// This is the upright threshold used by CanStopAbility.
         /// </summary>
-        readonly float m_Epsilon = 0.99999f;
+        readonly float m_UprightThreshold = 0.99999f;
         private Camera m_Camera;
         private Transform m_OriginalParent;
         private Transform m_SeatLocation;
@@ -115,7 +115,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         private bool m_IsLocalPlayerBoarded;
         private bool m_IsLocalPlayerDriver;
         private float m_OriginalFarClipPlane;
-        private float s_lastInteractTime;
+        private float m_NextInteractTime;
         private IKController[] m_CharacterIKs;
         private IDamageableObject m_CharacterHealth;
         private CharacterInventory m_Inventory;
@@ -831,7 +831,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             m_IsEntering = false;
 
             // Don't allow other interactions for this amount of time
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
 
             // The ability has started.
             m_IsLocalPlayerBoarded = true;
@@ -940,7 +940,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 }
 
                 ChangeSeat(newSeatIndex, true);
-                s_lastInteractTime = Time.time + m_InteractDisableDuration;
+                m_NextInteractTime = Time.time + m_InteractDisableDuration;
             }
         }
 
@@ -1009,7 +1009,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             if (!IsClient) ChangeSeat(newSeatIndex, false);
             TryChangeSeatResponseClientRpc(newSeatIndex);
             
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
         }
 
         /// <summary>
@@ -1030,7 +1030,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             ChangeSeat(seatIndex, false);
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
         }
 
         /// <summary>
@@ -1072,7 +1072,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             ChangeSeat(seatIndex, false);
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
         }
 
         /// <summary>
@@ -1214,7 +1214,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     {
                         // The camera's field of view is saved before the seat value replaces it.
                         // Leaving the seat restores this saved value.
-                        m_OriginalFieldOfViewMultiplier = m_Camera.fieldOfView;
+                        m_OriginalFieldOfView = m_Camera.fieldOfView;
                         m_Camera.fieldOfView = seatFOV;
                     }
 
@@ -1276,7 +1276,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 {
                     if (seat.FieldOfView != -1 && m_Camera != null)
                     {
-                        m_Camera.fieldOfView = m_OriginalFieldOfViewMultiplier;
+                        m_Camera.fieldOfView = m_OriginalFieldOfView;
                     }
 
                     // Character no longer needs to move.
@@ -1627,9 +1627,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         /// </summary>
         private void InputChangeSeat()
         {
-            // s_lastInteractTime holds a future time. With a delay of 0.5, seat-change and exit
+            // m_NextInteractTime holds a future time. With a delay of 0.5, seat-change and exit
             // input are ignored for half a second after each interaction.
-            if (s_lastInteractTime > Time.time)
+            if (m_NextInteractTime > Time.time)
             {
                 return;
             }
@@ -2070,9 +2070,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             // A stop is allowed only when forced, or when the exit has finished and the character
             // stands upright. Physics.gravity is not normalized, so the dot product scales with
             // its size. With gravity (0,-9.81,0) an upright character scores 9.81 against
-            // m_Epsilon (0.99999). Any tilt whose up vector keeps a vertical part of about 0.102
+            // m_UprightThreshold (0.99999). Any tilt whose up vector keeps a vertical part of about 0.102
             // or more also passes.
-            return force || (m_BoardState == BoardState.ExitComplete && Vector3.Dot(m_Transform.rotation * Vector3.up, -Physics.gravity) >= m_Epsilon);
+            return force || (m_BoardState == BoardState.ExitComplete && Vector3.Dot(m_Transform.rotation * Vector3.up, -Physics.gravity) >= m_UprightThreshold);
         }
 
         /// <summary>
@@ -2161,7 +2161,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
 
         protected int m_AllowEquippedSlotsMask = -1; //mask of the equipped slots the character may use while seated
 
-        float m_OriginalFieldOfViewMultiplier = 1;
+        float m_OriginalFieldOfView = 1;
 
         [Tooltip("Should the server send a response to the client if the entry request was denied?")]
         private bool m_SendEntryDenialResponse = false;
