@@ -769,12 +769,12 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 }
 
                 //check the item states.
-                var set = seat.AllowEquippedSlotsMask;
+                var slotsMask = seat.AllowEquippedSlotsMask;
 
-                if (set == 0 || //character holds nothing, all limbs follow the seat
-                    (set == 2 && ikTarget.Goal != IKGoal.LeftHand && ikTarget.Goal != IKGoal.LeftElbow) || //the left hand and elbow stay free
-                    (set == 1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow) || //the right hand and elbow stay free
-                    (set == -1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow && //all hands and elbows stay free
+                if (slotsMask == 0 || //character holds nothing, all limbs follow the seat
+                    (slotsMask == 2 && ikTarget.Goal != IKGoal.LeftHand && ikTarget.Goal != IKGoal.LeftElbow) || //the left hand and elbow stay free
+                    (slotsMask == 1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow) || //the right hand and elbow stay free
+                    (slotsMask == -1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow && //all hands and elbows stay free
                                   ikTarget.Goal != IKGoal.LeftHand && ikTarget.Goal != IKGoal.LeftElbow)
                     )
                 {
@@ -1542,9 +1542,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 case CastType.CharacterCast:
                     // The capsule ends sit half the controller height above and below its centre.
                     // CapsuleCast accepts them in either order.
-                    var lowerPosition = m_Transform.position + m_CharacterController.center + m_Transform.up * m_CharacterController.height / 2;
-                    var upperPosition = m_Transform.position + m_CharacterController.center - m_Transform.up * m_CharacterController.height / 2;
-                    if (Physics.CapsuleCast(lowerPosition, upperPosition, m_CharacterController.radius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
+                    var upperPosition = m_Transform.position + m_CharacterController.center + m_Transform.up * m_CharacterController.height / 2;
+                    var lowerPosition = m_Transform.position + m_CharacterController.center - m_Transform.up * m_CharacterController.height / 2;
+                    if (Physics.CapsuleCast(upperPosition, lowerPosition, m_CharacterController.radius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
                     {
                         m_BoardSource = hit.transform.root.GetComponentInChildren<BoardSource>();
                     }
@@ -1552,9 +1552,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 case CastType.CapsuleCast:
                     // Unlike CharacterCast, this capsule uses the configured offset, radius and
                     // height rather than the controller's shape.
-                    var upperPosition2 = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) + m_Transform.up * m_CastHieght / 2;
-                    var lowerPosition2 = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) - m_Transform.up * m_CastHieght / 2;
-                    if (Physics.CapsuleCast(upperPosition2, lowerPosition2, m_CastRadius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
+                    var castUpperPosition = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) + m_Transform.up * m_CastHieght / 2;
+                    var castLowerPosition = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) - m_Transform.up * m_CastHieght / 2;
+                    if (Physics.CapsuleCast(castUpperPosition, castLowerPosition, m_CastRadius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
                     {
                         m_BoardSource = hit.transform.root.GetComponentInChildren<BoardSource>();
                     }
