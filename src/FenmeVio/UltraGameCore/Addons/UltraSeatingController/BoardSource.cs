@@ -492,7 +492,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         private void ValidateAttackColliders()
         {
             m_HasAttackColliders = false;
-            int kinematicRBlayer = LayerMask.NameToLayer("Ignore Raycast");
+            int ignoreRaycastLayer = LayerMask.NameToLayer("Ignore Raycast");
 
             if (m_FrontAttackColliders != null && m_FrontAttackColliders.Length > 0)
             {
@@ -501,7 +501,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     if (m_FrontAttackColliders[i] != null)
                     {
                         m_HasAttackColliders = true;
-                        m_FrontAttackColliders[i].gameObject.layer = kinematicRBlayer;
+                        m_FrontAttackColliders[i].gameObject.layer = ignoreRaycastLayer;
                         m_FrontAttackColliders[i].enabled = false;
                     }
                 }
@@ -514,7 +514,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     if (m_RearAttackColliders[i] != null)
                     {
                         m_HasAttackColliders = true;
-                        m_RearAttackColliders[i].gameObject.layer = kinematicRBlayer;
+                        m_RearAttackColliders[i].gameObject.layer = ignoreRaycastLayer;
                         m_RearAttackColliders[i].enabled = false;
                     }
                 }
@@ -527,7 +527,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     if (m_LeftSideAttackColliders[i] != null)
                     {
                         m_HasAttackColliders = true;
-                        m_LeftSideAttackColliders[i].gameObject.layer = kinematicRBlayer;
+                        m_LeftSideAttackColliders[i].gameObject.layer = ignoreRaycastLayer;
                         m_LeftSideAttackColliders[i].enabled = false;
                     }
                 }
@@ -540,7 +540,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     if (m_RightSideAttackColliders[i] != null)
                     {
                         m_HasAttackColliders = true;
-                        m_RightSideAttackColliders[i].gameObject.layer = kinematicRBlayer;
+                        m_RightSideAttackColliders[i].gameObject.layer = ignoreRaycastLayer;
                         m_RightSideAttackColliders[i].enabled = false;
                     }
                 }
@@ -604,9 +604,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 if (!m_AllowReleaseOwnershipOnExit) { return; }
                 if (NetworkObject.OwnerClientId == 0) { return; }
                 NetworkObject.RemoveOwnership();
-                if (m_RemoteControlledObject != null && m_RemoteControlledObject.TryGetComponent(out NetworkObject parentNetworkId))
+                if (m_RemoteControlledObject != null && m_RemoteControlledObject.TryGetComponent(out NetworkObject remoteNetworkObject))
                 {
-                    parentNetworkId.RemoveOwnership();
+                    remoteNetworkObject.RemoveOwnership();
                 }
 
                 OnScreenDebug.Log(name + " is now owned by " + OwnerClientId);
@@ -614,9 +614,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             else
             {
                 NetworkObject.ChangeOwnership(clientId);
-                if (m_RemoteControlledObject != null && m_RemoteControlledObject.TryGetComponent(out NetworkObject parentNetworkId))
+                if (m_RemoteControlledObject != null && m_RemoteControlledObject.TryGetComponent(out NetworkObject remoteNetworkObject))
                 {
-                    parentNetworkId.ChangeOwnership(clientId);
+                    remoteNetworkObject.ChangeOwnership(clientId);
                 }
 
                 OnScreenDebug.Log(name + " is now owned by " + clientId);
@@ -710,12 +710,12 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             bool enterSeat = clientID < ulong.MaxValue;
-            bool canSeeCharacter = !seat.VisiblePlayer && enterSeat;
+            bool hideCharacter = !seat.VisiblePlayer && enterSeat;
 
             SkinnedMeshRenderer[] skinnedMeshes = networkObject.GetComponentsInChildren<SkinnedMeshRenderer>();
             foreach (SkinnedMeshRenderer skinnedMesh in skinnedMeshes)
             {
-                skinnedMesh.enabled = !canSeeCharacter;
+                skinnedMesh.enabled = !hideCharacter;
             }
 
             Board board = networkObject.GetComponent<Board>();
@@ -1115,15 +1115,15 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         {
             if (character == null) { return; }
 
-            Collider[] collider = character.GetComponentsInChildren<Collider>(true);
+            Collider[] characterColliders = character.GetComponentsInChildren<Collider>(true);
 
             for (int i = 0; i < m_AllColliders.Length; i++)
             {
                 if (m_AllColliders[i] != null)
                 {
-                    for (int j = 0; j < collider.Length; j++)
+                    for (int j = 0; j < characterColliders.Length; j++)
                     {
-                        Physics.IgnoreCollision(m_AllColliders[i], collider[j], !enable);
+                        Physics.IgnoreCollision(m_AllColliders[i], characterColliders[j], !enable);
                     }
                 }
             }
@@ -1330,8 +1330,8 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             NetworkObject networkObject = GetNetworkObject(clientNetworkObjectID);
             if (networkObject != null)
             {
-                IKController[] IK = networkObject.GetComponentsInChildren<IKController>(true);
-                foreach (IKController ik in IK)
+                IKController[] ikControllers = networkObject.GetComponentsInChildren<IKController>(true);
+                foreach (IKController ik in ikControllers)
                 {
                     ik.enabled = enable;
                 }
@@ -1339,16 +1339,16 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         }
 
         [Rpc(SendTo.Server, RequireOwnership = false)]
-        public void TransmitEnableDisableIKServerRpc(ulong clientID, bool enable)
+        public void TransmitEnableDisableIKServerRpc(ulong clientNetworkObjectID, bool enable)
         {
-            EnableDisableIKInternal(clientID, enable);
-            EnableDisableIKClientRpc(enable, clientID);
+            EnableDisableIKInternal(clientNetworkObjectID, enable);
+            EnableDisableIKClientRpc(enable, clientNetworkObjectID);
         }
 
         [Rpc(SendTo.ClientsAndHost)]
-        private void EnableDisableIKClientRpc(bool enable, ulong clientID)
+        private void EnableDisableIKClientRpc(bool enable, ulong clientNetworkObjectID)
         {
-            EnableDisableIKInternal(clientID, enable);
+            EnableDisableIKInternal(clientNetworkObjectID, enable);
         }
         /// <summary>
         /// Update the teams owner
