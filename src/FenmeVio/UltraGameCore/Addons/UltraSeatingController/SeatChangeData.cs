@@ -59,11 +59,11 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         /// <summary>
         /// Seat change data constructor, set the seat data as it will be relayed across the network.
         /// </summary>
-        public SeatChangeData(IBoardSource boardSource, GameObject character, int seatIndex, bool isEntering, bool isExiting, ulong clientID, ulong seatPlayerViewId, bool transmit)
+        public SeatChangeData(IBoardSource boardSource, GameObject character, int seatIndex, bool isEntering, bool isExiting, ulong clientID, ulong clientNetworkObjectID, bool transmit)
         {
             BoardSource = boardSource;
             Character = character;
-            ClientNetworkObjectID = seatPlayerViewId;
+            ClientNetworkObjectID = clientNetworkObjectID;
             SeatIndex = seatIndex;
             ClientId = clientID;
             IsEntering = isEntering;

@@ -203,7 +203,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     m_VerticalInput = 0;
                 }
 
-                float newValue;
+                float angleDelta;
 
                 for (int i = 0; i < m_ObjectsToRotate.Count; i++)
                 {
@@ -213,13 +213,13 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
 
                     if (rotateObject.AxisInput == AxisInput.Horizontal)
                     {
-                        newValue = m_HorizontalInput * Time.deltaTime * rotateObject.Speed;
-                        currentAxisAngle += newValue;
+                        angleDelta = m_HorizontalInput * Time.deltaTime * rotateObject.Speed;
+                        currentAxisAngle += angleDelta;
                     }
                     else if (rotateObject.AxisInput == AxisInput.Vertical)
                     {
-                        newValue = -m_VerticalInput * Time.deltaTime * rotateObject.Speed;
-                        currentAxisAngle += newValue;
+                        angleDelta = -m_VerticalInput * Time.deltaTime * rotateObject.Speed;
+                        currentAxisAngle += angleDelta;
                     }
 
                     if (rotateObject.LimitMinMaxAngle.y != 0 && currentAxisAngle > rotateObject.LimitMinMaxAngle.y)

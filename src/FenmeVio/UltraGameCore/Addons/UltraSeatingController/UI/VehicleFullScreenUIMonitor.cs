@@ -83,10 +83,10 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI
             }
         }
 
-        private void OnRegisteredVehicleWeapon(VehicleWeapon vehicleWeaponShooter)
+        private void OnRegisteredVehicleWeapon(VehicleWeapon vehicleWeapon)
         {
             //If the shooter doesn't have a full screen UI or the registered shooter is not part of this UI then do nothing.
-            if (vehicleWeaponShooter.FullScreenUIID == -1 || vehicleWeaponShooter.FullScreenUIID != m_ID || !vehicleWeaponShooter.ShowFullScreenUI)
+            if (vehicleWeapon.FullScreenUIID == -1 || vehicleWeapon.FullScreenUIID != m_ID || !vehicleWeapon.ShowFullScreenUI)
             {
                 return;
             }
@@ -97,9 +97,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.UI
             m_GameObject.SetActive(m_CanShowUI);
         }
 
-        private void OnUnregisteredVehicleWeapon(VehicleWeapon vehicleWeaponShooter)
+        private void OnUnregisteredVehicleWeapon(VehicleWeapon vehicleWeapon)
         {
-            if (vehicleWeaponShooter.FullScreenUIID == -1 || vehicleWeaponShooter.FullScreenUIID != m_ID)
+            if (vehicleWeapon.FullScreenUIID == -1 || vehicleWeapon.FullScreenUIID != m_ID)
             {
                 return;
             }

@@ -105,7 +105,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.Addons.Helicopter
         private Image m_CoPilotWeaponIndicatorImage;
         private Color m_OriginalCoPilotWeaponIndicatorColor;
         private Vector2 m_OriginalHeading = Vector2.zero;
-        private float t;
+        private float m_WarningFlashTime;
 
         public int ID
         {
@@ -169,7 +169,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.Addons.Helicopter
                 return;
 
             // This accumulated time drives the warning flash.
-            t += Time.deltaTime;
+            m_WarningFlashTime += Time.deltaTime;
 
             // A single rotation tilts both the roll scale and the pitch ladder, so the ladder
             // stays aligned with the horizon.
@@ -269,17 +269,17 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController.Addons.Helicopter
                     {
                         // PingPong swings the alpha between 0 and the maximum. With a maximum of
                         // 1, each leg takes one second.
-                        var floatFade = Mathf.PingPong(t, m_MaxWarningFlashAlpha);
+                        var fadeAlpha = Mathf.PingPong(m_WarningFlashTime, m_MaxWarningFlashAlpha);
                         // The fade lasts a few frames. At 60 fps and a speed of 3, that is 0.05 s.
                         var secondsFade = Time.deltaTime * m_WarningFlashSpeed;
 
                         if (m_FadeWarningChildren)
                         {
                             for (var i = 0; i < m_WarningImageChildren.Length; i++)
-                                m_WarningImageChildren[i].CrossFadeAlpha(floatFade, secondsFade, false);
+                                m_WarningImageChildren[i].CrossFadeAlpha(fadeAlpha, secondsFade, false);
                         }
                         else
-                            m_WarningImage.CrossFadeAlpha(floatFade, secondsFade, false);
+                            m_WarningImage.CrossFadeAlpha(fadeAlpha, secondsFade, false);
                     }
                 }
                 else
