@@ -30,7 +30,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         public event UnityAction<SeatChangeData> SetSeatEvent;
 
         /// <summary>Event when the player collision is toggled</summary>
-        public event UnityAction<GameObject, bool, bool> EnablePlayerCollisonEvent;
+        public event UnityAction<GameObject, bool, bool> EnablePlayerCollisionEvent;
 
         /// <summary>Event when a new player is added to the list</summary>
         public event UnityAction<ulong> TryAddPlayerToListEvent;
@@ -1129,7 +1129,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             if (character.TryGetComponent(out UnityEngine.CharacterController rawController)) { rawController.detectCollisions = enable; }
-            EnablePlayerCollisonEvent?.Invoke(character, enable, transmit);
+            EnablePlayerCollisionEvent?.Invoke(character, enable, transmit);
 
             if (transmit)
             {
