@@ -397,7 +397,6 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             m_Teleport = m_Seats[seatIndex].TeleportToSeat || m_FullBodyAnimator == null || !m_FullBodyAnimator.gameObject.activeInHierarchy;
             m_SeatLocation = m_Seats[seatIndex].Transform;
             m_CanAim = m_Seats[seatIndex].CanAim;
-            m_Teleport = m_Seats[m_CurrentSeatIndex].TeleportToSeat || m_FullBodyAnimator == null || !m_FullBodyAnimator.gameObject.activeInHierarchy;
 
             // The character doesn't need to move to the destination.
             if (m_Teleport)
