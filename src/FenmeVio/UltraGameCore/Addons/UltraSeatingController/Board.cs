@@ -95,7 +95,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         /// <summary>
         /// This is the upright threshold used by CanStopAbility.
         /// </summary>
-        readonly float m_Epsilon = 0.99999f;
+        readonly float m_UprightThreshold = 0.99999f;
         private Camera m_Camera;
         private Transform m_OriginalParent;
         private Transform m_SeatLocation;
@@ -115,7 +115,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         private bool m_IsLocalPlayerBoarded;
         private bool m_IsLocalPlayerDriver;
         private float m_OriginalFarClipPlane;
-        private float s_lastInteractTime;
+        private float m_NextInteractTime;
         private IKController[] m_CharacterIKs;
         private IDamageableObject m_CharacterHealth;
         private CharacterInventory m_Inventory;
@@ -397,7 +397,6 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             m_Teleport = m_Seats[seatIndex].TeleportToSeat || m_FullBodyAnimator == null || !m_FullBodyAnimator.gameObject.activeInHierarchy;
             m_SeatLocation = m_Seats[seatIndex].Transform;
             m_CanAim = m_Seats[seatIndex].CanAim;
-            m_Teleport = m_Seats[m_CurrentSeatIndex].TeleportToSeat || m_FullBodyAnimator == null || !m_FullBodyAnimator.gameObject.activeInHierarchy;
 
             // The character doesn't need to move to the destination.
             if (m_Teleport)
@@ -769,12 +768,12 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 }
 
                 //check the item states.
-                var set = seat.AllowEquippedSlotsMask;
+                var slotsMask = seat.AllowEquippedSlotsMask;
 
-                if (set == 0 || //character holds nothing, all limbs follow the seat
-                    (set == 2 && ikTarget.Goal != IKGoal.LeftHand && ikTarget.Goal != IKGoal.LeftElbow) || //the left hand and elbow stay free
-                    (set == 1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow) || //the right hand and elbow stay free
-                    (set == -1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow && //all hands and elbows stay free
+                if (slotsMask == 0 || //character holds nothing, all limbs follow the seat
+                    (slotsMask == 2 && ikTarget.Goal != IKGoal.LeftHand && ikTarget.Goal != IKGoal.LeftElbow) || //the left hand and elbow stay free
+                    (slotsMask == 1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow) || //the right hand and elbow stay free
+                    (slotsMask == -1 && ikTarget.Goal != IKGoal.RightHand && ikTarget.Goal != IKGoal.RightElbow && //all hands and elbows stay free
                                   ikTarget.Goal != IKGoal.LeftHand && ikTarget.Goal != IKGoal.LeftElbow)
                     )
                 {
@@ -831,7 +830,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             m_IsEntering = false;
 
             // Don't allow other interactions for this amount of time
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
 
             // The ability has started.
             m_IsLocalPlayerBoarded = true;
@@ -940,7 +939,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 }
 
                 ChangeSeat(newSeatIndex, true);
-                s_lastInteractTime = Time.time + m_InteractDisableDuration;
+                m_NextInteractTime = Time.time + m_InteractDisableDuration;
             }
         }
 
@@ -1009,7 +1008,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             if (!IsClient) ChangeSeat(newSeatIndex, false);
             TryChangeSeatResponseClientRpc(newSeatIndex);
             
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
         }
 
         /// <summary>
@@ -1030,7 +1029,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             ChangeSeat(seatIndex, false);
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
         }
 
         /// <summary>
@@ -1072,7 +1071,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             }
 
             ChangeSeat(seatIndex, false);
-            s_lastInteractTime = Time.time + m_InteractDisableDuration;
+            m_NextInteractTime = Time.time + m_InteractDisableDuration;
         }
 
         /// <summary>
@@ -1214,7 +1213,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                     {
                         // The camera's field of view is saved before the seat value replaces it.
                         // Leaving the seat restores this saved value.
-                        m_OriginalFieldOfViewMultiplier = m_Camera.fieldOfView;
+                        m_OriginalFieldOfView = m_Camera.fieldOfView;
                         m_Camera.fieldOfView = seatFOV;
                     }
 
@@ -1276,7 +1275,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 {
                     if (seat.FieldOfView != -1 && m_Camera != null)
                     {
-                        m_Camera.fieldOfView = m_OriginalFieldOfViewMultiplier;
+                        m_Camera.fieldOfView = m_OriginalFieldOfView;
                     }
 
                     // Character no longer needs to move.
@@ -1542,9 +1541,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 case CastType.CharacterCast:
                     // The capsule ends sit half the controller height above and below its centre.
                     // CapsuleCast accepts them in either order.
-                    var lowerPosition = m_Transform.position + m_CharacterController.center + m_Transform.up * m_CharacterController.height / 2;
-                    var upperPosition = m_Transform.position + m_CharacterController.center - m_Transform.up * m_CharacterController.height / 2;
-                    if (Physics.CapsuleCast(lowerPosition, upperPosition, m_CharacterController.radius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
+                    var upperPosition = m_Transform.position + m_CharacterController.center + m_Transform.up * m_CharacterController.height / 2;
+                    var lowerPosition = m_Transform.position + m_CharacterController.center - m_Transform.up * m_CharacterController.height / 2;
+                    if (Physics.CapsuleCast(upperPosition, lowerPosition, m_CharacterController.radius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
                     {
                         m_BoardSource = hit.transform.root.GetComponentInChildren<BoardSource>();
                     }
@@ -1552,9 +1551,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
                 case CastType.CapsuleCast:
                     // Unlike CharacterCast, this capsule uses the configured offset, radius and
                     // height rather than the controller's shape.
-                    var upperPosition2 = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) + m_Transform.up * m_CastHieght / 2;
-                    var lowerPosition2 = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) - m_Transform.up * m_CastHieght / 2;
-                    if (Physics.CapsuleCast(upperPosition2, lowerPosition2, m_CastRadius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
+                    var castUpperPosition = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) + m_Transform.up * m_CastHieght / 2;
+                    var castLowerPosition = m_Transform.position + m_Transform.TransformDirection(m_CastOffset) - m_Transform.up * m_CastHieght / 2;
+                    if (Physics.CapsuleCast(castUpperPosition, castLowerPosition, m_CastRadius, m_CharacterLocomotion.Forward, out hit, m_CastDistance, m_CastLayers, m_QueryTriggerInteraction))
                     {
                         m_BoardSource = hit.transform.root.GetComponentInChildren<BoardSource>();
                     }
@@ -1627,9 +1626,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
         /// </summary>
         private void InputChangeSeat()
         {
-            // s_lastInteractTime holds a future time. With a delay of 0.5, seat-change and exit
+            // m_NextInteractTime holds a future time. With a delay of 0.5, seat-change and exit
             // input are ignored for half a second after each interaction.
-            if (s_lastInteractTime > Time.time)
+            if (m_NextInteractTime > Time.time)
             {
                 return;
             }
@@ -2070,9 +2069,9 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
             // A stop is allowed only when forced, or when the exit has finished and the character
             // stands upright. Physics.gravity is not normalized, so the dot product scales with
             // its size. With gravity (0,-9.81,0) an upright character scores 9.81 against
-            // m_Epsilon (0.99999). Any tilt whose up vector keeps a vertical part of about 0.102
+            // m_UprightThreshold (0.99999). Any tilt whose up vector keeps a vertical part of about 0.102
             // or more also passes.
-            return force || (m_BoardState == BoardState.ExitComplete && Vector3.Dot(m_Transform.rotation * Vector3.up, -Physics.gravity) >= m_Epsilon);
+            return force || (m_BoardState == BoardState.ExitComplete && Vector3.Dot(m_Transform.rotation * Vector3.up, -Physics.gravity) >= m_UprightThreshold);
         }
 
         /// <summary>
@@ -2161,7 +2160,7 @@ namespace FenmeVio.UltraGameCore.Addons.UltraSeatingController
 
         protected int m_AllowEquippedSlotsMask = -1; //mask of the equipped slots the character may use while seated
 
-        float m_OriginalFieldOfViewMultiplier = 1;
+        float m_OriginalFieldOfView = 1;
 
         [Tooltip("Should the server send a response to the client if the entry request was denied?")]
         private bool m_SendEntryDenialResponse = false;
